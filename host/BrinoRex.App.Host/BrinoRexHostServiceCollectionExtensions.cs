@@ -1,0 +1,56 @@
+using System.Reflection;
+using BrinoRex.App.Pages;
+using BrinoRex.App.Views;
+using BrinoRex.Blazor.Presentation;
+using BrinoRex.Blazor.Presentation.Agent;
+using BrinoRex.Core;
+
+namespace BrinoRex.App.Host;
+
+/// <summary>
+/// Registers every service of the web host; the tests call it too.
+/// </summary>
+public static class BrinoRexHostServiceCollectionExtensions
+{
+    /// <summary>The assemblies beside the host's whose pages the router serves.</summary>
+    public static readonly Assembly[] PageAssemblies = { typeof(AboutPage).Assembly };
+
+    public static IServiceCollection AddBrinoRexHost(this IServiceCollection services, Action<BrinoRexHostOptions>? configure = null)
+    {
+        var options = new BrinoRexHostOptions();
+        configure?.Invoke(options);
+        services.AddSingleton(options);
+
+        services.AddSingleton<ILocaleState>(_ => new LocaleState(options.InitialCulture));
+        services.AddSingleton(new BrinoRexLocalizationOptions().AddResource(typeof(AboutPage).Assembly, "BrinoRex.App.Resources.strings.json"));
+        services.AddSingleton<IBrinoRexLocalizer, JsonBrinoRexLocalizer>();
+        services.AddSingleton(new BrinoRexAppBrandingOptions());
+        services.AddSettingsPageConfiguration(configuration => configuration.AboutInfoAssembly = typeof(Program).Assembly);
+        services.AddScoped<SxModelCache>();
+
+        services.AddBrinoRexAgentPage<SxAboutPageModel>();
+        return services;
+    }
+}
+
+/// <summary>
+/// What the web host is started with.
+/// </summary>
+public sealed class BrinoRexHostOptions
+{
+    /// <summary>Gets or sets the culture shown before a saved choice is read.</summary>
+    public string? InitialCulture { get; set; }
+
+    /// <summary>
+    /// Gets or sets the app data directory; env BRINOREX_APP_DATA, else the OS local app-data folder.
+    /// </summary>
+    public string AppDataDirectory { get; set; } = DefaultAppDataDirectory();
+
+    private static string DefaultAppDataDirectory()
+    {
+        string? fromEnvironment = Environment.GetEnvironmentVariable("BRINOREX_APP_DATA");
+        return string.IsNullOrWhiteSpace(fromEnvironment)
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "BrinoRex")
+            : fromEnvironment;
+    }
+}

@@ -1,0 +1,17 @@
+namespace BrinoRex.AI.Abstractions.Capabilities;
+
+/// <summary>
+/// How much care an agent must take before it runs an action.
+/// </summary>
+public enum BrinoRexToolRiskLevel
+{
+    ReadOnly,
+    Safe,
+    Low,
+    Moderate,
+    StateChange,
+    DesktopWrite,
+    Confirm,
+    High,
+    SensitiveAction,
+}
