@@ -1,6 +1,7 @@
 using System.Reflection;
 using BrinoRex.App.Pages;
 using BrinoRex.App.Views;
+using BrinoRex.App.Host.Registration;
 using BrinoRex.Blazor.Presentation;
 using BrinoRex.Blazor.Presentation.Agent;
 using BrinoRex.Core;
@@ -29,6 +30,16 @@ public static class BrinoRexHostServiceCollectionExtensions
         services.AddScoped<SxModelCache>();
 
         services.AddBrinoRexAgentPage<SxAboutPageModel>();
+
+        services.AddBrinoRexHostShell(options);
+        services.AddBrinoRexHostUsers(options);
+        services.AddBrinoRexHostServers(options);
+        services.AddBrinoRexHostSync(options);
+        services.AddBrinoRexHostNotifications(options);
+        services.AddBrinoRexHostBackgroundTasks(options);
+        services.AddBrinoRexHostDiagnostics(options);
+        services.AddBrinoRexHostAi(options);
+        services.AddBrinoRexHostCloudStorage(options);
         return services;
     }
 }

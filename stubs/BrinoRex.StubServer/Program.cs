@@ -1,10 +1,9 @@
-// Stand-in for the remote servers the program calls (auth server, data server, cloud drives):
-// one small ASP.NET Core program on loopback. Each endpoint file says what it stands in for.
-var builder = WebApplication.CreateBuilder(args);
-var app = builder.Build();
+// Stand-in for the remote servers the program calls (the auth server, the data server and the
+// cloud drives): one small ASP.NET Core program on loopback. Each endpoint file says at its top
+// what it stands in for.
+using BrinoRex.StubServer;
 
-app.MapGet("/health", () => Results.Ok(new { status = "ok" }));
-
+var app = StubServerApp.Build(args);
 app.Run();
 
 /// <summary>The stub server's entry point.</summary>

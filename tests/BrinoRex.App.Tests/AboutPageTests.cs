@@ -1,4 +1,3 @@
-using BrinoRex.App.Host;
 using BrinoRex.App.Pages;
 using Bunit;
 
@@ -6,12 +5,7 @@ namespace BrinoRex.App.Tests;
 
 public sealed class AboutPageTests : IDisposable
 {
-    private readonly BunitContext _context = new();
-
-    public AboutPageTests()
-    {
-        _context.Services.AddBrinoRexHost();
-    }
+    private readonly AppTestContext _context = new();
 
     [Fact]
     public void ShowsNameAndVersionOfTheEntryAssembly()
