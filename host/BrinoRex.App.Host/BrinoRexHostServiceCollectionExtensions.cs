@@ -5,6 +5,7 @@ using BrinoRex.App.Host.Registration;
 using BrinoRex.Blazor.Presentation;
 using BrinoRex.Blazor.Presentation.Agent;
 using BrinoRex.Core;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace BrinoRex.App.Host;
 
@@ -22,12 +23,14 @@ public static class BrinoRexHostServiceCollectionExtensions
         configure?.Invoke(options);
         services.AddSingleton(options);
 
-        services.AddSingleton<ILocaleState>(_ => new LocaleState(options.InitialCulture));
+        services.AddSingleton<ILocaleState>(_ => new LocaleState(options.InitialCulture, Path.Combine(options.AppDataDirectory, "locale.json")));
         services.AddSingleton(new BrinoRexLocalizationOptions().AddResource(typeof(AboutPage).Assembly, "BrinoRex.App.Resources.strings.json"));
         services.AddSingleton<IBrinoRexLocalizer, JsonBrinoRexLocalizer>();
         services.AddSingleton(new BrinoRexAppBrandingOptions());
         services.AddSettingsPageConfiguration(configuration => configuration.AboutInfoAssembly = typeof(Program).Assembly);
         services.AddScoped<SxModelCache>();
+        services.AddHttpClient();
+        services.AddTransient(sp => sp.GetRequiredService<IHttpClientFactory>().CreateClient());
 
         services.AddBrinoRexAgentPage<SxAboutPageModel>();
 
@@ -51,6 +54,15 @@ public sealed class BrinoRexHostOptions
 {
     /// <summary>Gets or sets the culture shown before a saved choice is read.</summary>
     public string? InitialCulture { get; set; }
+
+    /// <summary>
+    /// Gets or sets the server that stands in for the Google and Microsoft hosts of the cloud
+    /// storage providers (env BRINOREX_CLOUD_STORAGE_URL, e.g. the stub server); unset, the real hosts.
+    /// </summary>
+    public string? CloudStorageServerUrl { get; set; } = Environment.GetEnvironmentVariable("BRINOREX_CLOUD_STORAGE_URL");
+
+    /// <summary>Gets or sets what the host changes in the cloud storage options (client ids, redirects).</summary>
+    public Action<BrinoRex.App.CloudStorage.CloudStorageOptions>? ConfigureCloudStorage { get; set; }
 
     /// <summary>
     /// Gets or sets the app data directory; env BRINOREX_APP_DATA, else the OS local app-data folder.

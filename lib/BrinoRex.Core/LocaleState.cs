@@ -1,17 +1,22 @@
 using System.Globalization;
+using System.Text.Json;
 
 namespace BrinoRex.Core;
 
 /// <summary>
-/// Keeps the current culture and applies it to the thread cultures the pages format with.
+/// Keeps the current culture and applies it to the thread cultures the pages format with. Given a
+/// store path, the chosen culture is saved there and read again at the next start.
 /// </summary>
 public class LocaleState : ILocaleState
 {
+    private readonly string? _storePath;
     private string _cultureName;
 
-    public LocaleState(string? initialCulture = null)
+    public LocaleState(string? initialCulture = null, string? storePath = null)
     {
-        _cultureName = string.IsNullOrWhiteSpace(initialCulture) ? "en-US" : initialCulture;
+        _storePath = storePath;
+        _cultureName = ReadSaved(storePath)
+            ?? (string.IsNullOrWhiteSpace(initialCulture) ? "en-US" : initialCulture);
     }
 
     public string CultureName => _cultureName;
@@ -29,6 +34,7 @@ public class LocaleState : ILocaleState
 
         string old = _cultureName;
         _cultureName = cultureName;
+        Save();
         ApplyToCurrentThread();
         CultureChanged?.Invoke(new LocaleChangedEventArgs(old, cultureName));
         Changed?.Invoke();
@@ -47,4 +53,42 @@ public class LocaleState : ILocaleState
         {
         }
     }
+
+    private void Save()
+    {
+        if (_storePath is null)
+        {
+            return;
+        }
+
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_storePath))!);
+            File.WriteAllText(_storePath, JsonSerializer.Serialize(new SavedLocale(_cultureName)));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // The culture still applies for this run.
+        }
+    }
+
+    private static string? ReadSaved(string? storePath)
+    {
+        try
+        {
+            if (storePath is null || !File.Exists(storePath))
+            {
+                return null;
+            }
+
+            string? culture = JsonSerializer.Deserialize<SavedLocale>(File.ReadAllText(storePath))?.Culture;
+            return string.IsNullOrWhiteSpace(culture) ? null : culture;
+        }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
+    private sealed record SavedLocale(string Culture);
 }

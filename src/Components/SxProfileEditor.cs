@@ -94,28 +94,28 @@ public class SxProfileEditor : SxComponentBase
                 __builder3.AddComponentParameter(40, "Value", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(DisplayName));
                 // The binding assigns the component's own DisplayName property. DisplayNameChanged
                 // is not raised here, so the host's value is not updated by typing.
-                __builder3.AddComponentParameter(41, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>((object)this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>((object)this, __value => DisplayName = __value, DisplayName))));
+                __builder3.AddComponentParameter(41, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>((object)this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>((object)this, __value => { DisplayName = __value; return DisplayNameChanged.InvokeAsync(__value); }, DisplayName))));
                 __builder3.CloseComponent();
                 __builder3.AddMarkupContent(42, "\n\n            ");
                 __builder3.OpenComponent<SxInput>(43);
                 __builder3.AddComponentParameter(44, "Label", (object)"邮箱");
                 __builder3.AddComponentParameter(45, "Placeholder", (object)"输入邮箱地址（可选）");
                 __builder3.AddComponentParameter(46, "Value", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Email));
-                __builder3.AddComponentParameter(47, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>((object)this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>((object)this, __value => Email = __value, Email))));
+                __builder3.AddComponentParameter(47, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>((object)this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>((object)this, __value => { Email = __value; return EmailChanged.InvokeAsync(__value); }, Email))));
                 __builder3.CloseComponent();
                 __builder3.AddMarkupContent(48, "\n\n            ");
                 __builder3.OpenComponent<SxInput>(49);
                 __builder3.AddComponentParameter(50, "Label", (object)"头像 URL");
                 __builder3.AddComponentParameter(51, "Placeholder", (object)"输入头像图片地址（可选）");
                 __builder3.AddComponentParameter(52, "Value", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(AvatarUrl));
-                __builder3.AddComponentParameter(53, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>((object)this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>((object)this, __value => AvatarUrl = __value, AvatarUrl))));
+                __builder3.AddComponentParameter(53, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>((object)this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>((object)this, __value => { AvatarUrl = __value; return AvatarUrlChanged.InvokeAsync(__value); }, AvatarUrl))));
                 __builder3.CloseComponent();
                 __builder3.AddMarkupContent(54, "\n\n            ");
                 __builder3.OpenComponent<SxInput>(55);
                 __builder3.AddComponentParameter(56, "Label", (object)"个人简介");
                 __builder3.AddComponentParameter(57, "Placeholder", (object)"简单介绍自己（可选）");
                 __builder3.AddComponentParameter(58, "Value", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Bio));
-                __builder3.AddComponentParameter(59, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>((object)this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>((object)this, __value => Bio = __value, Bio))));
+                __builder3.AddComponentParameter(59, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>((object)this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>((object)this, __value => { Bio = __value; return BioChanged.InvokeAsync(__value); }, Bio))));
                 __builder3.CloseComponent();
             }
             ));

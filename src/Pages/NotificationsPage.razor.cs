@@ -1215,7 +1215,7 @@ public class NotificationsPage : LocalizedComponentBase
         {
             // ConfigureAwait(false) can resume off the renderer's context, so the re-render is
             // sent back through InvokeAsync.
-            await _remoteNotificationBridge.RefreshAsync(showSystemToasts: true).ConfigureAwait(false);
+            await _remoteNotificationBridge.RefreshAsync().ConfigureAwait(false);
             await InvokeAsync(StateHasChanged);
         }
         catch

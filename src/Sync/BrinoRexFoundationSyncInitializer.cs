@@ -179,7 +179,7 @@ public sealed class BrinoRexFoundationSyncInitializer : ISxAppRootInitializer, I
         try
         {
             // 启动时先展示离线缓存，再请求最新远端通知；远端失败不阻断应用启动。
-            await _remoteNotificationBridge.RefreshAsync(includeRead: true, hydrateFromSync: true).ConfigureAwait(false);
+            await _remoteNotificationBridge.RefreshAsync().ConfigureAwait(false);
         }
         catch (Exception ex)
         {

@@ -8,9 +8,11 @@ public interface IRemoteSyncSessionService
 
     /// <summary>
     /// Null arguments fall back to the current user and profile; propagateCurrentUserState=false
-    /// refreshes without publishing user-state changes.
+    /// refreshes without publishing user-state changes; allowRefreshRequest=false does not ask the
+    /// server for a token renewal; skipTokenValidation=true trusts a cached token without asking the
+    /// server about it.
     /// </summary>
-    Task<RemoteSyncSessionState> RefreshAsync(string? localUserId = null, bool? isGuest = null, BrinoRex.Identity.ServerProfile.ServerProfile? activeProfile = null, CancellationToken cancellationToken = default, bool propagateCurrentUserState = true);
+    Task<RemoteSyncSessionState> RefreshAsync(string? localUserId = null, bool? isGuest = null, BrinoRex.Identity.ServerProfile.ServerProfile? activeProfile = null, CancellationToken cancellationToken = default, bool propagateCurrentUserState = true, bool allowRefreshRequest = true, bool skipTokenValidation = false);
 
     /// <summary>
     /// Null when no session or token is available.

@@ -1,30 +1,6 @@
 namespace BrinoRex.App.Sync;
 
 /// <summary>
-/// Broad phases for the user-visible interactive remote login/register flow.
-/// The concrete provider/redirect mechanics stay behind the sync services.
-/// </summary>
-public enum RemoteSyncInteractiveAuthPhase
-{
-    Idle,
-    WaitingForUser,
-    Redirecting,
-    Completing,
-    Canceled,
-    Failed
-}
-
-/// <summary>
-/// The kind of interactive authentication flow currently exposed to the user.
-/// </summary>
-public enum RemoteSyncInteractiveAuthKind
-{
-    None,
-    Login,
-    Register
-}
-
-/// <summary>
 /// Immutable snapshot of the current user-visible interactive auth state.
 /// </summary>
 public sealed record RemoteSyncInteractiveAuthState
@@ -40,7 +16,7 @@ public sealed record RemoteSyncInteractiveAuthState
 
     public RemoteSyncInteractiveAuthPhase Phase { get; init; } = RemoteSyncInteractiveAuthPhase.Idle;
 
-    public RemoteSyncInteractiveAuthKind Kind { get; init; } = RemoteSyncInteractiveAuthKind.None;
+    public RemoteSyncInteractiveAuthKind Kind { get; init; } = RemoteSyncInteractiveAuthKind.SignIn;
 
     public string? Message { get; init; }
 

@@ -37,7 +37,7 @@ public sealed class RemoteSyncInteractiveAuthStatus : IRemoteSyncInteractiveAuth
         {
             lock (_gate)
             {
-                // Cancelling is offered only before completion starts; once Completing is reached
+                // Cancelling is offered only before completion starts; once Succeeded is reached
                 // the handler is cleared and this turns false.
                 return _cancelHandler is not null &&
                        _currentState.Phase is RemoteSyncInteractiveAuthPhase.WaitingForUser
@@ -59,7 +59,7 @@ public sealed class RemoteSyncInteractiveAuthStatus : IRemoteSyncInteractiveAuth
     public void CompleteSuccess(RemoteSyncInteractiveAuthKind? kind = null)
     {
         // A null kind keeps whatever kind the current snapshot already has.
-        SetState(RemoteSyncInteractiveAuthPhase.Completing, kind ?? CurrentState.Kind);
+        SetState(RemoteSyncInteractiveAuthPhase.Succeeded, kind ?? CurrentState.Kind);
     }
 
     public void CompleteCanceled(
@@ -170,7 +170,7 @@ public sealed class RemoteSyncInteractiveAuthStatus : IRemoteSyncInteractiveAuth
             // attempt.
             if (phase is RemoteSyncInteractiveAuthPhase.WaitingForUser
                 or RemoteSyncInteractiveAuthPhase.Redirecting
-                or RemoteSyncInteractiveAuthPhase.Completing)
+                or RemoteSyncInteractiveAuthPhase.Succeeded)
             {
                 _userCancellationRequested = false;
             }
@@ -178,7 +178,7 @@ public sealed class RemoteSyncInteractiveAuthStatus : IRemoteSyncInteractiveAuth
             // Terminal and idle phases end the flow, so the handler is dropped and Cancel cannot
             // reach a finished operation.
             if (phase is RemoteSyncInteractiveAuthPhase.Idle
-                or RemoteSyncInteractiveAuthPhase.Completing
+                or RemoteSyncInteractiveAuthPhase.Succeeded
                 or RemoteSyncInteractiveAuthPhase.Canceled
                 or RemoteSyncInteractiveAuthPhase.Failed)
             {

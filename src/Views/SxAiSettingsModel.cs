@@ -80,12 +80,28 @@ public sealed class SxAiSettingsModel : SxComponentModel
             _ => level.ToString()
         };
 
-    private IAiConfigService _aiConfig = default!;
-    private IAiAgentRuntime _agentRuntime = default!;
-    private IClipboardService _clipboard = default!;
-    private IUserPreferences _preferences = default!;
-    private IDeviceFeatures _deviceFeatures = default!;
-    private IBrinoRexLocalizer _localizer = default!;
+    private readonly IAiConfigService _aiConfig;
+    private readonly IAiAgentRuntime _agentRuntime;
+    private readonly IClipboardService _clipboard;
+    private readonly IUserPreferences _preferences;
+    private readonly IDeviceFeatures _deviceFeatures;
+    private readonly IBrinoRexLocalizer _localizer;
+
+    public SxAiSettingsModel(
+        IAiConfigService aiConfig,
+        IAiAgentRuntime agentRuntime,
+        IClipboardService clipboard,
+        IUserPreferences preferences,
+        IDeviceFeatures deviceFeatures,
+        IBrinoRexLocalizer localizer)
+    {
+        _aiConfig = aiConfig;
+        _agentRuntime = agentRuntime;
+        _clipboard = clipboard;
+        _preferences = preferences;
+        _deviceFeatures = deviceFeatures;
+        _localizer = localizer;
+    }
 
     protected override ValueTask OnInitializeAsync(SxPresentationModelContext context, CancellationToken cancellationToken)
     {

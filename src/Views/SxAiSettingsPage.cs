@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using BrinoRex.App.Services;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Core.Services;
 using BrinoRex.Core;
@@ -815,6 +814,9 @@ public class SxAiSettingsPage : SxComponentBase
                                     // stay inside the isExpanded branch, matching its OpenElement.
                                     __builder4.CloseElement();
                                 }
+
+                                // Closes the provider card opened at the top of this loop.
+                                __builder4.CloseElement();
                             }
                         }
                         __builder4.CloseElement();

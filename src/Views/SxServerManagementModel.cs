@@ -197,7 +197,7 @@ public sealed class SxServerManagementModel : SxComponentModel
     {
         ConnectionStatus.Connected => "sx-server-status--connected",
         ConnectionStatus.Disconnected => "sx-server-status--disconnected",
-        ConnectionStatus.Error => "sx-server-status--error",
+        ConnectionStatus.Error or ConnectionStatus.Unreachable => "sx-server-status--error",
         _ => "sx-text-muted"
     };
 
@@ -205,7 +205,7 @@ public sealed class SxServerManagementModel : SxComponentModel
     {
         ConnectionStatus.Connected => _localizer["Servers.Status.Connected"],
         ConnectionStatus.Disconnected => _localizer["Servers.Status.Disconnected"],
-        ConnectionStatus.Error => _localizer["Servers.Status.Error"],
+        ConnectionStatus.Error or ConnectionStatus.Unreachable => _localizer["Servers.Status.Error"],
         _ => ""
     };
 

@@ -4,12 +4,10 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Components.App;
-using BrinoRex.Blazor.Components.ViewModels;
 using BrinoRex.Core;
 using BrinoRex.Identity;
 using BrinoRex.Identity.ServerProfile;
 using BrinoRex.Sync;
-using BrinoRex.Sync.Messages;
 
 /// <summary>
 /// Server Management settings page.

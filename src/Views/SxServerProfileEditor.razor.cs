@@ -578,7 +578,7 @@ public class SxServerProfileEditor : SxComponentBase
     private string GetStatusIcon(ConnectionStatus status) => status switch
     {
         ConnectionStatus.Connected => "circle-check",
-        ConnectionStatus.Unreachable => "circle-xmark",
+        ConnectionStatus.Unreachable or ConnectionStatus.Error => "circle-xmark",
         ConnectionStatus.Disconnected => "circle-exclamation",
         _ => "circle-question"
     };
@@ -586,25 +586,25 @@ public class SxServerProfileEditor : SxComponentBase
     private string GetStatusIconClass(ConnectionStatus status) => status switch
     {
         ConnectionStatus.Connected => "sx-server-status-icon--success",
-        ConnectionStatus.Unreachable => "sx-server-status-icon--error",
+        ConnectionStatus.Unreachable or ConnectionStatus.Error => "sx-server-status-icon--error",
         _ => "sx-server-status-icon--muted"
     };
 
     private string GetStatusTextClass(ConnectionStatus status) => status switch
     {
         ConnectionStatus.Connected => "sx-server-status--connected",
-        ConnectionStatus.Unreachable => "sx-server-status--error",
+        ConnectionStatus.Unreachable or ConnectionStatus.Error => "sx-server-status--error",
         _ => "sx-text-muted"
     };
 
     /// <summary>
-    /// Unreachable shows the service's error text when present, with the generic error label as a
-    /// fallback. Unknown renders as empty text, though the row is not drawn in that state.
+    /// Unreachable and Error show the service's error text when present, with the generic error
+    /// label as a fallback. Unknown renders as empty text, though the row is not drawn in that state.
     /// </summary>
     private string GetStatusDisplayText(ConnectionStatus status, string? error) => status switch
     {
         ConnectionStatus.Connected => L["Servers.Status.Connected"],
-        ConnectionStatus.Unreachable => error ?? L["Servers.Status.Error"],
+        ConnectionStatus.Unreachable or ConnectionStatus.Error => error ?? L["Servers.Status.Error"],
         ConnectionStatus.Disconnected => L["Servers.Status.Disconnected"],
         _ => ""
     };

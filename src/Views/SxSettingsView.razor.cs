@@ -4,11 +4,9 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
-using BrinoRex.App.Resources;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Components.App;
 using BrinoRex.Core;
-using BrinoRex.App.Views.Settings;
 using BrinoRex.Identity.Local;
 
 namespace BrinoRex.App.Views;

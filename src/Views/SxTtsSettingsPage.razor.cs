@@ -105,15 +105,15 @@ public class SxTtsSettingsPage : ComponentBase
 
       builder.AddMarkupContent(17, Gap);
       OpenScopedDiv(builder, 18, "sx-tts-actions");
-      // Speed codes are 1 for slow, 0 for normal and 2 for fast. They must match LastPreviewSpeed
-      // so the right button is highlighted.
-      AddPreviewButton(builder, 21, model, 1, "turtle", () => model.PreviewVoice(1), "TtsSettings.SlowRead");
+      // Speed codes are -1 for slow, 0 for normal and 1 for fast, as the model documents. They
+      // must match LastPreviewSpeed so the right button is highlighted.
+      AddPreviewButton(builder, 21, model, -1, "turtle", () => model.PreviewVoice(-1), "TtsSettings.SlowRead");
       builder.AddMarkupContent(22, Gap);
       // The normal-speed button calls PreviewOrStop rather than PreviewVoice, so it acts as a
       // toggle.
       AddPreviewButton(builder, 23, model, 0, "volume-high", model.PreviewOrStop, "TtsSettings.Preview");
       builder.AddMarkupContent(24, Gap);
-      AddPreviewButton(builder, 25, model, 2, "rabbit-running", () => model.PreviewVoice(2), "TtsSettings.FastRead");
+      AddPreviewButton(builder, 25, model, 1, "rabbit-running", () => model.PreviewVoice(1), "TtsSettings.FastRead");
       builder.CloseElement();
 
       builder.AddMarkupContent(26, Gap);

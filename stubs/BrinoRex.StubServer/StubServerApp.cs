@@ -21,6 +21,8 @@ public static class StubServerApp
         AuthServerEndpoints.Map(app);
         DataServerEndpoints.Map(app);
         DriveEndpoints.Map(app);
+        ValidationEvidenceEndpoints.Map(app);
+        NotificationInboxEndpoints.Map(app);
         return app;
     }
 }

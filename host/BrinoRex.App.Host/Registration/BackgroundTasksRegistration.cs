@@ -1,3 +1,6 @@
+using BrinoRex.App.Host.Platform;
+using BrinoRex.Core.BackgroundTasks;
+
 namespace BrinoRex.App.Host.Registration;
 
 /// <summary>
@@ -7,6 +10,13 @@ internal static class BackgroundTasksRegistration
 {
     internal static IServiceCollection AddBrinoRexHostBackgroundTasks(this IServiceCollection services, BrinoRexHostOptions options)
     {
+        services.AddSingleton(new BrinoRexBackgroundTaskManagerOptions
+        {
+            StoreFilePath = Path.Combine(options.AppDataDirectory, "background-tasks.json")
+        });
+        services.AddSingleton<BrinoRexBackgroundTaskManager>();
+        services.AddSingleton<IBrinoRexBackgroundTaskManager>(provider => provider.GetRequiredService<BrinoRexBackgroundTaskManager>());
+        services.AddHostedService<BackgroundTaskManagerHostedService>();
         return services;
     }
 }

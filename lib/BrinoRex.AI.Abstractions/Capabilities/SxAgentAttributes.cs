@@ -1,3 +1,5 @@
+using BrinoRex.AI.Abstractions;
+
 namespace BrinoRex.AI.Abstractions.Capabilities;
 
 /// <summary>

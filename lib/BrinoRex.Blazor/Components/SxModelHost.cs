@@ -15,7 +15,6 @@ public sealed class SxModelHost<TModel> : ComponentBase, IAsyncDisposable
 {
     private TModel? _model;
     private string? _acquiredKey;
-    private SxModelCache? _ownCache;
 
     [Inject]
     private IServiceProvider Services { get; set; } = default!;
@@ -35,7 +34,9 @@ public sealed class SxModelHost<TModel> : ComponentBase, IAsyncDisposable
     /// <summary>Gets the hosted model.</summary>
     public TModel? Model => _model;
 
-    private SxModelCache Cache => Services.GetService<SxModelCache>() ?? (_ownCache ??= new SxModelCache());
+    private SxModelCache? _cache;
+
+    private SxModelCache Cache => _cache ??= Services.GetService<SxModelCache>() ?? new SxModelCache();
 
     protected override async Task OnParametersSetAsync()
     {

@@ -55,6 +55,19 @@ public sealed class SxTypography : SxComponentBase
     [Parameter]
     public RenderFragment? ChildContent { get; set; }
 
+    public override Task SetParametersAsync(ParameterView parameters)
+    {
+        // Some callers pass Truncate as the text "true"; it is read as the flag it stands for.
+        if (parameters.TryGetValue(nameof(Truncate), out object? truncate) && truncate is string)
+        {
+            var values = parameters.ToDictionary().ToDictionary(pair => pair.Key, pair => pair.Value);
+            values[nameof(Truncate)] = SxCss.IsTrue(truncate);
+            parameters = ParameterView.FromDictionary(values!);
+        }
+
+        return base.SetParametersAsync(parameters);
+    }
+
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenElement(0, ElementFor(Variant));

@@ -230,7 +230,7 @@ public sealed class SxDiagAdvancedModel : SxComponentModel
         try
         {
             var scenario = _scenarioRunner.ParseJson(raw);
-            ScenarioResult = await _scenarioRunner.RunAsync(scenario);
+            ScenarioResult = await _scenarioRunner.RunAsync(scenario, SelectedPreset);
         }
         catch (Exception ex)
         {

@@ -475,7 +475,7 @@ public class SxDiagAgentFailures : ComponentBase
     /// <summary>
     /// The appearance is chosen from the status, and the visible text is passed in separately.
     /// </summary>
-    private static RenderFragment RenderBadge(string status, string content) => builder =>
+    private static RenderFragment RenderBadge(string? status, string? content) => builder =>
     {
         builder.OpenComponent<SxBadge>(0);
         builder.AddComponentParameter(1, "Appearance", GetPriorityBadge(status));
@@ -506,11 +506,11 @@ public class SxDiagAgentFailures : ComponentBase
 
     /// <summary>
     /// Matching is case-insensitive through invariant lowering, so "Critical" and "CRITICAL" both
-    /// map to Error. Any value not listed falls back to Neutral.
+    /// map to Error. Any value not listed, and null (a record without priority or status), falls back to Neutral.
     /// </summary>
-    private static BadgeAppearance GetPriorityBadge(string value)
+    private static BadgeAppearance GetPriorityBadge(string? value)
     {
-        return value.ToLowerInvariant() switch
+        return value?.ToLowerInvariant() switch
         {
             "critical" or "failed" or "failure" or "error" => BadgeAppearance.Error,
             "warning" or "high" or "cancelled" => BadgeAppearance.Warning,

@@ -160,7 +160,7 @@ public class SxDiagModelRouting : ComponentBase
             // message, so the page shows an error notice instead of failing the render. Providers
             // and Models are empty lists, not null, so the counters and FilteredModels still work.
             _snapshot = new DiagnosticsModelRoutingSnapshot(
-                Available: false,
+                Succeeded: false,
                 GeneratedAtUtc: DateTimeOffset.UtcNow,
                 CatalogAvailable: false,
                 HealthAvailable: false,

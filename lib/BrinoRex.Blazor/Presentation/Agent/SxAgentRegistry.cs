@@ -1,4 +1,5 @@
 using System.Reflection;
+using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Abstractions.Capabilities;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;

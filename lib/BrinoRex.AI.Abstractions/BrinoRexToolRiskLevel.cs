@@ -1,4 +1,4 @@
-namespace BrinoRex.AI.Abstractions.Capabilities;
+namespace BrinoRex.AI.Abstractions;
 
 /// <summary>
 /// How much care an agent must take before it runs an action.

@@ -1,0 +1,204 @@
+using BrinoRex.App.DeviceAuthorization;
+using BrinoRex.App.Notifications;
+using BrinoRex.App.Sync;
+using BrinoRex.Core;
+using BrinoRex.Core.Sync;
+using BrinoRex.Identity;
+using BrinoRex.Identity.Local;
+using BrinoRex.Identity.ServerProfile;
+using BrinoRex.Sync.Storage;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace BrinoRex.App.Tests.Sync;
+
+/// <summary>
+/// The remote sync jobs against the stub server: start-up, sign-in, session, sync, shared profile, devices.
+/// Each test uses its own remote account, so the stub's device limit and data stay apart.
+/// </summary>
+public sealed class RemoteSyncTests : IClassFixture<StubServerFixture>
+{
+    private readonly StubServerFixture _stub;
+
+    public RemoteSyncTests(StubServerFixture stub) => _stub = stub;
+
+    [Fact]
+    public async Task StartUp_RunsTheAppRootInitializersBeforeTheContent()
+    {
+        using var client = await SyncTestClient.CreateAsync(_stub, "Ann");
+
+        client.Start();
+
+        var provider = client.Services.GetRequiredService<BrinoRexCurrentUserProvider>();
+        Assert.True(provider.HasServerConfigured);
+        Assert.False(provider.IsLocalMode);
+        Assert.Equal(client.Services.GetRequiredService<IIdentityService>().CurrentUser.UserId, provider.UserId);
+        Assert.False(provider.IsAuthenticated); // not bound to a remote account yet
+    }
+
+    [Fact]
+    public async Task BindRemoteAccount_SignsInAtTheAuthServerAndBindsTheLocalUser()
+    {
+        using var client = await SyncTestClient.CreateAsync(_stub, "Bea");
+        client.Start();
+        var binding = client.Services.GetRequiredService<IRemoteIdentityBindingService>();
+
+        var callback = await client.AuthorizeAsync(() => binding.BeginInteractiveBindingAsync("/profile"), "bea-remote");
+        client.ReturnToCallback(callback);
+
+        var localUser = await client.Services.GetRequiredService<ILocalUserService>().GetCurrentUserAsync();
+        Assert.Equal("Bea", localUser!.DisplayName);
+        Assert.Contains(localUser.RemoteBindings.Values, bound => bound.CanonicalSyncUserId == "user-bea-remote");
+        Assert.True(client.Session.CurrentState.IsAuthenticated);
+        Assert.Equal(RemoteSyncInteractiveAuthPhase.Succeeded, client.Services.GetRequiredService<IRemoteSyncInteractiveAuthStatus>().CurrentState.Phase);
+        Assert.Equal("user-bea-remote", client.Services.GetRequiredService<ISyncUserIdProvider>().SyncUserId);
+    }
+
+    [Fact]
+    public async Task CancelledSignIn_IsReportedAsCancelled()
+    {
+        using var client = await SyncTestClient.CreateAsync(_stub, "Cid");
+        client.Start();
+        var binding = client.Services.GetRequiredService<IRemoteIdentityBindingService>();
+
+        var callback = await client.AuthorizeAsync(() => binding.BeginInteractiveBindingAsync("/profile"), "cid-remote", cancel: true);
+        var page = client.ReturnToCallback(callback, expectSuccess: false);
+
+        var canceledText = client.Services.GetRequiredService<IBrinoRexLocalizer>()["RemoteAuth.Canceled"];
+        page.WaitForAssertion(() => Assert.Contains(canceledText, page.Markup));
+        var status = client.Services.GetRequiredService<IRemoteSyncInteractiveAuthStatus>().CurrentState;
+        Assert.Equal(RemoteSyncInteractiveAuthPhase.Canceled, status.Phase);
+        Assert.False(status.UserInitiatedCancellation);
+        var localUser = await client.Services.GetRequiredService<ILocalUserService>().GetCurrentUserAsync();
+        Assert.Empty(localUser!.RemoteBindings);
+        Assert.False(client.Session.CurrentState.IsAuthenticated);
+    }
+
+    [Fact]
+    public async Task Session_RenewsTheAccessTokenWithTheRefreshTokenAndSignsOut()
+    {
+        using var client = await SyncTestClient.CreateAsync(_stub);
+        client.Start();
+        await client.SignInAsRemoteUserAsync("dora");
+        var state = client.Session.CurrentState;
+        var first = await client.Session.GetAccessTokenAsync();
+        Assert.NotNull(first);
+
+        // The access token is gone (as after a restart): the refresh token in the token store brings a new one.
+        client.Services.GetRequiredService<RemoteSyncAccessTokenCache>().Remove(state.LocalUserId!, state.ServerKey!);
+        var renewed = await client.Session.RefreshAsync();
+        Assert.True(renewed.IsAuthenticated);
+        var second = await client.Session.GetAccessTokenAsync();
+        Assert.NotNull(second);
+        Assert.NotEqual(first, second);
+
+        await client.Session.SignOutAsync();
+
+        Assert.False(client.Session.CurrentState.IsAuthenticated);
+        Assert.True(client.Session.CurrentState.IsLinked);
+        Assert.Null(await client.Session.GetAccessTokenAsync());
+        Assert.Null(await client.Services.GetRequiredService<IRemoteSyncTokenStore>().GetRefreshTokenAsync(state.LocalUserId!, state.ServerKey));
+    }
+
+    [Fact]
+    public async Task TwoClientsOfOneAccount_SeeEachOthersSyncedChanges()
+    {
+        using var first = await SyncTestClient.CreateAsync(_stub);
+        using var second = await SyncTestClient.CreateAsync(_stub);
+        foreach (var client in new[] { first, second })
+        {
+            client.Start();
+            await client.SignInAsRemoteUserAsync("eve");
+        }
+
+        var firstRows = await StoreOf(first);
+        await firstRows.SaveAsync(new BrinoRexRemoteNotificationEntity { Id = "row-1", Title = "From the first" });
+        var pushed = await first.Services.GetRequiredService<ISyncEngine>().SyncAsync();
+        Assert.True(pushed.Success, pushed.ErrorMessage);
+
+        var pulled = await second.Services.GetRequiredService<ISyncEngine>().SyncAsync();
+        Assert.True(pulled.Success, pulled.ErrorMessage);
+        var secondRows = await StoreOf(second);
+        var row = await secondRows.GetAsync("row-1");
+        Assert.Equal("From the first", row!.Title);
+
+        // The later write wins on both sides.
+        row.Title = "Edited on the second";
+        await secondRows.SaveAsync(row);
+        Assert.True((await second.Services.GetRequiredService<ISyncEngine>().SyncAsync()).Success);
+        Assert.True((await first.Services.GetRequiredService<ISyncEngine>().SyncAsync()).Success);
+        Assert.Equal("Edited on the second", (await firstRows.GetAsync("row-1"))!.Title);
+    }
+
+    [Fact]
+    public async Task SharedProfileChange_ReachesTheServerAndTheOtherClient()
+    {
+        using var first = await SyncTestClient.CreateAsync(_stub);
+        using var second = await SyncTestClient.CreateAsync(_stub);
+        foreach (var client in new[] { first, second })
+        {
+            client.Start();
+            await client.SignInAsRemoteUserAsync("fay");
+        }
+
+        await first.Services.GetRequiredService<ISharedProfileService>().UpdateSharedProfileAsync(new Dictionary<string, object?>
+        {
+            ["displayName"] = "Fay Fairweather",
+            ["bio"] = "Sails on weekends",
+            ["themePreference"] = "dark"
+        });
+
+        var profiles = second.Services.GetRequiredService<ISharedProfileService>();
+        await profiles.SyncFromServerAsync();
+        var profile = await profiles.GetSharedProfileAsync();
+        Assert.Equal("Fay Fairweather", profile!.DisplayName);
+        Assert.Equal("dark", profile.ThemePreference);
+        Assert.Equal("Sails on weekends", profiles.GetField<string>("bio"));
+        var localUser = await second.Services.GetRequiredService<ILocalUserService>().GetCurrentUserAsync();
+        Assert.Equal("Fay Fairweather", localUser!.DisplayName);
+    }
+
+    [Fact]
+    public async Task Devices_AreActivatedOnSignIn_ListedAndDisabled_AndTheLimitBlocksRemoteSync()
+    {
+        using var first = await SyncTestClient.CreateAsync(_stub);
+        using var second = await SyncTestClient.CreateAsync(_stub);
+        using var third = await SyncTestClient.CreateAsync(_stub);
+        foreach (var client in new[] { first, second, third })
+        {
+            client.Start();
+            await client.SignInAsRemoteUserAsync("gil");
+        }
+
+        var firstGate = first.Services.GetRequiredService<IAppDeviceAuthorizationGate>();
+        var thirdGate = third.Services.GetRequiredService<IAppDeviceAuthorizationGate>();
+        first.WaitFor(() => Assert.Equal(AppDeviceAuthorizationGateStatus.Authorized, firstGate.CurrentState.Status));
+        second.WaitFor(() => Assert.Equal(AppDeviceAuthorizationGateStatus.Authorized, second.Services.GetRequiredService<IAppDeviceAuthorizationGate>().CurrentState.Status));
+
+        // Over the limit of two: blocked, and sync sees no signed-in user.
+        third.WaitFor(() => Assert.Equal(AppDeviceAuthorizationGateStatus.LimitReached, thirdGate.CurrentState.Status));
+        Assert.True(thirdGate.BlocksRemoteSync);
+        Assert.False(third.Services.GetRequiredService<ICurrentUserProvider>().IsAuthenticated);
+
+        var summary = await first.Services.GetRequiredService<IAppDeviceAuthorizationClient>().GetCurrentSummaryAsync();
+        Assert.Equal(2, summary.ActiveDeviceCount);
+        var other = Assert.Single(summary.Devices, device => !device.IsCurrent && device.Status == "Active");
+
+        await firstGate.DeactivateDeviceAsync(other.Id, "test");
+        var retried = await thirdGate.RefreshAsync();
+        Assert.Equal(AppDeviceAuthorizationGateStatus.Authorized, retried.Status);
+
+        // "Sign out and disable this device" frees the first install's place too.
+        await firstGate.SignOutAndDeactivateCurrentDeviceAsync("test");
+        Assert.False(first.Services.GetRequiredService<IIdentityService>().CurrentUser.IsAuthenticated);
+        var after = await third.Services.GetRequiredService<IAppDeviceAuthorizationClient>().GetCurrentSummaryAsync();
+        Assert.Equal(1, after.ActiveDeviceCount);
+    }
+
+    private static async Task<ISyncableStore<BrinoRexRemoteNotificationEntity>> StoreOf(SyncTestClient client)
+    {
+        var context = await client.Services.GetRequiredService<ISyncableDbContextAccessor>().GetCurrentAsync();
+        Assert.NotNull(context);
+        return context!.GetStore<BrinoRexRemoteNotificationEntity>();
+    }
+}
