@@ -43,6 +43,7 @@ public static class BrinoRexHostServiceCollectionExtensions
         services.AddBrinoRexHostDiagnostics(options);
         services.AddBrinoRexHostAi(options);
         services.AddBrinoRexHostCloudStorage(options);
+        services.AddBrinoRexHostExtras(options);
         return services;
     }
 }

@@ -511,10 +511,10 @@ public class SxComponentPlayground : SxComponentBase, IDisposable
             var json = await JSRuntime.InvokeAsync<string>("localStorage.getItem", _resolvedStorageKey);
             if (!string.IsNullOrEmpty(json))
             {
-                // Cache what was read from browser storage, so later loads for the same key skip
-                // the interop call.
-                _memoryState[_resolvedStorageKey!] = json;
+                // Cache what was read from browser storage once it applied (malformed JSON throws
+                // first), so later loads for the same key skip the interop call.
                 ApplyStateJson(json);
+                _memoryState[_resolvedStorageKey!] = json;
             }
         }
         catch {}
@@ -522,9 +522,9 @@ public class SxComponentPlayground : SxComponentBase, IDisposable
 
     private void ApplyStateJson(string json)
     {
-        // Malformed JSON throws here. LoadState's catch absorbs it, but TryApplyMemoryState does
-        // not wrap this call. Each property is optional, and a missing one keeps the current field
-        // value.
+        // Malformed JSON throws here. LoadState's catch absorbs it and does not cache it, so
+        // TryApplyMemoryState only sees JSON that applied. Each property is optional, and a missing
+        // one keeps the current field value.
         var doc = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(json);
         if (doc.TryGetProperty("vPos", out var v)) _vSplitterPos = v.GetDouble();
         if (doc.TryGetProperty("hPos", out var h)) _hSplitterPos = h.GetDouble();

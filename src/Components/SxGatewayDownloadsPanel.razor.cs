@@ -2,10 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.Blazor.Components;
-using BrinoRex.Blazor.Localization;
-using BrinoRex.Blazor.Rendering;
-using BrinoRex.Core.MultiTenancy;
-using BrinoRex.Core.RealTime;
 using BrinoRex.Identity;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -424,7 +420,6 @@ __builder2.CloseElement();
 __builder2.CloseElement();
 __builder2.CloseElement();
             }
-__builder2.CloseElement();
 __builder2.CloseElement();
 }
 __builder2.CloseElement();

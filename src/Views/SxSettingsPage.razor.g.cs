@@ -39,35 +39,30 @@ using BrinoRex.App.Models;
 #nullable disable
 #nullable restore
 #line 5 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
-using BrinoRex.App.Components.Common;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 6 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
-using BrinoRex.App.Components.Navigation;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 7 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
-using BrinoRex.App.Components.Media;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 8 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
-using BrinoRex.App.Services.Logging;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 9 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
-using BrinoRex.Core.Widgets;
 
 #line default
 #line hidden

@@ -286,6 +286,7 @@ internal sealed class StubAuthState
     private readonly ConcurrentDictionary<string, StubAuthorizationCode> _codes = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, (string Subject, DateTimeOffset ExpiresAt)> _accessTokens = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, string> _refreshTokens = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, string> _devTokenSubjects = new(StringComparer.Ordinal);
 
     /// <summary>Gets how long an access token lives (seconds).</summary>
     public int AccessTokenLifetimeSeconds { get; set; } = 3600;
@@ -356,7 +357,7 @@ internal sealed class StubAuthState
     /// <summary>
     /// Resolves the request's bearer token: an access token this stub issued, or the client's loopback
     /// development token <c>brinorex.dev.{base64(userId:displayName:unix)}.signature</c>, which names an
-    /// account by id or by display name (a new account of that name when none matches).
+    /// account: the first token of a local user id picks one (by id, else by display name, else a new one of that name) and that local user keeps it.
     /// </summary>
     public StubAccount? Authenticate(HttpRequest request)
     {
@@ -381,7 +382,11 @@ internal sealed class StubAuthState
                 var parts = Encoding.UTF8.GetString(Convert.FromBase64String(encoded)).Split(':');
                 if (parts.Length >= 2)
                 {
-                    return FindAccount(parts[0]) ?? GetOrCreateAccount(string.IsNullOrWhiteSpace(parts[1]) ? parts[0] : parts[1], null);
+                    // The first token of a local user picks the account (by id, else by display name);
+                    // later tokens of that user keep it, even after the display name changed.
+                    var subject = _devTokenSubjects.GetOrAdd(parts[0], localUserId =>
+                        (FindAccount(localUserId) ?? GetOrCreateAccount(string.IsNullOrWhiteSpace(parts[1]) ? localUserId : parts[1], null)).Subject);
+                    return _accountsBySubject.TryGetValue(subject, out var account) ? account : null;
                 }
             }
             catch (FormatException)

@@ -27,7 +27,6 @@ internal static class DiagnosticsRegistration
         services.AddTransient<NetworkMonitorHandler>();
         services.AddHttpClient();
         services.ConfigureHttpClientDefaults(client => client.AddHttpMessageHandler<NetworkMonitorHandler>());
-        services.TryAddScoped(sp => sp.GetRequiredService<IHttpClientFactory>().CreateClient());
 
         services.AddSingleton<ISystemInfoService, SystemInfoService>();
         services.AddSingleton<IDiagnosticsAdvisoryLogService, DiagnosticsAdvisoryLogService>();

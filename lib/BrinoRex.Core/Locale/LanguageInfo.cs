@@ -50,10 +50,21 @@ public sealed class LanguageInfo
             return Code;
         }
 
-        var language = Culture.IsNeutralCulture ? Culture : Culture.Parent;
-        string name = string.IsNullOrWhiteSpace(language.NativeName) || language.Equals(CultureInfo.InvariantCulture)
-            ? Culture.NativeName
-            : language.NativeName;
+        // The two-letter language ("zh"), not the parent ("zh-Hans"), so the name carries no
+        // script or region of its own.
+        string name = Culture.NativeName;
+        try
+        {
+            var language = CultureInfo.GetCultureInfo(Culture.TwoLetterISOLanguageName);
+            if (!language.Equals(CultureInfo.InvariantCulture) && !string.IsNullOrWhiteSpace(language.NativeName))
+            {
+                name = language.NativeName;
+            }
+        }
+        catch (CultureNotFoundException)
+        {
+        }
+
         if (name.Length > 0)
         {
             name = char.ToUpper(name[0], Culture) + name[1..];

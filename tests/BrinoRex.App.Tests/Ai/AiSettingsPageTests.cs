@@ -74,14 +74,14 @@ public sealed class AiSettingsPageTests : IDisposable
 
         PressButton(page, OpenAi, "AiSettings.Copy");
 
-        Assert.Empty(context.JSInterop.Invocations.Where(invocation => invocation.Identifier == "navigator.clipboard.writeText"));
+        Assert.DoesNotContain(context.JSInterop.Invocations, invocation => invocation.Identifier == "navigator.clipboard.writeText");
         Assert.Equal(AiKeyOrigin.ServerProvided, config.GetApiKeyOrigin("openai"));
         // Pasting the user's own key replaces it, and that one can be copied.
         context.JSInterop.Setup<string?>("navigator.clipboard.readText").SetResult("sk-mine-12345678");
         PressButton(page, OpenAi, "AiSettings.Paste");
         page.WaitForAssertion(() => Assert.Equal(AiKeyOrigin.User, config.GetApiKeyOrigin("openai")));
         PressButton(page, OpenAi, "AiSettings.Copy");
-        page.WaitForAssertion(() => Assert.Single(context.JSInterop.Invocations.Where(invocation => invocation.Identifier == "navigator.clipboard.writeText")));
+        page.WaitForAssertion(() => Assert.Single(context.JSInterop.Invocations, invocation => invocation.Identifier == "navigator.clipboard.writeText"));
     }
 
     private static void PressButton(IRenderedComponent<AiSettingsPage> page, string card, string labelKey)

@@ -30,6 +30,10 @@ public sealed class TtsSettingsPageTests : IDisposable
             Assert.Contains("Guy", spoken[0].Text);
             // Only the fast button is shown pressed after the fast preview.
             Assert.Equal(new[] { true, true, false }, page.FindAll(".sx-tts-actions button").Select(button => button.ClassList.Contains("sx-button--outline")));
+
+            // Moving the rate slider replays the preview at the last speed with the new rate.
+            page.Find("input.sx-tts-slider").Input("0.5");
+            page.WaitForAssertion(() => Assert.Equal((1, 0.5), (speech.Spoken[^1].Speed, speech.Spoken[^1].RateFactor)));
         }
 
         using var second = new AppTestContext(appDataDirectory: _appData);

@@ -36,7 +36,7 @@ public sealed class DiagnosticsNetworkTests : IClassFixture<StubServerFixture>, 
     public async Task NetworkTabShowsTheProgramsOwnRequests()
     {
         var tab = RenderTab<SxDiagNetwork>();
-        var client = _context.Services.GetRequiredService<IHttpClientFactory>().CreateClient();
+        var client = _context.Services.GetRequiredService<HttpClient>();
 
         using var response = await client.GetAsync(_stub.BaseUrl + "/health");
         await Assert.ThrowsAsync<HttpRequestException>(() => client.GetAsync("http://127.0.0.1:1/unreachable"));
@@ -85,7 +85,8 @@ public sealed class DiagnosticsNetworkTests : IClassFixture<StubServerFixture>, 
         tab.Find(".sx-diag-endpoint-action-panel button").Click();
         tab.WaitForAssertion(() => Assert.False(endpoint.IsRunning), Wait);
         Assert.Null(endpoint.CurrentPort);
-        await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync($"http://127.0.0.1:{port}/api/diag"));
+        using var fresh = new HttpClient();
+        await Assert.ThrowsAsync<HttpRequestException>(() => fresh.GetAsync($"http://127.0.0.1:{port}/api/diag"));
     }
 
     [Fact]

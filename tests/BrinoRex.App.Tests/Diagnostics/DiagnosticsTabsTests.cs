@@ -69,7 +69,7 @@ public sealed class DiagnosticsTabsTests : IDisposable
     {
         var tab = RenderTab<SxDiagPerformance>();
 
-        string WorkingSet() => tab.FindAll(".sx-diag-info-row").First(row => row.TextContent.Contains("Diagnostics.Performance.WorkingSet")).QuerySelector(".sx-diag-value")!.TextContent;
+        string WorkingSet() => tab.FindAll(".sx-diag-info-row").First(row => row.TextContent.Contains("Working set")).QuerySelector(".sx-diag-value")!.TextContent;
         Assert.Matches(@"^\d+(\.\d)? (KB|MB|GB)$", WorkingSet());
         Assert.Contains(" %", tab.Markup);
         tab.Find(".sx-diag-performance-actions button").Click();

@@ -11,9 +11,9 @@ public sealed class LocalAiAgentRuntime : IAiAgentRuntime
 {
     private readonly TimeSpan _versionTimeout;
 
-    /// <summary>Creates the runtime with a 10-second limit for <c>--version</c>.</summary>
+    /// <summary>Creates the runtime with a 5-second limit for <c>--version</c>.</summary>
     public LocalAiAgentRuntime()
-        : this(TimeSpan.FromSeconds(10))
+        : this(TimeSpan.FromSeconds(5))
     {
     }
 

@@ -33,7 +33,8 @@ public interface IDiagnosticsEndpointService
 
     /// <summary>
     /// Starts listening on loopback at <paramref name="port"/>; null or 0 picks a free port, and a
-    /// busy port falls back to a free one (see <see cref="CurrentPort"/>). Does nothing when running.
+    /// busy (or otherwise unusable) port falls back to a free one (see <see cref="CurrentPort"/>).
+    /// Does nothing when running.
     /// </summary>
     Task StartAsync(int? port = null, CancellationToken cancellationToken = default);
 
@@ -135,9 +136,10 @@ public sealed class DiagnosticsEndpointService : IDiagnosticsEndpointService, IA
             {
                 app = await StartServerAsync(requested, cancellationToken).ConfigureAwait(false);
             }
-            catch (IOException ex) when (requested != 0 && IsAddressInUse(ex))
+            catch (IOException ex) when (requested != 0)
             {
-                _logger?.LogWarning("Diagnostics endpoint port {Port} is busy; using a free port instead", requested);
+                _logger?.LogWarning("Diagnostics endpoint port {Port} cannot be used ({Reason}); using a free port instead",
+                    requested, IsAddressInUse(ex) ? "busy" : ex.Message);
                 app = await StartServerAsync(0, cancellationToken).ConfigureAwait(false);
             }
 
