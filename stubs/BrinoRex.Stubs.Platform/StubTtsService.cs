@@ -1,3 +1,6 @@
+// Stand-in for speech output (ITtsService, the platform text-to-speech engine): there is no speaker here, so
+// it offers a small fixed voice list (en-US, en-GB, zh-CN, ja-JP, de-DE; female, male, neutral) and records each
+// request to speak (text, language, speed -1/0/1, and the voice/rate/pitch then set for the language).
 using BrinoRex.Core;
 
 namespace BrinoRex.Stubs.Platform;

@@ -1,4 +1,8 @@
+using AngleSharp.Dom;
 using BrinoRex.Core.BackgroundTasks;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 
 namespace BrinoRex.App.Tests.BackgroundTasks;
 
@@ -35,4 +39,15 @@ internal static class Eventually
             await Task.Delay(20);
         }
     }
+}
+
+internal static class RenderedEvents
+{
+    /// <summary>
+    /// Finds an element and clicks it inside the renderer's dispatcher, so a render coming from
+    /// another thread (task changes, timers) cannot replace the element in between.
+    /// </summary>
+    public static Task ClickAsync<TComponent>(this IRenderedComponent<TComponent> rendered, Func<IElement> find)
+        where TComponent : IComponent
+        => rendered.InvokeAsync(() => find().ClickAsync(new MouseEventArgs()));
 }

@@ -2,7 +2,6 @@ using AngleSharp.Dom;
 using BrinoRex.App.Pages;
 using BrinoRex.Core.BackgroundTasks;
 using Bunit;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BrinoRex.App.Tests.BackgroundTasks;
@@ -42,15 +41,14 @@ public sealed class BackgroundTasksPageTests : IDisposable
             Assert.Equal(new[] { "3", "1", "1", "1" }, page.FindAll(".sx-background-tasks-metric__value").Select(value => value.TextContent));
         });
 
-        await page.Find("[role=tab][data-tab-id='scheduled']").ClickAsync(new MouseEventArgs());
-        var nightly = Row(page, "Nightly");
-        Assert.Equal("Waiting", Status(nightly));
-        await nightly.QuerySelector("button[aria-label='Cancel']")!.ClickAsync(new MouseEventArgs());
+        await page.ClickAsync(() => page.Find("[role=tab][data-tab-id='scheduled']"));
+        Assert.Equal("Waiting", Status(Row(page, "Nightly")));
+        await page.ClickAsync(() => Row(page, "Nightly").QuerySelector("button[aria-label='Cancel']")!);
         page.WaitForAssertion(() => Assert.Contains("No tasks are scheduled.", page.Find(".sx-tab-panel").TextContent));
         Assert.Equal(BrinoRexBackgroundTaskStatus.Canceled, manager.GetTasks().Single(task => task.Id == scheduled.Id).Status);
 
         release.SetResult();
-        await page.Find("[role=tab][data-tab-id='history']").ClickAsync(new MouseEventArgs());
+        await page.ClickAsync(() => page.Find("[role=tab][data-tab-id='history']"));
         page.WaitForAssertion(() =>
         {
             Assert.Equal("Succeeded", Status(Row(page, "Copy")));

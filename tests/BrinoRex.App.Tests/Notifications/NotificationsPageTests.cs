@@ -1,10 +1,10 @@
 using AngleSharp.Dom;
 using BrinoRex.App.Pages;
+using BrinoRex.App.Tests.BackgroundTasks;
 using BrinoRex.Core;
 using BrinoRex.Core.Notifications;
 using Bunit;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BrinoRex.App.Tests.Notifications;
@@ -53,7 +53,7 @@ public sealed class NotificationsPageTests : IDisposable
         var second = await Publish("Second", BrinoRexNotificationKind.Notification);
         var page = _context.Render<NotificationsPage>();
 
-        await Item(page, "First").ClickAsync(new MouseEventArgs());
+        await page.ClickAsync(() => Item(page, "First"));
         Assert.False(Current(first.Id).IsRead);
         page.WaitForAssertion(() => Assert.True(Current(first.Id).IsRead), TimeSpan.FromSeconds(5));
         page.WaitForAssertion(() => Assert.Contains("sx-notifications-list__item--read", Item(page, "First").ClassName));
@@ -74,9 +74,9 @@ public sealed class NotificationsPageTests : IDisposable
         await ListMenu(page, "Invert selection");
         Assert.DoesNotContain(page.FindAll(".sx-notifications-list__checkbox"), box => box.HasAttribute("checked"));
 
-        await Item(page, "Three").QuerySelector(".sx-notifications-list__checkbox")!.ChangeAsync(new ChangeEventArgs { Value = true });
-        await page.Find(".sx-page-header__actions").QuerySelectorAll("button")
-            .Single(button => button.TextContent.Trim() == "Mark as read").ClickAsync(new MouseEventArgs());
+        await page.InvokeAsync(() => Item(page, "Three").QuerySelector(".sx-notifications-list__checkbox")!.ChangeAsync(new ChangeEventArgs { Value = true }));
+        await page.ClickAsync(() => page.Find(".sx-page-header__actions").QuerySelectorAll("button")
+            .Single(button => button.TextContent.Trim() == "Mark as read"));
 
         Assert.Equal(new[] { three.Id }, Center.Notifications.Where(item => item.IsRead).Select(item => item.Id));
         await ListMenu(page, "Clear selection");
@@ -92,28 +92,45 @@ public sealed class NotificationsPageTests : IDisposable
         var gone = await Publish("Gone", BrinoRexNotificationKind.Message);
         var page = _context.Render<NotificationsPage>();
 
-        await Item(page, "Done").ClickAsync(new MouseEventArgs());
-        await DetailButton(page, "Complete").ClickAsync(new MouseEventArgs());
+        await page.ClickAsync(() => Item(page, "Done"));
+        await page.ClickAsync(() => DetailButton(page, "Complete"));
         Assert.Equal(BrinoRexNotificationStatus.Completed, Current(done.Id).Status);
 
-        await Item(page, "Later").ClickAsync(new MouseEventArgs());
-        await DetailButton(page, "Snooze 1 hour").ClickAsync(new MouseEventArgs());
+        await page.ClickAsync(() => Item(page, "Later"));
+        await page.ClickAsync(() => DetailButton(page, "Snooze 1 hour"));
         Assert.InRange(Current(later.Id).DueAt!.Value, DateTimeOffset.UtcNow.AddMinutes(59), DateTimeOffset.UtcNow.AddMinutes(61));
         Assert.False(Current(later.Id).IsPendingAt(DateTimeOffset.UtcNow));
         Assert.Contains("Scheduled", page.Find(".sx-notifications-detail__eyebrow").TextContent);
 
-        await Item(page, "Away").ClickAsync(new MouseEventArgs());
+        await page.ClickAsync(() => Item(page, "Away"));
         await DetailMenu(page, "Archive");
         Assert.Equal(BrinoRexNotificationStatus.Archived, Current(away.Id).Status);
         Assert.DoesNotContain("Away", Titles(page));
 
-        await Item(page, "Gone").ClickAsync(new MouseEventArgs());
+        await page.ClickAsync(() => Item(page, "Gone"));
         await DetailMenu(page, "Delete");
         Assert.DoesNotContain(Center.Notifications, item => item.Id == gone.Id);
 
         await ListMenu(page, "Clear history");
         Assert.Equal(new[] { later.Id }, Center.Notifications.Select(item => item.Id));
         Assert.Equal(new[] { "Later" }, Titles(page));
+    }
+
+    [Fact]
+    public async Task OpenGoesToTheTargetAndPropertiesShowTheItem()
+    {
+        var item = await Center.PublishAsync(new BrinoRexNotificationRequest { Title = "Check settings", Source = "tests", NavigateTo = "/settings", DeduplicationKey = "settings" });
+        await Center.PublishAsync(new BrinoRexNotificationRequest { Title = "Check settings", Source = "tests", NavigateTo = "/settings", DeduplicationKey = "settings" });
+        var page = _context.Render<NotificationsPage>();
+
+        await DetailMenu(page, "Properties");
+        var occurrences = page.FindAll(".sx-notifications-properties__row").Single(row => row.QuerySelector("span")!.TextContent == "Occurrences");
+        Assert.Equal("2", occurrences.QuerySelector("strong")!.TextContent);
+        await page.InvokeAsync(() => page.Find(".sx-dialog__close").ClickAsync(new()));
+
+        await page.ClickAsync(() => DetailButton(page, "Open Settings"));
+        Assert.EndsWith("/settings", _context.Services.GetRequiredService<NavigationManager>().Uri);
+        Assert.True(Current(item.Id).IsRead);
     }
 
     [Fact]
@@ -140,7 +157,7 @@ public sealed class NotificationsPageTests : IDisposable
     private BrinoRexNotificationItem Current(Guid id) => Center.Notifications.Single(item => item.Id == id);
 
     private static Task Click(IRenderedComponent<NotificationsPage> page, string selector)
-        => page.Find(selector).ClickAsync(new MouseEventArgs());
+        => page.ClickAsync(() => page.Find(selector));
 
     private static IReadOnlyList<string> Titles(IRenderedComponent<NotificationsPage> page)
         => page.FindAll(".sx-notifications-list__title").Select(title => title.TextContent).ToArray();
@@ -164,7 +181,7 @@ public sealed class NotificationsPageTests : IDisposable
             await Click(page, trigger);
         }
 
-        await page.FindAll(".sx-menu-button--open .sx-menu-item").First(button => button.TextContent.Trim() == item).ClickAsync(new MouseEventArgs());
+        await page.ClickAsync(() => page.FindAll(".sx-menu-button--open .sx-menu-item").First(button => button.TextContent.Trim() == item));
     }
 
     public void Dispose() => _context.Dispose();

@@ -1,11 +1,11 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using BrinoRex.App.Pages;
+using BrinoRex.App.Tests.BackgroundTasks;
 using BrinoRex.App.Tests.Sync;
 using BrinoRex.Core.Notifications;
 using BrinoRex.Core.Sync;
 using Bunit;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BrinoRex.App.Tests.Notifications;
@@ -40,13 +40,13 @@ public sealed class ServerInboxTests : IClassFixture<StubServerFixture>
         Assert.Equal(BrinoRexNotificationKind.Message, item.Kind);
 
         // Selected, it is read after the dwell; then it is completed.
-        await page.FindAll(".sx-notifications-list__item").Single(element => element.TextContent.Contains("Welcome aboard")).ClickAsync(new MouseEventArgs());
+        await page.ClickAsync(() => page.FindAll(".sx-notifications-list__item").Single(element => element.TextContent.Contains("Welcome aboard")));
         page.WaitForAssertion(() => Assert.True(center.Notifications.Single(n => n.Id == item.Id).IsRead), TimeSpan.FromSeconds(5));
-        await page.FindAll(".sx-notifications-detail__actions button").First(button => button.TextContent.Trim() == "Complete").ClickAsync(new MouseEventArgs());
+        await page.ClickAsync(() => page.FindAll(".sx-notifications-detail__actions button").First(button => button.TextContent.Trim() == "Complete"));
         Assert.Equal(BrinoRexNotificationStatus.Completed, center.Notifications.Single(n => n.Id == item.Id).Status);
-        await page.FindAll(".sx-notifications-list__item").Single(element => element.TextContent.Contains("Old news")).ClickAsync(new MouseEventArgs());
-        await page.Find("button[aria-label='More actions']").ClickAsync(new MouseEventArgs());
-        await page.FindAll(".sx-menu-button--open .sx-menu-item").Single(button => button.TextContent.Trim() == "Delete").ClickAsync(new MouseEventArgs());
+        await page.ClickAsync(() => page.FindAll(".sx-notifications-list__item").Single(element => element.TextContent.Contains("Old news")));
+        await page.ClickAsync(() => page.Find("button[aria-label='More actions']"));
+        await page.ClickAsync(() => page.FindAll(".sx-menu-button--open .sx-menu-item").Single(button => button.TextContent.Trim() == "Delete"));
         Assert.DoesNotContain(center.Notifications, notification => notification.Title == "Old news");
 
         JsonObject? row = null;

@@ -128,6 +128,33 @@ public sealed class RemoteSyncTests : IClassFixture<StubServerFixture>
         Assert.True((await second.Services.GetRequiredService<ISyncEngine>().SyncAsync()).Success);
         Assert.True((await first.Services.GetRequiredService<ISyncEngine>().SyncAsync()).Success);
         Assert.Equal("Edited on the second", (await firstRows.GetAsync("row-1"))!.Title);
+
+        // Edits made apart: the older one, synced last, loses to the newer one on the server and comes back replaced.
+        var stale = (await firstRows.GetAsync("row-1"))!;
+        stale.Title = "Older edit";
+        await firstRows.SaveAsync(stale);
+        var fresh = (await secondRows.GetAsync("row-1"))!;
+        fresh.Title = "Newer edit";
+        await secondRows.SaveAsync(fresh);
+        Assert.True((await second.Services.GetRequiredService<ISyncEngine>().SyncAsync()).Success);
+        Assert.True((await first.Services.GetRequiredService<ISyncEngine>().SyncAsync()).Success);
+        Assert.Equal("Newer edit", (await firstRows.GetAsync("row-1"))!.Title);
+    }
+
+    [Fact]
+    public async Task InteractiveAuthDialog_ClosesAfterTheSuccessTheStatusPublishes()
+    {
+        using var client = await SyncTestClient.CreateAsync(_stub, "Hal");
+        var status = client.Services.GetRequiredService<IRemoteSyncInteractiveAuthStatus>();
+        var dialog = client.Context.Render<BrinoRex.App.Components.SxRemoteSyncInteractiveAuthDialog>(parameters => parameters
+            .Add(component => component.SuccessAutoDismissMilliseconds, 20));
+
+        await dialog.InvokeAsync(() => status.Begin(RemoteSyncInteractiveAuthKind.SignIn));
+        Assert.NotEmpty(dialog.Markup.Trim());
+        await dialog.InvokeAsync(() => status.CompleteSuccess());
+
+        dialog.WaitForAssertion(() => Assert.Equal(RemoteSyncInteractiveAuthPhase.Idle, status.CurrentState.Phase));
+        dialog.WaitForAssertion(() => Assert.Empty(dialog.Markup.Trim()));
     }
 
     [Fact]
@@ -179,6 +206,7 @@ public sealed class RemoteSyncTests : IClassFixture<StubServerFixture>
         third.WaitFor(() => Assert.Equal(AppDeviceAuthorizationGateStatus.LimitReached, thirdGate.CurrentState.Status));
         Assert.True(thirdGate.BlocksRemoteSync);
         Assert.False(third.Services.GetRequiredService<ICurrentUserProvider>().IsAuthenticated);
+        Assert.False((await third.Services.GetRequiredService<ISyncEngine>().SyncAsync()).Success);
 
         var summary = await first.Services.GetRequiredService<IAppDeviceAuthorizationClient>().GetCurrentSummaryAsync();
         Assert.Equal(2, summary.ActiveDeviceCount);
