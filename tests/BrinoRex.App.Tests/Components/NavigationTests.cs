@@ -1,4 +1,6 @@
 using BrinoRex.Blazor.Components;
+using BrinoRex.Blazor.Components.App;
+using BrinoRex.Core.Discovery;
 using BrinoRex.Blazor.Services;
 using Bunit;
 using Microsoft.AspNetCore.Components;
@@ -104,6 +106,25 @@ public sealed class NavigationTests : IDisposable
         await shell.GoBackAsync();
         Assert.EndsWith("/settings?section=ai", navigation.Uri);
         Assert.Equal(2, stack.StackUris.Count);
+    }
+
+    [Fact]
+    public void DiscoveryBoardShowsGroupsWithSlotTilesAndHandsTileRoutesToOnNavigate()
+    {
+        var routes = new List<string>();
+        var group = new DiscoveryGroup("System", "screwdriver-wrench", [new DiscoveryTile("/about", "circle-info", "About", "about")], "system");
+        var board = _context.Render<SxDiscoveryBoard>(p => p
+            .Add(c => c.Groups, [group])
+            .Add(c => c.TileSlots, [new SxDiscoveryTileSlot("system", new DiscoveryTile("/diagnostics", "stethoscope", "Inspector", "diagnostics")) { Position = 0 }])
+            .Add(c => c.CardHeaderActions, context => b => b.AddContent(0, "#" + context.Index))
+            .Add(c => c.OnNavigate, (string route) => routes.Add(route)));
+
+        Assert.Equal(["diagnostics", "about"], board.FindAll(".sx-discovery-tile").Select(t => t.GetAttribute("data-tile-id")));
+        Assert.Equal("#0", board.Find(".sx-discovery-card__header-actions").TextContent);
+
+        board.Find("[data-tile-id=about]").Click();
+
+        Assert.Equal(["/about"], routes);
     }
 
     private static void AddPanel(RenderTreeBuilder builder, int sequence, string id, bool hidden)
