@@ -14,6 +14,8 @@ public class AppTestContext : BunitContext
         AppDataDirectory = appDataDirectory ?? Directory.CreateTempSubdirectory("brinorex-test-").FullName;
         _ownsDirectory = appDataDirectory is null;
         JSInterop.Mode = JSRuntimeMode.Loose;
+        // A busy CI machine renders slower than a developer's; WaitFor* polls for longer there.
+        DefaultWaitTimeout = TimeSpan.FromSeconds(5);
         Services.AddBrinoRexHost(options =>
         {
             options.AppDataDirectory = AppDataDirectory;

@@ -131,7 +131,7 @@ public sealed class BackgroundTaskManagerTests : IDisposable
         var scheduled = await Manager.ScheduleAsync(
             new BrinoRexBackgroundTaskRequest { Name = "Later", HandlerKey = "test.wait" },
             BrinoRexBackgroundTaskSchedule.Every(TimeSpan.FromHours(1), DateTimeOffset.UtcNow.AddHours(1)));
-        await Eventually.HoldsAsync(() => Task(running[0].Id).Status == BrinoRexBackgroundTaskStatus.Running, "the first task runs");
+        await Eventually.HoldsAsync(() => running.All(task => Task(task.Id).Status == BrinoRexBackgroundTaskStatus.Running), "the first tasks run");
         Assert.Equal(BrinoRexBackgroundTaskStatus.Queued, Task(queued.Id).Status);
 
         Assert.True(await Manager.CancelAsync(queued.Id));
