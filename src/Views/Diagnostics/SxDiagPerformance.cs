@@ -46,30 +46,30 @@ public class SxDiagPerformance : ComponentBase, IDisposable
         builder.AddAttribute(2, "brinorex-app");
         if (sample is not null)
         {
-            builder.AddContent(3, Section(L["Diagnostics.Performance.Cpu"], rows =>
+            builder.AddContent(3, SxDiagSystemInfo.Section(L["Diagnostics.Performance.Cpu"], rows =>
             {
-                rows.AddContent(0, InfoRow(L["Diagnostics.Performance.CpuUsage"], sample.CpuUsagePercent.ToString("0.0", CultureInfo.InvariantCulture) + " %"));
-                rows.AddContent(1, InfoRow(L["Diagnostics.Performance.Threads"], sample.ThreadCount.ToString(CultureInfo.InvariantCulture)));
-                rows.AddContent(2, InfoRow(L["Diagnostics.Performance.PoolThreads"], sample.ThreadPoolThreadCount.ToString(CultureInfo.InvariantCulture)));
-                rows.AddContent(3, InfoRow(L["Diagnostics.Performance.PendingWork"], sample.PendingWorkItemCount.ToString(CultureInfo.InvariantCulture)));
-                rows.AddContent(4, InfoRow(L["Diagnostics.Performance.LockContention"], sample.LockContentionCount.ToString(CultureInfo.InvariantCulture)));
+                rows.AddContent(0, SxDiagSystemInfo.InfoRow(L["Diagnostics.Performance.CpuUsage"], sample.CpuUsagePercent.ToString("0.0", CultureInfo.InvariantCulture) + " %"));
+                rows.AddContent(1, SxDiagSystemInfo.InfoRow(L["Diagnostics.Performance.Threads"], sample.ThreadCount.ToString(CultureInfo.InvariantCulture)));
+                rows.AddContent(2, SxDiagSystemInfo.InfoRow(L["Diagnostics.Performance.PoolThreads"], sample.ThreadPoolThreadCount.ToString(CultureInfo.InvariantCulture)));
+                rows.AddContent(3, SxDiagSystemInfo.InfoRow(L["Diagnostics.Performance.PendingWork"], sample.PendingWorkItemCount.ToString(CultureInfo.InvariantCulture)));
+                rows.AddContent(4, SxDiagSystemInfo.InfoRow(L["Diagnostics.Performance.LockContention"], sample.LockContentionCount.ToString(CultureInfo.InvariantCulture)));
             }));
 
-            builder.AddContent(4, Section(L["Diagnostics.System.Memory"], rows =>
+            builder.AddContent(4, SxDiagSystemInfo.Section(L["Diagnostics.System.Memory"], rows =>
             {
-                rows.AddContent(0, InfoRow(L["Diagnostics.Performance.WorkingSet"], SystemInfoService.FormatBytes(sample.WorkingSetBytes)));
-                rows.AddContent(1, InfoRow(L["Diagnostics.Performance.PrivateMemory"], SystemInfoService.FormatBytes(sample.PrivateMemoryBytes)));
-                rows.AddContent(2, InfoRow(L["Diagnostics.Performance.GcHeap"], SystemInfoService.FormatBytes(sample.GcHeapBytes)));
-                rows.AddContent(3, InfoRow(L["Diagnostics.Performance.Allocated"], SystemInfoService.FormatBytes(sample.TotalAllocatedBytes)));
-                rows.AddContent(4, InfoRow(L["Diagnostics.Performance.AllocationRate"], SystemInfoService.FormatBytes((long)sample.AllocationRateBytesPerSecond) + "/s"));
+                rows.AddContent(0, SxDiagSystemInfo.InfoRow(L["Diagnostics.Performance.WorkingSet"], SystemInfoService.FormatBytes(sample.WorkingSetBytes)));
+                rows.AddContent(1, SxDiagSystemInfo.InfoRow(L["Diagnostics.Performance.PrivateMemory"], SystemInfoService.FormatBytes(sample.PrivateMemoryBytes)));
+                rows.AddContent(2, SxDiagSystemInfo.InfoRow(L["Diagnostics.Performance.GcHeap"], SystemInfoService.FormatBytes(sample.GcHeapBytes)));
+                rows.AddContent(3, SxDiagSystemInfo.InfoRow(L["Diagnostics.Performance.Allocated"], SystemInfoService.FormatBytes(sample.TotalAllocatedBytes)));
+                rows.AddContent(4, SxDiagSystemInfo.InfoRow(L["Diagnostics.Performance.AllocationRate"], SystemInfoService.FormatBytes((long)sample.AllocationRateBytesPerSecond) + "/s"));
             }));
 
-            builder.AddContent(5, Section(L["Diagnostics.Performance.Gc"], rows =>
+            builder.AddContent(5, SxDiagSystemInfo.Section(L["Diagnostics.Performance.Gc"], rows =>
             {
-                rows.AddContent(0, InfoRow(L["Diagnostics.System.Gen0"], sample.Gen0Collections.ToString(CultureInfo.InvariantCulture)));
-                rows.AddContent(1, InfoRow(L["Diagnostics.System.Gen1"], sample.Gen1Collections.ToString(CultureInfo.InvariantCulture)));
-                rows.AddContent(2, InfoRow(L["Diagnostics.System.Gen2"], sample.Gen2Collections.ToString(CultureInfo.InvariantCulture)));
-                rows.AddContent(3, InfoRow(L["Diagnostics.Performance.GcPause"], sample.TotalGcPause.TotalMilliseconds.ToString("N0", CultureInfo.InvariantCulture) + " ms"));
+                rows.AddContent(0, SxDiagSystemInfo.InfoRow(L["Diagnostics.System.Gen0"], sample.Gen0Collections.ToString(CultureInfo.InvariantCulture)));
+                rows.AddContent(1, SxDiagSystemInfo.InfoRow(L["Diagnostics.System.Gen1"], sample.Gen1Collections.ToString(CultureInfo.InvariantCulture)));
+                rows.AddContent(2, SxDiagSystemInfo.InfoRow(L["Diagnostics.System.Gen2"], sample.Gen2Collections.ToString(CultureInfo.InvariantCulture)));
+                rows.AddContent(3, SxDiagSystemInfo.InfoRow(L["Diagnostics.Performance.GcPause"], sample.TotalGcPause.TotalMilliseconds.ToString("N0", CultureInfo.InvariantCulture) + " ms"));
             }));
 
             builder.OpenElement(6, "div");
@@ -95,42 +95,4 @@ public class SxDiagPerformance : ComponentBase, IDisposable
     public void Dispose() => _timer?.Dispose();
 
     private void Sample() => _sample = SystemInfo.GetPerformance();
-
-    private static RenderFragment Section(string title, RenderFragment content) => builder =>
-    {
-        builder.OpenComponent<SxSection>(0);
-        builder.AddComponentParameter(1, nameof(SxSection.TitleText), title);
-        builder.AddComponentParameter(2, nameof(SxSection.GutterSize), ControlSize.Medium);
-        builder.AddAttribute(3, nameof(SxSection.ChildContent), (RenderFragment)(stack =>
-        {
-            stack.OpenComponent<SxStack>(0);
-            stack.AddComponentParameter(1, nameof(SxStack.Orientation), StackOrientation.Vertical);
-            stack.AddComponentParameter(2, nameof(SxStack.Gap), ControlSize.Medium);
-            stack.AddAttribute(3, nameof(SxStack.ChildContent), content);
-            stack.CloseComponent();
-        }));
-        builder.CloseComponent();
-    };
-
-    private static RenderFragment InfoRow(string label, string value) => builder =>
-    {
-        builder.OpenComponent<SxStack>(0);
-        builder.AddComponentParameter(1, nameof(SxStack.Orientation), StackOrientation.Horizontal);
-        builder.AddComponentParameter(2, nameof(SxStack.VerticalAlignment), VerticalAlignment.Center);
-        builder.AddComponentParameter(3, nameof(SxStack.Class), "sx-diag-info-row");
-        builder.AddAttribute(4, nameof(SxStack.ChildContent), (RenderFragment)(inner =>
-        {
-            inner.OpenComponent<SxTypography>(0);
-            inner.AddComponentParameter(1, nameof(SxTypography.Variant), TypographyVariant.LabelMd);
-            inner.AddComponentParameter(2, nameof(SxTypography.Class), "sx-diag-label");
-            inner.AddAttribute(3, nameof(SxTypography.ChildContent), (RenderFragment)(t => t.AddContent(0, label)));
-            inner.CloseComponent();
-            inner.OpenComponent<SxTypography>(4);
-            inner.AddComponentParameter(5, nameof(SxTypography.Variant), TypographyVariant.BodyMonospace);
-            inner.AddComponentParameter(6, nameof(SxTypography.Class), "sx-diag-value");
-            inner.AddAttribute(7, nameof(SxTypography.ChildContent), (RenderFragment)(t => t.AddContent(0, value)));
-            inner.CloseComponent();
-        }));
-        builder.CloseComponent();
-    };
 }

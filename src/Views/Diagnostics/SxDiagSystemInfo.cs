@@ -183,7 +183,7 @@ public class SxDiagSystemInfo : ComponentBase
     /// passed through unchanged, so its sequence numbers only need to be unique within that
     /// fragment.
     /// </summary>
-    private RenderFragment Section(string title, RenderFragment content)
+    internal static RenderFragment Section(string title, RenderFragment content)
     {
         return builder =>
         {
@@ -207,7 +207,7 @@ public class SxDiagSystemInfo : ComponentBase
     /// Builds a horizontal label/value row. Label and value are captured strings, so both are read
     /// when the row renders.
     /// </summary>
-    private RenderFragment InfoRow(string label, string value)
+    internal static RenderFragment InfoRow(string label, string value)
     {
         return builder =>
         {

@@ -55,65 +55,35 @@ public interface ILogCollectorService
 /// </summary>
 public sealed class LogCollectorService : ILogCollectorService, ILoggerProvider
 {
-    private readonly LinkedList<LogEntry> _entries = new();
-    private readonly object _gate = new();
-    private readonly int _capacity;
+    private readonly NewestFirstBuffer<LogEntry> _entries;
 
     public LogCollectorService(DiagnosticsOptions? options = null)
     {
-        _capacity = Math.Max(1, options?.MaxLogEntries ?? 1000);
+        _entries = new NewestFirstBuffer<LogEntry>(options?.MaxLogEntries ?? 1000);
     }
 
     /// <inheritdoc />
     public event Action<LogEntry>? OnLogAdded;
 
     /// <inheritdoc />
-    public int Count
-    {
-        get
-        {
-            lock (_gate)
-            {
-                return _entries.Count;
-            }
-        }
-    }
+    public int Count => _entries.Count;
 
     /// <inheritdoc />
     public IReadOnlyList<LogEntry> GetLogs(LogSeverity? severity = null, string? search = null)
     {
-        lock (_gate)
-        {
-            return _entries
-                .Where(entry => severity is null || entry.Severity == severity)
-                .Where(entry => string.IsNullOrWhiteSpace(search)
-                    || entry.Message.Contains(search.Trim(), StringComparison.OrdinalIgnoreCase)
-                    || entry.Source?.Contains(search.Trim(), StringComparison.OrdinalIgnoreCase) == true)
-                .ToList();
-        }
+        return _entries.Snapshot(entry => (severity is null || entry.Severity == severity)
+            && (string.IsNullOrWhiteSpace(search)
+                || entry.Message.Contains(search.Trim(), StringComparison.OrdinalIgnoreCase)
+                || entry.Source?.Contains(search.Trim(), StringComparison.OrdinalIgnoreCase) == true));
     }
 
     /// <inheritdoc />
-    public void Clear()
-    {
-        lock (_gate)
-        {
-            _entries.Clear();
-        }
-    }
+    public void Clear() => _entries.Clear();
 
     /// <summary>Adds a line to the buffer, dropping the oldest beyond the bound.</summary>
     public void Add(LogEntry entry)
     {
-        lock (_gate)
-        {
-            _entries.AddFirst(entry);
-            while (_entries.Count > _capacity)
-            {
-                _entries.RemoveLast();
-            }
-        }
-
+        _entries.Add(entry);
         OnLogAdded?.Invoke(entry);
     }
 

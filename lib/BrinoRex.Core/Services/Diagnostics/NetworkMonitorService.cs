@@ -40,62 +40,34 @@ public interface INetworkMonitorService
 /// </summary>
 public sealed class NetworkMonitorService : INetworkMonitorService
 {
-    private readonly LinkedList<NetworkRequestEntry> _entries = new();
-    private readonly object _gate = new();
-    private readonly int _capacity;
+    private readonly NewestFirstBuffer<NetworkRequestEntry> _entries;
 
     public NetworkMonitorService(DiagnosticsOptions? options = null)
     {
-        _capacity = Math.Max(1, options?.MaxNetworkEntries ?? 500);
+        _entries = new NewestFirstBuffer<NetworkRequestEntry>(options?.MaxNetworkEntries ?? 500);
     }
 
     /// <inheritdoc />
     public event Action<NetworkRequestEntry>? OnRequestCompleted;
 
     /// <inheritdoc />
-    public int Count
-    {
-        get
-        {
-            lock (_gate)
-            {
-                return _entries.Count;
-            }
-        }
-    }
+    public int Count => _entries.Count;
 
     /// <inheritdoc />
     public IReadOnlyList<NetworkRequestEntry> GetRequests()
     {
-        lock (_gate)
-        {
-            return _entries.ToList();
-        }
+        return _entries.Snapshot();
     }
 
     /// <inheritdoc />
     public void Record(NetworkRequestEntry entry)
     {
-        lock (_gate)
-        {
-            _entries.AddFirst(entry);
-            while (_entries.Count > _capacity)
-            {
-                _entries.RemoveLast();
-            }
-        }
-
+        _entries.Add(entry);
         OnRequestCompleted?.Invoke(entry);
     }
 
     /// <inheritdoc />
-    public void Clear()
-    {
-        lock (_gate)
-        {
-            _entries.Clear();
-        }
-    }
+    public void Clear() => _entries.Clear();
 }
 
 /// <summary>
