@@ -49,9 +49,7 @@ public sealed class DiagnosticsCaptureService : IDiagnosticsCaptureService
     private readonly INetworkMonitorService _network;
     private readonly IDiagnosticsAdvisoryLogService? _advisories;
     private readonly IDiagnosticsAgentRunTelemetryService? _runs;
-    private readonly int _capacity;
-    private readonly List<DiagnosticsCapture> _history = [];
-    private readonly object _gate = new();
+    private readonly NewestFirstBuffer<DiagnosticsCapture> _history;
 
     public DiagnosticsCaptureService(
         ISystemInfoService system,
@@ -66,7 +64,7 @@ public sealed class DiagnosticsCaptureService : IDiagnosticsCaptureService
         _network = network;
         _advisories = advisories;
         _runs = runs;
-        _capacity = Math.Max(1, options?.MaxCaptures ?? 20);
+        _history = new NewestFirstBuffer<DiagnosticsCapture>(options?.MaxCaptures ?? 20);
     }
 
     /// <inheritdoc />
@@ -83,26 +81,12 @@ public sealed class DiagnosticsCaptureService : IDiagnosticsCaptureService
             _network.GetRequests().Take(RecentCount).ToList(),
             _advisories?.Query(new DiagnosticsAdvisoryQueryRequest(Limit: 0)).TotalStored ?? 0,
             _runs?.Query(new DiagnosticsAgentRunTelemetryQueryRequest(Limit: 0)).TotalStored ?? 0);
-        lock (_gate)
-        {
-            _history.Insert(0, capture);
-            if (_history.Count > _capacity)
-            {
-                _history.RemoveRange(_capacity, _history.Count - _capacity);
-            }
-        }
-
+        _history.Add(capture);
         return Task.FromResult(capture);
     }
 
     /// <inheritdoc />
-    public IReadOnlyList<DiagnosticsCapture> GetHistory()
-    {
-        lock (_gate)
-        {
-            return _history.ToList();
-        }
-    }
+    public IReadOnlyList<DiagnosticsCapture> GetHistory() => _history.Snapshot();
 
     /// <inheritdoc />
     public Task<string> ExportAsJsonAsync(DiagnosticsCapture capture, CancellationToken cancellationToken = default) =>
