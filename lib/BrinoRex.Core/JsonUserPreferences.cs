@@ -145,11 +145,7 @@ public sealed class JsonUserPreferences : IUserPreferences, IUserPreferencesChan
 
     private void Save(string? userId, JsonObject scope)
     {
-        Directory.CreateDirectory(_directory);
-        string path = Path.Combine(_directory, FileNameOf(userId));
-        string temp = path + ".tmp";
-        File.WriteAllText(temp, scope.ToJsonString(JsonOptions));
-        File.Move(temp, path, overwrite: true);
+        AtomicFile.WriteAllText(Path.Combine(_directory, FileNameOf(userId)), scope.ToJsonString(JsonOptions));
     }
 
     private static string FileNameOf(string? userId)

@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using BrinoRex.Core.IO;
 
 namespace BrinoRex.Core.Notifications;
 
@@ -396,15 +397,7 @@ public sealed class BrinoRexNotificationCenter : IBrinoRexNotificationCenter, ID
 
         try
         {
-            var directory = Path.GetDirectoryName(path);
-            if (!string.IsNullOrEmpty(directory))
-            {
-                Directory.CreateDirectory(directory);
-            }
-
-            var temporary = path + ".tmp";
-            File.WriteAllText(temporary, JsonSerializer.Serialize(new NotificationStoreDocument { Items = _items.ToList() }, StoreJsonOptions));
-            File.Move(temporary, path, overwrite: true);
+            AtomicFile.WriteAllText(path, JsonSerializer.Serialize(new NotificationStoreDocument { Items = _items.ToList() }, StoreJsonOptions));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

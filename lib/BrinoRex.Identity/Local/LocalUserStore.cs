@@ -1,4 +1,5 @@
 using System.Text.Json;
+using BrinoRex.Core.IO;
 
 namespace BrinoRex.Identity.Local;
 
@@ -124,10 +125,7 @@ public sealed class LocalUserStore : ILocalUserStore
 
     private void Write(StoreFile file)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
-        var tempPath = _filePath + ".tmp";
-        File.WriteAllText(tempPath, JsonSerializer.Serialize(file, JsonOptions));
-        File.Move(tempPath, _filePath, overwrite: true);
+        AtomicFile.WriteAllText(_filePath, JsonSerializer.Serialize(file, JsonOptions));
     }
 
     private static LocalUser Copy(LocalUser user)

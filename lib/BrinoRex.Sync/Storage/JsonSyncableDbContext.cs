@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using BrinoRex.Core.IO;
 
 namespace BrinoRex.Sync.Storage;
 
@@ -172,10 +173,7 @@ public sealed class JsonSyncableDbContext : ISyncableDbContext
         {
             var document = await LoadAsync(cancellationToken).ConfigureAwait(false);
             var result = write(document);
-            Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
-            var temporary = _filePath + ".tmp";
-            await File.WriteAllTextAsync(temporary, JsonSerializer.Serialize(document, JsonOptions), cancellationToken).ConfigureAwait(false);
-            File.Move(temporary, _filePath, overwrite: true);
+            await AtomicFile.WriteAllTextAsync(_filePath, JsonSerializer.Serialize(document, JsonOptions), cancellationToken).ConfigureAwait(false);
             return result;
         }
         finally

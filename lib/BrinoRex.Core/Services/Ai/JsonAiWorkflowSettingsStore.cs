@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using BrinoRex.Core.IO;
 
 namespace BrinoRex.Core.Services;
 
@@ -43,10 +44,7 @@ public sealed class JsonAiWorkflowSettingsStore : IAiWorkflowSettingsStore
         lock (_gate)
         {
             _settings[workflowId] = settings;
-            Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
-            string temporary = _filePath + ".tmp";
-            File.WriteAllText(temporary, JsonSerializer.Serialize(_settings, JsonOptions));
-            File.Move(temporary, _filePath, overwrite: true);
+            AtomicFile.WriteAllText(_filePath, JsonSerializer.Serialize(_settings, JsonOptions));
         }
     }
 

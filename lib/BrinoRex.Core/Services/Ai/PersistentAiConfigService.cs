@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using BrinoRex.Core.IO;
 
 namespace BrinoRex.Core.Services;
 
@@ -232,10 +233,7 @@ public sealed class PersistentAiConfigService : IAiConfigService
 
     private void Save()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
-        string temporary = _filePath + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(_config, JsonOptions));
-        File.Move(temporary, _filePath, overwrite: true);
+        AtomicFile.WriteAllText(_filePath, JsonSerializer.Serialize(_config, JsonOptions));
     }
 
     private static ConfigFile Load(string filePath)
