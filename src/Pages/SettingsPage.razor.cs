@@ -15,6 +15,7 @@ public class SettingsPage : ComponentBase
 {
     [Inject] private IServiceProvider ServiceProvider { get; set; } = null!;
     [Inject] private IBrinoRexLocalizer L { get; set; } = null!;
+    [Inject] private NavigationManager Navigation { get; set; } = null!;
 
     private ISettingsPageConfiguration? _configuration;
     private ILocalUserService? _localUserService;
@@ -38,6 +39,7 @@ public class SettingsPage : ComponentBase
         builder.AddComponentParameter(10, "AdditionalAppearanceItems", _configuration.AdditionalAppearanceItems);
         builder.AddComponentParameter(11, "AdditionalSupportItems", _configuration.AdditionalSupportItems);
         builder.AddComponentParameter(12, "AdditionalGroups", _configuration.AdditionalGroups);
+        builder.AddComponentParameter(13, "OnSignOut", EventCallback.Factory.Create(this, SignOutAsync));
         builder.CloseComponent();
     }
 
@@ -52,6 +54,13 @@ public class SettingsPage : ComponentBase
         // Optional service; stays null when not registered and the view receives null.
         _localUserService = ServiceProvider.GetService(typeof(ILocalUserService)) as ILocalUserService;
         _aboutInfoAssembly = ResolveAboutInfoAssembly();
+    }
+
+    /// <summary>Signs out as the user menu does: the local user service first, then to the login page.</summary>
+    private async Task SignOutAsync()
+    {
+        await _localUserService!.SignOutAsync();
+        Navigation.NavigateTo("/login");
     }
 
     /// <summary>

@@ -24,6 +24,14 @@ public sealed class DeviceAndIconTests : IDisposable
     }
 
     [Fact]
+    public void TheHostLinksTheFontAwesomeIconFont()
+    {
+        var app = _context.Render<Host.Components.App>();
+
+        Assert.Contains(app.FindAll("link"), link => link.GetAttribute("href") == "_content/BootstrapBlazor.FontAwesome/css/font-awesome.min.css");
+    }
+
+    [Fact]
     public void IconProviderChoiceChangesSxIconOutput()
     {
         var icon = _context.Render<SxIcon>(parameters => parameters.Add(i => i.Name, "action.save"));

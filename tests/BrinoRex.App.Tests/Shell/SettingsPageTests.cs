@@ -1,6 +1,8 @@
 using BrinoRex.App.Pages;
+using BrinoRex.App.Tests.Users;
 using BrinoRex.Core;
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BrinoRex.App.Tests.Shell;
@@ -22,6 +24,31 @@ public sealed class SettingsPageTests : IDisposable
         using var restarted = new AppTestContext(appDataDirectory: _context.AppDataDirectory);
         var again = ShellLayoutTests.RenderLayout(restarted);
         again.WaitForAssertion(() => Assert.Contains("sx-theme-dark", again.Find(".sx-shell").ClassList));
+    }
+
+    [Fact]
+    public void GeneralSignOutSignsOutToTheLoginPage()
+    {
+        _context.SignInNewUser("Ann");
+        var layout = RenderSettings(_context);
+
+        layout.WaitForElement(".sx-settings__nav button[data-group-id='general']").Click();
+        layout.WaitForElement("section.sx-settings-group[data-group-id='general'] [role='button']").Click();
+
+        layout.WaitForAssertion(() => Assert.Null(_context.Users().CurrentUser));
+        Assert.EndsWith("/login", _context.Services.GetRequiredService<NavigationManager>().Uri);
+    }
+
+    [Fact]
+    public void AutomaticFontSizeHandsTheShellToTheBrowsersTextSize()
+    {
+        var layout = RenderSettings(_context);
+        layout.WaitForElement(".sx-settings__nav button[data-group-id='appearance']").Click();
+
+        layout.Find("section.sx-settings-group[data-group-id='appearance'] .sx-switch__track").Click();
+        layout.WaitForAssertion(() => Assert.Contains("sx-shell--auto-font", layout.Find(".sx-shell").ClassList));
+        layout.Find("section.sx-settings-group[data-group-id='appearance'] .sx-switch__track").Click();
+        layout.WaitForAssertion(() => Assert.DoesNotContain("sx-shell--auto-font", layout.Find(".sx-shell").ClassList));
     }
 
     [Fact]

@@ -34,6 +34,19 @@ public sealed class ShellLayoutTests : IDisposable
     }
 
     [Fact]
+    public void AutoThemeLeavesTheBackgroundToTheSystemScheme()
+    {
+        var layout = RenderLayout(_context);
+        layout.WaitForAssertion(() => Assert.Equal("body", layout.Find(".sx-shell__body").TextContent));
+
+        layout.Find(".sx-topmenu-btn").Click();
+        layout.FindAll(".sx-mode-pill")[2].Click();
+
+        Assert.Contains("sx-theme-auto", layout.Find(".sx-shell").ClassList);
+        Assert.DoesNotContain("--sx-bg", layout.Find(".sx-shell").GetAttribute("style"));
+    }
+
+    [Fact]
     public void AccentColourGoesToTheRootVariablesAndTheRecentList()
     {
         var layout = RenderLayout(_context);
