@@ -5,7 +5,7 @@ using BrinoRex.Stubs.Platform;
 namespace BrinoRex.App.Host.Registration;
 
 /// <summary>
-/// Registers AI configuration, workflows, agent runtime and speech (issue: AI and speech settings).
+/// Registers AI configuration, workflows, agent runtime and speech.
 /// </summary>
 internal static class AiRegistration
 {

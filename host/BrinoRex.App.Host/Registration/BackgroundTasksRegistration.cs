@@ -4,7 +4,7 @@ using BrinoRex.Core.BackgroundTasks;
 namespace BrinoRex.App.Host.Registration;
 
 /// <summary>
-/// Registers the background task manager (issue: background tasks).
+/// Registers the background task manager.
 /// </summary>
 internal static class BackgroundTasksRegistration
 {

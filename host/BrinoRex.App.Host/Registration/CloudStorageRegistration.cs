@@ -4,7 +4,7 @@ using BrinoRex.App.Host.Platform;
 namespace BrinoRex.App.Host.Registration;
 
 /// <summary>
-/// Registers cloud storage providers (issue: cloud storage): Google Drive and OneDrive behind
+/// Registers cloud storage providers: Google Drive and OneDrive behind
 /// the provider registry, the sign-in page opened in the user's browser, and the optional
 /// redirection of the providers' hosts to the stub server.
 /// </summary>

@@ -7,7 +7,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 namespace BrinoRex.App.Host.Registration;
 
 /// <summary>
-/// Registers diagnostics services, log collector, network monitor, endpoint, validation evidence (issue: diagnostics).
+/// Registers diagnostics services, log collector, network monitor, endpoint, validation evidence.
 /// </summary>
 internal static class DiagnosticsRegistration
 {

@@ -6,10 +6,10 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 namespace BrinoRex.App.Host.Registration;
 
 /// <summary>
-/// Registers what the components without a caller need when a page places them (issue: the classes
-/// still out of the build): the component playground's documentation covers the App's components as
-/// well as the library's. The gateway downloads panel reads <c>gateway-release-manifest.json</c> from
-/// the app data directory (<see cref="BrinoRexHostOptions.AppDataDirectory"/>) and needs nothing here.
+/// Registers what the components without a caller need when a page places them: the component
+/// playground's documentation covers the App's components as well as the library's. The gateway
+/// downloads panel reads <c>gateway-release-manifest.json</c> from the app data directory
+/// (<see cref="BrinoRexHostOptions.AppDataDirectory"/>) and needs nothing here.
 /// </summary>
 internal static class ExtrasRegistration
 {

@@ -3,7 +3,7 @@ using BrinoRex.Core.Notifications;
 namespace BrinoRex.App.Host.Registration;
 
 /// <summary>
-/// Registers the notification center (issue: notifications). The remote bridge is registered by
+/// Registers the notification center. The remote bridge is registered by
 /// AddBrinoRexFoundationSync (the sync registration) together with the sync services it needs.
 /// </summary>
 internal static class NotificationsRegistration

@@ -4,7 +4,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 namespace BrinoRex.App.Host.Registration;
 
 /// <summary>
-/// Registers server profiles, presets and the bootstrapper (issue: servers).
+/// Registers server profiles, presets and the bootstrapper.
 /// </summary>
 internal static class ServersRegistration
 {

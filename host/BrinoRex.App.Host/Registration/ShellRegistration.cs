@@ -12,7 +12,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 namespace BrinoRex.App.Host.Registration;
 
 /// <summary>
-/// Registers the shell, theme, locale, preferences, app settings, icons, device features, clipboard, discovery (issue: shell/settings).
+/// Registers the shell, theme, locale, preferences, app settings, icons, device features, clipboard, discovery.
 /// </summary>
 internal static class ShellRegistration
 {

@@ -7,7 +7,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 namespace BrinoRex.App.Host.Registration;
 
 /// <summary>
-/// Registers local users, identity and the shared profile (issue: local users).
+/// Registers local users, identity and the shared profile.
 /// </summary>
 internal static class UsersRegistration
 {

@@ -25,13 +25,8 @@ public sealed class AiCapabilitiesPageTests : IDisposable
 
         var about = explorer.Find("[data-agent-object=about]");
         Assert.Contains("/about", about.QuerySelector(".sx-agent-explorer__routes")!.TextContent);
-        // No about page is shown, so its states have no current value.
-        Assert.Equal("—", about.QuerySelector("[data-agent-state=app-name] .sx-agent-explorer__value")!.TextContent);
-
-        // With the about page open its model is live, and a refresh reads its values.
-        _context.Render<AboutPage>();
-        explorer.Find(".sx-agent-explorer__refresh").Click();
-        Assert.Equal("BrinoRex", explorer.Find("[data-agent-object=about] [data-agent-state=app-name] .sx-agent-explorer__value").TextContent);
+        // No page model lives on this page: no value column of dashes, no button to refresh it.
+        Assert.Empty(explorer.FindAll(".sx-agent-explorer__value, .sx-agent-explorer__refresh"));
     }
 
     public void Dispose() => _context.Dispose();

@@ -51,6 +51,8 @@ public sealed class AiWorkflowsPageTests : IDisposable
 
         // Auto: the default engine when it can do the work, else the first that can.
         Assert.Equal(("codex", AiWorkflowExecutionMode.AgentRun, (string?)null), Summary(resolver.Resolve("chat")));
+        // No model saved for Codex: the one the AI settings show (its first model).
+        Assert.Equal("gpt-5-codex", resolver.Resolve("chat").ModelId);
         Assert.Equal(("openai", AiWorkflowExecutionMode.ApiCall, (string?)"http://127.0.0.1:5108/v1"), Summary(resolver.Resolve("theme-background")));
         Assert.Equal("gpt-4o-mini", resolver.Resolve("theme-background").ModelId);
 

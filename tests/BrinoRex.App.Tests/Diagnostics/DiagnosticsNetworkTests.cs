@@ -48,6 +48,8 @@ public sealed class DiagnosticsNetworkTests : IClassFixture<StubServerFixture>, 
         Assert.Contains("GET", entries[1].TextContent);
         Assert.Contains("200", entries[1].TextContent);
         Assert.Matches(@"\d+ms", entries[1].QuerySelector(".sx-diag-duration")!.TextContent);
+        // The stub's JSON reply is chunked (no Content-Length); its size shows all the same.
+        Assert.Equal($"{response.Content.Headers.ContentLength} B", entries[1].QuerySelector(".sx-diag-size")?.TextContent.Trim());
 
         tab.FindAll("button").First(button => button.TextContent.Contains(L["Diagnostics.Logs.Clear"])).Click();
         Assert.Empty(tab.FindAll(".sx-diag-network-entry"));

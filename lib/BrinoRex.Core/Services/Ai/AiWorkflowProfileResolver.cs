@@ -42,7 +42,7 @@ public sealed class AiWorkflowProfileResolver : IAiWorkflowProfileResolver
             return new AiWorkflowResolvedProfile(definition?.Id ?? workflowId, null, null, null, AiWorkflowExecutionMode.Auto);
         }
 
-        string? model = (custom ? settings.ModelId : null) ?? _config.GetModel(provider.Id) ?? provider.DefaultModel;
+        string? model = (custom ? settings.ModelId : null) ?? _config.GetModel(provider.Id) ?? provider.DefaultModel ?? provider.Models.FirstOrDefault();
         string? endpoint = provider.HasEndpoint
             ? (custom ? settings.Endpoint : null) ?? _config.GetEndpoint(provider.Id) ?? provider.DefaultEndpoint
             : null;

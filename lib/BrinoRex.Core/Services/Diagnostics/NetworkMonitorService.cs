@@ -72,7 +72,8 @@ public sealed class NetworkMonitorService : INetworkMonitorService
 
 /// <summary>
 /// The handler the host adds to every HttpClient pipeline: times each request and records method,
-/// URL, status, duration and response size (from Content-Length) in <see cref="INetworkMonitorService"/>.
+/// URL, status, duration and response size in <see cref="INetworkMonitorService"/>; a reply without
+/// Content-Length (chunked) is read into its buffer first, so its size is known.
 /// </summary>
 public sealed class NetworkMonitorHandler(INetworkMonitorService monitor) : DelegatingHandler
 {
@@ -85,6 +86,11 @@ public sealed class NetworkMonitorHandler(INetworkMonitorService monitor) : Dele
         try
         {
             var response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
+            if (response.Content.Headers.ContentLength is null)
+            {
+                await response.Content.LoadIntoBufferAsync(cancellationToken).ConfigureAwait(false);
+            }
+
             monitor.Record(new NetworkRequestEntry(
                 started,
                 request.Method.Method,
