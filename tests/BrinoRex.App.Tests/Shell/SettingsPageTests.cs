@@ -16,7 +16,7 @@ public sealed class SettingsPageTests : IDisposable
     {
         var layout = RenderSettings(_context);
 
-        layout.Find(".sx-settings__nav button[data-group-id='general']").Click();
+        layout.WaitForElement(".sx-settings__nav button[data-group-id='general']").Click();
         Assert.Empty(layout.FindAll("section.sx-settings-group[data-group-id='sound']"));
         layout.Find("section.sx-settings-group[data-group-id='general'] .sx-switch__track").Click();
 

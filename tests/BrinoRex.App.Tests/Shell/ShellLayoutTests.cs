@@ -81,7 +81,7 @@ public sealed class ShellLayoutTests : IDisposable
     {
         var layout = RenderLayout(_context, body => { body.OpenComponent<Home>(0); body.CloseComponent(); });
 
-        layout.Find("[data-tile-id='background-tasks']").Click();
+        layout.WaitForElement("[data-tile-id='background-tasks']").Click();
 
         Assert.EndsWith("/background-tasks", _context.Services.GetRequiredService<NavigationManager>().Uri);
     }
