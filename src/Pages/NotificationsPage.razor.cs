@@ -797,18 +797,20 @@ public class NotificationsPage : LocalizedComponentBase
 
     /// <summary>
     /// Dwell scheduling happens after render so it follows the item actually shown. The selection
-    /// can fall back to the first item without any click.
+    /// can fall back to the first item without any click; that item is then kept selected.
     /// </summary>
     protected override Task OnAfterRenderAsync(bool firstRender)
     {
         var selectedNotification = GetSelectedNotification(GetFilteredNotifications(NotificationCenter.Notifications));
         // The dwell is rescheduled only when the shown item changes. Setting _lastScheduledReadId
         // to null elsewhere forces a new dwell on the next render. No auto-read happens in
-        // selection mode.
+        // selection mode. Only the selected item is read: once read it sorts lower, and the item
+        // the list then falls back to is not read in turn.
         if (!_selectionMode && _lastScheduledReadId != selectedNotification?.Id)
         {
             _lastScheduledReadId = selectedNotification?.Id;
-            ScheduleMarkSelectedRead(selectedNotification);
+            _selectedNotificationId ??= selectedNotification?.Id;
+            ScheduleMarkSelectedRead(_selectedNotificationId == selectedNotification?.Id ? selectedNotification : null);
         }
 
         return Task.CompletedTask;

@@ -24,6 +24,7 @@ public sealed class BrinoRexNotificationCenter : IBrinoRexNotificationCenter, ID
     private readonly TimeProvider _time;
     private readonly object _gate = new();
     private readonly List<BrinoRexNotificationItem> _items;
+    private readonly HashSet<string> _clearedRemoteKeys;
     private ITimer? _dateTimer;
     private bool _disposed;
 
@@ -38,7 +39,9 @@ public sealed class BrinoRexNotificationCenter : IBrinoRexNotificationCenter, ID
         _options = options;
         _logger = logger ?? NullLogger<BrinoRexNotificationCenter>.Instance;
         _time = timeProvider ?? TimeProvider.System;
-        _items = Load();
+        var document = Load();
+        _items = document.Items?.OrderByDescending(item => item.CreatedAt).ToList() ?? new List<BrinoRexNotificationItem>();
+        _clearedRemoteKeys = document.ClearedRemoteKeys.ToHashSet(StringComparer.Ordinal);
         lock (_gate)
         {
             if (ExpireDue(_time.GetUtcNow()))
@@ -80,6 +83,13 @@ public sealed class BrinoRexNotificationCenter : IBrinoRexNotificationCenter, ID
         bool changed;
         lock (_gate)
         {
+            // A server row the user cleared from the history is published again on every refresh;
+            // it stays out of the list.
+            if (request.Origin == BrinoRexNotificationOrigin.Remote && request.DeduplicationKey is { } key && _clearedRemoteKeys.Contains(key))
+            {
+                return Task.FromResult(Apply(new BrinoRexNotificationItem(), request));
+            }
+
             var now = _time.GetUtcNow();
             var index = string.IsNullOrWhiteSpace(request.DeduplicationKey)
                 ? -1
@@ -102,7 +112,9 @@ public sealed class BrinoRexNotificationCenter : IBrinoRexNotificationCenter, ID
                 if (existing.Origin == BrinoRexNotificationOrigin.Remote && request.Origin == BrinoRexNotificationOrigin.Remote)
                 {
                     // A server row is published again on every refresh: it mirrors the row's
-                    // content, and its read state and status stay as the user and the row left them.
+                    // content, and its read state, status and snooze (a later due date) stay as the
+                    // user and the row left them.
+                    updated = updated with { DueAt = new[] { existing.DueAt, request.DueAt }.Max() };
                     changed = updated != existing;
                     item = changed ? updated with { UpdatedAt = now } : existing;
                 }
@@ -191,6 +203,9 @@ public sealed class BrinoRexNotificationCenter : IBrinoRexNotificationCenter, ID
         lock (_gate)
         {
             ExpireDue(_time.GetUtcNow());
+            _clearedRemoteKeys.UnionWith(_items
+                .Where(item => item.Status != BrinoRexNotificationStatus.Active && item.Origin == BrinoRexNotificationOrigin.Remote && item.DeduplicationKey is not null)
+                .Select(item => item.DeduplicationKey!));
             removed = _items.RemoveAll(item => item.Status != BrinoRexNotificationStatus.Active);
             if (removed > 0)
             {
@@ -366,23 +381,22 @@ public sealed class BrinoRexNotificationCenter : IBrinoRexNotificationCenter, ID
         }
     }
 
-    private List<BrinoRexNotificationItem> Load()
+    private NotificationStoreDocument Load()
     {
         var path = _options.StoreFilePath;
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
         {
-            return new List<BrinoRexNotificationItem>();
+            return new NotificationStoreDocument();
         }
 
         try
         {
-            var document = JsonSerializer.Deserialize<NotificationStoreDocument>(File.ReadAllText(path), StoreJsonOptions);
-            return document?.Items?.OrderByDescending(item => item.CreatedAt).ToList() ?? new List<BrinoRexNotificationItem>();
+            return JsonSerializer.Deserialize<NotificationStoreDocument>(File.ReadAllText(path), StoreJsonOptions) ?? new NotificationStoreDocument();
         }
         catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
         {
             _logger.LogWarning(ex, "The notification list {Path} could not be read; starting empty.", path);
-            return new List<BrinoRexNotificationItem>();
+            return new NotificationStoreDocument();
         }
     }
 
@@ -397,7 +411,7 @@ public sealed class BrinoRexNotificationCenter : IBrinoRexNotificationCenter, ID
 
         try
         {
-            AtomicFile.WriteAllText(path, JsonSerializer.Serialize(new NotificationStoreDocument { Items = _items.ToList() }, StoreJsonOptions));
+            AtomicFile.WriteAllText(path, JsonSerializer.Serialize(new NotificationStoreDocument { Items = _items.ToList(), ClearedRemoteKeys = _clearedRemoteKeys.ToList() }, StoreJsonOptions));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -408,5 +422,8 @@ public sealed class BrinoRexNotificationCenter : IBrinoRexNotificationCenter, ID
     private sealed class NotificationStoreDocument
     {
         public List<BrinoRexNotificationItem> Items { get; set; } = new();
+
+        /// <summary>The deduplication keys of server rows cleared from the history, so a refresh does not bring them back.</summary>
+        public List<string> ClearedRemoteKeys { get; set; } = new();
     }
 }

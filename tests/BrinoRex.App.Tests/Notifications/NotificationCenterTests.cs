@@ -46,6 +46,24 @@ public sealed class NotificationCenterTests : IDisposable
     }
 
     [Fact]
+    public async Task ASnoozeAndAClearedServerRowOutlastARestartAndARepublish()
+    {
+        var later = new BrinoRexNotificationRequest { DeduplicationKey = "remote:m1", Title = "Later", Origin = BrinoRexNotificationOrigin.Server, IsSyncable = true };
+        var done = later with { DeduplicationKey = "remote:m2", Title = "Done" };
+        var until = DateTimeOffset.UtcNow.AddHours(1);
+        Center.Snooze((await Center.PublishAsync(later)).Id, until);
+        Center.Complete((await Center.PublishAsync(done)).Id);
+        Center.ClearInactive();
+
+        using var restarted = new AppTestContext(appDataDirectory: _context.AppDataDirectory);
+        var center = restarted.Services.GetRequiredService<IBrinoRexNotificationCenter>();
+        await center.PublishAsync(later);
+        await center.PublishAsync(done);
+
+        Assert.Equal(until, Assert.Single(center.Notifications).DueAt);
+    }
+
+    [Fact]
     public async Task ExpiredAndSnoozedItemsFollowTheirDates()
     {
         var changes = new List<DateTimeOffset>();

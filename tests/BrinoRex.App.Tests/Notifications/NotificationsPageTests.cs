@@ -62,6 +62,19 @@ public sealed class NotificationsPageTests : IDisposable
     }
 
     [Fact]
+    public async Task OpeningThePageReadsOnlyTheItemItShows()
+    {
+        var older = await Publish("Older", BrinoRexNotificationKind.Notification);
+        var shown = await Publish("Shown", BrinoRexNotificationKind.Notification);
+        var page = _context.Render<NotificationsPage>();
+
+        page.WaitForAssertion(() => Assert.True(Current(shown.Id).IsRead), TimeSpan.FromSeconds(5));
+        await Task.Delay(2500);
+        Assert.False(Current(older.Id).IsRead);
+        Assert.Contains("sx-notifications-list__item--selected", Item(page, "Shown").ClassName);
+    }
+
+    [Fact]
     public async Task SelectionModeActsOnTheCheckedItems()
     {
         await Publish("One", BrinoRexNotificationKind.Notification);
