@@ -60,7 +60,7 @@ public interface IThemeState
     /// <summary>Reads every choice again from the preferences of the current user scope.</summary>
     void Reload();
 
-    /// <summary>Raised after the mode changed, with the new mode.</summary>
+    /// <summary>Raised after <see cref="SetMode"/> changed the mode, with the new mode (not on <see cref="Reload"/>).</summary>
     event Action<ThemeMode>? ModeChanged;
 
     /// <summary>Raised after any appearance value changed.</summary>

@@ -156,13 +156,8 @@ public sealed class ThemeState : IThemeState, IDisposable
 
     public void Reload()
     {
-        ThemeMode oldMode = _mode;
+        // No ModeChanged: a mode read back from a user scope is no choice to push to the shared profile.
         Read();
-        if (oldMode != _mode)
-        {
-            ModeChanged?.Invoke(_mode);
-        }
-
         Changed?.Invoke();
     }
 

@@ -176,7 +176,7 @@ public class ProfilePage : LocalizedComponentBase
         builder.AddMarkupContent(68, " ");
 
         builder.OpenComponent<SxStack>(69);
-        builder.AddComponentParameter(70, "Orientation", StackOrientation.Horizontal);
+        builder.AddComponentParameter(70, "Orientation", StackOrientation.Vertical);
         builder.AddComponentParameter(71, "Gap", ControlSize.Medium);
         builder.AddAttribute(72, "ChildContent", (RenderFragment)(details => BuildDetails(details, model)));
         builder.CloseComponent();

@@ -328,8 +328,10 @@ public sealed class ProfilePageModel : SxPageModel
                 ? null
                 : await localUserService.GetUserAsync(_currentUser.UserId));
 
+        // A bound account shows its remote address, which the change-email action changes.
+        var binding  = localUser is null ? null : await ResolvePreferredBindingAsync(localUser, null);
         _displayName = profile?.DisplayName ?? _currentUser.DisplayName;
-        _email       = localUser?.Email ?? _currentUser.Email;
+        _email       = binding?.RemoteEmail ?? localUser?.Email ?? _currentUser.Email;
         _bio         = GetProfileBio(profile);
         RememberProfileFieldsAsSaved();
     }

@@ -1,4 +1,5 @@
 using BrinoRex.Core.Identity;
+using BrinoRex.Core.Sync;
 using BrinoRex.Identity;
 using BrinoRex.Identity.Local;
 using BrinoRex.Identity.ServerProfile;
@@ -14,6 +15,7 @@ public sealed class RemoteSharedProfileService : ISharedProfileService
     private readonly IRemoteSyncSessionService _remoteSyncSession;
     private readonly IServerProfileService _serverProfileService;
     private readonly IBrinoRexServerProfileBootstrapper? _serverProfileBootstrapper;
+    private readonly ICurrentUserProvider? _syncUser;
     private readonly HttpClient _httpClient;
     private SharedProfile? _cachedProfile;
 
@@ -23,7 +25,8 @@ public sealed class RemoteSharedProfileService : ISharedProfileService
         IRemoteSyncSessionService remoteSyncSession,
         IServerProfileService serverProfileService,
         HttpClient httpClient,
-        IBrinoRexServerProfileBootstrapper? serverProfileBootstrapper = null)
+        IBrinoRexServerProfileBootstrapper? serverProfileBootstrapper = null,
+        ICurrentUserProvider? syncUser = null)
     {
         _localUserService = localUserService;
         _currentUser = currentUser;
@@ -31,6 +34,7 @@ public sealed class RemoteSharedProfileService : ISharedProfileService
         _serverProfileService = serverProfileService;
         _httpClient = httpClient;
         _serverProfileBootstrapper = serverProfileBootstrapper;
+        _syncUser = syncUser;
     }
 
     public bool IsEnabled => true;
@@ -158,11 +162,19 @@ public sealed class RemoteSharedProfileService : ISharedProfileService
         var request = CreateAuthorizedRequest(HttpMethod.Get, remoteContext.ProfileUrl, remoteContext.AccessToken);
         using var response = await _httpClient.SendAsync(request).ConfigureAwait(false);
 
-        // A 404 means the server has no shared profile for this user yet; local data is kept and
-        // nothing is pushed or raised.
+        // A 404 means the server has no shared profile for this user yet (a first bind): the local
+        // profile is pushed, so the account starts with it instead of a blank one.
         if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
         {
-            _cachedProfile = BuildProfile(localUser);
+            await UpdateSharedProfileAsync(new Dictionary<string, object?>
+            {
+                ["displayName"] = localUser.DisplayName,
+                ["avatarUrl"] = localUser.AvatarUrl,
+                ["bio"] = localUser.Metadata.GetValueOrDefault("bio"),
+                ["preferredLanguage"] = localUser.Metadata.GetValueOrDefault("preferredLanguage"),
+                ["themePreference"] = localUser.Metadata.GetValueOrDefault("themePreference"),
+                ["timezone"] = localUser.Metadata.GetValueOrDefault("timezone")
+            }).ConfigureAwait(false);
             return;
         }
 
@@ -244,9 +256,10 @@ public sealed class RemoteSharedProfileService : ISharedProfileService
             return null;
 
         // Refreshes the sync session before the token is read, so the token returned below belongs
-        // to this refreshed session.
+        // to this refreshed session. The refresh also tells the sync user provider whether the
+        // device limit blocks this install; a blocked install keeps its profile local, as its sync.
         var sessionState = await _remoteSyncSession.RefreshAsync(localUser.UserId, localUser.IsGuest, activeProfile).ConfigureAwait(false);
-        if (!sessionState.IsAuthenticated || string.IsNullOrWhiteSpace(sessionState.SyncUserId))
+        if (!sessionState.IsAuthenticated || string.IsNullOrWhiteSpace(sessionState.SyncUserId) || _syncUser is { IsAuthenticated: false })
             return null;
 
         var accessToken = await _remoteSyncSession.GetAccessTokenAsync().ConfigureAwait(false);

@@ -1,6 +1,8 @@
 using BrinoRex.App.DeviceAuthorization;
 using BrinoRex.App.Notifications;
+using BrinoRex.App.Pages;
 using BrinoRex.App.Sync;
+using BrinoRex.App.Tests.BackgroundTasks;
 using BrinoRex.Core;
 using BrinoRex.Core.Sync;
 using BrinoRex.Identity;
@@ -52,6 +54,49 @@ public sealed class RemoteSyncTests : IClassFixture<StubServerFixture>
         Assert.True(client.Session.CurrentState.IsAuthenticated);
         Assert.Equal(RemoteSyncInteractiveAuthPhase.Succeeded, client.Services.GetRequiredService<IRemoteSyncInteractiveAuthStatus>().CurrentState.Phase);
         Assert.Equal("user-bea-remote", client.Services.GetRequiredService<ISyncUserIdProvider>().SyncUserId);
+    }
+
+    [Fact]
+    public async Task FirstBind_KeepsTheLocalProfileAndSendsIt_ASecondClientTakesItFromTheServer()
+    {
+        const string avatar = "data:image/png;base64,AAAA";
+        using var first = await SyncTestClient.CreateAsync(_stub, "Ivy");
+        first.Start();
+        var firstProfiles = first.Services.GetRequiredService<ISharedProfileService>();
+        await firstProfiles.UpdateSharedProfileAsync(new Dictionary<string, object?> { ["bio"] = "Grows tomatoes", ["avatarUrl"] = avatar, ["themePreference"] = "dark" });
+        var binding = first.Services.GetRequiredService<IRemoteIdentityBindingService>();
+        first.ReturnToCallback(await first.AuthorizeAsync(() => binding.BeginInteractiveBindingAsync("/profile"), "ivy-remote"));
+        await Eventually.HoldsAsync(() => firstProfiles.GetSharedProfileAsync().Result!.Version is not null, "the server's answer");
+
+        using var second = await SyncTestClient.CreateAsync(_stub);
+        second.Start();
+        await second.SignInAsRemoteUserAsync("ivy-remote");
+
+        foreach (var client in new[] { first, second })
+        {
+            var user = client.Services.GetRequiredService<ILocalUserService>();
+            await Eventually.HoldsAsync(() => client.Services.GetRequiredService<IThemeState>().Mode == ThemeMode.Dark, "the dark theme");
+            Assert.Equal(("Ivy", "Grows tomatoes", avatar), (user.CurrentUser!.DisplayName, user.CurrentUser.Metadata.GetValueOrDefault("bio")?.ToString(), user.CurrentUser.AvatarUrl));
+        }
+    }
+
+    [Fact]
+    public async Task ProfilePage_ShowsTheNewAddressAfterChangeEmail()
+    {
+        using var client = await SyncTestClient.CreateAsync(_stub, "Jo");
+        client.Start();
+        var binding = client.Services.GetRequiredService<IRemoteIdentityBindingService>();
+        client.ReturnToCallback(await client.AuthorizeAsync(() => binding.BeginInteractiveBindingAsync("/profile"), "jo-remote"));
+
+        using var http = new HttpClient();
+        var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["user"] = "user-jo-remote", ["email"] = "jo@new.example" });
+        (await http.PostAsync(_stub.BaseUrl + "/account/change-email", form)).EnsureSuccessStatusCode();
+        // Back on /profile the session asks the auth server about the account again (here: with a renewed token).
+        var state = client.Session.CurrentState;
+        client.Services.GetRequiredService<RemoteSyncAccessTokenCache>().Remove(state.LocalUserId!, state.ServerKey!);
+        var page = client.Context.Render<ProfilePage>();
+
+        page.WaitForAssertion(() => Assert.Equal("jo@new.example", page.Find("input[aria-label=profile-page-email]").GetAttribute("value")), TimeSpan.FromSeconds(10));
     }
 
     [Fact]
@@ -207,6 +252,11 @@ public sealed class RemoteSyncTests : IClassFixture<StubServerFixture>
         Assert.True(thirdGate.BlocksRemoteSync);
         Assert.False(third.Services.GetRequiredService<ICurrentUserProvider>().IsAuthenticated);
         Assert.False((await third.Services.GetRequiredService<ISyncEngine>().SyncAsync()).Success);
+        // Its profile edits stay local too.
+        await third.Services.GetRequiredService<ISharedProfileService>().UpdateFieldAsync("bio", "Written while refused");
+        var firstProfiles = first.Services.GetRequiredService<ISharedProfileService>();
+        await firstProfiles.SyncFromServerAsync();
+        Assert.Null(firstProfiles.GetField<string>("bio"));
 
         var summary = await first.Services.GetRequiredService<IAppDeviceAuthorizationClient>().GetCurrentSummaryAsync();
         Assert.Equal(2, summary.ActiveDeviceCount);
