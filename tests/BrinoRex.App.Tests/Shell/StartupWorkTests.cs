@@ -1,5 +1,4 @@
 using BrinoRex.App.Sync;
-using BrinoRex.App.Tests.BackgroundTasks;
 using BrinoRex.Core.BackgroundTasks;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
