@@ -135,7 +135,8 @@ public static class BrinoRexFoundationSyncServiceCollectionExtensions
             sp => sp.GetRequiredService<BrinoRexSyncLifecycleService>());
         // TryAddEnumerable skips the add when this implementation type is already registered as a
         // handler, so calling this method twice doesn't run the sync handler twice.
-        services.TryAddEnumerable(ServiceDescriptor.Scoped<IBrinoRexBackgroundTaskHandler, BrinoRexSyncLifecycleService>());
+        services.TryAddEnumerable(ServiceDescriptor.Scoped<IBrinoRexBackgroundTaskHandler, BrinoRexSyncLifecycleService>(
+            sp => sp.GetRequiredService<BrinoRexSyncLifecycleService>()));
 
         services.AddScoped<SharedProfilePreferenceBridge>();
 
