@@ -196,11 +196,16 @@ internal sealed class GoogleDriveCloudStorageProvider : CloudStorageProviderBase
 
         using var request = CreateAuthorizedRequest(HttpMethod.Get, url, credential);
         using var response = await HttpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
-        // A failed lookup is reported as "not found" rather than thrown, so path resolution
-        // returns null instead of failing.
+        // A 404 is reported as "not found" so path resolution returns null; any other failed
+        // lookup throws.
         if (!response.IsSuccessStatusCode)
         {
-            return null;
+            if (response.StatusCode == HttpStatusCode.NotFound)
+            {
+                return null;
+            }
+
+            response.EnsureSuccessStatusCode();
         }
 
         var payload = await response.Content.ReadFromJsonAsync<GoogleDriveFilesResponse>(
