@@ -90,7 +90,7 @@ internal sealed class SecureCloudStorageTokenStore : ICloudStorageTokenStore
     {
         // Trimming makes " a" and "a" the same connection; hashing gives a fixed 64-hex-character
         // key whatever the input length or characters.
-        var normalized = $"{providerId.Trim()}|{accessKey.Trim()}";
+        var normalized = $"{providerId.Trim()}|{accessKey?.Trim()}";
         var digest = SHA256.HashData(Encoding.UTF8.GetBytes(normalized));
         return KeyPrefix + Convert.ToHexString(digest).ToLowerInvariant();
     }
@@ -132,5 +132,5 @@ internal sealed class InMemoryCloudStorageTokenStore : ICloudStorageTokenStore
     /// Same normalization as the secure store, so both stores treat identical provider/access-key
     /// pairs as one entry, compared ordinally.
     /// </summary>
-    private static string Key(string providerId, string accessKey) => $"{providerId.Trim()}|{accessKey.Trim()}";
+    private static string Key(string providerId, string accessKey) => $"{providerId.Trim()}|{accessKey?.Trim()}";
 }
