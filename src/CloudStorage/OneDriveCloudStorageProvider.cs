@@ -57,7 +57,7 @@ internal sealed class OneDriveCloudStorageProvider(
             && !providerItemId.Contains("::", StringComparison.Ordinal)
             && !providerItemId.Contains('#', StringComparison.Ordinal))
         {
-            var byId = await GetDriveItemByIdAsync(credential, providerItemId.Trim(), relativePath, cancellationToken)
+            var byId = await GetDriveItemByIdAsync(credential, providerItemId.Trim(), JoinCloudPath(location.RootRelativePath, relativePath), cancellationToken)
                 .ConfigureAwait(false);
             if (byId is not null)
             {
