@@ -638,6 +638,12 @@ public class SxComponentPlayground : SxComponentBase, IDisposable
     {
         // Keeps the last non-blank key, so saves still work if ComponentName later becomes blank.
         EnsureStorageKey();
+        // A different component brings its own properties, so the captured values start over.
+        if (!string.Equals(_lastComponentName, ComponentName, StringComparison.Ordinal))
+        {
+            _defaultValues.Clear();
+            _currentValues.Clear();
+        }
         // 初始化默认值和当前值
         if (_defaultValues.Count == 0 && InspectorGroups != null)
         {
