@@ -84,9 +84,9 @@ public class SxRemoteSyncSignInDialog : ComponentBase
         builder.AddComponentParameter(2, "Width", Width);
         builder.AddComponentParameter(3, "aria-label", DialogAriaLabel);
         builder.AddComponentParameter(4, "Visible", Visible);
-        // The inner dialog can close itself, which only updates the local Visible. The parent
-        // hears nothing until SetVisibleAsync runs.
-        builder.AddComponentParameter(5, "VisibleChanged", EventCallback.Factory.Create<bool>(this, value => Visible = value));
+        // The inner dialog can close itself, and that change goes through SetVisibleAsync so the
+        // parent hears it.
+        builder.AddComponentParameter(5, "VisibleChanged", EventCallback.Factory.Create<bool>(this, SetVisibleAsync));
         builder.AddAttribute(6, "ChildContent", (RenderFragment)(dialogContent =>
         {
             dialogContent.OpenComponent<SxStack>(7);
