@@ -102,15 +102,22 @@ public class SxUserCreateDialog : SxComponentBase
             return;
         }
 
-        var currentUser = await LocalUserService.GetCurrentUserAsync();
-        var activeProfile = await _serverProfileBootstrapper.GetHydratedActiveProfileAsync();
-        // A null current user passes null for both id and guest flag; the session service decides
-        // what that means for availability.
-        var state = await _remoteSyncSession.RefreshAsync(
-            currentUser?.UserId,
-            currentUser?.IsGuest,
-            activeProfile);
-        _hasActiveServer = state.HasActiveServer;
+        try
+        {
+            var currentUser = await LocalUserService.GetCurrentUserAsync();
+            var activeProfile = await _serverProfileBootstrapper.GetHydratedActiveProfileAsync();
+            // A null current user passes null for both id and guest flag; the session service decides
+            // what that means for availability.
+            var state = await _remoteSyncSession.RefreshAsync(
+                currentUser?.UserId,
+                currentUser?.IsGuest,
+                activeProfile);
+            _hasActiveServer = state.HasActiveServer;
+        }
+        catch (Exception)
+        {
+            _hasActiveServer = false;
+        }
     }
 
     private async Task CreateLocalUserAsync()
