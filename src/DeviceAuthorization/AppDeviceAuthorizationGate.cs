@@ -71,11 +71,16 @@ public sealed class AppDeviceAuthorizationGate : IAppDeviceAuthorizationGate
 
             return SetState(nextState);
         }
-        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Failed to verify app device authorization.");
             // Keeps the previous summary so a failed check does not clear the device list.
             return SetState(AppDeviceAuthorizationGateState.Error(ex.Message, _currentState.Summary));
+        }
+        catch (OperationCanceledException ex)
+        {
+            SetState(AppDeviceAuthorizationGateState.Error(ex.Message, _currentState.Summary));
+            throw;
         }
         finally
         {
