@@ -175,7 +175,10 @@ public sealed class BrinoRexRemoteNotificationBridge : IBrinoRexRemoteNotificati
 
         // Deletion is recorded in the store and the "notifications" set is flagged so the sync
         // engine pushes it.
-        await db.GetStore<BrinoRexRemoteNotificationEntity>().DeleteAsync(remoteId).ConfigureAwait(false);
+        var store = db.GetStore<BrinoRexRemoteNotificationEntity>();
+        var entity = (await store.QueryAsync().ConfigureAwait(false))
+            .FirstOrDefault(row => string.Equals(NormalizeRemoteId(row), remoteId, StringComparison.Ordinal));
+        await store.DeleteAsync(entity?.Id ?? remoteId).ConfigureAwait(false);
         _syncEngine.NotifyChanged("notifications");
     }
 
@@ -197,7 +200,8 @@ public sealed class BrinoRexRemoteNotificationBridge : IBrinoRexRemoteNotificati
         }
 
         var store = db.GetStore<BrinoRexRemoteNotificationEntity>();
-        var entity = await store.GetAsync(remoteId).ConfigureAwait(false);
+        var entity = (await store.QueryAsync().ConfigureAwait(false))
+            .FirstOrDefault(row => string.Equals(NormalizeRemoteId(row), remoteId, StringComparison.Ordinal));
         if (entity is null)
         {
             return;
