@@ -349,10 +349,9 @@ public sealed class RemoteSharedProfileService : ISharedProfileService
         {
             if (updates.TryGetValue(key, out var candidate))
             {
-                // A null value gives avatarValue null while still returning true, so
-                // ShouldHandleAvatarOutOfBand removes it from the PATCH, yet the delete call below
-                // is skipped because avatarValue is null.
-                avatarValue = candidate?.ToString();
+                // A null value gives an empty avatarValue, so ShouldHandleAvatarOutOfBand removes
+                // it from the PATCH and the delete call below runs.
+                avatarValue = candidate?.ToString() ?? string.Empty;
                 return true;
             }
         }
