@@ -102,12 +102,13 @@ public class SxLoginView : SxComponentBase, IDisposable
             // in the password field never reaches SignInAsync for a profile without one. When a
             // hash exists but nothing was typed, null is passed and the service decides the
             // outcome.
-            var password = _selectedUser.PasswordHash != null ? _password : null;
-            var success = await LocalUserService.SignInAsync(_selectedUser.UserId, password);
+            var signingInUser = _selectedUser;
+            var password = signingInUser.PasswordHash != null ? _password : null;
+            var success = await LocalUserService.SignInAsync(signingInUser.UserId, password);
 
             if (success)
             {
-                await OnSignedIn.InvokeAsync(_selectedUser);
+                await OnSignedIn.InvokeAsync(signingInUser);
             }
             else
             {
