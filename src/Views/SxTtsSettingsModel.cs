@@ -40,6 +40,7 @@ public sealed class SxTtsSettingsModel : SxComponentModel
 	private Dictionary<string, TtsLangOptions> _ttsOptionsMap;
 	private TtsVoiceGender _selectedGender;
 	private bool _isSpeaking;
+	private int _previewGeneration;
 	private int _lastPreviewSpeed;
 	private CancellationTokenSource? _autoPreviewCts;
 
@@ -290,6 +291,7 @@ public sealed class SxTtsSettingsModel : SxComponentModel
 			_ttsService.StopSpeak();
 		}
 
+		var generation = ++_previewGeneration;
 		_isSpeaking = true;
 		NotifyChanged();
 
@@ -306,7 +308,8 @@ public sealed class SxTtsSettingsModel : SxComponentModel
 		{
 			// Only the speaking flag is cleared; PreviewActive stays set so later edits keep
 			// replaying until the user stops or changes language.
-			_isSpeaking = false;
+			if (generation == _previewGeneration)
+				_isSpeaking = false;
 			// 播放完成后自动弹起按钮.
 			NotifyChanged();
 		}
