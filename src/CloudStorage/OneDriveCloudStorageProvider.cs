@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -116,15 +117,16 @@ internal sealed class OneDriveCloudStorageProvider(
                   + "?$select=id,name,size,lastModifiedDateTime,file,folder";
         using var request = CreateAuthorizedRequest(HttpMethod.Get, url, credential);
         using var response = await HttpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
-        if (!response.IsSuccessStatusCode)
+        if (response.StatusCode == HttpStatusCode.NotFound)
         {
             return null;
         }
 
+        response.EnsureSuccessStatusCode();
         var item = await response.Content.ReadFromJsonAsync<GraphDriveItem>(JsonOptions, cancellationToken)
             .ConfigureAwait(false);
-        // Folders resolve to null, as do non-success responses, so callers only ever get a file or
-        // nothing, never an exception for a missing item.
+        // Folders resolve to null, as does a 404, so callers get a file or nothing for a missing
+        // item; any other failed lookup throws.
         return item is { Folder: null } ? ToRemoteFile(item, cloudPath) : null;
     }
 
