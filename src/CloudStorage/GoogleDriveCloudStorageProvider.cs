@@ -78,7 +78,7 @@ internal sealed class GoogleDriveCloudStorageProvider : CloudStorageProviderBase
             var byId = await GetFileMetadataAsync(
                 credential,
                 providerItemId.Trim(),
-                relativePath,
+                NormalizeDrivePath(JoinCloudPath(location.RootRelativePath, relativePath)),
                 cancellationToken).ConfigureAwait(false);
 
             if (byId is not null)
