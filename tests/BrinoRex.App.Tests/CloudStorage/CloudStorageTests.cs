@@ -49,6 +49,7 @@ public sealed class CloudStorageTests : IClassFixture<StubServerFixture>
         Assert.Equal("b.txt", byPath!.Name);
         var byId = await provider.ResolveFileAsync(location, "ignored.txt", byPath.Id);
         Assert.Equal(byPath.Id, byId!.Id);
+        Assert.Equal("Docs/ignored.txt", byId.RelativePath);
         await using (var stream = await provider.OpenReadAsync(location, byId))
         {
             Assert.Equal("bravo!", await new StreamReader(stream, Encoding.UTF8).ReadToEndAsync());
@@ -101,6 +102,29 @@ public sealed class CloudStorageTests : IClassFixture<StubServerFixture>
         Assert.Equal("a.txt", file!.Name);
         Assert.NotEqual(stale.AccessToken, fresh.AccessToken);
         Assert.True(fresh.ExpiresAt > DateTimeOffset.UtcNow);
+    }
+
+    [Theory]
+    [InlineData(CloudStorageProviderIds.GoogleDrive)]
+    [InlineData(CloudStorageProviderIds.OneDrive)]
+    public async Task ATokenTheServerRefusesFailsLookupAndListingInsteadOfFindingNothing(string providerId)
+    {
+        using var context = CreateContext(approve: true);
+        using var scope = context.Services.CreateScope();
+        var provider = scope.ServiceProvider.GetRequiredService<ICloudStorageProviderRegistry>().GetProvider(providerId)!;
+        var store = scope.ServiceProvider.GetRequiredService<ICloudStorageTokenStore>();
+        var connected = await provider.AuthorizeAsync(new CloudStorageLocation(providerId));
+        var credential = (await store.GetAsync(providerId, connected.AccessKey))!;
+        await store.StoreAsync(credential with { AccessToken = "revoked" });
+        var location = new CloudStorageLocation(providerId, connected.AccessKey, "Docs");
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => provider.ResolveFileAsync(location, "a.txt").AsTask());
+        await Assert.ThrowsAsync<HttpRequestException>(async () =>
+        {
+            await foreach (var _ in provider.EnumerateFilesAsync(location))
+            {
+            }
+        });
     }
 
     private AppTestContext CreateContext(bool approve)
