@@ -24,320 +24,320 @@ public class SxGatewayDownloadsPanel : LocalizedComponentBase
     /// </summary>
     [Parameter] public string ModelKey { get; set; } = "gateway-downloads";
 
-    protected override void BuildRenderTree(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
-        __builder.OpenComponent<global::BrinoRex.Blazor.Components.SxModelHost<SxGatewayDownloadsPanelModel>>(0);
-        __builder.AddComponentParameter(1, "ModelKey", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(ModelKey));
+        builder.OpenComponent<global::BrinoRex.Blazor.Components.SxModelHost<SxGatewayDownloadsPanelModel>>(0);
+        builder.AddComponentParameter(1, "ModelKey", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(ModelKey));
         // Everything below is the host's child content and is rebuilt from the model each time the
         // host renders. Read state only through the model argument, not through captured fields.
-        __builder.AddAttribute(2, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment<SxGatewayDownloadsPanelModel>)((model) => (__builder2) => {
-__builder2.OpenElement(3, "div");
-__builder2.AddAttribute(4, "class", "sx-gateway-downloads");
-__builder2.AddAttribute(5, "brinorex-app");
-__builder2.OpenElement(6, "div");
-__builder2.AddAttribute(7, "class", "sx-gateway-downloads__toolbar");
-__builder2.AddAttribute(8, "brinorex-app");
-__builder2.OpenElement(9, "div");
-__builder2.AddAttribute(10, "class", "sx-gateway-downloads__summary");
-__builder2.AddAttribute(11, "brinorex-app");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxIcon>(12);
-__builder2.AddComponentParameter(13, "Name", "network-wired");
-__builder2.AddComponentParameter(14, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.IconSize>(global::BrinoRex.Blazor.Components.IconSize.Sm));
-__builder2.CloseComponent();
-__builder2.AddMarkupContent(15, "\n                    ");
-__builder2.OpenElement(16, "div");
-__builder2.AddAttribute(17, "brinorex-app");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(18);
-__builder2.AddComponentParameter(19, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Body));
-__builder2.AddAttribute(20, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(21, L["GatewayDownloads.Title"]);
+        builder.AddAttribute(2, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment<SxGatewayDownloadsPanelModel>)((model) => (panelContent) => {
+panelContent.OpenElement(3, "div");
+panelContent.AddAttribute(4, "class", "sx-gateway-downloads");
+panelContent.AddAttribute(5, "brinorex-app");
+panelContent.OpenElement(6, "div");
+panelContent.AddAttribute(7, "class", "sx-gateway-downloads__toolbar");
+panelContent.AddAttribute(8, "brinorex-app");
+panelContent.OpenElement(9, "div");
+panelContent.AddAttribute(10, "class", "sx-gateway-downloads__summary");
+panelContent.AddAttribute(11, "brinorex-app");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxIcon>(12);
+panelContent.AddComponentParameter(13, "Name", "network-wired");
+panelContent.AddComponentParameter(14, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.IconSize>(global::BrinoRex.Blazor.Components.IconSize.Sm));
+panelContent.CloseComponent();
+panelContent.AddMarkupContent(15, "\n                    ");
+panelContent.OpenElement(16, "div");
+panelContent.AddAttribute(17, "brinorex-app");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(18);
+panelContent.AddComponentParameter(19, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Body));
+panelContent.AddAttribute(20, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((titleContent) => {
+titleContent.AddContent(21, L["GatewayDownloads.Title"]);
 }
 ));
-__builder2.CloseComponent();
-__builder2.AddMarkupContent(22, "\n                        ");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(23);
-__builder2.AddComponentParameter(24, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Caption));
-__builder2.AddComponentParameter(25, "Class", "sx-text-muted");
-__builder2.AddAttribute(26, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(27, L["GatewayDownloads.Subtitle"]);
+panelContent.CloseComponent();
+panelContent.AddMarkupContent(22, "\n                        ");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(23);
+panelContent.AddComponentParameter(24, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Caption));
+panelContent.AddComponentParameter(25, "Class", "sx-text-muted");
+panelContent.AddAttribute(26, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((subtitleContent) => {
+subtitleContent.AddContent(27, L["GatewayDownloads.Subtitle"]);
 }
 ));
-__builder2.CloseComponent();
-__builder2.CloseElement();
-__builder2.CloseElement();
-__builder2.AddMarkupContent(28, "\n                ");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxButton>(29);
-__builder2.AddComponentParameter(30, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ButtonAppearance>(global::BrinoRex.Blazor.Components.ButtonAppearance.Secondary));
-__builder2.AddComponentParameter(31, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Small));
-__builder2.AddComponentParameter(32, "IconStart", "arrows-rotate");
+panelContent.CloseComponent();
+panelContent.CloseElement();
+panelContent.CloseElement();
+panelContent.AddMarkupContent(28, "\n                ");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxButton>(29);
+panelContent.AddComponentParameter(30, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ButtonAppearance>(global::BrinoRex.Blazor.Components.ButtonAppearance.Secondary));
+panelContent.AddComponentParameter(31, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Small));
+panelContent.AddComponentParameter(32, "IconStart", "arrows-rotate");
 // The refresh button's spinner is tied to the same Loading flag that picks the state branch below,
 // so the button and the body change together.
-__builder2.AddComponentParameter(33, "Loading", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(model.Loading));
+panelContent.AddComponentParameter(33, "Loading", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(model.Loading));
 // Refresh is only requested here. The model updates Loading, Error and Manifest, and the host
 // re-renders with the new values.
-__builder2.AddComponentParameter(34, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => model.RefreshAsync())));
-__builder2.AddAttribute(35, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(36, L["GatewayDownloads.Refresh"]);
+panelContent.AddComponentParameter(34, "OnClick", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => model.RefreshAsync())));
+panelContent.AddAttribute(35, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((refreshContent) => {
+refreshContent.AddContent(36, L["GatewayDownloads.Refresh"]);
 }
 ));
-__builder2.CloseComponent();
-__builder2.CloseElement();
+panelContent.CloseComponent();
+panelContent.CloseElement();
 // The branches are checked in a fixed order: loading, then error, then empty, then the manifest.
 // While a load is running, a stale error or manifest stays hidden. An error always takes
 // precedence over an empty result. Reordering these checks changes which state the user sees when
 // more than one flag is set.
 if (model.Loading)
 {
-__builder2.OpenElement(37, "div");
-__builder2.AddAttribute(38, "class", "sx-gateway-downloads__state");
-__builder2.AddAttribute(39, "brinorex-app");
-__builder2.OpenComponent<global::BrinoRex.Blazor.Components.SxProgressRing>(40);
-__builder2.AddComponentParameter(41, "Size", "ControlSize.Small");
-__builder2.CloseComponent();
-__builder2.AddMarkupContent(42, "\n                    ");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(43);
-__builder2.AddComponentParameter(44, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Caption));
-__builder2.AddAttribute(45, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(46, L["GatewayDownloads.Loading"]);
+panelContent.OpenElement(37, "div");
+panelContent.AddAttribute(38, "class", "sx-gateway-downloads__state");
+panelContent.AddAttribute(39, "brinorex-app");
+panelContent.OpenComponent<global::BrinoRex.Blazor.Components.SxProgressRing>(40);
+panelContent.AddComponentParameter(41, "Size", "ControlSize.Small");
+panelContent.CloseComponent();
+panelContent.AddMarkupContent(42, "\n                    ");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(43);
+panelContent.AddComponentParameter(44, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Caption));
+panelContent.AddAttribute(45, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((loadingContent) => {
+loadingContent.AddContent(46, L["GatewayDownloads.Loading"]);
 }
 ));
-__builder2.CloseComponent();
-__builder2.CloseElement();
+panelContent.CloseComponent();
+panelContent.CloseElement();
 }
 else if (!string.IsNullOrWhiteSpace(model.Error))
 {
-__builder2.OpenComponent<global::BrinoRex.Blazor.Components.SxMessageBar>(47);
-__builder2.AddComponentParameter(48, "Intent", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.MessageIntent>(global::BrinoRex.Blazor.Components.MessageIntent.Error));
-__builder2.AddAttribute(49, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
+panelContent.OpenComponent<global::BrinoRex.Blazor.Components.SxMessageBar>(47);
+panelContent.AddComponentParameter(48, "Intent", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.MessageIntent>(global::BrinoRex.Blazor.Components.MessageIntent.Error));
+panelContent.AddAttribute(49, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((errorContent) => {
 // Error doubles as a code. The exact, case-sensitive value "not-published" selects its own
 // message. Any other non-blank value is shown as a load failure with ErrorDetail, and a null
 // detail becomes an empty string so the localized format still gets an argument.
-__builder3.AddContent(50, string.Equals(model.Error, "not-published", global::System.StringComparison.Ordinal) ? L["GatewayDownloads.Error.NotPublished"] : L["GatewayDownloads.Error.LoadFailed", model.ErrorDetail ?? ""]);
+errorContent.AddContent(50, string.Equals(model.Error, "not-published", global::System.StringComparison.Ordinal) ? L["GatewayDownloads.Error.NotPublished"] : L["GatewayDownloads.Error.LoadFailed", model.ErrorDetail ?? ""]);
 }
 ));
-__builder2.CloseComponent();
+panelContent.CloseComponent();
 // The publish hint below appears under every error, not only the not-published one, because it
 // sits outside the ternary above.
-__builder2.AddMarkupContent(51, "\n                ");
-__builder2.OpenElement(52, "div");
-__builder2.AddAttribute(53, "class", "sx-gateway-downloads__empty");
-__builder2.AddAttribute(54, "brinorex-app");
-__builder2.OpenComponent<global::BrinoRex.Blazor.Components.SxIcon>(55);
-__builder2.AddComponentParameter(56, "Name", "file-circle-question");
-__builder2.AddComponentParameter(57, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.IconSize>(global::BrinoRex.Blazor.Components.IconSize.Xl));
-__builder2.CloseComponent();
-__builder2.AddMarkupContent(58, "\n                    ");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(59);
-__builder2.AddComponentParameter(60, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Body));
-__builder2.AddAttribute(61, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(62, L["GatewayDownloads.NoManifest"]);
+panelContent.AddMarkupContent(51, "\n                ");
+panelContent.OpenElement(52, "div");
+panelContent.AddAttribute(53, "class", "sx-gateway-downloads__empty");
+panelContent.AddAttribute(54, "brinorex-app");
+panelContent.OpenComponent<global::BrinoRex.Blazor.Components.SxIcon>(55);
+panelContent.AddComponentParameter(56, "Name", "file-circle-question");
+panelContent.AddComponentParameter(57, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.IconSize>(global::BrinoRex.Blazor.Components.IconSize.Xl));
+panelContent.CloseComponent();
+panelContent.AddMarkupContent(58, "\n                    ");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(59);
+panelContent.AddComponentParameter(60, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Body));
+panelContent.AddAttribute(61, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((noManifestContent) => {
+noManifestContent.AddContent(62, L["GatewayDownloads.NoManifest"]);
 }
 ));
-__builder2.CloseComponent();
-__builder2.AddMarkupContent(63, "\n                    ");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(64);
-__builder2.AddComponentParameter(65, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Caption));
-__builder2.AddComponentParameter(66, "Class", "sx-text-muted");
-__builder2.AddAttribute(67, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
+panelContent.CloseComponent();
+panelContent.AddMarkupContent(63, "\n                    ");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(64);
+panelContent.AddComponentParameter(65, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Caption));
+panelContent.AddComponentParameter(66, "Class", "sx-text-muted");
+panelContent.AddAttribute(67, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((noManifestHintContent) => {
 // The hint is split into Before and After text around literal markup, so translations must leave
 // room for the command in the middle and the file name at the end.
-__builder3.AddContent(68, L["GatewayDownloads.NoManifestHint.Before"]);
-__builder3.AddContent(69, " ");
+noManifestHintContent.AddContent(68, L["GatewayDownloads.NoManifestHint.Before"]);
+noManifestHintContent.AddContent(69, " ");
 // The command and the manifest file name are fixed markup, not localized strings. The same text
 // appears in every language.
-__builder3.AddMarkupContent(70, "<code brinorex-app>nx publish gateway build</code>");
-__builder3.AddContent(71, L["GatewayDownloads.NoManifestHint.After"]);
-__builder3.AddContent(72, " ");
+noManifestHintContent.AddMarkupContent(70, "<code brinorex-app>nx publish gateway build</code>");
+noManifestHintContent.AddContent(71, L["GatewayDownloads.NoManifestHint.After"]);
+noManifestHintContent.AddContent(72, " ");
 // The trailing period and line break are part of this literal markup, not of the After string.
-__builder3.AddMarkupContent(73, "<code brinorex-app>gateway-release-manifest.json</code>.\n                    ");
+noManifestHintContent.AddMarkupContent(73, "<code brinorex-app>gateway-release-manifest.json</code>.\n                    ");
 }
 ));
-__builder2.CloseComponent();
-__builder2.CloseElement();
+panelContent.CloseComponent();
+panelContent.CloseElement();
 }
 else if (!model.HasArtifacts || model.Manifest is null)
 {
-__builder2.OpenElement(74, "div");
-__builder2.AddAttribute(75, "class", "sx-gateway-downloads__empty");
-__builder2.AddAttribute(76, "brinorex-app");
-__builder2.OpenComponent<global::BrinoRex.Blazor.Components.SxIcon>(77);
-__builder2.AddComponentParameter(78, "Name", "box-open");
-__builder2.AddComponentParameter(79, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.IconSize>(global::BrinoRex.Blazor.Components.IconSize.Xl));
-__builder2.CloseComponent();
-__builder2.AddMarkupContent(80, "\n                    ");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(81);
-__builder2.AddComponentParameter(82, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Body));
-__builder2.AddAttribute(83, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(84, L["GatewayDownloads.Empty"]);
+panelContent.OpenElement(74, "div");
+panelContent.AddAttribute(75, "class", "sx-gateway-downloads__empty");
+panelContent.AddAttribute(76, "brinorex-app");
+panelContent.OpenComponent<global::BrinoRex.Blazor.Components.SxIcon>(77);
+panelContent.AddComponentParameter(78, "Name", "box-open");
+panelContent.AddComponentParameter(79, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.IconSize>(global::BrinoRex.Blazor.Components.IconSize.Xl));
+panelContent.CloseComponent();
+panelContent.AddMarkupContent(80, "\n                    ");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(81);
+panelContent.AddComponentParameter(82, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Body));
+panelContent.AddAttribute(83, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((emptyContent) => {
+emptyContent.AddContent(84, L["GatewayDownloads.Empty"]);
 }
 ));
-__builder2.CloseComponent();
-__builder2.AddMarkupContent(85, "\n                    ");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(86);
-__builder2.AddComponentParameter(87, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Caption));
-__builder2.AddComponentParameter(88, "Class", "sx-text-muted");
-__builder2.AddAttribute(89, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(90, L["GatewayDownloads.EmptyHint"]);
+panelContent.CloseComponent();
+panelContent.AddMarkupContent(85, "\n                    ");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(86);
+panelContent.AddComponentParameter(87, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Caption));
+panelContent.AddComponentParameter(88, "Class", "sx-text-muted");
+panelContent.AddAttribute(89, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((emptyHintContent) => {
+emptyHintContent.AddContent(90, L["GatewayDownloads.EmptyHint"]);
 }
 ));
-__builder2.CloseComponent();
-__builder2.CloseElement();
+panelContent.CloseComponent();
+panelContent.CloseElement();
 }
 else
 {
-__builder2.OpenElement(91, "section");
-__builder2.AddAttribute(92, "class", "sx-gateway-downloads__manifest");
+panelContent.OpenElement(91, "section");
+panelContent.AddAttribute(92, "class", "sx-gateway-downloads__manifest");
 // The summary section gets a localized accessible name because its metrics have no heading of
 // their own.
-__builder2.AddAttribute(93, "aria-label", L["GatewayDownloads.ManifestSummary"]);
-__builder2.AddAttribute(94, "brinorex-app");
-__builder2.OpenElement(95, "div");
-__builder2.AddAttribute(96, "class", "sx-gateway-downloads__metric");
-__builder2.AddAttribute(97, "brinorex-app");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(98);
-__builder2.AddComponentParameter(99, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Caption));
-__builder2.AddAttribute(100, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(101, L["GatewayDownloads.Version"]);
+panelContent.AddAttribute(93, "aria-label", L["GatewayDownloads.ManifestSummary"]);
+panelContent.AddAttribute(94, "brinorex-app");
+panelContent.OpenElement(95, "div");
+panelContent.AddAttribute(96, "class", "sx-gateway-downloads__metric");
+panelContent.AddAttribute(97, "brinorex-app");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(98);
+panelContent.AddComponentParameter(99, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Caption));
+panelContent.AddAttribute(100, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((versionLabelContent) => {
+versionLabelContent.AddContent(101, L["GatewayDownloads.Version"]);
 }
 ));
-__builder2.CloseComponent();
-__builder2.AddMarkupContent(102, "\n                        ");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(103);
-__builder2.AddComponentParameter(104, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.BodyMedium));
-__builder2.AddAttribute(105, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
+panelContent.CloseComponent();
+panelContent.AddMarkupContent(102, "\n                        ");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(103);
+panelContent.AddComponentParameter(104, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.BodyMedium));
+panelContent.AddAttribute(105, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((versionContent) => {
 // Version and Channel are written as given by the manifest, with no formatting.
-__builder3.AddContent(106, model.Manifest.Version);
+versionContent.AddContent(106, model.Manifest.Version);
 }
 ));
-__builder2.CloseComponent();
-__builder2.CloseElement();
-__builder2.AddMarkupContent(107, "\n                    ");
-__builder2.OpenElement(108, "div");
-__builder2.AddAttribute(109, "class", "sx-gateway-downloads__metric");
-__builder2.AddAttribute(110, "brinorex-app");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(111);
-__builder2.AddComponentParameter(112, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Caption));
-__builder2.AddAttribute(113, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(114, L["GatewayDownloads.Channel"]);
+panelContent.CloseComponent();
+panelContent.CloseElement();
+panelContent.AddMarkupContent(107, "\n                    ");
+panelContent.OpenElement(108, "div");
+panelContent.AddAttribute(109, "class", "sx-gateway-downloads__metric");
+panelContent.AddAttribute(110, "brinorex-app");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(111);
+panelContent.AddComponentParameter(112, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Caption));
+panelContent.AddAttribute(113, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((channelLabelContent) => {
+channelLabelContent.AddContent(114, L["GatewayDownloads.Channel"]);
 }
 ));
-__builder2.CloseComponent();
-__builder2.AddMarkupContent(115, "\n                        ");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxBadge>(116);
-__builder2.AddComponentParameter(117, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.BadgeAppearance>(global::BrinoRex.Blazor.Components.BadgeAppearance.Neutral));
-__builder2.AddAttribute(118, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(119, model.Manifest.Channel);
+panelContent.CloseComponent();
+panelContent.AddMarkupContent(115, "\n                        ");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxBadge>(116);
+panelContent.AddComponentParameter(117, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.BadgeAppearance>(global::BrinoRex.Blazor.Components.BadgeAppearance.Neutral));
+panelContent.AddAttribute(118, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((channelContent) => {
+channelContent.AddContent(119, model.Manifest.Channel);
 }
 ));
-__builder2.CloseComponent();
-__builder2.CloseElement();
-__builder2.AddMarkupContent(120, "\n                    ");
-__builder2.OpenElement(121, "div");
-__builder2.AddAttribute(122, "class", "sx-gateway-downloads__metric");
-__builder2.AddAttribute(123, "brinorex-app");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(124);
-__builder2.AddComponentParameter(125, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Caption));
-__builder2.AddAttribute(126, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(127, L["GatewayDownloads.PrimaryPackages"]);
+panelContent.CloseComponent();
+panelContent.CloseElement();
+panelContent.AddMarkupContent(120, "\n                    ");
+panelContent.OpenElement(121, "div");
+panelContent.AddAttribute(122, "class", "sx-gateway-downloads__metric");
+panelContent.AddAttribute(123, "brinorex-app");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(124);
+panelContent.AddComponentParameter(125, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Caption));
+panelContent.AddAttribute(126, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((primaryPackagesLabelContent) => {
+primaryPackagesLabelContent.AddContent(127, L["GatewayDownloads.PrimaryPackages"]);
 }
 ));
-__builder2.CloseComponent();
-__builder2.AddMarkupContent(128, "\n                        ");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(129);
-__builder2.AddComponentParameter(130, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.BodyMedium));
-__builder2.AddAttribute(131, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
+panelContent.CloseComponent();
+panelContent.AddMarkupContent(128, "\n                        ");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(129);
+panelContent.AddComponentParameter(130, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.BodyMedium));
+panelContent.AddAttribute(131, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((primaryPackagesContent) => {
 // The count comes from the model, not from the groups. It can differ from the per-group badges,
 // which count every artifact including support files.
-__builder3.AddContent(132, model.PrimaryArtifactCount);
+primaryPackagesContent.AddContent(132, model.PrimaryArtifactCount);
 }
 ));
-__builder2.CloseComponent();
-__builder2.CloseElement();
-__builder2.AddMarkupContent(133, "\n                    ");
-__builder2.OpenElement(134, "div");
-__builder2.AddAttribute(135, "class", "sx-gateway-downloads__metric");
-__builder2.AddAttribute(136, "brinorex-app");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(137);
-__builder2.AddComponentParameter(138, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Caption));
-__builder2.AddAttribute(139, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(140, L["GatewayDownloads.Generated"]);
+panelContent.CloseComponent();
+panelContent.CloseElement();
+panelContent.AddMarkupContent(133, "\n                    ");
+panelContent.OpenElement(134, "div");
+panelContent.AddAttribute(135, "class", "sx-gateway-downloads__metric");
+panelContent.AddAttribute(136, "brinorex-app");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(137);
+panelContent.AddComponentParameter(138, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Caption));
+panelContent.AddAttribute(139, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((generatedLabelContent) => {
+generatedLabelContent.AddContent(140, L["GatewayDownloads.Generated"]);
 }
 ));
-__builder2.CloseComponent();
-__builder2.AddMarkupContent(141, "\n                        ");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(142);
-__builder2.AddComponentParameter(143, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Body));
-__builder2.AddAttribute(144, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
+panelContent.CloseComponent();
+panelContent.AddMarkupContent(141, "\n                        ");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(142);
+panelContent.AddComponentParameter(143, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Body));
+panelContent.AddAttribute(144, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((generatedContent) => {
 // Formatting of the creation time is left to the model's static helper, so the display format is
 // controlled in one place.
-__builder3.AddContent(145, SxGatewayDownloadsPanelModel.FormatTimestamp(model.Manifest.CreatedAtUtc));
+generatedContent.AddContent(145, SxGatewayDownloadsPanelModel.FormatTimestamp(model.Manifest.CreatedAtUtc));
 }
 ));
-__builder2.CloseComponent();
-__builder2.CloseElement();
-__builder2.CloseElement();
-__builder2.OpenElement(146, "div");
-__builder2.AddAttribute(147, "class", "sx-gateway-downloads__groups");
-__builder2.AddAttribute(148, "brinorex-app");
+panelContent.CloseComponent();
+panelContent.CloseElement();
+panelContent.CloseElement();
+panelContent.OpenElement(146, "div");
+panelContent.AddAttribute(147, "class", "sx-gateway-downloads__groups");
+panelContent.AddAttribute(148, "brinorex-app");
              // Groups and their artifacts are shown in the order the model returns them. Nothing
              // in the markup sorts them.
              foreach (var group in model.ArtifactGroups)
             {
-__builder2.OpenElement(149, "section");
-__builder2.AddAttribute(150, "class", "sx-gateway-downloads__group");
+panelContent.OpenElement(149, "section");
+panelContent.AddAttribute(150, "class", "sx-gateway-downloads__group");
 // The group's accessible name uses the same platform label as the visible header, so screen
 // readers and sighted users see the same name.
-__builder2.AddAttribute(151, "aria-label", L["GatewayDownloads.PlatformGroup", SxGatewayDownloadsPanelModel.PlatformLabel(group.Platform)]);
-__builder2.AddAttribute(152, "brinorex-app");
-__builder2.OpenElement(153, "div");
-__builder2.AddAttribute(154, "class", "sx-gateway-downloads__group-header");
-__builder2.AddAttribute(155, "brinorex-app");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxIcon>(156);
+panelContent.AddAttribute(151, "aria-label", L["GatewayDownloads.PlatformGroup", SxGatewayDownloadsPanelModel.PlatformLabel(group.Platform)]);
+panelContent.AddAttribute(152, "brinorex-app");
+panelContent.OpenElement(153, "div");
+panelContent.AddAttribute(154, "class", "sx-gateway-downloads__group-header");
+panelContent.AddAttribute(155, "brinorex-app");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxIcon>(156);
 // Both the icon and the label are derived from the raw platform value through the model helpers.
 // An unrecognized platform is handled there, not here.
-__builder2.AddComponentParameter(157, "Name", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(SxGatewayDownloadsPanelModel.PlatformIcon(group.Platform)));
-__builder2.AddComponentParameter(158, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.IconSize>(global::BrinoRex.Blazor.Components.IconSize.Sm));
-__builder2.CloseComponent();
-__builder2.AddMarkupContent(159, "\n                                ");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(160);
-__builder2.AddComponentParameter(161, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.BodyMedium));
-__builder2.AddAttribute(162, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(163, SxGatewayDownloadsPanelModel.PlatformLabel(group.Platform));
+panelContent.AddComponentParameter(157, "Name", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(SxGatewayDownloadsPanelModel.PlatformIcon(group.Platform)));
+panelContent.AddComponentParameter(158, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.IconSize>(global::BrinoRex.Blazor.Components.IconSize.Sm));
+panelContent.CloseComponent();
+panelContent.AddMarkupContent(159, "\n                                ");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(160);
+panelContent.AddComponentParameter(161, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.BodyMedium));
+panelContent.AddAttribute(162, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((platformContent) => {
+platformContent.AddContent(163, SxGatewayDownloadsPanelModel.PlatformLabel(group.Platform));
 }
 ));
-__builder2.CloseComponent();
-__builder2.AddMarkupContent(164, "\n                                ");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxBadge>(165);
-__builder2.AddComponentParameter(166, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.BadgeAppearance>(global::BrinoRex.Blazor.Components.BadgeAppearance.Neutral));
-__builder2.AddAttribute(167, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
+panelContent.CloseComponent();
+panelContent.AddMarkupContent(164, "\n                                ");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxBadge>(165);
+panelContent.AddComponentParameter(166, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.BadgeAppearance>(global::BrinoRex.Blazor.Components.BadgeAppearance.Neutral));
+panelContent.AddAttribute(167, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((artifactCountContent) => {
 // This badge shows all artifacts in the group, both primary packages and support files.
-__builder3.AddContent(168, group.Artifacts.Count);
+artifactCountContent.AddContent(168, group.Artifacts.Count);
 }
 ));
-__builder2.CloseComponent();
-__builder2.CloseElement();
-__builder2.AddMarkupContent(169, "\n\n                            ");
-__builder2.OpenElement(170, "div");
-__builder2.AddAttribute(171, "class", "sx-gateway-downloads__artifact-list");
-__builder2.AddAttribute(172, "brinorex-app");
+panelContent.CloseComponent();
+panelContent.CloseElement();
+panelContent.AddMarkupContent(169, "\n\n                            ");
+panelContent.OpenElement(170, "div");
+panelContent.AddAttribute(171, "class", "sx-gateway-downloads__artifact-list");
+panelContent.AddAttribute(172, "brinorex-app");
                                  foreach (var artifact in group.Artifacts)
                                 {
-__builder2.OpenElement(173, "article");
-__builder2.AddAttribute(174, "class", "sx-gateway-downloads__artifact");
-__builder2.AddAttribute(175, "brinorex-app");
-__builder2.OpenElement(176, "div");
-__builder2.AddAttribute(177, "class", "sx-gateway-downloads__artifact-main");
-__builder2.AddAttribute(178, "brinorex-app");
-__builder2.OpenElement(179, "div");
-__builder2.AddAttribute(180, "class", "sx-gateway-downloads__artifact-title");
-__builder2.AddAttribute(181, "brinorex-app");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(182);
-__builder2.AddComponentParameter(183, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Body));
-__builder2.AddAttribute(184, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(185, artifact.FileName);
+panelContent.OpenElement(173, "article");
+panelContent.AddAttribute(174, "class", "sx-gateway-downloads__artifact");
+panelContent.AddAttribute(175, "brinorex-app");
+panelContent.OpenElement(176, "div");
+panelContent.AddAttribute(177, "class", "sx-gateway-downloads__artifact-main");
+panelContent.AddAttribute(178, "brinorex-app");
+panelContent.OpenElement(179, "div");
+panelContent.AddAttribute(180, "class", "sx-gateway-downloads__artifact-title");
+panelContent.AddAttribute(181, "brinorex-app");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(182);
+panelContent.AddComponentParameter(183, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Body));
+panelContent.AddAttribute(184, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((fileNameContent) => {
+fileNameContent.AddContent(185, artifact.FileName);
 }
 ));
-__builder2.CloseComponent();
+panelContent.CloseComponent();
                                         // Primary decides three things together: the success
                                         // "package" badge here, the neutral "support" badge
                                         // otherwise, and the primary or secondary style of the
@@ -345,86 +345,86 @@ __builder2.CloseComponent();
                                         // changes.
                                         if (artifact.Primary)
                                         {
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxBadge>(186);
-__builder2.AddComponentParameter(187, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.BadgeAppearance>(global::BrinoRex.Blazor.Components.BadgeAppearance.Success));
-__builder2.AddAttribute(188, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(189, L["GatewayDownloads.Package"]);
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxBadge>(186);
+panelContent.AddComponentParameter(187, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.BadgeAppearance>(global::BrinoRex.Blazor.Components.BadgeAppearance.Success));
+panelContent.AddAttribute(188, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((packageContent) => {
+packageContent.AddContent(189, L["GatewayDownloads.Package"]);
 }
 ));
-__builder2.CloseComponent();
+panelContent.CloseComponent();
                                         }
                                         else
                                         {
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxBadge>(190);
-__builder2.AddComponentParameter(191, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.BadgeAppearance>(global::BrinoRex.Blazor.Components.BadgeAppearance.Neutral));
-__builder2.AddAttribute(192, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(193, L["GatewayDownloads.Support"]);
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxBadge>(190);
+panelContent.AddComponentParameter(191, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.BadgeAppearance>(global::BrinoRex.Blazor.Components.BadgeAppearance.Neutral));
+panelContent.AddAttribute(192, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((supportContent) => {
+supportContent.AddContent(193, L["GatewayDownloads.Support"]);
 }
 ));
-__builder2.CloseComponent();
+panelContent.CloseComponent();
                                         }
-__builder2.CloseElement();
-__builder2.AddMarkupContent(194, "\n                                            ");
-__builder2.OpenElement(195, "div");
-__builder2.AddAttribute(196, "class", "sx-gateway-downloads__artifact-meta");
-__builder2.AddAttribute(197, "brinorex-app");
-__builder2.OpenElement(198, "span");
-__builder2.AddAttribute(199, "brinorex-app");
+panelContent.CloseElement();
+panelContent.AddMarkupContent(194, "\n                                            ");
+panelContent.OpenElement(195, "div");
+panelContent.AddAttribute(196, "class", "sx-gateway-downloads__artifact-meta");
+panelContent.AddAttribute(197, "brinorex-app");
+panelContent.OpenElement(198, "span");
+panelContent.AddAttribute(199, "brinorex-app");
 // Runtime identifier and kind are shown without translation, as they appear in the manifest.
-__builder2.AddContent(200, artifact.RuntimeIdentifier);
-__builder2.CloseElement();
-__builder2.AddMarkupContent(201, "\n                                                ");
-__builder2.OpenElement(202, "span");
-__builder2.AddAttribute(203, "brinorex-app");
-__builder2.AddContent(204, artifact.Kind);
-__builder2.CloseElement();
-__builder2.AddMarkupContent(205, "\n                                                ");
-__builder2.OpenElement(206, "span");
-__builder2.AddAttribute(207, "brinorex-app");
+panelContent.AddContent(200, artifact.RuntimeIdentifier);
+panelContent.CloseElement();
+panelContent.AddMarkupContent(201, "\n                                                ");
+panelContent.OpenElement(202, "span");
+panelContent.AddAttribute(203, "brinorex-app");
+panelContent.AddContent(204, artifact.Kind);
+panelContent.CloseElement();
+panelContent.AddMarkupContent(205, "\n                                                ");
+panelContent.OpenElement(206, "span");
+panelContent.AddAttribute(207, "brinorex-app");
 // Size is formatted for display only. The raw byte count is not shown anywhere.
-__builder2.AddContent(208, SxGatewayDownloadsPanelModel.FormatBytes(artifact.Size));
-__builder2.CloseElement();
-__builder2.AddMarkupContent(209, "\n                                                ");
-__builder2.OpenElement(210, "span");
-__builder2.AddAttribute(211, "brinorex-app");
+panelContent.AddContent(208, SxGatewayDownloadsPanelModel.FormatBytes(artifact.Size));
+panelContent.CloseElement();
+panelContent.AddMarkupContent(209, "\n                                                ");
+panelContent.OpenElement(210, "span");
+panelContent.AddAttribute(211, "brinorex-app");
 // The "sha256" label is a literal, not localized, because it names the algorithm.
-__builder2.AddContent(212, "sha256 ");
+panelContent.AddContent(212, "sha256 ");
 // Only a shortened hash is shown. Comparing a full checksum needs the value from the manifest
 // itself.
-__builder2.AddContent(213, SxGatewayDownloadsPanelModel.ShortSha(artifact.Sha256));
-__builder2.CloseElement();
-__builder2.CloseElement();
-__builder2.CloseElement();
-__builder2.AddMarkupContent(214, "\n                                        ");
-__builder2.OpenComponent<BrinoRex.Blazor.Components.SxAnchor>(215);
-__builder2.AddComponentParameter(216, "Href", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string?>(artifact.Url));
+panelContent.AddContent(213, SxGatewayDownloadsPanelModel.ShortSha(artifact.Sha256));
+panelContent.CloseElement();
+panelContent.CloseElement();
+panelContent.CloseElement();
+panelContent.AddMarkupContent(214, "\n                                        ");
+panelContent.OpenComponent<BrinoRex.Blazor.Components.SxAnchor>(215);
+panelContent.AddComponentParameter(216, "Href", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string?>(artifact.Url));
 // Downloads open in a new tab. With noopener, the opened page gets no handle back to this admin
 // page.
-__builder2.AddComponentParameter(217, "Target", "_blank");
-__builder2.AddComponentParameter(218, "Rel", "noopener");
-__builder2.AddComponentParameter(219, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ButtonAppearance>(artifact.Primary ? global::BrinoRex.Blazor.Components.ButtonAppearance.Primary : global::BrinoRex.Blazor.Components.ButtonAppearance.Secondary));
-__builder2.AddComponentParameter(220, "IconStart", "download");
+panelContent.AddComponentParameter(217, "Target", "_blank");
+panelContent.AddComponentParameter(218, "Rel", "noopener");
+panelContent.AddComponentParameter(219, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ButtonAppearance>(artifact.Primary ? global::BrinoRex.Blazor.Components.ButtonAppearance.Primary : global::BrinoRex.Blazor.Components.ButtonAppearance.Secondary));
+panelContent.AddComponentParameter(220, "IconStart", "download");
 // The Download value suggests the manifest's file name to the browser instead of the last part of
 // the URL.
-__builder2.AddComponentParameter(221, "Download", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string?>(artifact.FileName));
+panelContent.AddComponentParameter(221, "Download", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string?>(artifact.FileName));
 // Every link shows the same "Download" text, so the file name goes into the accessible name to
 // tell the links apart.
-__builder2.AddComponentParameter(222, "AriaLabel", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string?>(L["GatewayDownloads.DownloadAria", artifact.FileName]));
-__builder2.AddAttribute(223, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((__builder3) => {
-__builder3.AddContent(224, L["GatewayDownloads.Download"]);
+panelContent.AddComponentParameter(222, "AriaLabel", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string?>(L["GatewayDownloads.DownloadAria", artifact.FileName]));
+panelContent.AddAttribute(223, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment)((downloadContent) => {
+downloadContent.AddContent(224, L["GatewayDownloads.Download"]);
 }
 ));
-__builder2.CloseComponent();
-__builder2.CloseElement();
+panelContent.CloseComponent();
+panelContent.CloseElement();
                                 }
-__builder2.CloseElement();
-__builder2.CloseElement();
+panelContent.CloseElement();
+panelContent.CloseElement();
             }
-__builder2.CloseElement();
+panelContent.CloseElement();
 }
-__builder2.CloseElement();
+panelContent.CloseElement();
 }
 ));
-__builder.CloseComponent();
+builder.CloseComponent();
 }
 }
