@@ -34,172 +34,172 @@ public class SxAiSettingsPage : SxComponentBase
     /// by those numbers. Keep each one constant and unique per location. Never compute them or
     /// shift them when a branch is added, or the diff will pair up unrelated frames.
     /// </summary>
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // The host resolves the model under the key "ai-settings" and renders ChildContent with
         // it. Another page that uses the same key gets the same model state.
-        __builder.OpenComponent<SxModelHost<SxAiSettingsModel>>(0);
-        __builder.AddComponentParameter(1, "ModelKey", "ai-settings");
-        __builder.AddComponentParameter(2, "ChildContent", (RenderFragment<SxAiSettingsModel>)(model =>
+        builder.OpenComponent<SxModelHost<SxAiSettingsModel>>(0);
+        builder.AddComponentParameter(1, "ModelKey", "ai-settings");
+        builder.AddComponentParameter(2, "ChildContent", (RenderFragment<SxAiSettingsModel>)(model =>
         {
-            return __builder2 =>
+            return pageContent =>
             {
                 // The model is kept here so that OnAfterRender, which runs outside this fragment,
                 // can reach the instance that was actually rendered.
                 _model = model;
 
-                __builder2.OpenElement(3, "div");
-                __builder2.AddAttribute(4, "class", "sx-ai-settings-page");
-                __builder2.AddAttribute(5, "brinorex-app");
+                pageContent.OpenElement(3, "div");
+                pageContent.AddAttribute(4, "class", "sx-ai-settings-page");
+                pageContent.AddAttribute(5, "brinorex-app");
 
-                __builder2.OpenComponent<SxTabs>(6);
-                __builder2.AddComponentParameter(7, "Class", "sx-ai-settings-tabs");
-                __builder2.AddComponentParameter(8, "ContentClass", "sx-ai-settings-tabs-content");
+                pageContent.OpenComponent<SxTabs>(6);
+                pageContent.AddComponentParameter(7, "Class", "sx-ai-settings-tabs");
+                pageContent.AddComponentParameter(8, "ContentClass", "sx-ai-settings-tabs-content");
                 // The page always opens on the engines tab, whatever tab was viewed last.
-                __builder2.AddComponentParameter(9, "ActiveTabId", "ai-settings-engines");
-                __builder2.AddComponentParameter(10, "ChildContent", (RenderFragment)(__builder3 =>
+                pageContent.AddComponentParameter(9, "ActiveTabId", "ai-settings-engines");
+                pageContent.AddComponentParameter(10, "ChildContent", (RenderFragment)(tabsContent =>
                 {
-                    __builder3.OpenComponent<SxTabPanel>(11);
-                    __builder3.AddComponentParameter(12, "Id", "ai-settings-general");
-                    __builder3.AddComponentParameter(13, "Label", L["AiSettings.Tab.General"]);
-                    __builder3.AddComponentParameter(14, "ChildContent", (RenderFragment)(__builder4 =>
+                    tabsContent.OpenComponent<SxTabPanel>(11);
+                    tabsContent.AddComponentParameter(12, "Id", "ai-settings-general");
+                    tabsContent.AddComponentParameter(13, "Label", L["AiSettings.Tab.General"]);
+                    tabsContent.AddComponentParameter(14, "ChildContent", (RenderFragment)(generalTabContent =>
                     {
-                        __builder4.OpenElement(15, "div");
-                        __builder4.AddAttribute(16, "class", "sx-ai-settings-scroll");
-                        __builder4.AddAttribute(17, "brinorex-app");
+                        generalTabContent.OpenElement(15, "div");
+                        generalTabContent.AddAttribute(16, "class", "sx-ai-settings-scroll");
+                        generalTabContent.AddAttribute(17, "brinorex-app");
 
-                        __builder4.OpenElement(18, "div");
-                        __builder4.AddAttribute(19, "class", "sx-ai-settings-content");
-                        __builder4.AddAttribute(20, "brinorex-app");
+                        generalTabContent.OpenElement(18, "div");
+                        generalTabContent.AddAttribute(19, "class", "sx-ai-settings-content");
+                        generalTabContent.AddAttribute(20, "brinorex-app");
 
-                        __builder4.OpenElement(21, "div");
-                        __builder4.AddAttribute(22, "class", "sx-ai-permission-section");
-                        __builder4.AddAttribute(23, "brinorex-app");
+                        generalTabContent.OpenElement(21, "div");
+                        generalTabContent.AddAttribute(22, "class", "sx-ai-permission-section");
+                        generalTabContent.AddAttribute(23, "brinorex-app");
 
-                        __builder4.OpenComponent<SxTypography>(24);
-                        __builder4.AddComponentParameter(25, "Variant", TypographyVariant.Body);
-                        __builder4.AddComponentParameter(26, "Class", "sx-ai-section-title");
-                        __builder4.AddComponentParameter(27, "ChildContent", (RenderFragment)(__builder5 =>
+                        generalTabContent.OpenComponent<SxTypography>(24);
+                        generalTabContent.AddComponentParameter(25, "Variant", TypographyVariant.Body);
+                        generalTabContent.AddComponentParameter(26, "Class", "sx-ai-section-title");
+                        generalTabContent.AddComponentParameter(27, "ChildContent", (RenderFragment)(permissionTitleContent =>
                         {
-                            __builder5.AddContent(28, L["AiSettings.Permission.Section"]);
+                            permissionTitleContent.AddContent(28, L["AiSettings.Permission.Section"]);
                         }));
-                        __builder4.CloseComponent();
+                        generalTabContent.CloseComponent();
 
                         // These whitespace runs keep the same spacing between inline elements that
                         // the markup layout would have produced. Dropping them can change how
                         // adjacent text runs together.
-                        __builder4.AddMarkupContent(29, "\n                                ");
+                        generalTabContent.AddMarkupContent(29, "\n                                ");
 
-                        __builder4.OpenComponent<SxTypography>(30);
-                        __builder4.AddComponentParameter(31, "Variant", TypographyVariant.Caption);
-                        __builder4.AddComponentParameter(32, "Class", "sx-ai-section-desc");
-                        __builder4.AddComponentParameter(33, "ChildContent", (RenderFragment)(__builder5 =>
+                        generalTabContent.OpenComponent<SxTypography>(30);
+                        generalTabContent.AddComponentParameter(31, "Variant", TypographyVariant.Caption);
+                        generalTabContent.AddComponentParameter(32, "Class", "sx-ai-section-desc");
+                        generalTabContent.AddComponentParameter(33, "ChildContent", (RenderFragment)(permissionDescriptionContent =>
                         {
-                            __builder5.AddContent(34, L["AiSettings.Permission.Section.Description"]);
+                            permissionDescriptionContent.AddContent(34, L["AiSettings.Permission.Section.Description"]);
                         }));
-                        __builder4.CloseComponent();
+                        generalTabContent.CloseComponent();
 
-                        __builder4.CloseElement();
+                        generalTabContent.CloseElement();
 
-                        __builder4.AddMarkupContent(35, "\n\n                            ");
+                        generalTabContent.AddMarkupContent(35, "\n\n                            ");
 
-                        __builder4.OpenElement(36, "div");
-                        __builder4.AddAttribute(37, "class", "sx-ai-permission-field");
-                        __builder4.AddAttribute(38, "data-testid", "sx-ai-settings-confirm-writes");
-                        __builder4.AddAttribute(39, "brinorex-app");
+                        generalTabContent.OpenElement(36, "div");
+                        generalTabContent.AddAttribute(37, "class", "sx-ai-permission-field");
+                        generalTabContent.AddAttribute(38, "data-testid", "sx-ai-settings-confirm-writes");
+                        generalTabContent.AddAttribute(39, "brinorex-app");
 
-                        __builder4.OpenElement(40, "div");
-                        __builder4.AddAttribute(41, "class", "sx-ai-permission-field-head");
-                        __builder4.AddAttribute(42, "brinorex-app");
+                        generalTabContent.OpenElement(40, "div");
+                        generalTabContent.AddAttribute(41, "class", "sx-ai-permission-field-head");
+                        generalTabContent.AddAttribute(42, "brinorex-app");
 
-                        __builder4.OpenComponent<SxSwitch>(43);
+                        generalTabContent.OpenComponent<SxSwitch>(43);
                         // This is two-way binding by hand. Value is read from the model each
                         // render, and ValueChanged writes straight back to the model property.
-                        __builder4.AddComponentParameter(44, "Value", model.ConfirmWrites);
-                        __builder4.AddComponentParameter(45, "ValueChanged", EventCallback.Factory.Create<bool>(this, v => model.ConfirmWrites = v));
-                        __builder4.AddComponentParameter(46, "Label", L["AiSettings.Permission.ConfirmWrites"]);
-                        __builder4.AddComponentParameter(47, "AriaLabel", L["AiSettings.Permission.ConfirmWrites"]);
-                        __builder4.CloseComponent();
+                        generalTabContent.AddComponentParameter(44, "Value", model.ConfirmWrites);
+                        generalTabContent.AddComponentParameter(45, "ValueChanged", EventCallback.Factory.Create<bool>(this, v => model.ConfirmWrites = v));
+                        generalTabContent.AddComponentParameter(46, "Label", L["AiSettings.Permission.ConfirmWrites"]);
+                        generalTabContent.AddComponentParameter(47, "AriaLabel", L["AiSettings.Permission.ConfirmWrites"]);
+                        generalTabContent.CloseComponent();
 
-                        __builder4.CloseElement();
+                        generalTabContent.CloseElement();
 
-                        __builder4.AddMarkupContent(48, "\n                                ");
+                        generalTabContent.AddMarkupContent(48, "\n                                ");
 
-                        __builder4.OpenComponent<SxTypography>(49);
-                        __builder4.AddComponentParameter(50, "Variant", TypographyVariant.Caption);
-                        __builder4.AddComponentParameter(51, "Class", "sx-ai-field-help");
-                        __builder4.AddComponentParameter(52, "ChildContent", (RenderFragment)(__builder5 =>
+                        generalTabContent.OpenComponent<SxTypography>(49);
+                        generalTabContent.AddComponentParameter(50, "Variant", TypographyVariant.Caption);
+                        generalTabContent.AddComponentParameter(51, "Class", "sx-ai-field-help");
+                        generalTabContent.AddComponentParameter(52, "ChildContent", (RenderFragment)(confirmWritesHelpContent =>
                         {
-                            __builder5.AddContent(53, L["AiSettings.Permission.ConfirmWrites.Caption"]);
+                            confirmWritesHelpContent.AddContent(53, L["AiSettings.Permission.ConfirmWrites.Caption"]);
                         }));
-                        __builder4.CloseComponent();
+                        generalTabContent.CloseComponent();
 
-                        __builder4.CloseElement();
+                        generalTabContent.CloseElement();
 
-                        __builder4.AddMarkupContent(54, "\n\n                            ");
+                        generalTabContent.AddMarkupContent(54, "\n\n                            ");
 
-                        __builder4.OpenElement(55, "div");
-                        __builder4.AddAttribute(56, "class", "sx-ai-permission-field");
-                        __builder4.AddAttribute(57, "data-testid", "sx-ai-settings-sensitive-level");
-                        __builder4.AddAttribute(58, "brinorex-app");
+                        generalTabContent.OpenElement(55, "div");
+                        generalTabContent.AddAttribute(56, "class", "sx-ai-permission-field");
+                        generalTabContent.AddAttribute(57, "data-testid", "sx-ai-settings-sensitive-level");
+                        generalTabContent.AddAttribute(58, "brinorex-app");
 
-                        __builder4.OpenComponent<SxTypography>(59);
-                        __builder4.AddComponentParameter(60, "Variant", TypographyVariant.Caption);
-                        __builder4.AddComponentParameter(61, "Class", "sx-ai-field-label");
-                        __builder4.AddComponentParameter(62, "ChildContent", (RenderFragment)(__builder5 =>
+                        generalTabContent.OpenComponent<SxTypography>(59);
+                        generalTabContent.AddComponentParameter(60, "Variant", TypographyVariant.Caption);
+                        generalTabContent.AddComponentParameter(61, "Class", "sx-ai-field-label");
+                        generalTabContent.AddComponentParameter(62, "ChildContent", (RenderFragment)(sensitiveLevelLabelContent =>
                         {
-                            __builder5.AddContent(63, L["AiSettings.Permission.SensitiveLevel"]);
+                            sensitiveLevelLabelContent.AddContent(63, L["AiSettings.Permission.SensitiveLevel"]);
                         }));
-                        __builder4.CloseComponent();
+                        generalTabContent.CloseComponent();
 
-                        __builder4.AddMarkupContent(64, "\n                                ");
+                        generalTabContent.AddMarkupContent(64, "\n                                ");
 
-                        __builder4.OpenComponent<SxSelect<BrinoRex.AI.Abstractions.Capabilities.BrinoRexAgentSensitiveConfirmLevel>>(65);
-                        __builder4.AddComponentParameter(66, "Value", model.SensitiveLevel);
+                        generalTabContent.OpenComponent<SxSelect<BrinoRex.AI.Abstractions.Capabilities.BrinoRexAgentSensitiveConfirmLevel>>(65);
+                        generalTabContent.AddComponentParameter(66, "Value", model.SensitiveLevel);
                         // EventCallback.Factory.Create with this as receiver makes the page
                         // re-render after the callback, so the select shows the new level.
-                        __builder4.AddComponentParameter(67, "ValueChanged", EventCallback.Factory.Create<BrinoRex.AI.Abstractions.Capabilities.BrinoRexAgentSensitiveConfirmLevel>(this, v => model.SensitiveLevel = v));
-                        __builder4.AddComponentParameter(68, "Options", model.SensitiveLevelOptions);
-                        __builder4.AddComponentParameter(69, "LabelSelector", (Func<BrinoRex.AI.Abstractions.Capabilities.BrinoRexAgentSensitiveConfirmLevel, string>)model.GetSensitiveLevelLabel);
+                        generalTabContent.AddComponentParameter(67, "ValueChanged", EventCallback.Factory.Create<BrinoRex.AI.Abstractions.Capabilities.BrinoRexAgentSensitiveConfirmLevel>(this, v => model.SensitiveLevel = v));
+                        generalTabContent.AddComponentParameter(68, "Options", model.SensitiveLevelOptions);
+                        generalTabContent.AddComponentParameter(69, "LabelSelector", (Func<BrinoRex.AI.Abstractions.Capabilities.BrinoRexAgentSensitiveConfirmLevel, string>)model.GetSensitiveLevelLabel);
                         // Clearing is turned off, so the select always holds one of the enum
                         // options and never an empty value.
-                        __builder4.AddComponentParameter(70, "AllowClear", false);
-                        __builder4.AddComponentParameter(71, "Class", "sx-ai-sensitive-level-select");
-                        __builder4.CloseComponent();
+                        generalTabContent.AddComponentParameter(70, "AllowClear", false);
+                        generalTabContent.AddComponentParameter(71, "Class", "sx-ai-sensitive-level-select");
+                        generalTabContent.CloseComponent();
 
-                        __builder4.AddMarkupContent(72, "\n                                ");
+                        generalTabContent.AddMarkupContent(72, "\n                                ");
 
-                        __builder4.OpenComponent<SxTypography>(73);
-                        __builder4.AddComponentParameter(74, "Variant", TypographyVariant.Caption);
-                        __builder4.AddComponentParameter(75, "Class", "sx-ai-field-help");
-                        __builder4.AddComponentParameter(76, "ChildContent", (RenderFragment)(__builder5 =>
+                        generalTabContent.OpenComponent<SxTypography>(73);
+                        generalTabContent.AddComponentParameter(74, "Variant", TypographyVariant.Caption);
+                        generalTabContent.AddComponentParameter(75, "Class", "sx-ai-field-help");
+                        generalTabContent.AddComponentParameter(76, "ChildContent", (RenderFragment)(sensitiveLevelHelpContent =>
                         {
-                            __builder5.AddContent(77, L["AiSettings.Permission.SensitiveLevel.Caption"]);
+                            sensitiveLevelHelpContent.AddContent(77, L["AiSettings.Permission.SensitiveLevel.Caption"]);
                         }));
-                        __builder4.CloseComponent();
+                        generalTabContent.CloseComponent();
 
-                        __builder4.CloseElement();
+                        generalTabContent.CloseElement();
 
-                        __builder4.CloseElement();
+                        generalTabContent.CloseElement();
 
-                        __builder4.CloseElement();
+                        generalTabContent.CloseElement();
                     }));
-                    __builder3.CloseComponent();
+                    tabsContent.CloseComponent();
 
-                    __builder3.AddMarkupContent(78, "\n\n                ");
+                    tabsContent.AddMarkupContent(78, "\n\n                ");
 
-                    __builder3.OpenComponent<SxTabPanel>(79);
-                    __builder3.AddComponentParameter(80, "Id", "ai-settings-engines");
-                    __builder3.AddComponentParameter(81, "Label", L["AiSettings.Tab.Engines"]);
-                    __builder3.AddComponentParameter(82, "ChildContent", (RenderFragment)(__builder4 =>
+                    tabsContent.OpenComponent<SxTabPanel>(79);
+                    tabsContent.AddComponentParameter(80, "Id", "ai-settings-engines");
+                    tabsContent.AddComponentParameter(81, "Label", L["AiSettings.Tab.Engines"]);
+                    tabsContent.AddComponentParameter(82, "ChildContent", (RenderFragment)(enginesTabContent =>
                     {
-                        __builder4.OpenElement(83, "div");
-                        __builder4.AddAttribute(84, "class", "sx-ai-settings-scroll");
-                        __builder4.AddAttribute(85, "brinorex-app");
+                        enginesTabContent.OpenElement(83, "div");
+                        enginesTabContent.AddAttribute(84, "class", "sx-ai-settings-scroll");
+                        enginesTabContent.AddAttribute(85, "brinorex-app");
 
-                        __builder4.OpenElement(86, "div");
-                        __builder4.AddAttribute(87, "class", "sx-ai-settings-content");
-                        __builder4.AddAttribute(88, "brinorex-app");
+                        enginesTabContent.OpenElement(86, "div");
+                        enginesTabContent.AddAttribute(87, "class", "sx-ai-settings-content");
+                        enginesTabContent.AddAttribute(88, "brinorex-app");
                         // Engine groups render in the model's order. Within the loop the same
                         // sequence numbers repeat for every provider, so cards are matched to
                         // earlier ones by position, not by id. Inserting or reordering providers
@@ -210,31 +210,31 @@ public class SxAiSettingsPage : SxComponentBase
                             // flow directly after the previous group's cards.
                             if (group.ShowHeader)
                             {
-                                __builder4.OpenElement(89, "div");
-                                __builder4.AddAttribute(90, "class", "sx-ai-engine-section");
-                                __builder4.AddAttribute(91, "brinorex-app");
+                                enginesTabContent.OpenElement(89, "div");
+                                enginesTabContent.AddAttribute(90, "class", "sx-ai-engine-section");
+                                enginesTabContent.AddAttribute(91, "brinorex-app");
 
-                                __builder4.OpenComponent<SxTypography>(92);
-                                __builder4.AddComponentParameter(93, "Variant", TypographyVariant.Body);
-                                __builder4.AddComponentParameter(94, "Class", "sx-ai-section-title");
-                                __builder4.AddComponentParameter(95, "ChildContent", (RenderFragment)(__builder5 =>
+                                enginesTabContent.OpenComponent<SxTypography>(92);
+                                enginesTabContent.AddComponentParameter(93, "Variant", TypographyVariant.Body);
+                                enginesTabContent.AddComponentParameter(94, "Class", "sx-ai-section-title");
+                                enginesTabContent.AddComponentParameter(95, "ChildContent", (RenderFragment)(groupTitleContent =>
                                 {
-                                    __builder5.AddContent(96, group.Title);
+                                    groupTitleContent.AddContent(96, group.Title);
                                 }));
-                                __builder4.CloseComponent();
+                                enginesTabContent.CloseComponent();
 
-                                __builder4.AddMarkupContent(97, "\n                                        ");
+                                enginesTabContent.AddMarkupContent(97, "\n                                        ");
 
-                                __builder4.OpenComponent<SxTypography>(98);
-                                __builder4.AddComponentParameter(99, "Variant", TypographyVariant.Caption);
-                                __builder4.AddComponentParameter(100, "Class", "sx-ai-section-desc");
-                                __builder4.AddComponentParameter(101, "ChildContent", (RenderFragment)(__builder5 =>
+                                enginesTabContent.OpenComponent<SxTypography>(98);
+                                enginesTabContent.AddComponentParameter(99, "Variant", TypographyVariant.Caption);
+                                enginesTabContent.AddComponentParameter(100, "Class", "sx-ai-section-desc");
+                                enginesTabContent.AddComponentParameter(101, "ChildContent", (RenderFragment)(groupDescriptionContent =>
                                 {
-                                    __builder5.AddContent(102, group.Description);
+                                    groupDescriptionContent.AddContent(102, group.Description);
                                 }));
-                                __builder4.CloseComponent();
+                                enginesTabContent.CloseComponent();
 
-                                __builder4.CloseElement();
+                                enginesTabContent.CloseElement();
                             }
 
                             foreach (var provider in group.Providers)
@@ -248,59 +248,59 @@ public class SxAiSettingsPage : SxComponentBase
                                 bool isDefault = pid == model.AiConfig.DefaultProviderId;
                                 bool isExpanded = model.IsExpanded(pid);
 
-                                __builder4.OpenElement(103, "div");
+                                enginesTabContent.OpenElement(103, "div");
                                 // When a flag is false its slot becomes an empty string, which
                                 // leaves extra spaces in the class list. Browsers ignore those.
-                                __builder4.AddAttribute(104, "class", $"sx-ai-provider-card {(isDefault ? "sx-ai-provider-selected" : "")} {(isExpanded ? "expanded" : "")}");
-                                __builder4.AddAttribute(105, "data-testid", $"sx-ai-settings-page-provider-{pid}");
-                                __builder4.AddAttribute(106, "brinorex-app");
+                                enginesTabContent.AddAttribute(104, "class", $"sx-ai-provider-card {(isDefault ? "sx-ai-provider-selected" : "")} {(isExpanded ? "expanded" : "")}");
+                                enginesTabContent.AddAttribute(105, "data-testid", $"sx-ai-settings-page-provider-{pid}");
+                                enginesTabContent.AddAttribute(106, "brinorex-app");
 
-                                __builder4.OpenElement(107, "div");
-                                __builder4.AddAttribute(108, "class", $"sx-ai-provider-header {(isDefault ? "sx-ai-provider-header--default" : "")}");
+                                enginesTabContent.OpenElement(107, "div");
+                                enginesTabContent.AddAttribute(108, "class", $"sx-ai-provider-header {(isDefault ? "sx-ai-provider-header--default" : "")}");
                                 // Clicking anywhere in the header toggles expansion. Interactive
                                 // children inside the header stop propagation so they do not
                                 // toggle the card as well.
-                                __builder4.AddAttribute(109, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.ToggleExpand(pid)));
-                                __builder4.AddAttribute(110, "brinorex-app");
+                                enginesTabContent.AddAttribute(109, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.ToggleExpand(pid)));
+                                enginesTabContent.AddAttribute(110, "brinorex-app");
 
-                                __builder4.OpenElement(111, "div");
-                                __builder4.AddAttribute(112, "class", "sx-ai-provider-name");
-                                __builder4.AddAttribute(113, "brinorex-app");
+                                enginesTabContent.OpenElement(111, "div");
+                                enginesTabContent.AddAttribute(112, "class", "sx-ai-provider-name");
+                                enginesTabContent.AddAttribute(113, "brinorex-app");
 
-                                __builder4.OpenElement(114, "span");
-                                __builder4.AddAttribute(115, "class", $"sx-ai-caret {(isExpanded ? "sx-ai-caret--expanded" : "")}");
-                                __builder4.AddAttribute(116, "brinorex-app");
+                                enginesTabContent.OpenElement(114, "span");
+                                enginesTabContent.AddAttribute(115, "class", $"sx-ai-caret {(isExpanded ? "sx-ai-caret--expanded" : "")}");
+                                enginesTabContent.AddAttribute(116, "brinorex-app");
 
-                                __builder4.OpenComponent<SxIcon>(117);
-                                __builder4.AddComponentParameter(118, "Name", "caret-down");
-                                __builder4.AddComponentParameter(119, "Size", IconSize.Small);
-                                __builder4.AddComponentParameter(120, "IconStyle", IconStyle.Regular);
-                                __builder4.CloseComponent();
+                                enginesTabContent.OpenComponent<SxIcon>(117);
+                                enginesTabContent.AddComponentParameter(118, "Name", "caret-down");
+                                enginesTabContent.AddComponentParameter(119, "Size", IconSize.Small);
+                                enginesTabContent.AddComponentParameter(120, "IconStyle", IconStyle.Regular);
+                                enginesTabContent.CloseComponent();
 
-                                __builder4.CloseElement();
+                                enginesTabContent.CloseElement();
 
-                                __builder4.AddMarkupContent(121, "\n                                                ");
+                                enginesTabContent.AddMarkupContent(121, "\n                                                ");
 
-                                __builder4.OpenComponent<SxTypography>(122);
-                                __builder4.AddComponentParameter(123, "Variant", TypographyVariant.Body);
-                                __builder4.AddComponentParameter(124, "ChildContent", (RenderFragment)(__builder5 =>
+                                enginesTabContent.OpenComponent<SxTypography>(122);
+                                enginesTabContent.AddComponentParameter(123, "Variant", TypographyVariant.Body);
+                                enginesTabContent.AddComponentParameter(124, "ChildContent", (RenderFragment)(providerNameContent =>
                                 {
-                                    __builder5.AddContent(125, provider.Name);
+                                    providerNameContent.AddContent(125, provider.Name);
                                 }));
-                                __builder4.CloseComponent();
+                                enginesTabContent.CloseComponent();
 
-                                __builder4.AddMarkupContent(126, "\n                                                ");
+                                enginesTabContent.AddMarkupContent(126, "\n                                                ");
 
-                                __builder4.OpenComponent<SxTypography>(127);
-                                __builder4.AddComponentParameter(128, "Variant", TypographyVariant.Caption);
-                                __builder4.AddComponentParameter(129, "Class", "sx-ai-kind-badge");
-                                __builder4.AddComponentParameter(130, "ChildContent", (RenderFragment)(__builder5 =>
+                                enginesTabContent.OpenComponent<SxTypography>(127);
+                                enginesTabContent.AddComponentParameter(128, "Variant", TypographyVariant.Caption);
+                                enginesTabContent.AddComponentParameter(129, "Class", "sx-ai-kind-badge");
+                                enginesTabContent.AddComponentParameter(130, "ChildContent", (RenderFragment)(kindBadgeContent =>
                                 {
-                                    __builder5.AddContent(131, provider.IsAgent ? L["AiSettings.AgentEngine"] : L["AiSettings.ApiEngine"]);
+                                    kindBadgeContent.AddContent(131, provider.IsAgent ? L["AiSettings.AgentEngine"] : L["AiSettings.ApiEngine"]);
                                 }));
-                                __builder4.CloseComponent();
+                                enginesTabContent.CloseComponent();
 
-                                __builder4.CloseElement();
+                                enginesTabContent.CloseElement();
 
                                 // In the header, an expanded card shows its default state (a
                                 // button or a badge), while a collapsed card shows a compact
@@ -309,47 +309,47 @@ public class SxAiSettingsPage : SxComponentBase
                                 {
                                     if (!isDefault)
                                     {
-                                        __builder4.OpenElement(132, "span");
+                                        enginesTabContent.OpenElement(132, "span");
                                         // Propagation stops at this wrapper so that pressing "set
                                         // as default" does not also collapse the card through the
                                         // header's onclick.
-                                        __builder4.AddEventStopPropagationAttribute(133, "onclick", true);
-                                        __builder4.AddAttribute(134, "brinorex-app");
-                                        __builder4.OpenComponent<SxButton>(135);
-                                        __builder4.AddComponentParameter(136, "Variant", "ButtonVariant.Subtle");
-                                        __builder4.AddComponentParameter(137, "Size", ControlSize.Small);
+                                        enginesTabContent.AddEventStopPropagationAttribute(133, "onclick", true);
+                                        enginesTabContent.AddAttribute(134, "brinorex-app");
+                                        enginesTabContent.OpenComponent<SxButton>(135);
+                                        enginesTabContent.AddComponentParameter(136, "Variant", "ButtonVariant.Subtle");
+                                        enginesTabContent.AddComponentParameter(137, "Size", ControlSize.Small);
                                         // Making a provider the default happens only from the
                                         // expanded header, and only for a provider that is not
                                         // already the default.
-                                        __builder4.AddComponentParameter(138, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.SetDefaultProvider(pid)));
-                                        __builder4.AddComponentParameter(139, "ChildContent", (RenderFragment)(__builder5 =>
+                                        enginesTabContent.AddComponentParameter(138, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.SetDefaultProvider(pid)));
+                                        enginesTabContent.AddComponentParameter(139, "ChildContent", (RenderFragment)(setAsDefaultContent =>
                                         {
-                                            __builder5.AddContent(140, L["AiSettings.SetAsDefault"]);
+                                            setAsDefaultContent.AddContent(140, L["AiSettings.SetAsDefault"]);
                                         }));
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.CloseComponent();
 
-                                        __builder4.CloseElement();
+                                        enginesTabContent.CloseElement();
                                     }
                                     else
                                     {
-                                        __builder4.OpenComponent<SxTypography>(141);
-                                        __builder4.AddComponentParameter(142, "Variant", TypographyVariant.Caption);
-                                        __builder4.AddComponentParameter(143, "Class", "sx-ai-default-badge");
-                                        __builder4.AddComponentParameter(144, "ChildContent", (RenderFragment)(__builder5 =>
+                                        enginesTabContent.OpenComponent<SxTypography>(141);
+                                        enginesTabContent.AddComponentParameter(142, "Variant", TypographyVariant.Caption);
+                                        enginesTabContent.AddComponentParameter(143, "Class", "sx-ai-default-badge");
+                                        enginesTabContent.AddComponentParameter(144, "ChildContent", (RenderFragment)(defaultBadgeContent =>
                                         {
-                                            __builder5.AddContent(145, L["AiSettings.Default"]);
+                                            defaultBadgeContent.AddContent(145, L["AiSettings.Default"]);
                                         }));
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.CloseComponent();
                                     }
                                 }
                                 else
                                 {
-                                    __builder4.OpenElement(146, "div");
-                                    __builder4.AddAttribute(147, "class", "sx-ai-summary");
+                                    enginesTabContent.OpenElement(146, "div");
+                                    enginesTabContent.AddAttribute(147, "class", "sx-ai-summary");
                                     // Stops propagation so that using the compact model select or
                                     // hovering its icons does not toggle the card.
-                                    __builder4.AddEventStopPropagationAttribute(148, "onclick", true);
-                                    __builder4.AddAttribute(149, "brinorex-app");
+                                    enginesTabContent.AddEventStopPropagationAttribute(148, "onclick", true);
+                                    enginesTabContent.AddAttribute(149, "brinorex-app");
 
                                     // The current model is looked up once here and reused for both
                                     // the select and the read-only text.
@@ -359,28 +359,28 @@ public class SxAiSettingsPage : SxComponentBase
                                     // name is shown as plain text. With neither, nothing is shown.
                                     if (provider.HasModel && provider.Models.Count > 0)
                                     {
-                                        __builder4.OpenComponent<SxSelect<string>>(150);
-                                        __builder4.AddComponentParameter(151, "Value", CurrentModel);
+                                        enginesTabContent.OpenComponent<SxSelect<string>>(150);
+                                        enginesTabContent.AddComponentParameter(151, "Value", CurrentModel);
                                         // The select's clearing is disabled, so the value passed
                                         // back is treated as non-null.
-                                        __builder4.AddComponentParameter(152, "ValueChanged", EventCallback.Factory.Create<string>(this, v => model.SetModel(pid, v!)));
-                                        __builder4.AddComponentParameter(153, "Options", provider.Models);
-                                        __builder4.AddComponentParameter(154, "Compact", true);
-                                        __builder4.AddComponentParameter(155, "Borderless", true);
-                                        __builder4.AddComponentParameter(156, "AllowClear", false);
-                                        __builder4.AddComponentParameter(157, "Class", "sx-ai-summary-select");
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.AddComponentParameter(152, "ValueChanged", EventCallback.Factory.Create<string>(this, v => model.SetModel(pid, v!)));
+                                        enginesTabContent.AddComponentParameter(153, "Options", provider.Models);
+                                        enginesTabContent.AddComponentParameter(154, "Compact", true);
+                                        enginesTabContent.AddComponentParameter(155, "Borderless", true);
+                                        enginesTabContent.AddComponentParameter(156, "AllowClear", false);
+                                        enginesTabContent.AddComponentParameter(157, "Class", "sx-ai-summary-select");
+                                        enginesTabContent.CloseComponent();
                                     }
                                     else if (provider.HasModel && !string.IsNullOrEmpty(CurrentModel))
                                     {
-                                        __builder4.OpenComponent<SxTypography>(158);
-                                        __builder4.AddComponentParameter(159, "Variant", TypographyVariant.Caption);
-                                        __builder4.AddComponentParameter(160, "Class", "sx-ai-summary-model");
-                                        __builder4.AddComponentParameter(161, "ChildContent", (RenderFragment)(__builder5 =>
+                                        enginesTabContent.OpenComponent<SxTypography>(158);
+                                        enginesTabContent.AddComponentParameter(159, "Variant", TypographyVariant.Caption);
+                                        enginesTabContent.AddComponentParameter(160, "Class", "sx-ai-summary-model");
+                                        enginesTabContent.AddComponentParameter(161, "ChildContent", (RenderFragment)(summaryModelContent =>
                                         {
-                                            __builder5.AddContent(162, CurrentModel);
+                                            summaryModelContent.AddContent(162, CurrentModel);
                                         }));
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.CloseComponent();
                                     }
 
                                     if (provider.IsAgent)
@@ -389,11 +389,11 @@ public class SxAiSettingsPage : SxComponentBase
                                         // collapsed agent card, and its availability alone decides
                                         // the icon style.
                                         var status = model.GetAgentStatus(provider);
-                                        __builder4.OpenComponent<SxIcon>(163);
-                                        __builder4.AddComponentParameter(164, "Name", "terminal");
-                                        __builder4.AddComponentParameter(165, "Title", model.GetAgentStatusText(status));
-                                        __builder4.AddComponentParameter(166, "Class", status.IsAvailable ? "sx-ai-agent-icon--active" : "sx-ai-agent-icon--inactive");
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.OpenComponent<SxIcon>(163);
+                                        enginesTabContent.AddComponentParameter(164, "Name", "terminal");
+                                        enginesTabContent.AddComponentParameter(165, "Title", model.GetAgentStatusText(status));
+                                        enginesTabContent.AddComponentParameter(166, "Class", status.IsAvailable ? "sx-ai-agent-icon--active" : "sx-ai-agent-icon--inactive");
+                                        enginesTabContent.CloseComponent();
                                     }
                                     else if (provider.HasApiKey)
                                     {
@@ -401,50 +401,50 @@ public class SxAiSettingsPage : SxComponentBase
                                         // stored for this provider. It does not check whether the
                                         // key is valid.
                                         bool hasKey = !string.IsNullOrEmpty(model.AiConfig.GetApiKey(pid));
-                                        __builder4.OpenComponent<SxIcon>(167);
-                                        __builder4.AddComponentParameter(168, "Name", "key");
-                                        __builder4.AddComponentParameter(169, "Class", hasKey ? "sx-ai-key-icon--active" : "sx-ai-key-icon--inactive");
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.OpenComponent<SxIcon>(167);
+                                        enginesTabContent.AddComponentParameter(168, "Name", "key");
+                                        enginesTabContent.AddComponentParameter(169, "Class", hasKey ? "sx-ai-key-icon--active" : "sx-ai-key-icon--inactive");
+                                        enginesTabContent.CloseComponent();
                                     }
 
-                                    __builder4.CloseElement();
+                                    enginesTabContent.CloseElement();
                                 }
 
-                                __builder4.CloseElement();
+                                enginesTabContent.CloseElement();
 
                                 // The body renders only for expanded cards. A collapsed card's
                                 // fields are not in the tree at all, so their inputs keep no local
                                 // state between toggles.
                                 if (isExpanded)
                                 {
-                                    __builder4.OpenElement(170, "div");
-                                    __builder4.AddAttribute(171, "class", "sx-ai-provider-body");
-                                    __builder4.AddAttribute(172, "brinorex-app");
+                                    enginesTabContent.OpenElement(170, "div");
+                                    enginesTabContent.AddAttribute(171, "class", "sx-ai-provider-body");
+                                    enginesTabContent.AddAttribute(172, "brinorex-app");
 
                                     // Agents and API engines share one model field. The label
                                     // switches to "agent profile" for agents, and the combobox
                                     // also accepts free text beyond the listed models.
                                     if (provider.HasModel)
                                     {
-                                        __builder4.OpenComponent<SxTypography>(173);
-                                        __builder4.AddComponentParameter(174, "Variant", TypographyVariant.Caption);
-                                        __builder4.AddComponentParameter(175, "Class", "sx-ai-field-label");
-                                        __builder4.AddComponentParameter(176, "ChildContent", (RenderFragment)(__builder5 =>
+                                        enginesTabContent.OpenComponent<SxTypography>(173);
+                                        enginesTabContent.AddComponentParameter(174, "Variant", TypographyVariant.Caption);
+                                        enginesTabContent.AddComponentParameter(175, "Class", "sx-ai-field-label");
+                                        enginesTabContent.AddComponentParameter(176, "ChildContent", (RenderFragment)(modelLabelContent =>
                                         {
-                                            __builder5.AddContent(177, provider.IsAgent ? L["AiSettings.AgentProfile"] : L["AiSettings.Model"]);
+                                            modelLabelContent.AddContent(177, provider.IsAgent ? L["AiSettings.AgentProfile"] : L["AiSettings.Model"]);
                                         }));
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.CloseComponent();
 
-                                        __builder4.AddMarkupContent(178, "\n                                                    ");
+                                        enginesTabContent.AddMarkupContent(178, "\n                                                    ");
 
-                                        __builder4.OpenComponent<SxCombobox<string>>(179);
+                                        enginesTabContent.OpenComponent<SxCombobox<string>>(179);
                                         // The combobox receives an empty string rather than null
                                         // when no model is set.
-                                        __builder4.AddComponentParameter(180, "Value", model.GetCurrentModel(provider) ?? "");
-                                        __builder4.AddComponentParameter(181, "ValueChanged", EventCallback.Factory.Create<string>(this, v => model.SetModel(pid, v!)));
-                                        __builder4.AddComponentParameter(182, "Items", provider.Models);
-                                        __builder4.AddComponentParameter(183, "Placeholder", L["AiSettings.Model.Placeholder"]);
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.AddComponentParameter(180, "Value", model.GetCurrentModel(provider) ?? "");
+                                        enginesTabContent.AddComponentParameter(181, "ValueChanged", EventCallback.Factory.Create<string>(this, v => model.SetModel(pid, v!)));
+                                        enginesTabContent.AddComponentParameter(182, "Items", provider.Models);
+                                        enginesTabContent.AddComponentParameter(183, "Placeholder", L["AiSettings.Model.Placeholder"]);
+                                        enginesTabContent.CloseComponent();
                                     }
 
                                     // Agent settings and API-key settings are exclusive. If a
@@ -457,279 +457,279 @@ public class SxAiSettingsPage : SxComponentBase
                                         // status, and it is shown only when it contains
                                         // non-whitespace text.
                                         var agentHint = model.GetAgentStatusHint(provider, agentStatus);
-                                        __builder4.OpenComponent<SxMessageBar>(184);
-                                        __builder4.AddComponentParameter(185, "Intent", model.GetAgentMessageIntent(agentStatus));
+                                        enginesTabContent.OpenComponent<SxMessageBar>(184);
+                                        enginesTabContent.AddComponentParameter(185, "Intent", model.GetAgentMessageIntent(agentStatus));
                                         // The status bar cannot be dismissed, because it always
                                         // mirrors the current agent status and would come back on
                                         // the next render anyway.
-                                        __builder4.AddComponentParameter(186, "IsDismissable", false);
-                                        __builder4.AddComponentParameter(187, "Class", "sx-ai-agent-status");
-                                        __builder4.AddComponentParameter(188, "ChildContent", (RenderFragment)(__builder5 =>
+                                        enginesTabContent.AddComponentParameter(186, "IsDismissable", false);
+                                        enginesTabContent.AddComponentParameter(187, "Class", "sx-ai-agent-status");
+                                        enginesTabContent.AddComponentParameter(188, "ChildContent", (RenderFragment)(agentStatusContent =>
                                         {
-                                            __builder5.OpenElement(189, "div");
-                                            __builder5.AddAttribute(190, "class", "sx-ai-agent-message-body");
-                                            __builder5.AddAttribute(191, "brinorex-app");
+                                            agentStatusContent.OpenElement(189, "div");
+                                            agentStatusContent.AddAttribute(190, "class", "sx-ai-agent-message-body");
+                                            agentStatusContent.AddAttribute(191, "brinorex-app");
 
-                                            __builder5.OpenComponent<SxTypography>(192);
-                                            __builder5.AddComponentParameter(193, "Variant", TypographyVariant.Body);
-                                            __builder5.AddComponentParameter(194, "ChildContent", (RenderFragment)(__builder6 =>
+                                            agentStatusContent.OpenComponent<SxTypography>(192);
+                                            agentStatusContent.AddComponentParameter(193, "Variant", TypographyVariant.Body);
+                                            agentStatusContent.AddComponentParameter(194, "ChildContent", (RenderFragment)(agentStatusTitleContent =>
                                             {
-                                                __builder6.AddContent(195, model.GetAgentStatusTitle(agentStatus));
+                                                agentStatusTitleContent.AddContent(195, model.GetAgentStatusTitle(agentStatus));
                                             }));
-                                            __builder5.CloseComponent();
+                                            agentStatusContent.CloseComponent();
 
-                                            __builder5.AddMarkupContent(196, "\n                                                            ");
+                                            agentStatusContent.AddMarkupContent(196, "\n                                                            ");
 
-                                            __builder5.OpenComponent<SxTypography>(197);
-                                            __builder5.AddComponentParameter(198, "Variant", TypographyVariant.Caption);
-                                            __builder5.AddComponentParameter(199, "Class", "sx-ai-agent-message-detail");
-                                            __builder5.AddComponentParameter(200, "ChildContent", (RenderFragment)(__builder6 =>
+                                            agentStatusContent.OpenComponent<SxTypography>(197);
+                                            agentStatusContent.AddComponentParameter(198, "Variant", TypographyVariant.Caption);
+                                            agentStatusContent.AddComponentParameter(199, "Class", "sx-ai-agent-message-detail");
+                                            agentStatusContent.AddComponentParameter(200, "ChildContent", (RenderFragment)(agentStatusDetailContent =>
                                             {
-                                                __builder6.AddContent(201, model.GetAgentStatusText(agentStatus));
+                                                agentStatusDetailContent.AddContent(201, model.GetAgentStatusText(agentStatus));
                                             }));
-                                            __builder5.CloseComponent();
+                                            agentStatusContent.CloseComponent();
 
                                             if (!string.IsNullOrWhiteSpace(agentHint))
                                             {
-                                                __builder5.OpenComponent<SxTypography>(202);
-                                                __builder5.AddComponentParameter(203, "Variant", TypographyVariant.Caption);
-                                                __builder5.AddComponentParameter(204, "Class", "sx-ai-agent-hint");
-                                                __builder5.AddComponentParameter(205, "ChildContent", (RenderFragment)(__builder6 =>
+                                                agentStatusContent.OpenComponent<SxTypography>(202);
+                                                agentStatusContent.AddComponentParameter(203, "Variant", TypographyVariant.Caption);
+                                                agentStatusContent.AddComponentParameter(204, "Class", "sx-ai-agent-hint");
+                                                agentStatusContent.AddComponentParameter(205, "ChildContent", (RenderFragment)(agentHintContent =>
                                                 {
-                                                    __builder6.AddContent(206, agentHint);
+                                                    agentHintContent.AddContent(206, agentHint);
                                                 }));
-                                                __builder5.CloseComponent();
+                                                agentStatusContent.CloseComponent();
                                             }
 
-                                            __builder5.CloseElement();
+                                            agentStatusContent.CloseElement();
                                         }));
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.CloseComponent();
 
                                         if (provider.HasCommandPath)
                                         {
-                                            __builder4.OpenComponent<SxTypography>(207);
-                                            __builder4.AddComponentParameter(208, "Variant", TypographyVariant.Caption);
-                                            __builder4.AddComponentParameter(209, "Class", "sx-ai-field-label sx-ai-field-label--mt");
-                                            __builder4.AddComponentParameter(210, "ChildContent", (RenderFragment)(__builder5 =>
+                                            enginesTabContent.OpenComponent<SxTypography>(207);
+                                            enginesTabContent.AddComponentParameter(208, "Variant", TypographyVariant.Caption);
+                                            enginesTabContent.AddComponentParameter(209, "Class", "sx-ai-field-label sx-ai-field-label--mt");
+                                            enginesTabContent.AddComponentParameter(210, "ChildContent", (RenderFragment)(commandPathLabelContent =>
                                             {
-                                                __builder5.AddContent(211, L["AiSettings.CommandPath"]);
+                                                commandPathLabelContent.AddContent(211, L["AiSettings.CommandPath"]);
                                             }));
-                                            __builder4.CloseComponent();
+                                            enginesTabContent.CloseComponent();
 
-                                            __builder4.AddMarkupContent(212, "\n                                                        ");
+                                            enginesTabContent.AddMarkupContent(212, "\n                                                        ");
 
-                                            __builder4.OpenElement(213, "div");
-                                            __builder4.AddAttribute(214, "class", "sx-ai-command-row");
-                                            __builder4.AddAttribute(215, "brinorex-app");
+                                            enginesTabContent.OpenElement(213, "div");
+                                            enginesTabContent.AddAttribute(214, "class", "sx-ai-command-row");
+                                            enginesTabContent.AddAttribute(215, "brinorex-app");
 
-                                            __builder4.OpenComponent<SxInput>(216);
+                                            enginesTabContent.OpenComponent<SxInput>(216);
                                             // A stored null command path is shown as an empty
                                             // input, and the provider's default command appears as
                                             // a placeholder. An empty field therefore displays the
                                             // default without storing it.
-                                            __builder4.AddComponentParameter(217, "Value", model.AiConfig.GetCommandPath(pid) ?? "");
-                                            __builder4.AddComponentParameter(218, "ValueChanged", EventCallback.Factory.Create<string>(this, v => model.SetCommandPath(pid, v!)));
-                                            __builder4.AddComponentParameter(219, "Placeholder", provider.DefaultCommand ?? L["AiSettings.CommandPath.Placeholder"]);
-                                            __builder4.CloseComponent();
+                                            enginesTabContent.AddComponentParameter(217, "Value", model.AiConfig.GetCommandPath(pid) ?? "");
+                                            enginesTabContent.AddComponentParameter(218, "ValueChanged", EventCallback.Factory.Create<string>(this, v => model.SetCommandPath(pid, v!)));
+                                            enginesTabContent.AddComponentParameter(219, "Placeholder", provider.DefaultCommand ?? L["AiSettings.CommandPath.Placeholder"]);
+                                            enginesTabContent.CloseComponent();
 
-                                            __builder4.AddMarkupContent(220, "\n                                                            ");
+                                            enginesTabContent.AddMarkupContent(220, "\n                                                            ");
 
-                                            __builder4.OpenComponent<SxButton>(221);
-                                            __builder4.AddComponentParameter(222, "Appearance", ButtonAppearance.Neutral);
-                                            __builder4.AddComponentParameter(223, "Size", ControlSize.Medium);
-                                            __builder4.AddComponentParameter(224, "IconStart", "search");
+                                            enginesTabContent.OpenComponent<SxButton>(221);
+                                            enginesTabContent.AddComponentParameter(222, "Appearance", ButtonAppearance.Neutral);
+                                            enginesTabContent.AddComponentParameter(223, "Size", ControlSize.Medium);
+                                            enginesTabContent.AddComponentParameter(224, "IconStart", "search");
                                             // Detection is handed to the model with the whole
                                             // provider, since it may need details such as the
                                             // default command beyond the id.
-                                            __builder4.AddComponentParameter(225, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.DetectCommandPath(provider)));
-                                            __builder4.AddComponentParameter(226, "ChildContent", (RenderFragment)(__builder5 =>
+                                            enginesTabContent.AddComponentParameter(225, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.DetectCommandPath(provider)));
+                                            enginesTabContent.AddComponentParameter(226, "ChildContent", (RenderFragment)(detectContent =>
                                             {
-                                                __builder5.AddContent(227, L["AiSettings.CommandPath.Detect"]);
+                                                detectContent.AddContent(227, L["AiSettings.CommandPath.Detect"]);
                                             }));
-                                            __builder4.CloseComponent();
+                                            enginesTabContent.CloseComponent();
 
-                                            __builder4.CloseElement();
+                                            enginesTabContent.CloseElement();
                                         }
 
                                         if (provider.HasWorkingDirectory)
                                         {
-                                            __builder4.OpenComponent<SxTypography>(228);
-                                            __builder4.AddComponentParameter(229, "Variant", TypographyVariant.Caption);
-                                            __builder4.AddComponentParameter(230, "Class", "sx-ai-field-label sx-ai-field-label--mt");
-                                            __builder4.AddComponentParameter(231, "ChildContent", (RenderFragment)(__builder5 =>
+                                            enginesTabContent.OpenComponent<SxTypography>(228);
+                                            enginesTabContent.AddComponentParameter(229, "Variant", TypographyVariant.Caption);
+                                            enginesTabContent.AddComponentParameter(230, "Class", "sx-ai-field-label sx-ai-field-label--mt");
+                                            enginesTabContent.AddComponentParameter(231, "ChildContent", (RenderFragment)(workingDirectoryLabelContent =>
                                             {
-                                                __builder5.AddContent(232, L["AiSettings.WorkingDirectory"]);
+                                                workingDirectoryLabelContent.AddContent(232, L["AiSettings.WorkingDirectory"]);
                                             }));
-                                            __builder4.CloseComponent();
+                                            enginesTabContent.CloseComponent();
 
-                                            __builder4.AddMarkupContent(233, "\n                                                        ");
+                                            enginesTabContent.AddMarkupContent(233, "\n                                                        ");
 
-                                            __builder4.OpenElement(234, "div");
-                                            __builder4.AddAttribute(235, "class", "sx-ai-command-row");
-                                            __builder4.AddAttribute(236, "brinorex-app");
+                                            enginesTabContent.OpenElement(234, "div");
+                                            enginesTabContent.AddAttribute(235, "class", "sx-ai-command-row");
+                                            enginesTabContent.AddAttribute(236, "brinorex-app");
 
-                                            __builder4.OpenComponent<SxInput>(237);
+                                            enginesTabContent.OpenComponent<SxInput>(237);
                                             // The field is empty when no override is stored, and
                                             // the placeholder and caption below show the default
                                             // working directory that applies in that case.
-                                            __builder4.AddComponentParameter(238, "Value", model.AiConfig.GetWorkingDirectory(pid) ?? "");
-                                            __builder4.AddComponentParameter(239, "ValueChanged", EventCallback.Factory.Create<string>(this, v => model.SetWorkingDirectory(pid, v!)));
-                                            __builder4.AddComponentParameter(240, "Placeholder", model.GetWorkingDirectoryPlaceholder());
-                                            __builder4.CloseComponent();
+                                            enginesTabContent.AddComponentParameter(238, "Value", model.AiConfig.GetWorkingDirectory(pid) ?? "");
+                                            enginesTabContent.AddComponentParameter(239, "ValueChanged", EventCallback.Factory.Create<string>(this, v => model.SetWorkingDirectory(pid, v!)));
+                                            enginesTabContent.AddComponentParameter(240, "Placeholder", model.GetWorkingDirectoryPlaceholder());
+                                            enginesTabContent.CloseComponent();
 
-                                            __builder4.AddMarkupContent(241, "\n                                                            ");
+                                            enginesTabContent.AddMarkupContent(241, "\n                                                            ");
 
-                                            __builder4.OpenComponent<SxButton>(242);
-                                            __builder4.AddComponentParameter(243, "Appearance", ButtonAppearance.Neutral);
-                                            __builder4.AddComponentParameter(244, "Size", ControlSize.Medium);
-                                            __builder4.AddComponentParameter(245, "IconStart", "rotate-ccw");
+                                            enginesTabContent.OpenComponent<SxButton>(242);
+                                            enginesTabContent.AddComponentParameter(243, "Appearance", ButtonAppearance.Neutral);
+                                            enginesTabContent.AddComponentParameter(244, "Size", ControlSize.Medium);
+                                            enginesTabContent.AddComponentParameter(245, "IconStart", "rotate-ccw");
                                             // "Use default" is only enabled when a non-blank
                                             // override exists. If there is nothing to reset, the
                                             // button is disabled.
-                                            __builder4.AddComponentParameter(246, "Disabled", string.IsNullOrWhiteSpace(model.AiConfig.GetWorkingDirectory(pid)));
-                                            __builder4.AddComponentParameter(247, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.ResetWorkingDirectory(pid)));
-                                            __builder4.AddComponentParameter(248, "ChildContent", (RenderFragment)(__builder5 =>
+                                            enginesTabContent.AddComponentParameter(246, "Disabled", string.IsNullOrWhiteSpace(model.AiConfig.GetWorkingDirectory(pid)));
+                                            enginesTabContent.AddComponentParameter(247, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.ResetWorkingDirectory(pid)));
+                                            enginesTabContent.AddComponentParameter(248, "ChildContent", (RenderFragment)(useDefaultContent =>
                                             {
-                                                __builder5.AddContent(249, L["AiSettings.WorkingDirectory.UseDefault"]);
+                                                useDefaultContent.AddContent(249, L["AiSettings.WorkingDirectory.UseDefault"]);
                                             }));
-                                            __builder4.CloseComponent();
+                                            enginesTabContent.CloseComponent();
 
-                                            __builder4.CloseElement();
+                                            enginesTabContent.CloseElement();
 
-                                            __builder4.AddMarkupContent(250, "\n                                                        ");
+                                            enginesTabContent.AddMarkupContent(250, "\n                                                        ");
 
-                                            __builder4.OpenComponent<SxTypography>(251);
-                                            __builder4.AddComponentParameter(252, "Variant", TypographyVariant.Caption);
-                                            __builder4.AddComponentParameter(253, "Class", "sx-ai-field-help");
-                                            __builder4.AddComponentParameter(254, "ChildContent", (RenderFragment)(__builder5 =>
+                                            enginesTabContent.OpenComponent<SxTypography>(251);
+                                            enginesTabContent.AddComponentParameter(252, "Variant", TypographyVariant.Caption);
+                                            enginesTabContent.AddComponentParameter(253, "Class", "sx-ai-field-help");
+                                            enginesTabContent.AddComponentParameter(254, "ChildContent", (RenderFragment)(workingDirectoryHelpContent =>
                                             {
                                                 // The localized caption takes the default directory
                                                 // as a format argument, so the text string must
                                                 // contain a placeholder for it.
-                                                __builder5.AddContent(255, L["AiSettings.WorkingDirectory.Default", model.GetDefaultWorkingDirectory()]);
+                                                workingDirectoryHelpContent.AddContent(255, L["AiSettings.WorkingDirectory.Default", model.GetDefaultWorkingDirectory()]);
                                             }));
-                                            __builder4.CloseComponent();
+                                            enginesTabContent.CloseComponent();
                                         }
 
                                         if (provider.HasPermissionMode)
                                         {
-                                            __builder4.OpenComponent<SxTypography>(256);
-                                            __builder4.AddComponentParameter(257, "Variant", TypographyVariant.Caption);
-                                            __builder4.AddComponentParameter(258, "Class", "sx-ai-field-label sx-ai-field-label--mt");
-                                            __builder4.AddComponentParameter(259, "ChildContent", (RenderFragment)(__builder5 =>
+                                            enginesTabContent.OpenComponent<SxTypography>(256);
+                                            enginesTabContent.AddComponentParameter(257, "Variant", TypographyVariant.Caption);
+                                            enginesTabContent.AddComponentParameter(258, "Class", "sx-ai-field-label sx-ai-field-label--mt");
+                                            enginesTabContent.AddComponentParameter(259, "ChildContent", (RenderFragment)(permissionModeLabelContent =>
                                             {
-                                                __builder5.AddContent(260, L["AiSettings.PermissionMode"]);
+                                                permissionModeLabelContent.AddContent(260, L["AiSettings.PermissionMode"]);
                                             }));
-                                            __builder4.CloseComponent();
+                                            enginesTabContent.CloseComponent();
 
-                                            __builder4.AddMarkupContent(261, "\n                                                        ");
+                                            enginesTabContent.AddMarkupContent(261, "\n                                                        ");
 
-                                            __builder4.OpenComponent<SxSelect<string>>(262);
+                                            enginesTabContent.OpenComponent<SxSelect<string>>(262);
                                             // Permission modes are exchanged as strings. The
                                             // stored mode is turned into a string with ToString,
                                             // so PermissionModeOptions has to use the same
                                             // spellings for the current value to match an option.
-                                            __builder4.AddComponentParameter(263, "Value", model.AiConfig.GetPermissionMode(pid).ToString());
-                                            __builder4.AddComponentParameter(264, "ValueChanged", EventCallback.Factory.Create<string>(this, v => model.SetPermissionMode(pid, v!)));
-                                            __builder4.AddComponentParameter(265, "Options", model.PermissionModeOptions);
-                                            __builder4.AddComponentParameter(266, "LabelSelector", (Func<string, string>)model.GetPermissionModeLabel);
-                                            __builder4.CloseComponent();
+                                            enginesTabContent.AddComponentParameter(263, "Value", model.AiConfig.GetPermissionMode(pid).ToString());
+                                            enginesTabContent.AddComponentParameter(264, "ValueChanged", EventCallback.Factory.Create<string>(this, v => model.SetPermissionMode(pid, v!)));
+                                            enginesTabContent.AddComponentParameter(265, "Options", model.PermissionModeOptions);
+                                            enginesTabContent.AddComponentParameter(266, "LabelSelector", (Func<string, string>)model.GetPermissionModeLabel);
+                                            enginesTabContent.CloseComponent();
                                         }
                                     }
                                     else if (provider.HasApiKey)
                                     {
-                                        __builder4.OpenComponent<SxTypography>(267);
-                                        __builder4.AddComponentParameter(268, "Variant", TypographyVariant.Caption);
-                                        __builder4.AddComponentParameter(269, "Class", "sx-ai-field-label sx-ai-field-label--mt");
-                                        __builder4.AddComponentParameter(270, "ChildContent", (RenderFragment)(__builder5 =>
+                                        enginesTabContent.OpenComponent<SxTypography>(267);
+                                        enginesTabContent.AddComponentParameter(268, "Variant", TypographyVariant.Caption);
+                                        enginesTabContent.AddComponentParameter(269, "Class", "sx-ai-field-label sx-ai-field-label--mt");
+                                        enginesTabContent.AddComponentParameter(270, "ChildContent", (RenderFragment)(apiKeyLabelContent =>
                                         {
-                                            __builder5.AddContent(271, L["AiSettings.ApiKey"]);
+                                            apiKeyLabelContent.AddContent(271, L["AiSettings.ApiKey"]);
                                         }));
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.CloseComponent();
 
-                                        __builder4.AddMarkupContent(272, "\n                                                    ");
+                                        enginesTabContent.AddMarkupContent(272, "\n                                                    ");
 
-                                        __builder4.OpenElement(273, "div");
-                                        __builder4.AddAttribute(274, "class", "sx-ai-apikey-row");
-                                        __builder4.AddAttribute(275, "brinorex-app");
+                                        enginesTabContent.OpenElement(273, "div");
+                                        enginesTabContent.AddAttribute(274, "class", "sx-ai-apikey-row");
+                                        enginesTabContent.AddAttribute(275, "brinorex-app");
 
                                         // The raw key is read once per render. Only its masked
                                         // form is displayed, while the raw value is used just to
                                         // enable or disable Clear and Copy.
                                         var _key = model.AiConfig.GetApiKey(pid);
                                         var _masked = SxAiSettingsModel.MaskApiKey(_key);
-                                        __builder4.OpenComponent<SxTypography>(276);
-                                        __builder4.AddComponentParameter(277, "Variant", TypographyVariant.Code);
-                                        __builder4.AddComponentParameter(278, "Class", "sx-ai-key-display");
-                                        __builder4.AddComponentParameter(279, "ChildContent", (RenderFragment)(__builder5 =>
+                                        enginesTabContent.OpenComponent<SxTypography>(276);
+                                        enginesTabContent.AddComponentParameter(277, "Variant", TypographyVariant.Code);
+                                        enginesTabContent.AddComponentParameter(278, "Class", "sx-ai-key-display");
+                                        enginesTabContent.AddComponentParameter(279, "ChildContent", (RenderFragment)(keyDisplayContent =>
                                         {
                                             // If masking returns null, for example when no key is
                                             // stored, a dash is shown instead of blank space.
-                                            __builder5.AddContent(280, _masked ?? "—");
+                                            keyDisplayContent.AddContent(280, _masked ?? "—");
                                         }));
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.CloseComponent();
 
-                                        __builder4.AddMarkupContent(281, "\n                                                        ");
+                                        enginesTabContent.AddMarkupContent(281, "\n                                                        ");
 
-                                        __builder4.OpenComponent<SxButton>(282);
-                                        __builder4.AddComponentParameter(283, "Variant", "ButtonVariant.Subtle");
-                                        __builder4.AddComponentParameter(284, "IconStart", "trash");
-                                        __builder4.AddComponentParameter(285, "Size", ControlSize.Small);
+                                        enginesTabContent.OpenComponent<SxButton>(282);
+                                        enginesTabContent.AddComponentParameter(283, "Variant", "ButtonVariant.Subtle");
+                                        enginesTabContent.AddComponentParameter(284, "IconStart", "trash");
+                                        enginesTabContent.AddComponentParameter(285, "Size", ControlSize.Small);
                                         // Clear is disabled when there is no key to remove.
-                                        __builder4.AddComponentParameter(286, "Disabled", string.IsNullOrEmpty(_key));
-                                        __builder4.AddComponentParameter(287, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.ClearApiKeyAsync(pid)));
-                                        __builder4.AddComponentParameter(288, "ChildContent", (RenderFragment)(__builder5 =>
+                                        enginesTabContent.AddComponentParameter(286, "Disabled", string.IsNullOrEmpty(_key));
+                                        enginesTabContent.AddComponentParameter(287, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.ClearApiKeyAsync(pid)));
+                                        enginesTabContent.AddComponentParameter(288, "ChildContent", (RenderFragment)(clearContent =>
                                         {
-                                            __builder5.AddContent(289, L["AiSettings.Clear"]);
+                                            clearContent.AddContent(289, L["AiSettings.Clear"]);
                                         }));
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.CloseComponent();
 
-                                        __builder4.AddMarkupContent(290, "\n                                                        ");
+                                        enginesTabContent.AddMarkupContent(290, "\n                                                        ");
 
-                                        __builder4.OpenComponent<SxButton>(291);
-                                        __builder4.AddComponentParameter(292, "Variant", "ButtonVariant.Subtle");
-                                        __builder4.AddComponentParameter(293, "IconStart", "copy");
-                                        __builder4.AddComponentParameter(294, "Size", ControlSize.Small);
+                                        enginesTabContent.OpenComponent<SxButton>(291);
+                                        enginesTabContent.AddComponentParameter(292, "Variant", "ButtonVariant.Subtle");
+                                        enginesTabContent.AddComponentParameter(293, "IconStart", "copy");
+                                        enginesTabContent.AddComponentParameter(294, "Size", ControlSize.Small);
                                         // Copy needs both a stored key and the model's permission
                                         // to copy it. A key that exists but is not copyable stays
                                         // visible only in masked form.
-                                        __builder4.AddComponentParameter(295, "Disabled", string.IsNullOrEmpty(_key) || !model.IsApiKeyCopyable(pid));
-                                        __builder4.AddComponentParameter(296, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.CopyApiKeyAsync(pid)));
-                                        __builder4.AddComponentParameter(297, "ChildContent", (RenderFragment)(__builder5 =>
+                                        enginesTabContent.AddComponentParameter(295, "Disabled", string.IsNullOrEmpty(_key) || !model.IsApiKeyCopyable(pid));
+                                        enginesTabContent.AddComponentParameter(296, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.CopyApiKeyAsync(pid)));
+                                        enginesTabContent.AddComponentParameter(297, "ChildContent", (RenderFragment)(copyContent =>
                                         {
-                                            __builder5.AddContent(298, L["AiSettings.Copy"]);
+                                            copyContent.AddContent(298, L["AiSettings.Copy"]);
                                         }));
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.CloseComponent();
 
-                                        __builder4.AddMarkupContent(299, "\n                                                        ");
+                                        enginesTabContent.AddMarkupContent(299, "\n                                                        ");
 
-                                        __builder4.OpenComponent<SxButton>(300);
-                                        __builder4.AddComponentParameter(301, "Variant", "ButtonVariant.Subtle");
-                                        __builder4.AddComponentParameter(302, "IconStart", "paste");
-                                        __builder4.AddComponentParameter(303, "Size", ControlSize.Small);
+                                        enginesTabContent.OpenComponent<SxButton>(300);
+                                        enginesTabContent.AddComponentParameter(301, "Variant", "ButtonVariant.Subtle");
+                                        enginesTabContent.AddComponentParameter(302, "IconStart", "paste");
+                                        enginesTabContent.AddComponentParameter(303, "Size", ControlSize.Small);
                                         // Paste is always enabled, so the user can supply a key
                                         // even when none is stored.
-                                        __builder4.AddComponentParameter(304, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.PasteApiKeyAsync(pid)));
-                                        __builder4.AddComponentParameter(305, "ChildContent", (RenderFragment)(__builder5 =>
+                                        enginesTabContent.AddComponentParameter(304, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.PasteApiKeyAsync(pid)));
+                                        enginesTabContent.AddComponentParameter(305, "ChildContent", (RenderFragment)(pasteContent =>
                                         {
-                                            __builder5.AddContent(306, L["AiSettings.Paste"]);
+                                            pasteContent.AddContent(306, L["AiSettings.Paste"]);
                                         }));
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.CloseComponent();
 
-                                        __builder4.CloseElement();
+                                        enginesTabContent.CloseElement();
 
                                         // This note tells the user that the key shown was supplied
                                         // by the server and not entered locally.
                                         if (model.IsApiKeyServerProvided(pid))
                                         {
-                                            __builder4.OpenComponent<SxTypography>(307);
-                                            __builder4.AddComponentParameter(308, "Variant", TypographyVariant.Caption);
-                                            __builder4.AddComponentParameter(309, "Class", "sx-ai-key-origin-note");
-                                            __builder4.AddComponentParameter(310, "ChildContent", (RenderFragment)(__builder5 =>
+                                            enginesTabContent.OpenComponent<SxTypography>(307);
+                                            enginesTabContent.AddComponentParameter(308, "Variant", TypographyVariant.Caption);
+                                            enginesTabContent.AddComponentParameter(309, "Class", "sx-ai-key-origin-note");
+                                            enginesTabContent.AddComponentParameter(310, "ChildContent", (RenderFragment)(keyOriginNoteContent =>
                                             {
-                                                __builder5.AddContent(311, L["AiSettings.ApiKey.ServerProvidedNote"]);
+                                                keyOriginNoteContent.AddContent(311, L["AiSettings.ApiKey.ServerProvidedNote"]);
                                             }));
-                                            __builder4.CloseComponent();
+                                            enginesTabContent.CloseComponent();
                                         }
                                     }
 
@@ -740,150 +740,150 @@ public class SxAiSettingsPage : SxComponentBase
                                         // whenever ApiKeyUrl is non-null, and the install URL is
                                         // used only when ApiKeyUrl is null.
                                         string supportUrl = provider.ApiKeyUrl ?? provider.InstallUrl!;
-                                        __builder4.OpenElement(312, "div");
-                                        __builder4.AddAttribute(313, "class", "sx-ai-help-link");
-                                        __builder4.AddAttribute(314, "brinorex-app");
+                                        enginesTabContent.OpenElement(312, "div");
+                                        enginesTabContent.AddAttribute(313, "class", "sx-ai-help-link");
+                                        enginesTabContent.AddAttribute(314, "brinorex-app");
 
-                                        __builder4.OpenComponent<SxIcon>(315);
-                                        __builder4.AddComponentParameter(316, "Name", "circle-question");
-                                        __builder4.AddComponentParameter(317, "Style", "--icon-type: regular;");
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.OpenComponent<SxIcon>(315);
+                                        enginesTabContent.AddComponentParameter(316, "Name", "circle-question");
+                                        enginesTabContent.AddComponentParameter(317, "Style", "--icon-type: regular;");
+                                        enginesTabContent.CloseComponent();
 
-                                        __builder4.AddMarkupContent(318, "\n                                                        ");
+                                        enginesTabContent.AddMarkupContent(318, "\n                                                        ");
 
-                                        __builder4.OpenElement(319, "div");
-                                        __builder4.AddAttribute(320, "class", "sx-ai-help-link-scroll");
-                                        __builder4.AddAttribute(321, "brinorex-app");
+                                        enginesTabContent.OpenElement(319, "div");
+                                        enginesTabContent.AddAttribute(320, "class", "sx-ai-help-link-scroll");
+                                        enginesTabContent.AddAttribute(321, "brinorex-app");
 
-                                        __builder4.OpenElement(322, "a");
-                                        __builder4.AddAttribute(323, "href", supportUrl);
+                                        enginesTabContent.OpenElement(322, "a");
+                                        enginesTabContent.AddAttribute(323, "href", supportUrl);
                                         // The link opens in a new browsing context, so the
                                         // settings page stays put. Propagation is stopped so the
                                         // click does not toggle the card.
-                                        __builder4.AddAttribute(324, "target", "_blank");
-                                        __builder4.AddEventStopPropagationAttribute(325, "onclick", true);
-                                        __builder4.AddAttribute(326, "brinorex-app");
-                                        __builder4.AddContent(327, supportUrl);
-                                        __builder4.CloseElement();
+                                        enginesTabContent.AddAttribute(324, "target", "_blank");
+                                        enginesTabContent.AddEventStopPropagationAttribute(325, "onclick", true);
+                                        enginesTabContent.AddAttribute(326, "brinorex-app");
+                                        enginesTabContent.AddContent(327, supportUrl);
+                                        enginesTabContent.CloseElement();
 
-                                        __builder4.CloseElement();
+                                        enginesTabContent.CloseElement();
 
-                                        __builder4.AddMarkupContent(328, "\n                                                        ");
+                                        enginesTabContent.AddMarkupContent(328, "\n                                                        ");
 
-                                        __builder4.OpenComponent<SxButton>(329);
-                                        __builder4.AddComponentParameter(330, "Appearance", ButtonAppearance.Stealth);
-                                        __builder4.AddComponentParameter(331, "Shape", ButtonShape.Circular);
-                                        __builder4.AddComponentParameter(332, "Size", ControlSize.Small);
-                                        __builder4.AddComponentParameter(333, "Class", "sx-ai-help-copy");
-                                        __builder4.AddComponentParameter(334, "IconStart", "copy");
-                                        __builder4.AddComponentParameter(335, "IconOnly", true);
-                                        __builder4.AddComponentParameter(336, "AriaLabel", L["AiSettings.Copy"]);
-                                        __builder4.AddComponentParameter(337, "Title", L["AiSettings.Copy"]);
+                                        enginesTabContent.OpenComponent<SxButton>(329);
+                                        enginesTabContent.AddComponentParameter(330, "Appearance", ButtonAppearance.Stealth);
+                                        enginesTabContent.AddComponentParameter(331, "Shape", ButtonShape.Circular);
+                                        enginesTabContent.AddComponentParameter(332, "Size", ControlSize.Small);
+                                        enginesTabContent.AddComponentParameter(333, "Class", "sx-ai-help-copy");
+                                        enginesTabContent.AddComponentParameter(334, "IconStart", "copy");
+                                        enginesTabContent.AddComponentParameter(335, "IconOnly", true);
+                                        enginesTabContent.AddComponentParameter(336, "AriaLabel", L["AiSettings.Copy"]);
+                                        enginesTabContent.AddComponentParameter(337, "Title", L["AiSettings.Copy"]);
                                         // The URL is captured per card, so each copy button copies
                                         // its own provider's link.
-                                        __builder4.AddComponentParameter(338, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.CopySupportLinkAsync(supportUrl)));
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.AddComponentParameter(338, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.CopySupportLinkAsync(supportUrl)));
+                                        enginesTabContent.CloseComponent();
 
-                                        __builder4.CloseElement();
+                                        enginesTabContent.CloseElement();
                                     }
 
                                     if (provider.HasEndpoint)
                                     {
-                                        __builder4.OpenComponent<SxTypography>(339);
-                                        __builder4.AddComponentParameter(340, "Variant", TypographyVariant.Caption);
-                                        __builder4.AddComponentParameter(341, "Class", "sx-ai-field-label sx-ai-field-label--mt");
-                                        __builder4.AddComponentParameter(342, "ChildContent", (RenderFragment)(__builder5 =>
+                                        enginesTabContent.OpenComponent<SxTypography>(339);
+                                        enginesTabContent.AddComponentParameter(340, "Variant", TypographyVariant.Caption);
+                                        enginesTabContent.AddComponentParameter(341, "Class", "sx-ai-field-label sx-ai-field-label--mt");
+                                        enginesTabContent.AddComponentParameter(342, "ChildContent", (RenderFragment)(endpointLabelContent =>
                                         {
-                                            __builder5.AddContent(343, L["AiSettings.Endpoint"]);
+                                            endpointLabelContent.AddContent(343, L["AiSettings.Endpoint"]);
                                         }));
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.CloseComponent();
 
-                                        __builder4.AddMarkupContent(344, "\n                                                    ");
+                                        enginesTabContent.AddMarkupContent(344, "\n                                                    ");
 
-                                        __builder4.OpenComponent<SxInput>(345);
+                                        enginesTabContent.OpenComponent<SxInput>(345);
                                         // As with the command path, an unset endpoint is shown
                                         // empty, with the provider's default endpoint appearing as
                                         // the placeholder.
-                                        __builder4.AddComponentParameter(346, "Value", model.AiConfig.GetEndpoint(pid) ?? "");
-                                        __builder4.AddComponentParameter(347, "ValueChanged", EventCallback.Factory.Create<string>(this, v => model.SetEndpoint(pid, v!)));
-                                        __builder4.AddComponentParameter(348, "Placeholder", provider.DefaultEndpoint ?? L["AiSettings.Endpoint.Placeholder"]);
-                                        __builder4.CloseComponent();
+                                        enginesTabContent.AddComponentParameter(346, "Value", model.AiConfig.GetEndpoint(pid) ?? "");
+                                        enginesTabContent.AddComponentParameter(347, "ValueChanged", EventCallback.Factory.Create<string>(this, v => model.SetEndpoint(pid, v!)));
+                                        enginesTabContent.AddComponentParameter(348, "Placeholder", provider.DefaultEndpoint ?? L["AiSettings.Endpoint.Placeholder"]);
+                                        enginesTabContent.CloseComponent();
                                     }
 
                                     // Closes the provider body opened for expanded cards. It must
                                     // stay inside the isExpanded branch, matching its OpenElement.
-                                    __builder4.CloseElement();
+                                    enginesTabContent.CloseElement();
                                 }
 
                                 // Closes the provider card opened at the top of this loop.
-                                __builder4.CloseElement();
+                                enginesTabContent.CloseElement();
                             }
                         }
-                        __builder4.CloseElement();
-                        __builder4.CloseElement();
+                        enginesTabContent.CloseElement();
+                        enginesTabContent.CloseElement();
                     }));
-                    __builder3.CloseComponent();
+                    tabsContent.CloseComponent();
 
-                    __builder3.AddMarkupContent(349, "\n\n                ");
+                    tabsContent.AddMarkupContent(349, "\n\n                ");
 
                     // This tab only shows an "empty" caption and holds no settings.
-                    __builder3.OpenComponent<SxTabPanel>(350);
-                    __builder3.AddComponentParameter(351, "Id", "ai-settings-other");
-                    __builder3.AddComponentParameter(352, "Label", L["AiSettings.Tab.Other"]);
-                    __builder3.AddComponentParameter(353, "ChildContent", (RenderFragment)(__builder4 =>
+                    tabsContent.OpenComponent<SxTabPanel>(350);
+                    tabsContent.AddComponentParameter(351, "Id", "ai-settings-other");
+                    tabsContent.AddComponentParameter(352, "Label", L["AiSettings.Tab.Other"]);
+                    tabsContent.AddComponentParameter(353, "ChildContent", (RenderFragment)(otherTabContent =>
                     {
-                        __builder4.OpenElement(354, "div");
-                        __builder4.AddAttribute(355, "class", "sx-ai-settings-scroll");
-                        __builder4.AddAttribute(356, "brinorex-app");
+                        otherTabContent.OpenElement(354, "div");
+                        otherTabContent.AddAttribute(355, "class", "sx-ai-settings-scroll");
+                        otherTabContent.AddAttribute(356, "brinorex-app");
 
-                        __builder4.OpenElement(357, "div");
-                        __builder4.AddAttribute(358, "class", "sx-ai-settings-content");
-                        __builder4.AddAttribute(359, "brinorex-app");
+                        otherTabContent.OpenElement(357, "div");
+                        otherTabContent.AddAttribute(358, "class", "sx-ai-settings-content");
+                        otherTabContent.AddAttribute(359, "brinorex-app");
 
-                        __builder4.OpenComponent<SxTypography>(360);
-                        __builder4.AddComponentParameter(361, "Variant", TypographyVariant.Caption);
-                        __builder4.AddComponentParameter(362, "Class", "sx-ai-section-desc");
-                        __builder4.AddComponentParameter(363, "ChildContent", (RenderFragment)(__builder5 =>
+                        otherTabContent.OpenComponent<SxTypography>(360);
+                        otherTabContent.AddComponentParameter(361, "Variant", TypographyVariant.Caption);
+                        otherTabContent.AddComponentParameter(362, "Class", "sx-ai-section-desc");
+                        otherTabContent.AddComponentParameter(363, "ChildContent", (RenderFragment)(emptyContent =>
                         {
-                            __builder5.AddContent(364, L["AiSettings.Other.Empty"]);
+                            emptyContent.AddContent(364, L["AiSettings.Other.Empty"]);
                         }));
-                        __builder4.CloseComponent();
+                        otherTabContent.CloseComponent();
 
-                        __builder4.CloseElement();
+                        otherTabContent.CloseElement();
 
-                        __builder4.CloseElement();
+                        otherTabContent.CloseElement();
                     }));
-                    __builder3.CloseComponent();
+                    tabsContent.CloseComponent();
                 }));
-                __builder2.CloseComponent();
+                pageContent.CloseComponent();
 
                 // The status bar exists only while the model has a non-empty message. Clearing the
                 // message removes the bar on the next render, with no dismiss control.
                 if (!string.IsNullOrEmpty(model.StatusMessage))
                 {
-                    __builder2.OpenElement(365, "div");
-                    __builder2.AddAttribute(366, "class", "sx-ai-settings-status-bar");
-                    __builder2.AddAttribute(367, "brinorex-app");
+                    pageContent.OpenElement(365, "div");
+                    pageContent.AddAttribute(366, "class", "sx-ai-settings-status-bar");
+                    pageContent.AddAttribute(367, "brinorex-app");
 
-                    __builder2.OpenComponent<SxMessageBar>(368);
+                    pageContent.OpenComponent<SxMessageBar>(368);
                     // The intent comes from the model alongside the message, so both must be set
                     // together to avoid showing a stale color.
-                    __builder2.AddComponentParameter(369, "Intent", model.StatusIntent);
-                    __builder2.AddComponentParameter(370, "IsDismissable", false);
-                    __builder2.AddComponentParameter(371, "Class", "sx-ai-status");
-                    __builder2.AddComponentParameter(372, "ChildContent", (RenderFragment)(__builder3 =>
+                    pageContent.AddComponentParameter(369, "Intent", model.StatusIntent);
+                    pageContent.AddComponentParameter(370, "IsDismissable", false);
+                    pageContent.AddComponentParameter(371, "Class", "sx-ai-status");
+                    pageContent.AddComponentParameter(372, "ChildContent", (RenderFragment)(statusContent =>
                     {
-                        __builder3.AddContent(373, model.StatusMessage);
+                        statusContent.AddContent(373, model.StatusMessage);
                     }));
-                    __builder2.CloseComponent();
+                    pageContent.CloseComponent();
 
-                    __builder2.CloseElement();
+                    pageContent.CloseElement();
                 }
 
-                __builder2.CloseElement();
+                pageContent.CloseElement();
             };
         }));
-        __builder.CloseComponent();
+        builder.CloseComponent();
     }
 
     /// <summary>
