@@ -32,9 +32,7 @@ public static class ServerPresetLoader
 
         // A missing shipped resource gives an empty list, and that empty list is cached too, so
         // callers always get a list and never null.
-        var presets = LoadFromResource(assembly, "BrinoRex.App.Resources.server-presets.json") ?? [];
-        _cached = presets;
-        return _cached;
+        return _cached = LoadFromResource(assembly, "BrinoRex.App.Resources.server-presets.json") ?? [];
     }
 
     private static List<ServerPreset>? LoadFromResource(Assembly assembly, string resourceName)
