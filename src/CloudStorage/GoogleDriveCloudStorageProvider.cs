@@ -33,7 +33,7 @@ internal sealed class GoogleDriveCloudStorageProvider : CloudStorageProviderBase
     {
     }
 
-    public override string ProviderId => "google_drive";
+    public override string ProviderId => CloudStorageProviderIds.GoogleDrive;
     public override string DisplayName => "Google Drive";
     protected override string ClientId => Options.GoogleDriveClientId;
 

@@ -21,7 +21,7 @@ internal sealed class OneDriveCloudStorageProvider(
     /// </summary>
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
-    public override string ProviderId => "onedrive";
+    public override string ProviderId => CloudStorageProviderIds.OneDrive;
     public override string DisplayName => "OneDrive";
     protected override string ClientId => Options.OneDriveClientId;
     protected override string RedirectUri => Options.OneDriveRedirectUri ?? "brinorex.nativeclients://callback";
