@@ -24,32 +24,32 @@ public class SxProfileEditor : SxComponentBase
         // on the class list.
         builder.AddAttribute(3, "brinorex-app");
         builder.OpenComponent<SxStack>(4);
-        builder.AddComponentParameter(5, "Orientation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.StackOrientation>(StackOrientation.Vertical));
-        builder.AddComponentParameter(6, "Gap", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.ControlSize>(ControlSize.Large));
+        builder.AddComponentParameter(5, "Orientation", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.StackOrientation>(StackOrientation.Vertical));
+        builder.AddComponentParameter(6, "Gap", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.ControlSize>(ControlSize.Large));
         builder.AddAttribute(7, "ChildContent", (RenderFragment)(stackContent =>
         {
             // ── 头像行 ──
             stackContent.OpenComponent<SxStack>(8);
-            stackContent.AddComponentParameter(9, "Orientation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.StackOrientation>(StackOrientation.Horizontal));
-            stackContent.AddComponentParameter(10, "Gap", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.ControlSize>(ControlSize.Medium));
-            stackContent.AddComponentParameter(11, "Align", (object)"AlignItems.Center");
+            stackContent.AddComponentParameter(9, "Orientation", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.StackOrientation>(StackOrientation.Horizontal));
+            stackContent.AddComponentParameter(10, "Gap", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.ControlSize>(ControlSize.Medium));
+            stackContent.AddComponentParameter(11, "Align", "AlignItems.Center");
             stackContent.AddAttribute(12, "ChildContent", (RenderFragment)(avatarRowContent =>
             {
                 avatarRowContent.OpenComponent<SxAvatar>(13);
                 // The avatar and the heading both read the current DisplayName. Edits typed into
                 // the name field therefore show up in the preview on the next render.
-                avatarRowContent.AddComponentParameter(14, "Name", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string?>(DisplayName));
-                avatarRowContent.AddComponentParameter(15, "Src", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string?>(AvatarUrl));
-                avatarRowContent.AddComponentParameter(16, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.ControlSize>(ControlSize.Large));
+                avatarRowContent.AddComponentParameter(14, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string?>(DisplayName));
+                avatarRowContent.AddComponentParameter(15, "Src", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string?>(AvatarUrl));
+                avatarRowContent.AddComponentParameter(16, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.ControlSize>(ControlSize.Large));
                 avatarRowContent.CloseComponent();
                 avatarRowContent.AddMarkupContent(17, "\n            ");
                 avatarRowContent.OpenComponent<SxStack>(18);
-                avatarRowContent.AddComponentParameter(19, "Orientation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.StackOrientation>(StackOrientation.Vertical));
-                avatarRowContent.AddComponentParameter(20, "Gap", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.ControlSize>(ControlSize.Small));
+                avatarRowContent.AddComponentParameter(19, "Orientation", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.StackOrientation>(StackOrientation.Vertical));
+                avatarRowContent.AddComponentParameter(20, "Gap", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.ControlSize>(ControlSize.Small));
                 avatarRowContent.AddAttribute(21, "ChildContent", (RenderFragment)(identityContent =>
                 {
                     identityContent.OpenComponent<SxTypography>(22);
-                    identityContent.AddComponentParameter(23, "Variant", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.TypographyVariant>(TypographyVariant.Subtitle1));
+                    identityContent.AddComponentParameter(23, "Variant", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.TypographyVariant>(TypographyVariant.Subtitle1));
                     identityContent.AddAttribute(24, "ChildContent", (RenderFragment)(displayNameContent =>
                     {
                         // A null name shows the placeholder text. An empty string is not null, so
@@ -63,8 +63,8 @@ public class SxProfileEditor : SxComponentBase
                     if (!string.IsNullOrEmpty(Email))
                     {
                         identityContent.OpenComponent<SxTypography>(26);
-                        identityContent.AddComponentParameter(27, "Variant", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.TypographyVariant>(TypographyVariant.Caption));
-                        identityContent.AddComponentParameter(28, "Class", (object)"sx-text-muted");
+                        identityContent.AddComponentParameter(27, "Variant", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.TypographyVariant>(TypographyVariant.Caption));
+                        identityContent.AddComponentParameter(28, "Class", "sx-text-muted");
                         identityContent.AddAttribute(29, "ChildContent", (RenderFragment)(emailContent =>
                         {
                             emailContent.AddContent(30, Email);
@@ -81,41 +81,41 @@ public class SxProfileEditor : SxComponentBase
             stackContent.AddMarkupContent(31, "\n\n        ");
             // ── 表单字段 ──
             stackContent.OpenComponent<SxStack>(32);
-            stackContent.AddComponentParameter(33, "Orientation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.StackOrientation>(StackOrientation.Vertical));
-            stackContent.AddComponentParameter(34, "Gap", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.ControlSize>(ControlSize.Medium));
+            stackContent.AddComponentParameter(33, "Orientation", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.StackOrientation>(StackOrientation.Vertical));
+            stackContent.AddComponentParameter(34, "Gap", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.ControlSize>(ControlSize.Medium));
             stackContent.AddAttribute(35, "ChildContent", (RenderFragment)(fieldsContent =>
             {
                 fieldsContent.OpenComponent<SxInput>(36);
-                fieldsContent.AddComponentParameter(37, "Label", (object)"显示名称");
-                fieldsContent.AddComponentParameter(38, "Placeholder", (object)"输入显示名称");
+                fieldsContent.AddComponentParameter(37, "Label", "显示名称");
+                fieldsContent.AddComponentParameter(38, "Placeholder", "输入显示名称");
                 // Only the name field sets Immediate, so only the preview name is meant to follow
                 // each keystroke. The other fields rely on SxInput's default update timing.
-                fieldsContent.AddComponentParameter(39, "Immediate", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
-                fieldsContent.AddComponentParameter(40, "Value", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(DisplayName));
+                fieldsContent.AddComponentParameter(39, "Immediate", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
+                fieldsContent.AddComponentParameter(40, "Value", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(DisplayName));
                 // The binding assigns the component's own DisplayName property. DisplayNameChanged
                 // is not raised here, so the host's value is not updated by typing.
-                fieldsContent.AddComponentParameter(41, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>((object)this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>((object)this, __value => { DisplayName = __value; return DisplayNameChanged.InvokeAsync(__value); }, DisplayName))));
+                fieldsContent.AddComponentParameter(41, "ValueChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>(this, __value => { DisplayName = __value; return DisplayNameChanged.InvokeAsync(__value); }, DisplayName))));
                 fieldsContent.CloseComponent();
                 fieldsContent.AddMarkupContent(42, "\n\n            ");
                 fieldsContent.OpenComponent<SxInput>(43);
-                fieldsContent.AddComponentParameter(44, "Label", (object)"邮箱");
-                fieldsContent.AddComponentParameter(45, "Placeholder", (object)"输入邮箱地址（可选）");
-                fieldsContent.AddComponentParameter(46, "Value", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Email));
-                fieldsContent.AddComponentParameter(47, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>((object)this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>((object)this, __value => { Email = __value; return EmailChanged.InvokeAsync(__value); }, Email))));
+                fieldsContent.AddComponentParameter(44, "Label", "邮箱");
+                fieldsContent.AddComponentParameter(45, "Placeholder", "输入邮箱地址（可选）");
+                fieldsContent.AddComponentParameter(46, "Value", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Email));
+                fieldsContent.AddComponentParameter(47, "ValueChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>(this, __value => { Email = __value; return EmailChanged.InvokeAsync(__value); }, Email))));
                 fieldsContent.CloseComponent();
                 fieldsContent.AddMarkupContent(48, "\n\n            ");
                 fieldsContent.OpenComponent<SxInput>(49);
-                fieldsContent.AddComponentParameter(50, "Label", (object)"头像 URL");
-                fieldsContent.AddComponentParameter(51, "Placeholder", (object)"输入头像图片地址（可选）");
-                fieldsContent.AddComponentParameter(52, "Value", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(AvatarUrl));
-                fieldsContent.AddComponentParameter(53, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>((object)this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>((object)this, __value => { AvatarUrl = __value; return AvatarUrlChanged.InvokeAsync(__value); }, AvatarUrl))));
+                fieldsContent.AddComponentParameter(50, "Label", "头像 URL");
+                fieldsContent.AddComponentParameter(51, "Placeholder", "输入头像图片地址（可选）");
+                fieldsContent.AddComponentParameter(52, "Value", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(AvatarUrl));
+                fieldsContent.AddComponentParameter(53, "ValueChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>(this, __value => { AvatarUrl = __value; return AvatarUrlChanged.InvokeAsync(__value); }, AvatarUrl))));
                 fieldsContent.CloseComponent();
                 fieldsContent.AddMarkupContent(54, "\n\n            ");
                 fieldsContent.OpenComponent<SxInput>(55);
-                fieldsContent.AddComponentParameter(56, "Label", (object)"个人简介");
-                fieldsContent.AddComponentParameter(57, "Placeholder", (object)"简单介绍自己（可选）");
-                fieldsContent.AddComponentParameter(58, "Value", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Bio));
-                fieldsContent.AddComponentParameter(59, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>((object)this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>((object)this, __value => { Bio = __value; return BioChanged.InvokeAsync(__value); }, Bio))));
+                fieldsContent.AddComponentParameter(56, "Label", "个人简介");
+                fieldsContent.AddComponentParameter(57, "Placeholder", "简单介绍自己（可选）");
+                fieldsContent.AddComponentParameter(58, "Value", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Bio));
+                fieldsContent.AddComponentParameter(59, "ValueChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>(this, __value => { Bio = __value; return BioChanged.InvokeAsync(__value); }, Bio))));
                 fieldsContent.CloseComponent();
             }
             ));
@@ -123,16 +123,16 @@ public class SxProfileEditor : SxComponentBase
             stackContent.AddMarkupContent(60, "\n\n        ");
             // ── 操作按钮 ──
             stackContent.OpenComponent<SxStack>(61);
-            stackContent.AddComponentParameter(62, "Orientation", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.StackOrientation>(StackOrientation.Horizontal));
-            stackContent.AddComponentParameter(63, "Gap", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.ControlSize>(ControlSize.Small));
-            stackContent.AddComponentParameter(64, "Justify", (object)"JustifyContent.End");
+            stackContent.AddComponentParameter(62, "Orientation", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.StackOrientation>(StackOrientation.Horizontal));
+            stackContent.AddComponentParameter(63, "Gap", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.ControlSize>(ControlSize.Small));
+            stackContent.AddComponentParameter(64, "Justify", "JustifyContent.End");
             stackContent.AddAttribute(65, "ChildContent", (RenderFragment)(actionsContent =>
             {
                 if (ShowCancel)
                 {
                     actionsContent.OpenComponent<SxButton>(66);
-                    actionsContent.AddComponentParameter(67, "Appearance", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.ButtonAppearance>(ButtonAppearance.Default));
-                    actionsContent.AddComponentParameter(68, "OnClick", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, OnCancelClicked)));
+                    actionsContent.AddComponentParameter(67, "Appearance", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.ButtonAppearance>(ButtonAppearance.Default));
+                    actionsContent.AddComponentParameter(68, "OnClick", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, OnCancelClicked)));
                     actionsContent.AddAttribute(69, "ChildContent", (RenderFragment)(cancelContent =>
                     {
                         cancelContent.AddMarkupContent(70, "取消");
@@ -142,11 +142,11 @@ public class SxProfileEditor : SxComponentBase
                 }
 
                 actionsContent.OpenComponent<SxButton>(71);
-                actionsContent.AddComponentParameter(72, "Appearance", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.ButtonAppearance>(ButtonAppearance.Primary));
+                actionsContent.AddComponentParameter(72, "Appearance", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.ButtonAppearance>(ButtonAppearance.Primary));
                 // Bound to _saving so the primary button reflects an in-progress save while the
                 // host's OnSave handler runs.
-                actionsContent.AddComponentParameter(73, "Loading", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(_saving));
-                actionsContent.AddComponentParameter(74, "OnClick", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, SaveAsync)));
+                actionsContent.AddComponentParameter(73, "Loading", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(_saving));
+                actionsContent.AddComponentParameter(74, "OnClick", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<Microsoft.AspNetCore.Components.Web.MouseEventArgs>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, SaveAsync)));
                 actionsContent.AddAttribute(75, "ChildContent", (RenderFragment)(saveContent =>
                 {
                     saveContent.AddMarkupContent(76, "\n                保存\n            ");
@@ -162,9 +162,9 @@ public class SxProfileEditor : SxComponentBase
             if (!string.IsNullOrEmpty(_message))
             {
                 stackContent.OpenComponent<SxTypography>(77);
-                stackContent.AddComponentParameter(78, "Variant", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.TypographyVariant>(TypographyVariant.Caption));
+                stackContent.AddComponentParameter(78, "Variant", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<BrinoRex.Blazor.Components.TypographyVariant>(TypographyVariant.Caption));
                 // The class switches between the success and error styles set in SaveAsync.
-                stackContent.AddComponentParameter(79, "Class", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(_messageClass));
+                stackContent.AddComponentParameter(79, "Class", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(_messageClass));
                 stackContent.AddAttribute(80, "ChildContent", (RenderFragment)(messageContent =>
                 {
                     messageContent.AddContent(81, _message);
