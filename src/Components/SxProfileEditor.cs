@@ -94,28 +94,28 @@ public class SxProfileEditor : SxComponentBase
                 fieldsContent.AddComponentParameter(40, "Value", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(DisplayName));
                 // The binding assigns the component's own DisplayName property. DisplayNameChanged
                 // is not raised here, so the host's value is not updated by typing.
-                fieldsContent.AddComponentParameter(41, "ValueChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>(this, __value => { DisplayName = __value; return DisplayNameChanged.InvokeAsync(__value); }, DisplayName))));
+                fieldsContent.AddComponentParameter(41, "ValueChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>(this, value => { DisplayName = value; return DisplayNameChanged.InvokeAsync(value); }, DisplayName))));
                 fieldsContent.CloseComponent();
                 fieldsContent.AddMarkupContent(42, "\n\n            ");
                 fieldsContent.OpenComponent<SxInput>(43);
                 fieldsContent.AddComponentParameter(44, "Label", "邮箱");
                 fieldsContent.AddComponentParameter(45, "Placeholder", "输入邮箱地址（可选）");
                 fieldsContent.AddComponentParameter(46, "Value", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Email));
-                fieldsContent.AddComponentParameter(47, "ValueChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>(this, __value => { Email = __value; return EmailChanged.InvokeAsync(__value); }, Email))));
+                fieldsContent.AddComponentParameter(47, "ValueChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>(this, value => { Email = value; return EmailChanged.InvokeAsync(value); }, Email))));
                 fieldsContent.CloseComponent();
                 fieldsContent.AddMarkupContent(48, "\n\n            ");
                 fieldsContent.OpenComponent<SxInput>(49);
                 fieldsContent.AddComponentParameter(50, "Label", "头像 URL");
                 fieldsContent.AddComponentParameter(51, "Placeholder", "输入头像图片地址（可选）");
                 fieldsContent.AddComponentParameter(52, "Value", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(AvatarUrl));
-                fieldsContent.AddComponentParameter(53, "ValueChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>(this, __value => { AvatarUrl = __value; return AvatarUrlChanged.InvokeAsync(__value); }, AvatarUrl))));
+                fieldsContent.AddComponentParameter(53, "ValueChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>(this, value => { AvatarUrl = value; return AvatarUrlChanged.InvokeAsync(value); }, AvatarUrl))));
                 fieldsContent.CloseComponent();
                 fieldsContent.AddMarkupContent(54, "\n\n            ");
                 fieldsContent.OpenComponent<SxInput>(55);
                 fieldsContent.AddComponentParameter(56, "Label", "个人简介");
                 fieldsContent.AddComponentParameter(57, "Placeholder", "简单介绍自己（可选）");
                 fieldsContent.AddComponentParameter(58, "Value", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Bio));
-                fieldsContent.AddComponentParameter(59, "ValueChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>(this, __value => { Bio = __value; return BioChanged.InvokeAsync(__value); }, Bio))));
+                fieldsContent.AddComponentParameter(59, "ValueChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback<string>(this, value => { Bio = value; return BioChanged.InvokeAsync(value); }, Bio))));
                 fieldsContent.CloseComponent();
             }
             ));
