@@ -80,7 +80,7 @@ public class SxRemoteSyncSignInDialog : ComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenComponent<SxDialog>(0);
-        builder.AddComponentParameter(1, "Title", (string)L["Profile.BindDialogTitle"]);
+        builder.AddComponentParameter(1, "Title", L["Profile.BindDialogTitle"]);
         builder.AddComponentParameter(2, "Width", Width);
         builder.AddComponentParameter(3, "aria-label", DialogAriaLabel);
         builder.AddComponentParameter(4, "Visible", Visible);
@@ -192,18 +192,17 @@ public class SxRemoteSyncSignInDialog : ComponentBase
         {
             _busy = true;
             _message = null;
-            RemoteIdentityBindingResult remoteIdentityBindingResult = await _remoteBindingService.BeginInteractiveBindingAsync();
+            RemoteIdentityBindingResult response = await _remoteBindingService.BeginInteractiveBindingAsync();
             // A null result is treated as a plain failure with the unavailable message, so the
             // branches below never have to check for null.
-            if (remoteIdentityBindingResult == null)
+            if (response == null)
             {
-                remoteIdentityBindingResult = new RemoteIdentityBindingResult
+                response = new RemoteIdentityBindingResult
                 {
                     Success = false,
                     ErrorMessage = L["Profile.SyncIdUnavailable"]
                 };
             }
-            RemoteIdentityBindingResult response = remoteIdentityBindingResult;
             // Redirect is checked first and closes without calling OnSuccess, even if Success is
             // also set, because the flow carries on elsewhere.
             if (response.RequiresRedirect)
