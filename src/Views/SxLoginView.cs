@@ -311,158 +311,158 @@ public class SxLoginView : SxComponentBase, IDisposable
         builder.AddComponentParameter(5, "Orientation", BrinoRex.Blazor.Components.StackOrientation.Vertical);
         builder.AddComponentParameter(6, "Gap", BrinoRex.Blazor.Components.ControlSize.ExtraLarge);
         builder.AddComponentParameter(7, "Align", "AlignItems.Center");
-        builder.AddComponentParameter(8, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder2 =>
+        builder.AddComponentParameter(8, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(stackContent =>
         {
-            __builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(9);
-            __builder2.AddComponentParameter(10, "Variant", BrinoRex.Blazor.Components.TypographyVariant.H5);
-            __builder2.AddComponentParameter(11, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) =>
+            stackContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(9);
+            stackContent.AddComponentParameter(10, "Variant", BrinoRex.Blazor.Components.TypographyVariant.H5);
+            stackContent.AddComponentParameter(11, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((titleContent) =>
             {
-                __builder3.AddMarkupContent(12, "选择用户");
+                titleContent.AddMarkupContent(12, "选择用户");
             }));
-            __builder2.CloseComponent();
+            stackContent.CloseComponent();
             if (_loading)
             {
-                __builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(13);
-                __builder2.AddComponentParameter(14, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Body);
-                __builder2.AddComponentParameter(15, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) =>
+                stackContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(13);
+                stackContent.AddComponentParameter(14, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Body);
+                stackContent.AddComponentParameter(15, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((loadingContent) =>
                 {
-                    __builder3.AddMarkupContent(16, "加载中...");
+                    loadingContent.AddMarkupContent(16, "加载中...");
                 }));
-                __builder2.CloseComponent();
+                stackContent.CloseComponent();
             }
             else
             {
-                __builder2.OpenComponent<BrinoRex.Blazor.Components.SxStack>(17);
-                __builder2.AddComponentParameter(18, "Orientation", BrinoRex.Blazor.Components.StackOrientation.Vertical);
-                __builder2.AddComponentParameter(19, "Gap", BrinoRex.Blazor.Components.ControlSize.Medium);
-                __builder2.AddComponentParameter(20, "Class", "sx-login-user-list");
-                __builder2.AddComponentParameter(21, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder3 =>
+                stackContent.OpenComponent<BrinoRex.Blazor.Components.SxStack>(17);
+                stackContent.AddComponentParameter(18, "Orientation", BrinoRex.Blazor.Components.StackOrientation.Vertical);
+                stackContent.AddComponentParameter(19, "Gap", BrinoRex.Blazor.Components.ControlSize.Medium);
+                stackContent.AddComponentParameter(20, "Class", "sx-login-user-list");
+                stackContent.AddComponentParameter(21, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(userListContent =>
                 {
                     foreach (var user in _users)
                     {
-                        __builder3.OpenElement(22, "div");
+                        userListContent.OpenElement(22, "div");
                         // Selection is matched by UserId, not by reference, so it survives a list
                         // reload that returns new LocalUser instances.
-                        __builder3.AddAttribute(23, "class", "sx-login-user-item " + (_selectedUser?.UserId == user.UserId ? "selected" : ""));
-                        __builder3.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectUser(user)));
-                        __builder3.AddAttribute(25, "brinorex-app");
-                        __builder3.OpenComponent<BrinoRex.Blazor.Components.SxAvatar>(26);
-                        __builder3.AddComponentParameter(27, "Name", user.DisplayName);
-                        __builder3.AddComponentParameter(28, "Src", user.AvatarUrl);
-                        __builder3.AddComponentParameter(29, "Size", BrinoRex.Blazor.Components.ControlSize.Large);
-                        __builder3.CloseComponent();
-                        __builder3.AddMarkupContent(30, "\n                        ");
-                        __builder3.OpenComponent<BrinoRex.Blazor.Components.SxStack>(31);
-                        __builder3.AddComponentParameter(32, "Orientation", BrinoRex.Blazor.Components.StackOrientation.Vertical);
-                        __builder3.AddComponentParameter(33, "Gap", BrinoRex.Blazor.Components.ControlSize.ExtraSmall);
-                        __builder3.AddComponentParameter(34, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder4 =>
+                        userListContent.AddAttribute(23, "class", "sx-login-user-item " + (_selectedUser?.UserId == user.UserId ? "selected" : ""));
+                        userListContent.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectUser(user)));
+                        userListContent.AddAttribute(25, "brinorex-app");
+                        userListContent.OpenComponent<BrinoRex.Blazor.Components.SxAvatar>(26);
+                        userListContent.AddComponentParameter(27, "Name", user.DisplayName);
+                        userListContent.AddComponentParameter(28, "Src", user.AvatarUrl);
+                        userListContent.AddComponentParameter(29, "Size", BrinoRex.Blazor.Components.ControlSize.Large);
+                        userListContent.CloseComponent();
+                        userListContent.AddMarkupContent(30, "\n                        ");
+                        userListContent.OpenComponent<BrinoRex.Blazor.Components.SxStack>(31);
+                        userListContent.AddComponentParameter(32, "Orientation", BrinoRex.Blazor.Components.StackOrientation.Vertical);
+                        userListContent.AddComponentParameter(33, "Gap", BrinoRex.Blazor.Components.ControlSize.ExtraSmall);
+                        userListContent.AddComponentParameter(34, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(userDetailsContent =>
                         {
-                            __builder4.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(35);
-                            __builder4.AddComponentParameter(36, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Body);
-                            __builder4.AddComponentParameter(37, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
+                            userDetailsContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(35);
+                            userDetailsContent.AddComponentParameter(36, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Body);
+                            userDetailsContent.AddComponentParameter(37, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((nameContent) =>
                             {
-                                __builder5.AddContent(38, user.DisplayName);
+                                nameContent.AddContent(38, user.DisplayName);
                             }));
-                            __builder4.CloseComponent();
+                            userDetailsContent.CloseComponent();
                             if (user.IsGuest)
                             {
-                                __builder4.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(39);
-                                __builder4.AddComponentParameter(40, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Caption);
-                                __builder4.AddComponentParameter(41, "Class", "sx-text-muted");
-                                __builder4.AddComponentParameter(42, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
+                                userDetailsContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(39);
+                                userDetailsContent.AddComponentParameter(40, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Caption);
+                                userDetailsContent.AddComponentParameter(41, "Class", "sx-text-muted");
+                                userDetailsContent.AddComponentParameter(42, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((guestContent) =>
                                 {
-                                    __builder5.AddMarkupContent(43, "访客");
+                                    guestContent.AddMarkupContent(43, "访客");
                                 }));
-                                __builder4.CloseComponent();
+                                userDetailsContent.CloseComponent();
                             }
                             else if (user.PasswordHash != null)
                             {
-                                __builder4.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(44);
-                                __builder4.AddComponentParameter(45, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Caption);
-                                __builder4.AddComponentParameter(46, "Class", "sx-text-muted");
-                                __builder4.AddComponentParameter(47, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
+                                userDetailsContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(44);
+                                userDetailsContent.AddComponentParameter(45, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Caption);
+                                userDetailsContent.AddComponentParameter(46, "Class", "sx-text-muted");
+                                userDetailsContent.AddComponentParameter(47, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((passwordRequiredContent) =>
                                 {
-                                    __builder5.AddMarkupContent(48, "需要密码");
+                                    passwordRequiredContent.AddMarkupContent(48, "需要密码");
                                 }));
-                                __builder4.CloseComponent();
+                                userDetailsContent.CloseComponent();
                             }
                         }));
-                        __builder3.CloseComponent();
-                        __builder3.CloseElement();
+                        userListContent.CloseComponent();
+                        userListContent.CloseElement();
                     }
                 }));
-                __builder2.CloseComponent();
+                stackContent.CloseComponent();
                 // The password field appears only for a non-guest profile that has a stored hash.
                 // This mirrors the check in SignInAsync that decides whether the typed password is
                 // sent.
                 if (_selectedUser?.PasswordHash != null && !_selectedUser.IsGuest)
                 {
-                    __builder2.OpenComponent<BrinoRex.Blazor.Components.SxInput>(49);
-                    __builder2.AddComponentParameter(50, "Type", BrinoRex.Blazor.Components.TextFieldType.Password);
-                    __builder2.AddComponentParameter(51, "Label", "密码");
-                    __builder2.AddComponentParameter(52, "Placeholder", "输入密码");
-                    __builder2.AddComponentParameter(53, "Class", "sx-login-password");
-                    __builder2.AddComponentParameter(54, "Value", _password);
-                    __builder2.AddComponentParameter(55, "ValueChanged", EventCallback.Factory.Create<string>(this, __value => _password = __value));
-                    __builder2.CloseComponent();
+                    stackContent.OpenComponent<BrinoRex.Blazor.Components.SxInput>(49);
+                    stackContent.AddComponentParameter(50, "Type", BrinoRex.Blazor.Components.TextFieldType.Password);
+                    stackContent.AddComponentParameter(51, "Label", "密码");
+                    stackContent.AddComponentParameter(52, "Placeholder", "输入密码");
+                    stackContent.AddComponentParameter(53, "Class", "sx-login-password");
+                    stackContent.AddComponentParameter(54, "Value", _password);
+                    stackContent.AddComponentParameter(55, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _password = value));
+                    stackContent.CloseComponent();
                 }
                 if (!string.IsNullOrEmpty(_errorMessage))
                 {
-                    __builder2.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(56);
-                    __builder2.AddComponentParameter(57, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Caption);
-                    __builder2.AddComponentParameter(58, "Class", "sx-login-error");
-                    __builder2.AddComponentParameter(59, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder3) =>
+                    stackContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(56);
+                    stackContent.AddComponentParameter(57, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Caption);
+                    stackContent.AddComponentParameter(58, "Class", "sx-login-error");
+                    stackContent.AddComponentParameter(59, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((errorContent) =>
                     {
-                        __builder3.AddContent(60, _errorMessage);
+                        errorContent.AddContent(60, _errorMessage);
                     }));
-                    __builder2.CloseComponent();
+                    stackContent.CloseComponent();
                 }
-                __builder2.OpenComponent<BrinoRex.Blazor.Components.SxStack>(61);
-                __builder2.AddComponentParameter(62, "Orientation", BrinoRex.Blazor.Components.StackOrientation.Vertical);
-                __builder2.AddComponentParameter(63, "Gap", BrinoRex.Blazor.Components.ControlSize.Medium);
-                __builder2.AddComponentParameter(64, "Class", "sx-login-actions");
-                __builder2.AddComponentParameter(65, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder3 =>
+                stackContent.OpenComponent<BrinoRex.Blazor.Components.SxStack>(61);
+                stackContent.AddComponentParameter(62, "Orientation", BrinoRex.Blazor.Components.StackOrientation.Vertical);
+                stackContent.AddComponentParameter(63, "Gap", BrinoRex.Blazor.Components.ControlSize.Medium);
+                stackContent.AddComponentParameter(64, "Class", "sx-login-actions");
+                stackContent.AddComponentParameter(65, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(actionsContent =>
                 {
-                    __builder3.OpenComponent<BrinoRex.Blazor.Components.SxButton>(66);
-                    __builder3.AddComponentParameter(67, "Appearance", BrinoRex.Blazor.Components.ButtonAppearance.Primary);
-                    __builder3.AddComponentParameter(68, "Fluid", true);
-                    __builder3.AddComponentParameter(69, "Loading", _signingIn);
-                    __builder3.AddComponentParameter(70, "LoadingText", "登录中...");
-                    __builder3.AddComponentParameter(71, "Disabled", _selectedUser == null);
-                    __builder3.AddComponentParameter(72, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, SignInAsync));
-                    __builder3.AddComponentParameter(73, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
+                    actionsContent.OpenComponent<BrinoRex.Blazor.Components.SxButton>(66);
+                    actionsContent.AddComponentParameter(67, "Appearance", BrinoRex.Blazor.Components.ButtonAppearance.Primary);
+                    actionsContent.AddComponentParameter(68, "Fluid", true);
+                    actionsContent.AddComponentParameter(69, "Loading", _signingIn);
+                    actionsContent.AddComponentParameter(70, "LoadingText", "登录中...");
+                    actionsContent.AddComponentParameter(71, "Disabled", _selectedUser == null);
+                    actionsContent.AddComponentParameter(72, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, SignInAsync));
+                    actionsContent.AddComponentParameter(73, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((signInContent) =>
                     {
-                        __builder4.AddMarkupContent(74, "\n                    登录\n                ");
+                        signInContent.AddMarkupContent(74, "\n                    登录\n                ");
                     }));
-                    __builder3.CloseComponent();
-                    __builder3.AddMarkupContent(75, "\n\n                ");
-                    __builder3.OpenComponent<BrinoRex.Blazor.Components.SxStack>(76);
-                    __builder3.AddComponentParameter(77, "Orientation", BrinoRex.Blazor.Components.StackOrientation.Horizontal);
-                    __builder3.AddComponentParameter(78, "Gap", BrinoRex.Blazor.Components.ControlSize.Medium);
-                    __builder3.AddComponentParameter(79, "Justify", "JustifyContent.Center");
-                    __builder3.AddComponentParameter(80, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder4 =>
+                    actionsContent.CloseComponent();
+                    actionsContent.AddMarkupContent(75, "\n\n                ");
+                    actionsContent.OpenComponent<BrinoRex.Blazor.Components.SxStack>(76);
+                    actionsContent.AddComponentParameter(77, "Orientation", BrinoRex.Blazor.Components.StackOrientation.Horizontal);
+                    actionsContent.AddComponentParameter(78, "Gap", BrinoRex.Blazor.Components.ControlSize.Medium);
+                    actionsContent.AddComponentParameter(79, "Justify", "JustifyContent.Center");
+                    actionsContent.AddComponentParameter(80, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(secondaryActionsContent =>
                     {
-                        __builder4.OpenComponent<BrinoRex.Blazor.Components.SxButton>(81);
-                        __builder4.AddComponentParameter(82, "Appearance", BrinoRex.Blazor.Components.ButtonAppearance.Subtle);
-                        __builder4.AddComponentParameter(83, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenCreateDialog));
-                        __builder4.AddComponentParameter(84, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
+                        secondaryActionsContent.OpenComponent<BrinoRex.Blazor.Components.SxButton>(81);
+                        secondaryActionsContent.AddComponentParameter(82, "Appearance", BrinoRex.Blazor.Components.ButtonAppearance.Subtle);
+                        secondaryActionsContent.AddComponentParameter(83, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenCreateDialog));
+                        secondaryActionsContent.AddComponentParameter(84, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((createUserContent) =>
                         {
-                            __builder5.AddMarkupContent(85, "\n                        创建用户\n                    ");
+                            createUserContent.AddMarkupContent(85, "\n                        创建用户\n                    ");
                         }));
-                        __builder4.CloseComponent();
-                        __builder4.AddMarkupContent(86, "\n                    ");
-                        __builder4.OpenComponent<BrinoRex.Blazor.Components.SxButton>(87);
-                        __builder4.AddComponentParameter(88, "Appearance", BrinoRex.Blazor.Components.ButtonAppearance.Text);
-                        __builder4.AddComponentParameter(89, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, SignInAsGuestAsync));
-                        __builder4.AddComponentParameter(90, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
+                        secondaryActionsContent.CloseComponent();
+                        secondaryActionsContent.AddMarkupContent(86, "\n                    ");
+                        secondaryActionsContent.OpenComponent<BrinoRex.Blazor.Components.SxButton>(87);
+                        secondaryActionsContent.AddComponentParameter(88, "Appearance", BrinoRex.Blazor.Components.ButtonAppearance.Text);
+                        secondaryActionsContent.AddComponentParameter(89, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, SignInAsGuestAsync));
+                        secondaryActionsContent.AddComponentParameter(90, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((guestModeContent) =>
                         {
-                            __builder5.AddMarkupContent(91, "\n                        访客模式\n                    ");
+                            guestModeContent.AddMarkupContent(91, "\n                        访客模式\n                    ");
                         }));
-                        __builder4.CloseComponent();
+                        secondaryActionsContent.CloseComponent();
                     }));
-                    __builder3.CloseComponent();
+                    actionsContent.CloseComponent();
                 }));
-                __builder2.CloseComponent();
+                stackContent.CloseComponent();
             }
 
         }));
@@ -474,135 +474,135 @@ public class SxLoginView : SxComponentBase, IDisposable
         builder.AddComponentParameter(96, "Visible", _showCreateDialog);
         // Two-way binding, so closing the dialog from its own chrome updates _showCreateDialog.
         // That path does not run CloseCreateDialog, so the fields and error are kept.
-        builder.AddComponentParameter(97, "VisibleChanged", EventCallback.Factory.Create<bool>(this, __value => _showCreateDialog = __value));
-        builder.AddComponentParameter(98, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder2 =>
+        builder.AddComponentParameter(97, "VisibleChanged", EventCallback.Factory.Create<bool>(this, value => _showCreateDialog = value));
+        builder.AddComponentParameter(98, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(dialogContent =>
         {
-            __builder2.OpenComponent<BrinoRex.Blazor.Components.SxStack>(99);
-            __builder2.AddComponentParameter(100, "Orientation", BrinoRex.Blazor.Components.StackOrientation.Vertical);
-            __builder2.AddComponentParameter(101, "Gap", BrinoRex.Blazor.Components.ControlSize.Large);
-            __builder2.AddComponentParameter(102, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder3 =>
+            dialogContent.OpenComponent<BrinoRex.Blazor.Components.SxStack>(99);
+            dialogContent.AddComponentParameter(100, "Orientation", BrinoRex.Blazor.Components.StackOrientation.Vertical);
+            dialogContent.AddComponentParameter(101, "Gap", BrinoRex.Blazor.Components.ControlSize.Large);
+            dialogContent.AddComponentParameter(102, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(stackContent =>
             {
                 // The remote login and registration section, with its divider, is rendered only
                 // when the optional remote service was resolved.
                 if (_remoteUserSignIn != null)
                 {
-                __builder3.OpenComponent<BrinoRex.Blazor.Components.SxStack>(103);
-                __builder3.AddComponentParameter(104, "Orientation", BrinoRex.Blazor.Components.StackOrientation.Vertical);
-                __builder3.AddComponentParameter(105, "Gap", BrinoRex.Blazor.Components.ControlSize.Medium);
-                __builder3.AddComponentParameter(106, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder4 =>
+                stackContent.OpenComponent<BrinoRex.Blazor.Components.SxStack>(103);
+                stackContent.AddComponentParameter(104, "Orientation", BrinoRex.Blazor.Components.StackOrientation.Vertical);
+                stackContent.AddComponentParameter(105, "Gap", BrinoRex.Blazor.Components.ControlSize.Medium);
+                stackContent.AddComponentParameter(106, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(remoteSectionContent =>
                 {
-                    __builder4.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(107);
-                    __builder4.AddComponentParameter(108, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Subtitle);
-                    __builder4.AddComponentParameter(109, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
+                    remoteSectionContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(107);
+                    remoteSectionContent.AddComponentParameter(108, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Subtitle);
+                    remoteSectionContent.AddComponentParameter(109, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((remoteTitleContent) =>
                     {
-                        __builder5.AddMarkupContent(110, "登录远程用户");
+                        remoteTitleContent.AddMarkupContent(110, "登录远程用户");
                     }));
-                    __builder4.CloseComponent();
-                    __builder4.AddMarkupContent(111, "\n                    ");
-                    __builder4.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(112);
-                    __builder4.AddComponentParameter(113, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Caption);
-                    __builder4.AddComponentParameter(114, "Class", "sx-text-muted");
-                    __builder4.AddComponentParameter(115, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
+                    remoteSectionContent.CloseComponent();
+                    remoteSectionContent.AddMarkupContent(111, "\n                    ");
+                    remoteSectionContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(112);
+                    remoteSectionContent.AddComponentParameter(113, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Caption);
+                    remoteSectionContent.AddComponentParameter(114, "Class", "sx-text-muted");
+                    remoteSectionContent.AddComponentParameter(115, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((remoteHelpContent) =>
                     {
-                        __builder5.AddMarkupContent(116, "\n                        使用服务器账号登录；如果本机没有对应用户，会自动创建并绑定。\n                    ");
+                        remoteHelpContent.AddMarkupContent(116, "\n                        使用服务器账号登录；如果本机没有对应用户，会自动创建并绑定。\n                    ");
                     }));
-                    __builder4.CloseComponent();
-                    __builder4.AddMarkupContent(117, "\n                    ");
-                    __builder4.OpenComponent<BrinoRex.Blazor.Components.SxButton>(118);
-                    __builder4.AddComponentParameter(119, "Appearance", BrinoRex.Blazor.Components.ButtonAppearance.Primary);
-                    __builder4.AddComponentParameter(120, "Loading", _remoteLoginBusy);
+                    remoteSectionContent.CloseComponent();
+                    remoteSectionContent.AddMarkupContent(117, "\n                    ");
+                    remoteSectionContent.OpenComponent<BrinoRex.Blazor.Components.SxButton>(118);
+                    remoteSectionContent.AddComponentParameter(119, "Appearance", BrinoRex.Blazor.Components.ButtonAppearance.Primary);
+                    remoteSectionContent.AddComponentParameter(120, "Loading", _remoteLoginBusy);
                     // Each remote button is disabled while the other flow runs, so login and
                     // registration never run at the same time. Pressing the same button again is
                     // left to the button's Loading state.
-                    __builder4.AddComponentParameter(121, "Disabled", _remoteRegistrationBusy);
-                    __builder4.AddComponentParameter(122, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, LoginRemoteUserAsync));
-                    __builder4.AddComponentParameter(123, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
+                    remoteSectionContent.AddComponentParameter(121, "Disabled", _remoteRegistrationBusy);
+                    remoteSectionContent.AddComponentParameter(122, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, LoginRemoteUserAsync));
+                    remoteSectionContent.AddComponentParameter(123, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((remoteLoginContent) =>
                     {
-                        __builder5.AddMarkupContent(124, "\n                        登录远程用户\n                    ");
+                        remoteLoginContent.AddMarkupContent(124, "\n                        登录远程用户\n                    ");
                     }));
-                    __builder4.CloseComponent();
-                    __builder4.AddMarkupContent(125, "\n                    ");
-                    __builder4.OpenComponent<BrinoRex.Blazor.Components.SxButton>(126);
-                    __builder4.AddComponentParameter(127, "Appearance", BrinoRex.Blazor.Components.ButtonAppearance.Subtle);
-                    __builder4.AddComponentParameter(128, "Loading", _remoteRegistrationBusy);
-                    __builder4.AddComponentParameter(129, "Disabled", _remoteLoginBusy);
-                    __builder4.AddComponentParameter(130, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, RegisterRemoteUserAsync));
-                    __builder4.AddComponentParameter(131, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
+                    remoteSectionContent.CloseComponent();
+                    remoteSectionContent.AddMarkupContent(125, "\n                    ");
+                    remoteSectionContent.OpenComponent<BrinoRex.Blazor.Components.SxButton>(126);
+                    remoteSectionContent.AddComponentParameter(127, "Appearance", BrinoRex.Blazor.Components.ButtonAppearance.Subtle);
+                    remoteSectionContent.AddComponentParameter(128, "Loading", _remoteRegistrationBusy);
+                    remoteSectionContent.AddComponentParameter(129, "Disabled", _remoteLoginBusy);
+                    remoteSectionContent.AddComponentParameter(130, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, RegisterRemoteUserAsync));
+                    remoteSectionContent.AddComponentParameter(131, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((remoteRegisterContent) =>
                     {
-                        __builder5.AddMarkupContent(132, "\n                        注册远程用户\n                    ");
+                        remoteRegisterContent.AddMarkupContent(132, "\n                        注册远程用户\n                    ");
                     }));
-                    __builder4.CloseComponent();
+                    remoteSectionContent.CloseComponent();
                 }));
-                __builder3.CloseComponent();
-                __builder3.OpenComponent<BrinoRex.Blazor.Components.SxDivider>(133);
-                __builder3.CloseComponent();
+                stackContent.CloseComponent();
+                stackContent.OpenComponent<BrinoRex.Blazor.Components.SxDivider>(133);
+                stackContent.CloseComponent();
                 }
-                __builder3.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(134);
-                __builder3.AddComponentParameter(135, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Subtitle);
-                __builder3.AddComponentParameter(136, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
+                stackContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(134);
+                stackContent.AddComponentParameter(135, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Subtitle);
+                stackContent.AddComponentParameter(136, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((localTitleContent) =>
                 {
-                    __builder4.AddMarkupContent(137, "新建本地用户");
+                    localTitleContent.AddMarkupContent(137, "新建本地用户");
                 }));
-                __builder3.CloseComponent();
-                __builder3.AddMarkupContent(138, "\n            ");
-                __builder3.OpenComponent<BrinoRex.Blazor.Components.SxInput>(139);
-                __builder3.AddComponentParameter(140, "Label", "显示名称");
-                __builder3.AddComponentParameter(141, "Placeholder", "输入显示名称");
+                stackContent.CloseComponent();
+                stackContent.AddMarkupContent(138, "\n            ");
+                stackContent.OpenComponent<BrinoRex.Blazor.Components.SxInput>(139);
+                stackContent.AddComponentParameter(140, "Label", "显示名称");
+                stackContent.AddComponentParameter(141, "Placeholder", "输入显示名称");
                 // Immediate updates _newDisplayName on each keystroke, so the create button sees
                 // the current text without the input losing focus first.
-                __builder3.AddComponentParameter(142, "Immediate", true);
-                __builder3.AddComponentParameter(143, "Value", _newDisplayName);
-                __builder3.AddComponentParameter(144, "ValueChanged", EventCallback.Factory.Create<string>(this, __value => _newDisplayName = __value));
-                __builder3.CloseComponent();
-                __builder3.AddMarkupContent(145, "\n            ");
-                __builder3.OpenComponent<BrinoRex.Blazor.Components.SxInput>(146);
-                __builder3.AddComponentParameter(147, "Type", BrinoRex.Blazor.Components.TextFieldType.Password);
-                __builder3.AddComponentParameter(148, "Label", "密码（可选）");
-                __builder3.AddComponentParameter(149, "Placeholder", "留空则无需密码");
-                __builder3.AddComponentParameter(150, "Value", _newPassword);
-                __builder3.AddComponentParameter(151, "ValueChanged", EventCallback.Factory.Create<string>(this, __value => _newPassword = __value));
-                __builder3.CloseComponent();
+                stackContent.AddComponentParameter(142, "Immediate", true);
+                stackContent.AddComponentParameter(143, "Value", _newDisplayName);
+                stackContent.AddComponentParameter(144, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _newDisplayName = value));
+                stackContent.CloseComponent();
+                stackContent.AddMarkupContent(145, "\n            ");
+                stackContent.OpenComponent<BrinoRex.Blazor.Components.SxInput>(146);
+                stackContent.AddComponentParameter(147, "Type", BrinoRex.Blazor.Components.TextFieldType.Password);
+                stackContent.AddComponentParameter(148, "Label", "密码（可选）");
+                stackContent.AddComponentParameter(149, "Placeholder", "留空则无需密码");
+                stackContent.AddComponentParameter(150, "Value", _newPassword);
+                stackContent.AddComponentParameter(151, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _newPassword = value));
+                stackContent.CloseComponent();
                 // The dialog shows the same _errorMessage as the main view, so remote flow errors
                 // appear here while the dialog is open.
                 if (!string.IsNullOrEmpty(_errorMessage))
                 {
-                    __builder3.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(152);
-                    __builder3.AddComponentParameter(153, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Caption);
-                    __builder3.AddComponentParameter(154, "Class", "sx-login-error");
-                    __builder3.AddComponentParameter(155, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
+                    stackContent.OpenComponent<BrinoRex.Blazor.Components.SxTypography>(152);
+                    stackContent.AddComponentParameter(153, "Variant", BrinoRex.Blazor.Components.TypographyVariant.Caption);
+                    stackContent.AddComponentParameter(154, "Class", "sx-login-error");
+                    stackContent.AddComponentParameter(155, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((errorContent) =>
                     {
-                        __builder4.AddContent(156, _errorMessage);
+                        errorContent.AddContent(156, _errorMessage);
                     }));
-                    __builder3.CloseComponent();
+                    stackContent.CloseComponent();
                 }
-                __builder3.OpenComponent<BrinoRex.Blazor.Components.SxStack>(157);
-                __builder3.AddComponentParameter(158, "Orientation", BrinoRex.Blazor.Components.StackOrientation.Horizontal);
-                __builder3.AddComponentParameter(159, "Gap", BrinoRex.Blazor.Components.ControlSize.Medium);
-                __builder3.AddComponentParameter(160, "HorizontalAlignment", BrinoRex.Blazor.Components.HorizontalAlignment.End);
-                __builder3.AddComponentParameter(161, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder4 =>
+                stackContent.OpenComponent<BrinoRex.Blazor.Components.SxStack>(157);
+                stackContent.AddComponentParameter(158, "Orientation", BrinoRex.Blazor.Components.StackOrientation.Horizontal);
+                stackContent.AddComponentParameter(159, "Gap", BrinoRex.Blazor.Components.ControlSize.Medium);
+                stackContent.AddComponentParameter(160, "HorizontalAlignment", BrinoRex.Blazor.Components.HorizontalAlignment.End);
+                stackContent.AddComponentParameter(161, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(buttonsContent =>
                 {
-                    __builder4.OpenComponent<BrinoRex.Blazor.Components.SxButton>(162);
-                    __builder4.AddComponentParameter(163, "Appearance", BrinoRex.Blazor.Components.ButtonAppearance.Subtle);
-                    __builder4.AddComponentParameter(164, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseCreateDialog));
-                    __builder4.AddComponentParameter(165, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
+                    buttonsContent.OpenComponent<BrinoRex.Blazor.Components.SxButton>(162);
+                    buttonsContent.AddComponentParameter(163, "Appearance", BrinoRex.Blazor.Components.ButtonAppearance.Subtle);
+                    buttonsContent.AddComponentParameter(164, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseCreateDialog));
+                    buttonsContent.AddComponentParameter(165, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((cancelContent) =>
                     {
-                        __builder5.AddMarkupContent(166, "\n                    取消\n                ");
+                        cancelContent.AddMarkupContent(166, "\n                    取消\n                ");
                     }));
-                    __builder4.CloseComponent();
-                    __builder4.AddMarkupContent(167, "\n                ");
-                    __builder4.OpenComponent<BrinoRex.Blazor.Components.SxButton>(168);
-                    __builder4.AddComponentParameter(169, "Appearance", BrinoRex.Blazor.Components.ButtonAppearance.Primary);
-                    __builder4.AddComponentParameter(170, "Loading", _creating);
-                    __builder4.AddComponentParameter(171, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CreateLocalUserAsync));
-                    __builder4.AddComponentParameter(172, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
+                    buttonsContent.CloseComponent();
+                    buttonsContent.AddMarkupContent(167, "\n                ");
+                    buttonsContent.OpenComponent<BrinoRex.Blazor.Components.SxButton>(168);
+                    buttonsContent.AddComponentParameter(169, "Appearance", BrinoRex.Blazor.Components.ButtonAppearance.Primary);
+                    buttonsContent.AddComponentParameter(170, "Loading", _creating);
+                    buttonsContent.AddComponentParameter(171, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CreateLocalUserAsync));
+                    buttonsContent.AddComponentParameter(172, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((createContent) =>
                     {
-                        __builder5.AddMarkupContent(173, "\n                    新建本地用户\n                ");
+                        createContent.AddMarkupContent(173, "\n                    新建本地用户\n                ");
                     }));
-                    __builder4.CloseComponent();
+                    buttonsContent.CloseComponent();
                 }));
-                __builder3.CloseComponent();
+                stackContent.CloseComponent();
             }));
-            __builder2.CloseComponent();
+            dialogContent.CloseComponent();
         }));
         builder.CloseComponent();
         builder.CloseElement();
