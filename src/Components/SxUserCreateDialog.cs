@@ -300,144 +300,144 @@ public class SxUserCreateDialog : SxComponentBase
         _remoteRegistrationBusy = false;
     }
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenComponent<SxDialog>(0);
-        __builder.AddComponentParameter(1, "Visible", Visible);
-        __builder.AddComponentParameter(2, "VisibleChanged", EventCallback.Factory.Create<bool>(this, new Func<bool, Task>(HandleVisibleChangedAsync)));
-        __builder.AddComponentParameter(3, "Title", EffectiveTitle);
-        __builder.AddComponentParameter(4, "Width", "24rem");
-        __builder.AddComponentParameter(5, "aria-label", "sx-create-user-dialog");
-        __builder.AddAttribute(6, "ChildContent", (RenderFragment)(__builder2 =>
+        builder.OpenComponent<SxDialog>(0);
+        builder.AddComponentParameter(1, "Visible", Visible);
+        builder.AddComponentParameter(2, "VisibleChanged", EventCallback.Factory.Create<bool>(this, new Func<bool, Task>(HandleVisibleChangedAsync)));
+        builder.AddComponentParameter(3, "Title", EffectiveTitle);
+        builder.AddComponentParameter(4, "Width", "24rem");
+        builder.AddComponentParameter(5, "aria-label", "sx-create-user-dialog");
+        builder.AddAttribute(6, "ChildContent", (RenderFragment)(dialogContent =>
         {
-            __builder2.OpenComponent<SxStack>(7);
-            __builder2.AddComponentParameter(8, "Orientation", StackOrientation.Vertical);
-            __builder2.AddComponentParameter(9, "Gap", ControlSize.Lg);
-            __builder2.AddAttribute(10, "ChildContent", (RenderFragment)(__builder3 =>
+            dialogContent.OpenComponent<SxStack>(7);
+            dialogContent.AddComponentParameter(8, "Orientation", StackOrientation.Vertical);
+            dialogContent.AddComponentParameter(9, "Gap", ControlSize.Lg);
+            dialogContent.AddAttribute(10, "ChildContent", (RenderFragment)(stackContent =>
             {
                 // The whole remote section, including its divider, renders only when a remote
                 // sign-in service is registered.
                 if (_remoteUserSignIn != null)
                 {
-                    __builder3.OpenComponent<SxStack>(11);
-                    __builder3.AddComponentParameter(12, "Orientation", StackOrientation.Vertical);
-                    __builder3.AddComponentParameter(13, "Gap", ControlSize.Md);
-                    __builder3.AddAttribute(14, "ChildContent", (RenderFragment)(__builder4 =>
+                    stackContent.OpenComponent<SxStack>(11);
+                    stackContent.AddComponentParameter(12, "Orientation", StackOrientation.Vertical);
+                    stackContent.AddComponentParameter(13, "Gap", ControlSize.Md);
+                    stackContent.AddAttribute(14, "ChildContent", (RenderFragment)(remoteSectionContent =>
                     {
-                        __builder4.OpenComponent<SxTypography>(15);
-                        __builder4.AddComponentParameter(16, "Variant", TypographyVariant.H4);
-                        __builder4.AddAttribute(17, "ChildContent", (RenderFragment)(__builder5 => __builder5.AddContent(18, L["UserMgmt.LoginRemoteUser"])));
-                        __builder4.CloseComponent();
-                        __builder4.AddMarkupContent(19, "\n                ");
-                        __builder4.OpenComponent<SxTypography>(20);
-                        __builder4.AddComponentParameter(21, "Variant", TypographyVariant.Caption);
-                        __builder4.AddComponentParameter(22, "Class", "sx-text-muted");
-                        __builder4.AddAttribute(23, "ChildContent", (RenderFragment)(__builder5 => __builder5.AddContent(24, L["UserMgmt.LoginRemoteUserHelp"])));
-                        __builder4.CloseComponent();
-                        __builder4.AddMarkupContent(25, "\n                ");
-                        __builder4.OpenComponent<SxButton>(26);
-                        __builder4.AddComponentParameter(27, "Appearance", ButtonAppearance.Filled);
-                        __builder4.AddComponentParameter(28, "AriaLabel", "sx-create-user-login-remote");
-                        __builder4.AddComponentParameter(29, "Loading", _remoteLoginBusy);
+                        remoteSectionContent.OpenComponent<SxTypography>(15);
+                        remoteSectionContent.AddComponentParameter(16, "Variant", TypographyVariant.H4);
+                        remoteSectionContent.AddAttribute(17, "ChildContent", (RenderFragment)(remoteTitleContent => remoteTitleContent.AddContent(18, L["UserMgmt.LoginRemoteUser"])));
+                        remoteSectionContent.CloseComponent();
+                        remoteSectionContent.AddMarkupContent(19, "\n                ");
+                        remoteSectionContent.OpenComponent<SxTypography>(20);
+                        remoteSectionContent.AddComponentParameter(21, "Variant", TypographyVariant.Caption);
+                        remoteSectionContent.AddComponentParameter(22, "Class", "sx-text-muted");
+                        remoteSectionContent.AddAttribute(23, "ChildContent", (RenderFragment)(remoteHelpContent => remoteHelpContent.AddContent(24, L["UserMgmt.LoginRemoteUserHelp"])));
+                        remoteSectionContent.CloseComponent();
+                        remoteSectionContent.AddMarkupContent(25, "\n                ");
+                        remoteSectionContent.OpenComponent<SxButton>(26);
+                        remoteSectionContent.AddComponentParameter(27, "Appearance", ButtonAppearance.Filled);
+                        remoteSectionContent.AddComponentParameter(28, "AriaLabel", "sx-create-user-login-remote");
+                        remoteSectionContent.AddComponentParameter(29, "Loading", _remoteLoginBusy);
                         // Each remote button is disabled while local creation or the other remote
                         // flow runs, so only one operation is in progress at a time.
-                        __builder4.AddComponentParameter(30, "Disabled", !_hasActiveServer || _creating || _remoteRegistrationBusy);
-                        __builder4.AddComponentParameter(31, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(LoginRemoteUserAsync)));
-                        __builder4.AddAttribute(32, "ChildContent", (RenderFragment)(__builder5 => __builder5.AddContent(33, L["UserMgmt.LoginRemoteUser"])));
-                        __builder4.CloseComponent();
-                        __builder4.AddMarkupContent(34, "\n                ");
-                        __builder4.OpenComponent<SxButton>(35);
-                        __builder4.AddComponentParameter(36, "Appearance", ButtonAppearance.Outline);
-                        __builder4.AddComponentParameter(37, "AriaLabel", "sx-create-user-register-remote");
-                        __builder4.AddComponentParameter(38, "Loading", _remoteRegistrationBusy);
-                        __builder4.AddComponentParameter(39, "Disabled", !_hasActiveServer || _creating || _remoteLoginBusy);
-                        __builder4.AddComponentParameter(40, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(RegisterRemoteUserAsync)));
-                        __builder4.AddAttribute(41, "ChildContent", (RenderFragment)(__builder5 => __builder5.AddContent(42, L["UserMgmt.RegisterRemoteUser"])));
-                        __builder4.CloseComponent();
+                        remoteSectionContent.AddComponentParameter(30, "Disabled", !_hasActiveServer || _creating || _remoteRegistrationBusy);
+                        remoteSectionContent.AddComponentParameter(31, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(LoginRemoteUserAsync)));
+                        remoteSectionContent.AddAttribute(32, "ChildContent", (RenderFragment)(remoteLoginContent => remoteLoginContent.AddContent(33, L["UserMgmt.LoginRemoteUser"])));
+                        remoteSectionContent.CloseComponent();
+                        remoteSectionContent.AddMarkupContent(34, "\n                ");
+                        remoteSectionContent.OpenComponent<SxButton>(35);
+                        remoteSectionContent.AddComponentParameter(36, "Appearance", ButtonAppearance.Outline);
+                        remoteSectionContent.AddComponentParameter(37, "AriaLabel", "sx-create-user-register-remote");
+                        remoteSectionContent.AddComponentParameter(38, "Loading", _remoteRegistrationBusy);
+                        remoteSectionContent.AddComponentParameter(39, "Disabled", !_hasActiveServer || _creating || _remoteLoginBusy);
+                        remoteSectionContent.AddComponentParameter(40, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(RegisterRemoteUserAsync)));
+                        remoteSectionContent.AddAttribute(41, "ChildContent", (RenderFragment)(remoteRegisterContent => remoteRegisterContent.AddContent(42, L["UserMgmt.RegisterRemoteUser"])));
+                        remoteSectionContent.CloseComponent();
                         // Shown only when sign-in exists but no active server was found,
                         // explaining why both remote buttons are disabled.
                         if (!_hasActiveServer)
                         {
-                            __builder4.OpenComponent<SxTypography>(43);
-                            __builder4.AddComponentParameter(44, "Variant", TypographyVariant.Caption);
-                            __builder4.AddComponentParameter(45, "Class", "sx-text-muted");
-                            __builder4.AddAttribute(46, "ChildContent", (RenderFragment)(__builder5 => __builder5.AddContent(47, L["UserMgmt.RemoteUserServerRequired"])));
-                            __builder4.CloseComponent();
+                            remoteSectionContent.OpenComponent<SxTypography>(43);
+                            remoteSectionContent.AddComponentParameter(44, "Variant", TypographyVariant.Caption);
+                            remoteSectionContent.AddComponentParameter(45, "Class", "sx-text-muted");
+                            remoteSectionContent.AddAttribute(46, "ChildContent", (RenderFragment)(serverRequiredContent => serverRequiredContent.AddContent(47, L["UserMgmt.RemoteUserServerRequired"])));
+                            remoteSectionContent.CloseComponent();
                         }
                     }));
-                    __builder3.CloseComponent();
-                    __builder3.OpenComponent<SxDivider>(48);
-                    __builder3.CloseComponent();
+                    stackContent.CloseComponent();
+                    stackContent.OpenComponent<SxDivider>(48);
+                    stackContent.CloseComponent();
                 }
 
-                __builder3.OpenComponent<SxTypography>(49);
-                __builder3.AddComponentParameter(50, "Variant", TypographyVariant.H4);
-                __builder3.AddAttribute(51, "ChildContent", (RenderFragment)(__builder4 => __builder4.AddContent(52, L["UserMgmt.CreateLocalUser"])));
-                __builder3.CloseComponent();
-                __builder3.AddMarkupContent(53, "\n        ");
-                __builder3.OpenComponent<SxInput>(54);
-                __builder3.AddComponentParameter(55, "Label", L["UserMgmt.UserName"]);
-                __builder3.AddComponentParameter(56, "Placeholder", L["UserMgmt.UserNamePlaceholder"]);
-                __builder3.AddComponentParameter(57, "AriaLabel", "sx-create-user-local-name");
-                __builder3.AddComponentParameter(58, "Immediate", true);
-                __builder3.AddComponentParameter(59, "Value", _newUserName);
-                __builder3.AddComponentParameter(60, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _newUserName = value));
-                __builder3.CloseComponent();
-                __builder3.AddMarkupContent(61, "\n        ");
-                __builder3.OpenComponent<SxInput>(62);
-                __builder3.AddComponentParameter(63, "Label", L["UserMgmt.Email"]);
-                __builder3.AddComponentParameter(64, "Placeholder", L["UserMgmt.EmailPlaceholder"]);
-                __builder3.AddComponentParameter(65, "AriaLabel", "sx-create-user-local-email");
-                __builder3.AddComponentParameter(66, "Value", _newUserEmail);
-                __builder3.AddComponentParameter(67, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _newUserEmail = value));
-                __builder3.CloseComponent();
-                __builder3.AddMarkupContent(68, "\n        ");
-                __builder3.OpenComponent<SxInput>(69);
-                __builder3.AddComponentParameter(70, "Label", L["UserMgmt.Password"]);
-                __builder3.AddComponentParameter(71, "Type", BrinoRex.Blazor.Components.TextFieldType.Password);
-                __builder3.AddComponentParameter(72, "Placeholder", L["UserMgmt.PasswordPlaceholder"]);
-                __builder3.AddComponentParameter(73, "AriaLabel", "sx-create-user-local-password");
-                __builder3.AddComponentParameter(74, "Value", _newUserPassword);
-                __builder3.AddComponentParameter(75, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _newUserPassword = value));
-                __builder3.CloseComponent();
+                stackContent.OpenComponent<SxTypography>(49);
+                stackContent.AddComponentParameter(50, "Variant", TypographyVariant.H4);
+                stackContent.AddAttribute(51, "ChildContent", (RenderFragment)(localTitleContent => localTitleContent.AddContent(52, L["UserMgmt.CreateLocalUser"])));
+                stackContent.CloseComponent();
+                stackContent.AddMarkupContent(53, "\n        ");
+                stackContent.OpenComponent<SxInput>(54);
+                stackContent.AddComponentParameter(55, "Label", L["UserMgmt.UserName"]);
+                stackContent.AddComponentParameter(56, "Placeholder", L["UserMgmt.UserNamePlaceholder"]);
+                stackContent.AddComponentParameter(57, "AriaLabel", "sx-create-user-local-name");
+                stackContent.AddComponentParameter(58, "Immediate", true);
+                stackContent.AddComponentParameter(59, "Value", _newUserName);
+                stackContent.AddComponentParameter(60, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _newUserName = value));
+                stackContent.CloseComponent();
+                stackContent.AddMarkupContent(61, "\n        ");
+                stackContent.OpenComponent<SxInput>(62);
+                stackContent.AddComponentParameter(63, "Label", L["UserMgmt.Email"]);
+                stackContent.AddComponentParameter(64, "Placeholder", L["UserMgmt.EmailPlaceholder"]);
+                stackContent.AddComponentParameter(65, "AriaLabel", "sx-create-user-local-email");
+                stackContent.AddComponentParameter(66, "Value", _newUserEmail);
+                stackContent.AddComponentParameter(67, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _newUserEmail = value));
+                stackContent.CloseComponent();
+                stackContent.AddMarkupContent(68, "\n        ");
+                stackContent.OpenComponent<SxInput>(69);
+                stackContent.AddComponentParameter(70, "Label", L["UserMgmt.Password"]);
+                stackContent.AddComponentParameter(71, "Type", BrinoRex.Blazor.Components.TextFieldType.Password);
+                stackContent.AddComponentParameter(72, "Placeholder", L["UserMgmt.PasswordPlaceholder"]);
+                stackContent.AddComponentParameter(73, "AriaLabel", "sx-create-user-local-password");
+                stackContent.AddComponentParameter(74, "Value", _newUserPassword);
+                stackContent.AddComponentParameter(75, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _newUserPassword = value));
+                stackContent.CloseComponent();
                 if (!string.IsNullOrEmpty(_errorMessage))
                 {
-                    __builder3.OpenComponent<SxTypography>(76);
-                    __builder3.AddComponentParameter(77, "Variant", TypographyVariant.Caption);
-                    __builder3.AddComponentParameter(78, "Class", "sx-text-danger");
-                    __builder3.AddComponentParameter(79, "aria-label", "sx-create-user-error-message");
-                    __builder3.AddAttribute(80, "ChildContent", (RenderFragment)(__builder4 => __builder4.AddContent(81, _errorMessage)));
-                    __builder3.CloseComponent();
+                    stackContent.OpenComponent<SxTypography>(76);
+                    stackContent.AddComponentParameter(77, "Variant", TypographyVariant.Caption);
+                    stackContent.AddComponentParameter(78, "Class", "sx-text-danger");
+                    stackContent.AddComponentParameter(79, "aria-label", "sx-create-user-error-message");
+                    stackContent.AddAttribute(80, "ChildContent", (RenderFragment)(errorContent => errorContent.AddContent(81, _errorMessage)));
+                    stackContent.CloseComponent();
                 }
 
-                __builder3.OpenComponent<SxStack>(82);
-                __builder3.AddComponentParameter(83, "Orientation", StackOrientation.Horizontal);
-                __builder3.AddComponentParameter(84, "Gap", ControlSize.Md);
-                __builder3.AddComponentParameter(85, "HorizontalAlignment", BrinoRex.Blazor.Components.HorizontalAlignment.End);
-                __builder3.AddAttribute(86, "ChildContent", (RenderFragment)(__builder4 =>
+                stackContent.OpenComponent<SxStack>(82);
+                stackContent.AddComponentParameter(83, "Orientation", StackOrientation.Horizontal);
+                stackContent.AddComponentParameter(84, "Gap", ControlSize.Md);
+                stackContent.AddComponentParameter(85, "HorizontalAlignment", BrinoRex.Blazor.Components.HorizontalAlignment.End);
+                stackContent.AddAttribute(86, "ChildContent", (RenderFragment)(buttonsContent =>
                 {
-                    __builder4.OpenComponent<SxButton>(87);
-                    __builder4.AddComponentParameter(88, "Appearance", ButtonAppearance.Outline);
-                    __builder4.AddComponentParameter(89, "AriaLabel", "sx-create-user-cancel");
-                    __builder4.AddComponentParameter(90, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(CloseAsync)));
-                    __builder4.AddAttribute(91, "ChildContent", (RenderFragment)(__builder5 => __builder5.AddContent(92, L["UserMgmt.Cancel"])));
-                    __builder4.CloseComponent();
-                    __builder4.AddMarkupContent(93, "\n            ");
-                    __builder4.OpenComponent<SxButton>(94);
-                    __builder4.AddComponentParameter(95, "Appearance", ButtonAppearance.Filled);
-                    __builder4.AddComponentParameter(96, "AriaLabel", "sx-create-user-local-submit");
-                    __builder4.AddComponentParameter(97, "Loading", _creating);
+                    buttonsContent.OpenComponent<SxButton>(87);
+                    buttonsContent.AddComponentParameter(88, "Appearance", ButtonAppearance.Outline);
+                    buttonsContent.AddComponentParameter(89, "AriaLabel", "sx-create-user-cancel");
+                    buttonsContent.AddComponentParameter(90, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(CloseAsync)));
+                    buttonsContent.AddAttribute(91, "ChildContent", (RenderFragment)(cancelContent => cancelContent.AddContent(92, L["UserMgmt.Cancel"])));
+                    buttonsContent.CloseComponent();
+                    buttonsContent.AddMarkupContent(93, "\n            ");
+                    buttonsContent.OpenComponent<SxButton>(94);
+                    buttonsContent.AddComponentParameter(95, "Appearance", ButtonAppearance.Filled);
+                    buttonsContent.AddComponentParameter(96, "AriaLabel", "sx-create-user-local-submit");
+                    buttonsContent.AddComponentParameter(97, "Loading", _creating);
                     // The submit button does not check _creating; it shows Loading instead, and
                     // the name check mirrors the guard in CreateLocalUserAsync.
-                    __builder4.AddComponentParameter(98, "Disabled", _remoteLoginBusy || _remoteRegistrationBusy || string.IsNullOrWhiteSpace(_newUserName));
-                    __builder4.AddComponentParameter(99, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(CreateLocalUserAsync)));
-                    __builder4.AddAttribute(100, "ChildContent", (RenderFragment)(__builder5 => __builder5.AddContent(101, L["UserMgmt.CreateLocalUser"])));
-                    __builder4.CloseComponent();
+                    buttonsContent.AddComponentParameter(98, "Disabled", _remoteLoginBusy || _remoteRegistrationBusy || string.IsNullOrWhiteSpace(_newUserName));
+                    buttonsContent.AddComponentParameter(99, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(CreateLocalUserAsync)));
+                    buttonsContent.AddAttribute(100, "ChildContent", (RenderFragment)(createContent => createContent.AddContent(101, L["UserMgmt.CreateLocalUser"])));
+                    buttonsContent.CloseComponent();
                 }));
-                __builder3.CloseComponent();
+                stackContent.CloseComponent();
             }));
-            __builder2.CloseComponent();
+            dialogContent.CloseComponent();
         }));
-        __builder.CloseComponent();
+        builder.CloseComponent();
     }
 }
