@@ -70,13 +70,13 @@ using BrinoRex.App.Models;
     public partial class SxSettingsPage : ComponentBase, IDisposable
     {
         #pragma warning disable 1998
-        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
         {
-            __builder.OpenElement(0, "div");
-            __builder.AddAttribute(1, "class", "sx-settings-page");
-            __builder.OpenElement(2, "div");
-            __builder.AddAttribute(3, "class", "sx-sidebar-detail-root");
-            __builder.AddAttribute(4, "style", "--sx-sidebar-width: " + (
+            builder.OpenElement(0, "div");
+            builder.AddAttribute(1, "class", "sx-settings-page");
+            builder.OpenElement(2, "div");
+            builder.AddAttribute(3, "class", "sx-sidebar-detail-root");
+            builder.AddAttribute(4, "style", "--sx-sidebar-width: " + (
 #nullable restore
 #line 48 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
 _sidebarWidth.ToString(global::System.Globalization.CultureInfo.InvariantCulture)
@@ -93,9 +93,9 @@ _sidebarWidth.ToString(global::System.Globalization.CultureInfo.InvariantCulture
 #line default
 #line hidden
 #nullable disable
-            __builder.OpenElement(5, "div");
-            __builder.AddAttribute(6, "class", "sx-drag-overlay");
-            __builder.AddAttribute(7, "onmousemove", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, 
+            builder.OpenElement(5, "div");
+            builder.AddAttribute(6, "class", "sx-drag-overlay");
+            builder.AddAttribute(7, "onmousemove", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, 
 #nullable restore
 #line 50 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
                                             OnDragging
@@ -104,7 +104,7 @@ _sidebarWidth.ToString(global::System.Globalization.CultureInfo.InvariantCulture
 #line hidden
 #nullable disable
             ));
-            __builder.AddAttribute(8, "onmouseup", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, 
+            builder.AddAttribute(8, "onmouseup", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, 
 #nullable restore
 #line 50 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
                                                                  StopDragging
@@ -113,7 +113,7 @@ _sidebarWidth.ToString(global::System.Globalization.CultureInfo.InvariantCulture
 #line hidden
 #nullable disable
             ));
-            __builder.AddAttribute(9, "onmouseleave", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, 
+            builder.AddAttribute(9, "onmouseleave", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, 
 #nullable restore
 #line 50 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
                                                                                      StopDragging
@@ -122,7 +122,7 @@ _sidebarWidth.ToString(global::System.Globalization.CultureInfo.InvariantCulture
 #line hidden
 #nullable disable
             ));
-            __builder.CloseElement();
+            builder.CloseElement();
 #nullable restore
 #line 51 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
             }
@@ -130,8 +130,8 @@ _sidebarWidth.ToString(global::System.Globalization.CultureInfo.InvariantCulture
 #line default
 #line hidden
 #nullable disable
-            __builder.OpenElement(10, "div");
-            __builder.AddAttribute(11, "class", "sx-sidebar");
+            builder.OpenElement(10, "div");
+            builder.AddAttribute(11, "class", "sx-sidebar");
 #nullable restore
 #line 54 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
              if (SidebarHeader is not null)
@@ -142,7 +142,7 @@ _sidebarWidth.ToString(global::System.Globalization.CultureInfo.InvariantCulture
 #nullable disable
 #nullable restore
 #line 56 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
-                 __builder.AddContent(12, SidebarHeader);
+                 builder.AddContent(12, SidebarHeader);
 
 #line default
 #line hidden
@@ -155,10 +155,10 @@ _sidebarWidth.ToString(global::System.Globalization.CultureInfo.InvariantCulture
 #line default
 #line hidden
 #nullable disable
-            __builder.OpenElement(13, "div");
-            __builder.AddAttribute(14, "class", "sx-sidebar-scroll");
-            __builder.OpenElement(15, "div");
-            __builder.AddAttribute(16, "class", "sx-sidebar-cards");
+            builder.OpenElement(13, "div");
+            builder.AddAttribute(14, "class", "sx-sidebar-scroll");
+            builder.OpenElement(15, "div");
+            builder.AddAttribute(16, "class", "sx-sidebar-cards");
 #nullable restore
 #line 59 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
                  foreach (var group in _groups)
@@ -167,8 +167,8 @@ _sidebarWidth.ToString(global::System.Globalization.CultureInfo.InvariantCulture
 #line default
 #line hidden
 #nullable disable
-            __builder.OpenElement(17, "div");
-            __builder.AddAttribute(18, "class", "sx-card " + (
+            builder.OpenElement(17, "div");
+            builder.AddAttribute(18, "class", "sx-card " + (
 #nullable restore
 #line 60 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
                             _selectedGroupId == group.Id ? "active" : ""
@@ -177,11 +177,11 @@ _sidebarWidth.ToString(global::System.Globalization.CultureInfo.InvariantCulture
 #line hidden
 #nullable disable
             ));
-            __builder.AddAttribute(19, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SelectGroup(group.Id)));
-            __builder.OpenElement(20, "div");
-            __builder.AddAttribute(21, "class", "sx-card-header");
-            __builder.OpenElement(22, "i");
-            __builder.AddAttribute(23, "class", 
+            builder.AddAttribute(19, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SelectGroup(group.Id)));
+            builder.OpenElement(20, "div");
+            builder.AddAttribute(21, "class", "sx-card-header");
+            builder.OpenElement(22, "i");
+            builder.AddAttribute(23, "class", 
 #nullable restore
 #line 62 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
                       group.Icon
@@ -190,10 +190,10 @@ _sidebarWidth.ToString(global::System.Globalization.CultureInfo.InvariantCulture
 #line hidden
 #nullable disable
             );
-            __builder.CloseElement();
-            __builder.AddMarkupContent(24, "\n                                ");
-            __builder.OpenElement(25, "span");
-            __builder.AddContent(26, 
+            builder.CloseElement();
+            builder.AddMarkupContent(24, "\n                                ");
+            builder.OpenElement(25, "span");
+            builder.AddContent(26, 
 #nullable restore
 #line 63 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
                       L[group.TitleKey]
@@ -202,9 +202,9 @@ _sidebarWidth.ToString(global::System.Globalization.CultureInfo.InvariantCulture
 #line hidden
 #nullable disable
             );
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
 #nullable restore
 #line 65 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
                 }
@@ -212,12 +212,12 @@ _sidebarWidth.ToString(global::System.Globalization.CultureInfo.InvariantCulture
 #line default
 #line hidden
 #nullable disable
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.AddMarkupContent(27, "\n\n        \n        ");
-            __builder.OpenElement(28, "div");
-            __builder.AddAttribute(29, "class", "sx-splitter " + (
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.AddMarkupContent(27, "\n\n        \n        ");
+            builder.OpenElement(28, "div");
+            builder.AddAttribute(29, "class", "sx-splitter " + (
 #nullable restore
 #line 71 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
                          _isDragging ? "dragging" : ""
@@ -226,7 +226,7 @@ _sidebarWidth.ToString(global::System.Globalization.CultureInfo.InvariantCulture
 #line hidden
 #nullable disable
             ));
-            __builder.AddAttribute(30, "onmousedown", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, 
+            builder.AddAttribute(30, "onmousedown", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, 
 #nullable restore
 #line 71 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
                                                                                    StartDragging
@@ -235,16 +235,16 @@ _sidebarWidth.ToString(global::System.Globalization.CultureInfo.InvariantCulture
 #line hidden
 #nullable disable
             ));
-            __builder.CloseElement();
-            __builder.AddMarkupContent(31, "\n\n        \n        ");
-            __builder.OpenElement(32, "div");
-            __builder.AddAttribute(33, "class", "sx-detail-content");
-            __builder.OpenElement(34, "div");
-            __builder.AddAttribute(35, "class", "sx-detail-scroll");
-            __builder.OpenElement(36, "div");
-            __builder.AddAttribute(37, "class", "sx-scroll");
-            __builder.OpenElement(38, "div");
-            __builder.AddAttribute(39, "class", "sx-layout-centered");
+            builder.CloseElement();
+            builder.AddMarkupContent(31, "\n\n        \n        ");
+            builder.OpenElement(32, "div");
+            builder.AddAttribute(33, "class", "sx-detail-content");
+            builder.OpenElement(34, "div");
+            builder.AddAttribute(35, "class", "sx-detail-scroll");
+            builder.OpenElement(36, "div");
+            builder.AddAttribute(37, "class", "sx-scroll");
+            builder.OpenElement(38, "div");
+            builder.AddAttribute(39, "class", "sx-layout-centered");
 #nullable restore
 #line 77 "C:\Projects\Radarr.UI\src\BrinoRex.App\Views\SxSettingsPage.razor"
                  if (_selectedGroupId is null)
@@ -262,67 +262,67 @@ _sidebarWidth.ToString(global::System.Globalization.CultureInfo.InvariantCulture
 
                 void RenderGroup(SettingsGroupDefinition group)
                 {
-                    __builder.OpenElement(40, "div");
-                    __builder.AddAttribute(41, "class", "sx-card");
-                    __builder.OpenElement(42, "div");
-                    __builder.AddAttribute(43, "class", "sx-card-header");
-                    __builder.OpenElement(44, "i");
-                    __builder.AddAttribute(45, "class", group.Icon);
-                    __builder.CloseElement();
-                    __builder.AddMarkupContent(46, "\n            ");
-                    __builder.OpenElement(47, "span");
-                    __builder.AddContent(48, L[group.TitleKey]);
-                    __builder.CloseElement();
-                    __builder.CloseElement();
-                    __builder.AddMarkupContent(49, "\n        ");
-                    __builder.OpenElement(50, "div");
-                    __builder.AddAttribute(51, "class", "sx-card-body");
+                    builder.OpenElement(40, "div");
+                    builder.AddAttribute(41, "class", "sx-card");
+                    builder.OpenElement(42, "div");
+                    builder.AddAttribute(43, "class", "sx-card-header");
+                    builder.OpenElement(44, "i");
+                    builder.AddAttribute(45, "class", group.Icon);
+                    builder.CloseElement();
+                    builder.AddMarkupContent(46, "\n            ");
+                    builder.OpenElement(47, "span");
+                    builder.AddContent(48, L[group.TitleKey]);
+                    builder.CloseElement();
+                    builder.CloseElement();
+                    builder.AddMarkupContent(49, "\n        ");
+                    builder.OpenElement(50, "div");
+                    builder.AddAttribute(51, "class", "sx-card-body");
                     foreach (var item in group.Items)
                     {
-                        __builder.OpenElement(52, "div");
-                        __builder.AddAttribute(53, "class", "sx-settings-row");
-                        __builder.OpenElement(54, "div");
-                        __builder.AddAttribute(55, "class", "sx-settings-label");
-                        __builder.OpenElement(56, "div");
-                        __builder.AddAttribute(57, "class", "sx-settings-title");
-                        __builder.OpenElement(58, "i");
-                        __builder.AddAttribute(59, "class", item.Icon);
-                        __builder.AddAttribute(60, "style", "margin-right: 0.5rem; opacity: 0.7;");
-                        __builder.CloseElement();
-                        __builder.AddMarkupContent(61, "\n                            ");
-                        __builder.AddContent(62, L[item.TitleKey]);
-                        __builder.CloseElement();
+                        builder.OpenElement(52, "div");
+                        builder.AddAttribute(53, "class", "sx-settings-row");
+                        builder.OpenElement(54, "div");
+                        builder.AddAttribute(55, "class", "sx-settings-label");
+                        builder.OpenElement(56, "div");
+                        builder.AddAttribute(57, "class", "sx-settings-title");
+                        builder.OpenElement(58, "i");
+                        builder.AddAttribute(59, "class", item.Icon);
+                        builder.AddAttribute(60, "style", "margin-right: 0.5rem; opacity: 0.7;");
+                        builder.CloseElement();
+                        builder.AddMarkupContent(61, "\n                            ");
+                        builder.AddContent(62, L[item.TitleKey]);
+                        builder.CloseElement();
                         if (!string.IsNullOrEmpty(item.DescriptionKey))
                         {
-                            __builder.OpenElement(63, "div");
-                            __builder.AddAttribute(64, "class", "sx-settings-desc");
-                            __builder.AddContent(65, L[item.DescriptionKey]);
-                            __builder.CloseElement();
+                            builder.OpenElement(63, "div");
+                            builder.AddAttribute(64, "class", "sx-settings-desc");
+                            builder.AddContent(65, L[item.DescriptionKey]);
+                            builder.CloseElement();
                         }
-                        __builder.CloseElement();
+                        builder.CloseElement();
                         if (ItemTemplate is not null)
                         {
-                            __builder.AddContent(66, ItemTemplate(new SettingsItemContext(group, item)));
+                            builder.AddContent(66, ItemTemplate(new SettingsItemContext(group, item)));
                         }
-                        __builder.CloseElement();
+                        builder.CloseElement();
                         if (item != group.Items[group.Items.Count - 1])
                         {
-                            __builder.AddMarkupContent(67, "<div class=\"sx-settings-divider\"></div>");
+                            builder.AddMarkupContent(67, "<div class=\"sx-settings-divider\"></div>");
                         }
                     }
-                    __builder.CloseElement();
-                    __builder.CloseElement();
+                    builder.CloseElement();
+                    builder.CloseElement();
                 }
 
 #line default
 #line hidden
 #nullable disable
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
         }
         #pragma warning restore 1998
 #nullable restore
