@@ -142,140 +142,140 @@ public class SxBackgroundTasksPage : ComponentBase
         bool showCancel,
         string emptyText)
     {
-        return __builder =>
+        return builder =>
         {
             // The empty state uses sequences 0 to 7 and the table starts at 10. Keeping the ranges
             // apart lets the diff tell the two layouts apart when a list goes from empty to
             // non-empty.
             if (tasks.Count == 0)
             {
-                __builder.OpenElement(0, "div");
-                __builder.AddAttribute(1, "class", "sx-background-tasks-empty");
-                __builder.AddAttribute(2, "brinorex-app");
-                __builder.OpenComponent<SxIcon>(3);
-                __builder.AddComponentParameter(4, "Name", "circle-check");
-                __builder.CloseComponent();
-                __builder.OpenComponent<SxTypography>(5);
-                __builder.AddComponentParameter(6, "Variant", TypographyVariant.Body);
-                __builder.AddAttribute(7, "ChildContent", (RenderFragment)(text => text.AddContent(0, emptyText)));
-                __builder.CloseComponent();
-                __builder.CloseElement();
+                builder.OpenElement(0, "div");
+                builder.AddAttribute(1, "class", "sx-background-tasks-empty");
+                builder.AddAttribute(2, "brinorex-app");
+                builder.OpenComponent<SxIcon>(3);
+                builder.AddComponentParameter(4, "Name", "circle-check");
+                builder.CloseComponent();
+                builder.OpenComponent<SxTypography>(5);
+                builder.AddComponentParameter(6, "Variant", TypographyVariant.Body);
+                builder.AddAttribute(7, "ChildContent", (RenderFragment)(text => text.AddContent(0, emptyText)));
+                builder.CloseComponent();
+                builder.CloseElement();
                 return;
             }
 
-            __builder.OpenElement(10, "div");
-            __builder.AddAttribute(11, "class", "sx-background-tasks-table");
-            __builder.AddAttribute(12, "role", "table");
-            __builder.AddAttribute(13, "aria-label", L["BackgroundTasks.Title"]);
-            __builder.AddAttribute(14, "brinorex-app");
+            builder.OpenElement(10, "div");
+            builder.AddAttribute(11, "class", "sx-background-tasks-table");
+            builder.AddAttribute(12, "role", "table");
+            builder.AddAttribute(13, "aria-label", L["BackgroundTasks.Title"]);
+            builder.AddAttribute(14, "brinorex-app");
 
-            __builder.OpenElement(15, "div");
-            __builder.AddAttribute(16, "class", "sx-background-tasks-row sx-background-tasks-row--header");
-            __builder.AddAttribute(17, "role", "row");
-            __builder.AddAttribute(18, "brinorex-app");
-            RenderColumnHeader(__builder, 19, L["BackgroundTasks.Name"]);
-            RenderColumnHeader(__builder, 20, L["BackgroundTasks.Status"]);
-            RenderColumnHeader(__builder, 21, L["BackgroundTasks.Detail"]);
+            builder.OpenElement(15, "div");
+            builder.AddAttribute(16, "class", "sx-background-tasks-row sx-background-tasks-row--header");
+            builder.AddAttribute(17, "role", "row");
+            builder.AddAttribute(18, "brinorex-app");
+            RenderColumnHeader(builder, 19, L["BackgroundTasks.Name"]);
+            RenderColumnHeader(builder, 20, L["BackgroundTasks.Status"]);
+            RenderColumnHeader(builder, 21, L["BackgroundTasks.Detail"]);
             // The header here and the cell at sequence 59 both branch on showNextRun, so the
             // column title always matches the value under it. Change them together.
-            RenderColumnHeader(__builder, 22, showNextRun ? L["BackgroundTasks.NextRun"] : L["BackgroundTasks.Runtime"]);
-            RenderColumnHeader(__builder, 23, L["BackgroundTasks.Progress"]);
-            RenderColumnHeader(__builder, 24, L["BackgroundTasks.Attempts"]);
-            RenderColumnHeader(__builder, 25, L["BackgroundTasks.Actions"], "sx-background-tasks-actions");
-            __builder.CloseElement();
+            RenderColumnHeader(builder, 22, showNextRun ? L["BackgroundTasks.NextRun"] : L["BackgroundTasks.Runtime"]);
+            RenderColumnHeader(builder, 23, L["BackgroundTasks.Progress"]);
+            RenderColumnHeader(builder, 24, L["BackgroundTasks.Attempts"]);
+            RenderColumnHeader(builder, 25, L["BackgroundTasks.Actions"], "sx-background-tasks-actions");
+            builder.CloseElement();
 
             // Every row reuses sequences 30 to 83, and rows are matched by position. The cancel
             // lambda captures this iteration's task, because a foreach variable is scoped to a
             // single iteration.
             foreach (BrinoRexBackgroundTaskSnapshot task in tasks)
             {
-                __builder.OpenElement(30, "div");
-                __builder.AddAttribute(31, "class", "sx-background-tasks-row");
-                __builder.AddAttribute(32, "role", "row");
-                __builder.AddAttribute(33, "brinorex-app");
+                builder.OpenElement(30, "div");
+                builder.AddAttribute(31, "class", "sx-background-tasks-row");
+                builder.AddAttribute(32, "role", "row");
+                builder.AddAttribute(33, "brinorex-app");
 
-                __builder.OpenElement(34, "div");
-                __builder.AddAttribute(35, "class", "sx-background-tasks-name");
-                __builder.AddAttribute(36, "role", "cell");
-                __builder.AddAttribute(37, "brinorex-app");
-                __builder.OpenElement(38, "span");
-                __builder.AddAttribute(39, "class", "sx-background-tasks-title");
-                __builder.AddAttribute(40, "brinorex-app");
-                __builder.AddContent(41, task.Name);
-                __builder.CloseElement();
-                __builder.OpenElement(42, "span");
-                __builder.AddAttribute(43, "class", "sx-background-tasks-handler");
-                __builder.AddAttribute(44, "brinorex-app");
-                __builder.AddContent(45, task.HandlerKey);
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.OpenElement(34, "div");
+                builder.AddAttribute(35, "class", "sx-background-tasks-name");
+                builder.AddAttribute(36, "role", "cell");
+                builder.AddAttribute(37, "brinorex-app");
+                builder.OpenElement(38, "span");
+                builder.AddAttribute(39, "class", "sx-background-tasks-title");
+                builder.AddAttribute(40, "brinorex-app");
+                builder.AddContent(41, task.Name);
+                builder.CloseElement();
+                builder.OpenElement(42, "span");
+                builder.AddAttribute(43, "class", "sx-background-tasks-handler");
+                builder.AddAttribute(44, "brinorex-app");
+                builder.AddContent(45, task.HandlerKey);
+                builder.CloseElement();
+                builder.CloseElement();
 
-                __builder.OpenElement(46, "span");
-                __builder.AddAttribute(47, "role", "cell");
-                __builder.AddAttribute(48, "class", GetStatusClass(task.Status));
-                __builder.AddAttribute(49, "brinorex-app");
-                __builder.AddContent(50, GetStatusLabel(task.Status));
-                __builder.CloseElement();
+                builder.OpenElement(46, "span");
+                builder.AddAttribute(47, "role", "cell");
+                builder.AddAttribute(48, "class", GetStatusClass(task.Status));
+                builder.AddAttribute(49, "brinorex-app");
+                builder.AddContent(50, GetStatusLabel(task.Status));
+                builder.CloseElement();
 
-                __builder.OpenElement(51, "span");
-                __builder.AddAttribute(52, "role", "cell");
-                __builder.AddAttribute(53, "class", "sx-background-tasks-detail");
-                __builder.AddAttribute(54, "brinorex-app");
-                __builder.AddContent(55, GetDetail(task));
-                __builder.CloseElement();
+                builder.OpenElement(51, "span");
+                builder.AddAttribute(52, "role", "cell");
+                builder.AddAttribute(53, "class", "sx-background-tasks-detail");
+                builder.AddAttribute(54, "brinorex-app");
+                builder.AddContent(55, GetDetail(task));
+                builder.CloseElement();
 
-                __builder.OpenElement(56, "span");
-                __builder.AddAttribute(57, "role", "cell");
-                __builder.AddAttribute(58, "brinorex-app");
-                __builder.AddContent(59, showNextRun ? FormatDateTime(task.NextRunAt) : FormatRuntime(task));
-                __builder.CloseElement();
+                builder.OpenElement(56, "span");
+                builder.AddAttribute(57, "role", "cell");
+                builder.AddAttribute(58, "brinorex-app");
+                builder.AddContent(59, showNextRun ? FormatDateTime(task.NextRunAt) : FormatRuntime(task));
+                builder.CloseElement();
 
-                __builder.OpenElement(60, "span");
-                __builder.AddAttribute(61, "role", "cell");
-                __builder.AddAttribute(62, "brinorex-app");
-                __builder.OpenComponent<SxProgress>(63);
-                __builder.AddComponentParameter(64, "Value", GetProgressValue(task));
-                __builder.AddComponentParameter(65, "Size", ControlSize.Small);
+                builder.OpenElement(60, "span");
+                builder.AddAttribute(61, "role", "cell");
+                builder.AddAttribute(62, "brinorex-app");
+                builder.OpenComponent<SxProgress>(63);
+                builder.AddComponentParameter(64, "Value", GetProgressValue(task));
+                builder.AddComponentParameter(65, "Size", ControlSize.Small);
                 // The accessible label combines the task name with the column title, so screen
                 // readers can tell the progress bars apart.
-                __builder.AddComponentParameter(66, "AriaLabel", task.Name + " " + L["BackgroundTasks.Progress"]);
-                __builder.CloseComponent();
-                __builder.CloseElement();
+                builder.AddComponentParameter(66, "AriaLabel", task.Name + " " + L["BackgroundTasks.Progress"]);
+                builder.CloseComponent();
+                builder.CloseElement();
 
-                __builder.OpenElement(67, "span");
-                __builder.AddAttribute(68, "role", "cell");
-                __builder.AddAttribute(69, "brinorex-app");
-                __builder.AddContent(70, task.Attempt);
-                __builder.CloseElement();
+                builder.OpenElement(67, "span");
+                builder.AddAttribute(68, "role", "cell");
+                builder.AddAttribute(69, "brinorex-app");
+                builder.AddContent(70, task.Attempt);
+                builder.CloseElement();
 
-                __builder.OpenElement(71, "span");
-                __builder.AddAttribute(72, "role", "cell");
-                __builder.AddAttribute(73, "class", "sx-background-tasks-actions");
-                __builder.AddAttribute(74, "brinorex-app");
+                builder.OpenElement(71, "span");
+                builder.AddAttribute(72, "role", "cell");
+                builder.AddAttribute(73, "class", "sx-background-tasks-actions");
+                builder.AddAttribute(74, "brinorex-app");
                 // The actions cell is rendered even without a button, so every row keeps the same
                 // number of cells as the header.
                 if (showCancel)
                 {
-                    __builder.OpenComponent<SxButton>(75);
-                    __builder.AddComponentParameter(76, "Appearance", ButtonAppearance.Tertiary);
-                    __builder.AddComponentParameter(77, "Size", ControlSize.Small);
-                    __builder.AddComponentParameter(78, "IconStart", "xmark");
-                    __builder.AddComponentParameter(79, "IconOnly", true);
-                    __builder.AddComponentParameter(80, "AriaLabel", L["BackgroundTasks.Cancel"]);
-                    __builder.AddComponentParameter(81, "AgentLabel", L["BackgroundTasks.Cancel"]);
+                    builder.OpenComponent<SxButton>(75);
+                    builder.AddComponentParameter(76, "Appearance", ButtonAppearance.Tertiary);
+                    builder.AddComponentParameter(77, "Size", ControlSize.Small);
+                    builder.AddComponentParameter(78, "IconStart", "xmark");
+                    builder.AddComponentParameter(79, "IconOnly", true);
+                    builder.AddComponentParameter(80, "AriaLabel", L["BackgroundTasks.Cancel"]);
+                    builder.AddComponentParameter(81, "AgentLabel", L["BackgroundTasks.Cancel"]);
                     // The button stays visible but disabled for statuses that cannot be cancelled,
                     // so the column layout does not shift from row to row.
-                    __builder.AddComponentParameter(82, "IsDisabled", !CanCancel(task));
-                    __builder.AddComponentParameter(83, "OnClick",
+                    builder.AddComponentParameter(82, "IsDisabled", !CanCancel(task));
+                    builder.AddComponentParameter(83, "OnClick",
                         EventCallback.Factory.Create<MouseEventArgs>(this, () => model.CancelTaskAsync(task.Id)));
-                    __builder.CloseComponent();
+                    builder.CloseComponent();
                 }
-                __builder.CloseElement();
+                builder.CloseElement();
 
-                __builder.CloseElement();
+                builder.CloseElement();
             }
 
-            __builder.CloseElement();
+            builder.CloseElement();
         };
     }
 
