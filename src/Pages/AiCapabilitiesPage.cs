@@ -49,12 +49,12 @@ public class AiCapabilitiesPage : LocalizedComponentBase
             builder.CloseComponent();
         };
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.AddContent(0, _RenderTitle());
-        __builder.AddMarkupContent(1, "\n\n");
-        __builder.AddContent(2, _RenderPageHeader());
-        __builder.AddMarkupContent(3, "\n\n");
-        __builder.AddContent(4, _RenderPageBox());
+        builder.AddContent(0, _RenderTitle());
+        builder.AddMarkupContent(1, "\n\n");
+        builder.AddContent(2, _RenderPageHeader());
+        builder.AddMarkupContent(3, "\n\n");
+        builder.AddContent(4, _RenderPageBox());
     }
 }

@@ -50,10 +50,10 @@ public class AiWorkflowsPage : LocalizedComponentBase
             builder.CloseComponent();
         };
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.AddContent(0, _RenderTitle());
-        __builder.AddMarkupContent(1, "\n\n");
-        __builder.AddContent(2, _RenderPanel());
+        builder.AddContent(0, _RenderTitle());
+        builder.AddMarkupContent(1, "\n\n");
+        builder.AddContent(2, _RenderPanel());
     }
 }
