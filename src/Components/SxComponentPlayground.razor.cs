@@ -526,16 +526,16 @@ public class SxComponentPlayground : SxComponentBase, IDisposable
         // TryApplyMemoryState only sees JSON that applied. Each property is optional, and a missing
         // one keeps the current field value.
         var doc = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(json);
-        if (doc.TryGetProperty("vPos", out var v)) _vSplitterPos = v.GetDouble();
-        if (doc.TryGetProperty("hPos", out var h)) _hSplitterPos = h.GetDouble();
-        if (doc.TryGetProperty("topTab", out var t)) _activeTopTab = t.GetString() ?? "Showcase";
-        if (doc.TryGetProperty("previewTab", out var p)) _activePreviewTab = p.GetString() ?? "Blazor";
-        if (doc.TryGetProperty("bottomTab", out var b)) _activeBottomTab = b.GetString() ?? "Doc";
-        if (doc.TryGetProperty("showcaseBottomTab", out var sb)) _showcaseBottomTab = sb.GetString() ?? "Doc";
-        if (doc.TryGetProperty("labBottomTab", out var lb)) _labBottomTab = lb.GetString() ?? "Doc";
+        if (doc.TryGetProperty("vPos", out var verticalPosition)) _vSplitterPos = verticalPosition.GetDouble();
+        if (doc.TryGetProperty("hPos", out var horizontalPosition)) _hSplitterPos = horizontalPosition.GetDouble();
+        if (doc.TryGetProperty("topTab", out var topTab)) _activeTopTab = topTab.GetString() ?? "Showcase";
+        if (doc.TryGetProperty("previewTab", out var previewTab)) _activePreviewTab = previewTab.GetString() ?? "Blazor";
+        if (doc.TryGetProperty("bottomTab", out var bottomTab)) _activeBottomTab = bottomTab.GetString() ?? "Doc";
+        if (doc.TryGetProperty("showcaseBottomTab", out var showcaseBottomTab)) _showcaseBottomTab = showcaseBottomTab.GetString() ?? "Doc";
+        if (doc.TryGetProperty("labBottomTab", out var labBottomTab)) _labBottomTab = labBottomTab.GetString() ?? "Doc";
         // Unknown or misspelled pane names fail Enum.TryParse and leave the current mode
         // unchanged.
-        if (doc.TryGetProperty("inspectorTab", out var ins) && Enum.TryParse<RightPaneMode>(ins.GetString(), out var mode)) _rightPaneMode = mode;
+        if (doc.TryGetProperty("inspectorTab", out var inspectorTab) && Enum.TryParse<RightPaneMode>(inspectorTab.GetString(), out var mode)) _rightPaneMode = mode;
         
         // Clamp ranges match the panel buttons. Vertical 0 is the maximize position and 95 the
         // minimize position, so both survive a reload. The horizontal split keeps at least 5% on
@@ -714,10 +714,10 @@ public class SxComponentPlayground : SxComponentBase, IDisposable
         await SaveState();
     }
 
-    private Task OnConfigJsonChanged(string v)
+    private Task OnConfigJsonChanged(string json)
     {
         // Only the text is stored here. Values change only when the edit is applied.
-        _configJson = v ?? "";
+        _configJson = json ?? "";
         _configError = "";
         return Task.CompletedTask;
     }
@@ -727,7 +727,6 @@ public class SxComponentPlayground : SxComponentBase, IDisposable
         try
         {
             _configError = "";
-            var json = _configJson;
             var options = new System.Text.Json.JsonSerializerOptions
             {
                 ReadCommentHandling = System.Text.Json.JsonCommentHandling.Skip,
@@ -736,7 +735,7 @@ public class SxComponentPlayground : SxComponentBase, IDisposable
             // A JSON literal null deserializes to null and becomes an empty map. Every tracked
             // property is then reset to its default below. Comments and trailing commas are
             // accepted.
-            var dict = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(json, options)
+            var dict = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(_configJson, options)
                        ?? new Dictionary<string, System.Text.Json.JsonElement>();
 
             // 先把普通配置模式里未出现的字段一律回落默认值
@@ -762,7 +761,7 @@ public class SxComponentPlayground : SxComponentBase, IDisposable
                     System.Text.Json.JsonValueKind.String => val.GetString(),
                     System.Text.Json.JsonValueKind.True => true,
                     System.Text.Json.JsonValueKind.False => false,
-                    System.Text.Json.JsonValueKind.Number => val.TryGetInt64(out var l) ? l : val.GetDouble(),
+                    System.Text.Json.JsonValueKind.Number => val.TryGetInt64(out var integerValue) ? integerValue : val.GetDouble(),
                     System.Text.Json.JsonValueKind.Null => null,
                     _ => val.ToString()
                 };
@@ -808,15 +807,15 @@ public class SxComponentPlayground : SxComponentBase, IDisposable
         return System.Text.Json.JsonSerializer.Serialize(diff, options);
     }
 
-    private static object? NormalizeValue(object? v)
+    private static object? NormalizeValue(object? value)
     {
         // Widening rules: float to double, and int or short to long. These match the types
         // produced when JSON is applied, so Object.Equals can compare across the two sources.
-        if (v is double d) return d;
-        if (v is float f) return (double)f;
-        if (v is int i) return (long)i;
-        if (v is short s) return (long)s;
-        return v;
+        if (value is double d) return d;
+        if (value is float f) return (double)f;
+        if (value is int i) return (long)i;
+        if (value is short s) return (long)s;
+        return value;
     }
 
     private string BuildRuntimeStatus()
@@ -923,17 +922,17 @@ public class SxComponentPlayground : SxComponentBase, IDisposable
             if (InspectorGroups == null || InspectorGroups.Count == 0)
                 return $"<div class='sx-home-muted'>{L["Playground.NoSchemaData"]}</div>";
 
-            var md = "<div class='sx-schema-view'>";
-            md += $"<h3 style='margin-bottom: 1.5rem;'>{L["Playground.ApiReference"]}</h3>";
+            var html = "<div class='sx-schema-view'>";
+            html += $"<h3 style='margin-bottom: 1.5rem;'>{L["Playground.ApiReference"]}</h3>";
 
             foreach (var group in InspectorGroups)
             {
                 if (group == null) continue;
-                md += "<div class='sx-schema-group' style='margin-bottom: 2.5rem;'>";
-                md += $"<h4 style='border-left: 4px solid var(--sx-colorBrandBackground1); padding-left: 0.75rem; margin-bottom: 1rem;'>" + group.Title + "</h4>";
+                html += "<div class='sx-schema-group' style='margin-bottom: 2.5rem;'>";
+                html += $"<h4 style='border-left: 4px solid var(--sx-colorBrandBackground1); padding-left: 0.75rem; margin-bottom: 1rem;'>" + group.Title + "</h4>";
                 // 表格：属性类型和标签直接展示
-                md += "<table class='table table-hover table-sm' style='font-size: 0.875rem;'>";
-                md += $"<thead style='background: var(--sx-colorNeutralBackground2);'><tr><th>{L["Playground.PropertyId"]}</th><th>{L["Playground.DisplayName"]}</th><th>{L["Playground.DataType"]}</th><th>{L["Playground.DefaultValue"]}</th></tr></thead><tbody>";
+                html += "<table class='table table-hover table-sm' style='font-size: 0.875rem;'>";
+                html += $"<thead style='background: var(--sx-colorNeutralBackground2);'><tr><th>{L["Playground.PropertyId"]}</th><th>{L["Playground.DisplayName"]}</th><th>{L["Playground.DataType"]}</th><th>{L["Playground.DefaultValue"]}</th></tr></thead><tbody>";
                 foreach (var item in group.Properties)
                 {
                     if (item == null) continue;
@@ -941,18 +940,18 @@ public class SxComponentPlayground : SxComponentBase, IDisposable
                     // value.
                     _defaultValues.TryGetValue(item.Id, out var def);
                     var type = item.Type;
-                    md += "<tr>";
-                    md += "<td style='width: 25%'><code style='color: var(--sx-colorPaletteBerryForeground1)'>" + item.Id + "</code></td>";
-                    md += "<td style='width: 25%'>" + item.Label + "</td>";
-                    md += $"<td style='width: 25%'><code class='text-muted'>{type}</code></td>";
-                    md += "<td style='width: 25%'><code>" + (def?.ToString() ?? "null") + "</code></td>";
-                    md += "</tr>";
+                    html += "<tr>";
+                    html += "<td style='width: 25%'><code style='color: var(--sx-colorPaletteBerryForeground1)'>" + item.Id + "</code></td>";
+                    html += "<td style='width: 25%'>" + item.Label + "</td>";
+                    html += $"<td style='width: 25%'><code class='text-muted'>{type}</code></td>";
+                    html += "<td style='width: 25%'><code>" + (def?.ToString() ?? "null") + "</code></td>";
+                    html += "</tr>";
                 }
-                md += "</tbody></table>";
-                md += "</div>";
+                html += "</tbody></table>";
+                html += "</div>";
             }
-            md += "</div>";
-            return md;
+            html += "</div>";
+            return html;
         }
         catch (Exception ex)
         {
