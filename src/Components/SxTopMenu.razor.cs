@@ -223,7 +223,7 @@ public class SxTopMenu : ComponentBase
 
         // Recent colours that already appear in the basic palette are dropped so no swatch is
         // shown twice; of the rest, at most three are shown, in the order Theme.RecentColors gives
-        // them. With none left, the divider at 211 is not drawn either.
+        // them. With none left, the divider at 84 is not drawn either.
         var recentColors = Theme.RecentColors
             .Where(c => !SxPalettes.Basic.Any(p => p.Hex.Equals(c, StringComparison.OrdinalIgnoreCase)))
             .Take(3)
@@ -403,7 +403,7 @@ public class SxTopMenu : ComponentBase
     /// <summary>
     /// The seed hex is set before the name. Any choice closes the whole menu.
     /// </summary>
-    private void SetThemeColor(string hex, string name) { Theme.SetPrimarySeedHex(hex, true); Theme.SetPrimaryName(name); _isOpen = false; }
+    private void SetThemeColor(string hex, string nameKey) { Theme.SetPrimarySeedHex(hex, true); Theme.SetPrimaryName(nameKey); _isOpen = false; }
     private void SetLanguage(string lang) { Locale.SetCulture(lang); _isOpen = false; }
     /// <summary>
     /// Any manual size change turns off automatic font scaling first, so the chosen size is not
