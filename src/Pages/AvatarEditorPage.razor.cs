@@ -71,8 +71,8 @@ public class AvatarEditorPage : LocalizedComponentBase
         {
             // The editor works with five slots; only slot 0 is filled, with the current avatar
             // used as both source and thumbnail.
-            _avatarSlotSources = new string[5];
-            _avatarSlotThumbnails = new string[5];
+            _avatarSlotSources = new string[SxAvatarEditor.SlotCount];
+            _avatarSlotThumbnails = new string[SxAvatarEditor.SlotCount];
             _avatarSlotSources[0] = avatarUrl;
             _avatarSlotThumbnails[0] = avatarUrl;
         }
