@@ -68,10 +68,10 @@ public class ProfilePage : LocalizedComponentBase
         builder.AddMarkupContent(6, " ");
 
         builder.OpenComponent<SxNavBarSlot>(7);
-        builder.AddComponentParameter(8, "Zone", (NavBarSlotZone?)NavBarSlotZone.End);
+        builder.AddComponentParameter(8, "Zone", NavBarSlotZone.End);
         // ContentKey comes from the model, so the slot can tell when the save action content
         // belongs to a different model.
-        builder.AddComponentParameter(9, "ContentKey", (object)model.ProfileSaveActionKey);
+        builder.AddComponentParameter(9, "ContentKey", model.ProfileSaveActionKey);
         builder.AddAttribute(10, "ChildContent", (RenderFragment)(slot =>
         {
             slot.OpenComponent<SxNavActionGroup>(11);
@@ -84,7 +84,7 @@ public class ProfilePage : LocalizedComponentBase
                 group.OpenComponent<SxNavAction>(17);
                 group.AddComponentParameter(18, "Icon", "save");
                 group.AddComponentParameter(19, "Label", Text("Profile.Save"));
-                group.AddComponentParameter(20, "Appearance", (ButtonAppearance?)ButtonAppearance.Primary);
+                group.AddComponentParameter(20, "Appearance", ButtonAppearance.Primary);
                 group.AddComponentParameter(21, "Disabled", model.IsSaveDisabled);
                 // The callback is created with this page as receiver, so the page re-renders after
                 // the save completes. The button's disabled state and the save message then
@@ -130,7 +130,7 @@ public class ProfilePage : LocalizedComponentBase
         builder.AddComponentParameter(38, "Name", model.AccountDisplayName);
         builder.AddComponentParameter(39, "Initials", model.AccountInitials);
         builder.AddComponentParameter(40, "Src", model.AccountAvatarUrl);
-        builder.AddComponentParameter(41, "CustomSize", (int?)96);
+        builder.AddComponentParameter(41, "CustomSize", 96);
         builder.AddComponentParameter(42, "Statuses", model.ProfileAvatarStatuses);
         builder.AddComponentParameter(43, "Class", "profile-main-avatar");
         builder.CloseComponent();
@@ -308,7 +308,7 @@ public class ProfilePage : LocalizedComponentBase
         builder.AddComponentParameter(205, "Placeholder", Text("Profile.BioPlaceholder"));
         builder.AddComponentParameter(206, "Immediate", true);
         builder.AddComponentParameter(207, "Disabled", model.IsProfileEditingDisabled);
-        builder.AddComponentParameter(208, "Rows", (int?)4);
+        builder.AddComponentParameter(208, "Rows", 4);
         builder.AddComponentParameter(209, "AriaLabel", "profile-page-bio");
         builder.AddComponentParameter(210, "Value", model.Bio);
         builder.AddComponentParameter(211, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { model.Bio = value; }));
