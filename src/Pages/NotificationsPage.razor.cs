@@ -106,9 +106,7 @@ public class NotificationsPage : LocalizedComponentBase
         builder.AddComponentParameter(8, "Appearance", ButtonAppearance.Transparent);
         builder.AddComponentParameter(9, "Size", ControlSize.Small);
         builder.AddComponentParameter(10, "IconStart", "list-check");
-        // The cast to bool? matches the parameter's nullable type. Without it the parameter is not
-        // applied at runtime.
-        builder.AddComponentParameter(11, "Pressed", (bool?)_selectionMode);
+        builder.AddComponentParameter(11, "Pressed", _selectionMode);
         builder.AddComponentParameter(12, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleSelectionMode));
         builder.AddAttribute(13, "ChildContent", (RenderFragment)(content =>
             content.AddContent(14, _selectionMode ? L["Notifications.Selection.Exit"] : L["Notifications.Selection.Enter"])));
@@ -215,7 +213,7 @@ public class NotificationsPage : LocalizedComponentBase
         builder.AddComponentParameter(148, "Size", ControlSize.Small);
         builder.AddComponentParameter(149, "IconOnly", true);
         builder.AddComponentParameter(150, "IconStart", _filtersExpanded ? "chevron-up" : "sliders");
-        builder.AddComponentParameter(151, "Pressed", (bool?)_filtersExpanded);
+        builder.AddComponentParameter(151, "Pressed", _filtersExpanded);
         builder.AddComponentParameter(152, "AriaLabel", _filtersExpanded ? L["Notifications.Filter.Collapse"] : L["Notifications.Filter.Expand"]);
         builder.AddComponentParameter(153, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleFiltersExpanded));
         builder.CloseComponent();
@@ -400,10 +398,10 @@ public class NotificationsPage : LocalizedComponentBase
         builder.OpenComponent<SxMenuItem>(76);
         builder.AddComponentParameter(77, "Text", _selectionMode ? L["Notifications.Selection.Exit"] : L["Notifications.Selection.Enter"]);
         builder.AddComponentParameter(78, "Icon", "list-check");
-        builder.AddComponentParameter(79, "Checked", (bool?)_selectionMode);
+        builder.AddComponentParameter(79, "Checked", _selectionMode);
         builder.AddComponentParameter(80, "CheckPlacement", SxMenuItemCheckPlacement.End);
         // CloseOnClick is false so the menu stays open and its check mark can be seen flipping.
-        builder.AddComponentParameter(81, "CloseOnClick", (bool?)false);
+        builder.AddComponentParameter(81, "CloseOnClick", false);
         builder.AddComponentParameter(82, "OnClick", EventCallback.Factory.Create(this, ToggleSelectionMode));
         builder.CloseComponent();
         builder.AddMarkupContent(83, "\n                            ");
@@ -432,9 +430,9 @@ public class NotificationsPage : LocalizedComponentBase
         builder.OpenComponent<SxMenuItem>(102);
         builder.AddComponentParameter(103, "Text", L["Notifications.Filter.ShowArchived"]);
         builder.AddComponentParameter(104, "Icon", "box-archive");
-        builder.AddComponentParameter(105, "Checked", (bool?)_showArchived);
+        builder.AddComponentParameter(105, "Checked", _showArchived);
         builder.AddComponentParameter(106, "CheckPlacement", SxMenuItemCheckPlacement.End);
-        builder.AddComponentParameter(107, "CloseOnClick", (bool?)false);
+        builder.AddComponentParameter(107, "CloseOnClick", false);
         builder.AddComponentParameter(108, "OnClick", EventCallback.Factory.Create(this, ToggleShowArchived));
         builder.CloseComponent();
         builder.AddMarkupContent(109, "\n                            ");
