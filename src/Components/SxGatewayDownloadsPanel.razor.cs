@@ -112,7 +112,7 @@ panelContent.AddAttribute(49, "ChildContent", (global::Microsoft.AspNetCore.Comp
 // Error doubles as a code. The exact, case-sensitive value "not-published" selects its own
 // message. Any other non-blank value is shown as a load failure with ErrorDetail, and a null
 // detail becomes an empty string so the localized format still gets an argument.
-errorContent.AddContent(50, string.Equals(model.Error, "not-published", global::System.StringComparison.Ordinal) ? L["GatewayDownloads.Error.NotPublished"] : L["GatewayDownloads.Error.LoadFailed", model.ErrorDetail ?? ""]);
+errorContent.AddContent(50, string.Equals(model.Error, SxGatewayDownloadsPanelModel.NotPublishedError, global::System.StringComparison.Ordinal) ? L["GatewayDownloads.Error.NotPublished"] : L["GatewayDownloads.Error.LoadFailed", model.ErrorDetail ?? ""]);
 }
 ));
 panelContent.CloseComponent();
