@@ -304,7 +304,7 @@ public class SxUserCreateDialog : SxComponentBase
     {
         builder.OpenComponent<SxDialog>(0);
         builder.AddComponentParameter(1, "Visible", Visible);
-        builder.AddComponentParameter(2, "VisibleChanged", EventCallback.Factory.Create<bool>(this, new Func<bool, Task>(HandleVisibleChangedAsync)));
+        builder.AddComponentParameter(2, "VisibleChanged", EventCallback.Factory.Create<bool>(this, HandleVisibleChangedAsync));
         builder.AddComponentParameter(3, "Title", EffectiveTitle);
         builder.AddComponentParameter(4, "Width", "24rem");
         builder.AddComponentParameter(5, "aria-label", "sx-create-user-dialog");
@@ -342,7 +342,7 @@ public class SxUserCreateDialog : SxComponentBase
                         // Each remote button is disabled while local creation or the other remote
                         // flow runs, so only one operation is in progress at a time.
                         remoteSectionContent.AddComponentParameter(30, "Disabled", !_hasActiveServer || _creating || _remoteRegistrationBusy);
-                        remoteSectionContent.AddComponentParameter(31, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(LoginRemoteUserAsync)));
+                        remoteSectionContent.AddComponentParameter(31, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, LoginRemoteUserAsync));
                         remoteSectionContent.AddAttribute(32, "ChildContent", (RenderFragment)(remoteLoginContent => remoteLoginContent.AddContent(33, L["UserMgmt.LoginRemoteUser"])));
                         remoteSectionContent.CloseComponent();
                         remoteSectionContent.AddMarkupContent(34, "\n                ");
@@ -351,7 +351,7 @@ public class SxUserCreateDialog : SxComponentBase
                         remoteSectionContent.AddComponentParameter(37, "AriaLabel", "sx-create-user-register-remote");
                         remoteSectionContent.AddComponentParameter(38, "Loading", _remoteRegistrationBusy);
                         remoteSectionContent.AddComponentParameter(39, "Disabled", !_hasActiveServer || _creating || _remoteLoginBusy);
-                        remoteSectionContent.AddComponentParameter(40, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(RegisterRemoteUserAsync)));
+                        remoteSectionContent.AddComponentParameter(40, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, RegisterRemoteUserAsync));
                         remoteSectionContent.AddAttribute(41, "ChildContent", (RenderFragment)(remoteRegisterContent => remoteRegisterContent.AddContent(42, L["UserMgmt.RegisterRemoteUser"])));
                         remoteSectionContent.CloseComponent();
                         // Shown only when sign-in exists but no active server was found,
@@ -419,7 +419,7 @@ public class SxUserCreateDialog : SxComponentBase
                     buttonsContent.OpenComponent<SxButton>(87);
                     buttonsContent.AddComponentParameter(88, "Appearance", ButtonAppearance.Outline);
                     buttonsContent.AddComponentParameter(89, "AriaLabel", "sx-create-user-cancel");
-                    buttonsContent.AddComponentParameter(90, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(CloseAsync)));
+                    buttonsContent.AddComponentParameter(90, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseAsync));
                     buttonsContent.AddAttribute(91, "ChildContent", (RenderFragment)(cancelContent => cancelContent.AddContent(92, L["UserMgmt.Cancel"])));
                     buttonsContent.CloseComponent();
                     buttonsContent.AddMarkupContent(93, "\n            ");
@@ -430,7 +430,7 @@ public class SxUserCreateDialog : SxComponentBase
                     // The submit button does not check _creating; it shows Loading instead, and
                     // the name check mirrors the guard in CreateLocalUserAsync.
                     buttonsContent.AddComponentParameter(98, "Disabled", _remoteLoginBusy || _remoteRegistrationBusy || string.IsNullOrWhiteSpace(_newUserName));
-                    buttonsContent.AddComponentParameter(99, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(CreateLocalUserAsync)));
+                    buttonsContent.AddComponentParameter(99, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CreateLocalUserAsync));
                     buttonsContent.AddAttribute(100, "ChildContent", (RenderFragment)(createContent => createContent.AddContent(101, L["UserMgmt.CreateLocalUser"])));
                     buttonsContent.CloseComponent();
                 }));
