@@ -178,9 +178,9 @@ public sealed class SxSettingsPageModel : SxPageModel
     {
         System.Uri uri = CreateSettingsUri(currentUri: currentUri);
         System.Collections.Generic.Dictionary<string, string?> values = ParseQueryValues(queryString: uri.Query);
-        if (values.TryGetValue(key: "globalPageRoute", out string? text) && !string.IsNullOrWhiteSpace(value: text))
+        if (values.TryGetValue(key: "globalPageRoute", out string? nestedRoute) && !string.IsNullOrWhiteSpace(value: nestedRoute))
         {
-            values[key: "globalPageRoute"] = SetSectionInRoute(route: text, sectionId: sectionId);
+            values[key: "globalPageRoute"] = SetSectionInRoute(route: nestedRoute, sectionId: sectionId);
         }
         else
         {
@@ -429,8 +429,7 @@ public sealed class SxSettingsPageModel : SxPageModel
 
     public string GetCurrentDesignStyleValue()
     {
-        UIDesignStyle style = _themeState.DesignStyle;
-        return style.ToString();
+        return _themeState.DesignStyle.ToString();
     }
 
     /// <summary>
@@ -468,14 +467,13 @@ public sealed class SxSettingsPageModel : SxPageModel
             return _localizer["Settings.Appearance.ThemeBackground.Disabled"];
         }
 
-        string sourceLabel = current.SourceKind switch
+        return current.SourceKind switch
         {
             ThemeBackgroundSourceKind.LocalImage => _localizer["Settings.Appearance.ThemeBackground.Image"],
             ThemeBackgroundSourceKind.CuratedPreset => _localizer["Settings.Appearance.ThemeBackground.Curated"],
             ThemeBackgroundSourceKind.AiGenerated => _localizer["Settings.Appearance.ThemeBackground.Ai"],
             _ => _localizer["Settings.Appearance.ThemeBackground.Disabled"]
         };
-        return sourceLabel;
     }
 
     /// <summary>
@@ -505,13 +503,13 @@ public sealed class SxSettingsPageModel : SxPageModel
     {
         // An empty code is stored as null to clear the setting. This matches the "" entry shown as
         // "—" in the learning list.
-        _appSettings.NativeLanguage = string.IsNullOrEmpty(code) ? (string?)null : code;
+        _appSettings.NativeLanguage = string.IsNullOrEmpty(code) ? null : code;
         NotifyChanged();
     }
 
     public void OnSecondLanguageChanged(string code)
     {
-        _appSettings.SecondLanguage = string.IsNullOrEmpty(code) ? (string?)null : code;
+        _appSettings.SecondLanguage = string.IsNullOrEmpty(code) ? null : code;
         NotifyChanged();
     }
 
@@ -602,14 +600,14 @@ public sealed class SxSettingsPageModel : SxPageModel
     /// </summary>
     private static (string Path, System.Collections.Generic.Dictionary<string, string?> Values) SplitRouteAndQuery(string route)
     {
-        int num = route.IndexOf(value: '?');
-        if (num < 0)
+        int queryStart = route.IndexOf(value: '?');
+        if (queryStart < 0)
         {
             return (string.IsNullOrWhiteSpace(value: route) ? "/settings" : route,
                 new System.Collections.Generic.Dictionary<string, string?>(comparer: System.StringComparer.OrdinalIgnoreCase));
         }
 
-        return (route[..num], ParseQueryValues(queryString: route[(num + 1)..]));
+        return (route[..queryStart], ParseQueryValues(queryString: route[(queryStart + 1)..]));
     }
 
     /// <summary>
@@ -626,16 +624,16 @@ public sealed class SxSettingsPageModel : SxPageModel
             return result;
         }
 
-        string[] array = (queryString[0] == '?' ? queryString[1..] : queryString).Split(separator: '&', options: System.StringSplitOptions.RemoveEmptyEntries);
-        foreach (string? text in array)
+        string[] pairs = (queryString[0] == '?' ? queryString[1..] : queryString).Split(separator: '&', options: System.StringSplitOptions.RemoveEmptyEntries);
+        foreach (string? pair in pairs)
         {
-            int num = text.IndexOf(value: '=');
-            string text2 = num < 0 ? text : text[..num];
-            string? text3 = num < 0 ? string.Empty : text[(num + 1)..];
-            string key = System.Uri.UnescapeDataString(stringToUnescape: text2);
+            int separatorIndex = pair.IndexOf(value: '=');
+            string encodedKey = separatorIndex < 0 ? pair : pair[..separatorIndex];
+            string? encodedValue = separatorIndex < 0 ? string.Empty : pair[(separatorIndex + 1)..];
+            string key = System.Uri.UnescapeDataString(stringToUnescape: encodedKey);
             if (!string.IsNullOrWhiteSpace(value: key))
             {
-                result[key] = string.IsNullOrEmpty(value: text3) ? null : System.Uri.UnescapeDataString(stringToUnescape: text3);
+                result[key] = string.IsNullOrEmpty(value: encodedValue) ? null : System.Uri.UnescapeDataString(stringToUnescape: encodedValue);
             }
         }
 
@@ -649,13 +647,13 @@ public sealed class SxSettingsPageModel : SxPageModel
     /// </summary>
     private static string ComposePathAndQuery(string path, System.Collections.Generic.Dictionary<string, string?> values)
     {
-        string text = string.Join(separator: "&", values: values
+        string query = string.Join(separator: "&", values: values
             .Where((System.Collections.Generic.KeyValuePair<string, string?> pair) => !string.IsNullOrWhiteSpace(value: pair.Key))
             .Select((System.Collections.Generic.KeyValuePair<string, string?> pair) => pair.Value == null
                 ? System.Uri.EscapeDataString(stringToEscape: pair.Key)
                 : System.Uri.EscapeDataString(stringToEscape: pair.Key) + "=" + System.Uri.EscapeDataString(stringToEscape: pair.Value)));
 
-        return string.IsNullOrWhiteSpace(value: text) ? path : path + "?" + text;
+        return string.IsNullOrWhiteSpace(value: query) ? path : path + "?" + query;
     }
 
     /// <summary>
