@@ -353,14 +353,14 @@ public class SxAiSettingsPage : SxComponentBase
 
                                     // The current model is looked up once here and reused for both
                                     // the select and the read-only text.
-                                    string CurrentModel = model.GetCurrentModel(provider);
+                                    string currentModel = model.GetCurrentModel(provider);
                                     // The compact select appears only when the provider offers a
                                     // fixed model list. With no list but a chosen model, the model
                                     // name is shown as plain text. With neither, nothing is shown.
                                     if (provider.HasModel && provider.Models.Count > 0)
                                     {
                                         enginesTabContent.OpenComponent<SxSelect<string>>(150);
-                                        enginesTabContent.AddComponentParameter(151, "Value", CurrentModel);
+                                        enginesTabContent.AddComponentParameter(151, "Value", currentModel);
                                         // The select's clearing is disabled, so the value passed
                                         // back is treated as non-null.
                                         enginesTabContent.AddComponentParameter(152, "ValueChanged", EventCallback.Factory.Create<string>(this, v => model.SetModel(pid, v!)));
@@ -371,14 +371,14 @@ public class SxAiSettingsPage : SxComponentBase
                                         enginesTabContent.AddComponentParameter(157, "Class", "sx-ai-summary-select");
                                         enginesTabContent.CloseComponent();
                                     }
-                                    else if (provider.HasModel && !string.IsNullOrEmpty(CurrentModel))
+                                    else if (provider.HasModel && !string.IsNullOrEmpty(currentModel))
                                     {
                                         enginesTabContent.OpenComponent<SxTypography>(158);
                                         enginesTabContent.AddComponentParameter(159, "Variant", TypographyVariant.Caption);
                                         enginesTabContent.AddComponentParameter(160, "Class", "sx-ai-summary-model");
                                         enginesTabContent.AddComponentParameter(161, "ChildContent", (RenderFragment)(summaryModelContent =>
                                         {
-                                            summaryModelContent.AddContent(162, CurrentModel);
+                                            summaryModelContent.AddContent(162, currentModel);
                                         }));
                                         enginesTabContent.CloseComponent();
                                     }
@@ -656,8 +656,8 @@ public class SxAiSettingsPage : SxComponentBase
                                         // The raw key is read once per render. Only its masked
                                         // form is displayed, while the raw value is used just to
                                         // enable or disable Clear and Copy.
-                                        var _key = model.AiConfig.GetApiKey(pid);
-                                        var _masked = SxAiSettingsModel.MaskApiKey(_key);
+                                        var apiKey = model.AiConfig.GetApiKey(pid);
+                                        var maskedKey = SxAiSettingsModel.MaskApiKey(apiKey);
                                         enginesTabContent.OpenComponent<SxTypography>(276);
                                         enginesTabContent.AddComponentParameter(277, "Variant", TypographyVariant.Code);
                                         enginesTabContent.AddComponentParameter(278, "Class", "sx-ai-key-display");
@@ -665,7 +665,7 @@ public class SxAiSettingsPage : SxComponentBase
                                         {
                                             // If masking returns null, for example when no key is
                                             // stored, a dash is shown instead of blank space.
-                                            keyDisplayContent.AddContent(280, _masked ?? "—");
+                                            keyDisplayContent.AddContent(280, maskedKey ?? "—");
                                         }));
                                         enginesTabContent.CloseComponent();
 
@@ -676,7 +676,7 @@ public class SxAiSettingsPage : SxComponentBase
                                         enginesTabContent.AddComponentParameter(284, "IconStart", "trash");
                                         enginesTabContent.AddComponentParameter(285, "Size", ControlSize.Small);
                                         // Clear is disabled when there is no key to remove.
-                                        enginesTabContent.AddComponentParameter(286, "Disabled", string.IsNullOrEmpty(_key));
+                                        enginesTabContent.AddComponentParameter(286, "Disabled", string.IsNullOrEmpty(apiKey));
                                         enginesTabContent.AddComponentParameter(287, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.ClearApiKeyAsync(pid)));
                                         enginesTabContent.AddComponentParameter(288, "ChildContent", (RenderFragment)(clearContent =>
                                         {
@@ -693,7 +693,7 @@ public class SxAiSettingsPage : SxComponentBase
                                         // Copy needs both a stored key and the model's permission
                                         // to copy it. A key that exists but is not copyable stays
                                         // visible only in masked form.
-                                        enginesTabContent.AddComponentParameter(295, "Disabled", string.IsNullOrEmpty(_key) || !model.IsApiKeyCopyable(pid));
+                                        enginesTabContent.AddComponentParameter(295, "Disabled", string.IsNullOrEmpty(apiKey) || !model.IsApiKeyCopyable(pid));
                                         enginesTabContent.AddComponentParameter(296, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.CopyApiKeyAsync(pid)));
                                         enginesTabContent.AddComponentParameter(297, "ChildContent", (RenderFragment)(copyContent =>
                                         {
