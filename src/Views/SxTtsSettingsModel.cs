@@ -394,9 +394,9 @@ public sealed class SxTtsSettingsModel : SxComponentModel
 		var matched = TtsVoiceUtil.FindBestVoices(_allVoices, SelectedLanguage, _selectedGender, false);
 		// The first entry is the empty id that stands for automatic voice choice, so the list
 		// always has at least one item even when no voice matches.
-		var names = new List<string> { string.Empty };
-		names.AddRange(matched.Select(v => v.Id));
-		FilteredVoiceIds = names;
+		var voiceIds = new List<string> { string.Empty };
+		voiceIds.AddRange(matched.Select(v => v.Id));
+		FilteredVoiceIds = voiceIds;
 
 		// A saved voice that no longer appears under the current language and gender filter is
 		// reset to automatic, and this also clears it in CurrentOptions, so the next save removes
