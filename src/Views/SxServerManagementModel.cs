@@ -187,7 +187,7 @@ public sealed class SxServerManagementModel : SxComponentModel
         {
             // Activating a null id leaves no profile active. The call is made only when a profile
             // is currently active, so an extra request to switch to local mode does nothing.
-            await _profileService.ActivateProfileAsync((string?)null);
+            await _profileService.ActivateProfileAsync(null);
             await LoadProfilesAsync();
             NotifyChanged();
         }
@@ -297,7 +297,7 @@ public sealed class SxServerManagementModel : SxComponentModel
 
     private static ServerProfile CreateProfileFromPreset(ServerPreset preset)
     {
-        var profile = new ServerProfile
+        return new ServerProfile
         {
             Name = preset.Name,
             PresetId = preset.Id,
@@ -318,8 +318,6 @@ public sealed class SxServerManagementModel : SxComponentModel
                 IsAutoDiscovered = false
             },
         };
-
-        return profile;
     }
 }
 
