@@ -194,9 +194,8 @@ public class SxThemeBackgroundSettingsPanel : SxComponentBase
             builder.CloseElement();
             builder.OpenComponent<SxFileUpload>(107);
             builder.AddComponentParameter(108, "Accept", "image/*");
-            // 2L * 1024 * 1024 = 2,097,152 bytes (2 MiB). The long literal keeps the product typed
-            // as long for the parameter.
-            builder.AddComponentParameter(109, "MaximumFileSize", 2L * 1024 * 1024);
+            // The model's upload limit (2 MiB), a long constant as the parameter expects.
+            builder.AddComponentParameter(109, "MaximumFileSize", SxThemeBackgroundSettingsModel.MaximumUploadSize);
             // Only args.File is forwarded, so a single file is handled per change even if the
             // upload component could supply more.
             builder.AddComponentParameter(110, "OnFilesChanged", EventCallback.Factory.Create<InputFileChangeEventArgs>(this, args => model.OnFileSelectedAsync(args.File)));
@@ -270,7 +269,7 @@ public class SxThemeBackgroundSettingsPanel : SxComponentBase
             builder.OpenComponent<SxTextArea>(153);
             builder.AddComponentParameter(154, "Label", L["ThemeBackground.Prompt"]);
             builder.AddComponentParameter(155, "Placeholder", L["ThemeBackground.Prompt.Placeholder"]);
-            builder.AddComponentParameter(156, "Rows", (int?)4);
+            builder.AddComponentParameter(156, "Rows", 4);
             builder.AddComponentParameter(157, "Resize", TextAreaResize.Vertical);
             builder.AddComponentParameter(158, "Value", model.Prompt);
             builder.AddComponentParameter(159, "ValueChanged", EventCallback.Factory.Create<string>(this, model.SetPrompt));
