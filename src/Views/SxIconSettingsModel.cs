@@ -122,13 +122,12 @@ public sealed class SxIconSettingsModel : SxComponentModel
     public string GetColorfulModeDescription()
     {
         // Any mode other than On or Off, including Auto, uses the Auto description.
-        var label = _localizer[_iconTheme.ColorfulMode switch
+        return _localizer[_iconTheme.ColorfulMode switch
         {
             IconColorfulMode.On => "Settings.Icon.Colorful.On.Desc",
             IconColorfulMode.Off => "Settings.Icon.Colorful.Off.Desc",
             _ => "Settings.Icon.Colorful.Auto.Desc",
         }];
-        return label;
     }
 
     public string GetAssetStatusText()
