@@ -33,7 +33,7 @@ public class SxAiWorkflowSettingsPanel : ComponentBase
     /// Gets or sets the global AI settings navigation target.
     /// </summary>
     [Parameter]
-    public string GlobalSettingsHref { get; set; } = "/ai-settings";
+    public string GlobalSettingsHref { get; set; } = SxSettingsPageModel.AiRoute;
 
     /// <summary>
     /// Gets or sets the panel test id.

@@ -69,7 +69,7 @@ public class SxTaskAiSettingsEditor : ComponentBase
     [Parameter] public string AutoHint { get; set; } = string.Empty;
     [Parameter] public string ApiKeyHint { get; set; } = string.Empty;
     [Parameter] public string GlobalSettingsButtonLabel { get; set; } = string.Empty;
-    [Parameter] public string GlobalSettingsHref { get; set; } = "/ai-settings";
+    [Parameter] public string GlobalSettingsHref { get; set; } = SxSettingsPageModel.AiRoute;
     [Parameter] public string TestId { get; set; } = "task-ai-settings-editor";
 
     /// <summary>
