@@ -473,12 +473,12 @@ public class SxDiagAgentFailures : ComponentBase
     };
 
     /// <summary>
-    /// The appearance is chosen from the status, and the visible text is passed in separately.
+    /// The appearance is chosen from the level, and the visible text is passed in separately.
     /// </summary>
-    private static RenderFragment RenderBadge(string? status, string? content) => builder =>
+    private static RenderFragment RenderBadge(string? level, string? content) => builder =>
     {
         builder.OpenComponent<SxBadge>(0);
-        builder.AddComponentParameter(1, "Appearance", GetPriorityBadge(status));
+        builder.AddComponentParameter(1, "Appearance", GetBadgeAppearance(level));
         builder.AddComponentParameter(2, "Content", content);
         builder.CloseComponent();
     };
@@ -508,7 +508,7 @@ public class SxDiagAgentFailures : ComponentBase
     /// Matching is case-insensitive through invariant lowering, so "Critical" and "CRITICAL" both
     /// map to Error. Any value not listed, and null (a record without priority or status), falls back to Neutral.
     /// </summary>
-    private static BadgeAppearance GetPriorityBadge(string? value)
+    private static BadgeAppearance GetBadgeAppearance(string? value)
     {
         return value?.ToLowerInvariant() switch
         {
