@@ -16,7 +16,7 @@ public partial class SxDiagAdvisories
     private string _source = "";
     private string _path = "";
     private string _searchText = "";
-    private DiagnosticsAdvisoryQueryResult _query = new(true, Array.Empty<DiagnosticsAdvisoryRecord>(), 0, null);
+    private DiagnosticsAdvisoryQueryResult _queryResult = new(true, Array.Empty<DiagnosticsAdvisoryRecord>(), 0, null);
     /// <summary>
     /// Recomputed on every read, and the markup reads it twice per render. Search filters only the
     /// up-to-200 records already fetched and never re-queries, so matches beyond that limit are not
@@ -29,11 +29,11 @@ public partial class SxDiagAdvisories
             // A blank or whitespace-only search shows every fetched record unfiltered.
             if (string.IsNullOrWhiteSpace(_searchText))
             {
-                return _query.Records;
+                return _queryResult.Records;
             }
 
             var search = _searchText.Trim();
-            return _query.Records
+            return _queryResult.Records
                 .Where(record =>
                     Contains(record.Code, search) ||
                     Contains(record.Title, search) ||
@@ -69,7 +69,7 @@ public partial class SxDiagAdvisories
     private void Refresh()
     {
         // Blank filters are sent as null rather than empty strings.
-        _query = AdvisoryLog.Query(new DiagnosticsAdvisoryQueryRequest(
+        _queryResult = AdvisoryLog.Query(new DiagnosticsAdvisoryQueryRequest(
             Limit: 200,
             MinSeverity: string.IsNullOrWhiteSpace(_minSeverity) ? null : _minSeverity,
             Source: string.IsNullOrWhiteSpace(_source) ? null : _source,
