@@ -705,8 +705,7 @@ public class SxDiagAdvanced : ComponentBase
     }
 
     /// <summary>
-    /// A missing valueChanged makes the area read-only, and no change callback is wired. Rows is
-    /// boxed to int? to match the parameter type SxTextArea declares.
+    /// A missing valueChanged makes the area read-only, and no change callback is wired.
     /// </summary>
     private void AddTextArea(
         RenderTreeBuilder builder,
@@ -726,7 +725,7 @@ public class SxDiagAdvanced : ComponentBase
             builder.AddComponentParameter(3, "ValueChanged", EventCallback.Factory.Create<string>(this, valueChanged));
             builder.AddComponentParameter(4, "Immediate", true);
         }
-        builder.AddComponentParameter(5, "Rows", (int?)rows);
+        builder.AddComponentParameter(5, "Rows", rows);
         if (placeholder is not null)
             builder.AddComponentParameter(6, "Placeholder", placeholder);
         builder.AddComponentParameter(7, "Resize", TextAreaResize.Vertical);
