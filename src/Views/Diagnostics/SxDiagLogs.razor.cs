@@ -65,7 +65,7 @@ public class SxDiagLogs : ComponentBase, IDisposable
         builder.AddComponentParameter(1, "Value", _severity);
         builder.AddComponentParameter(2, "ValueChanged",
             EventCallback.Factory.Create<string>(this, OnSeverityChanged));
-        builder.AddComponentParameter(3, "Items", (IEnumerable<string>)_severityOptions);
+        builder.AddComponentParameter(3, "Items", _severityOptions);
         builder.AddComponentParameter(4, "LabelSelector",
             new Func<string, string>(s => string.IsNullOrEmpty(s) ? L["Diagnostics.Logs.All"] : s));
         // Clearing is turned off because the empty option already stands for "no filter".
@@ -74,7 +74,7 @@ public class SxDiagLogs : ComponentBase, IDisposable
         builder.CloseComponent();
 
         builder.OpenComponent<SxInput>(7);
-        builder.AddComponentParameter(8, "Placeholder", (string)L["Diagnostics.Logs.Search"]);
+        builder.AddComponentParameter(8, "Placeholder", L["Diagnostics.Logs.Search"]);
         // Immediate makes every keystroke update _searchText, so the list re-filters while typing
         // instead of on blur.
         builder.AddComponentParameter(9, "Immediate", true);
