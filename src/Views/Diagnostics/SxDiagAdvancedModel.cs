@@ -119,11 +119,10 @@ public sealed class SxDiagAdvancedModel : SxComponentModel
             var modes = _visualCapabilities?.Modes;
             if (modes is { Count: > 0 })
             {
-                var supported = modes
+                return modes
                     .Where(static mode => mode.IsSupported)
                     .Select(static mode => mode.Id)
                     .ToArray();
-                return supported;
             }
             return DefaultVisualCaptureModes;
         }
