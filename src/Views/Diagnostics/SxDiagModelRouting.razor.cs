@@ -112,10 +112,8 @@ public class SxDiagModelRouting : ComponentBase
                 L["Diagnostics.ModelRouting.Error"],
                 failed.Error ?? L["Diagnostics.ModelRouting.Unavailable"]));
         }
-        else if (_snapshot is not null)
+        else if (_snapshot is { } snapshot)
         {
-            DiagnosticsModelRoutingSnapshot snapshot = _snapshot;
-
             builder.AddContent(7, RenderText(TypographyVariant.Caption2, "sx-diag-model-routing__desc", L["Diagnostics.ModelRouting.Desc"]));
             builder.AddContent(8, RenderSummary(snapshot));
             builder.AddContent(9, RenderSection(L["Diagnostics.ModelRouting.LastRun"], RenderLastRun()));
