@@ -493,7 +493,7 @@ public sealed class RemoteSyncSessionService :
         }
 
         var issuer = IssuerOf(profile);
-        var user = Uri.EscapeDataString(binding.CanonicalSyncUserId);
+        var escapedSyncUserId = Uri.EscapeDataString(binding.CanonicalSyncUserId);
         var linked = baseState with
         {
             IsLinked = true,
@@ -501,9 +501,9 @@ public sealed class RemoteSyncSessionService :
             RemoteUsername = localUser?.DisplayName,
             RemoteDisplayName = localUser?.DisplayName,
             RemoteEmailVerified = binding.RemoteEmailVerified,
-            RemoteAccountUrl = $"{issuer}/account?user={user}",
-            RemoteEmailVerificationUrl = $"{issuer}/account/verify-email?user={user}",
-            RemoteEmailChangeUrl = $"{issuer}/account/change-email?user={user}"
+            RemoteAccountUrl = $"{issuer}/account?user={escapedSyncUserId}",
+            RemoteEmailVerificationUrl = $"{issuer}/account/verify-email?user={escapedSyncUserId}",
+            RemoteEmailChangeUrl = $"{issuer}/account/change-email?user={escapedSyncUserId}"
         };
 
         string? accessToken = null;
