@@ -115,7 +115,7 @@ public sealed class RemoteSyncAccessTokenCache
         // most one refresh per pair runs at a time.
         var refreshLock = RefreshLocks.GetOrAdd(key, static _ => new SemaphoreSlim(initialCount: 1, maxCount: 1));
         await refreshLock.WaitAsync(cancellationToken);
-        return new RefreshLockReleaser(refreshLock);
+        return new SemaphoreReleaser(refreshLock);
     }
 
     /// <summary>
@@ -143,7 +143,7 @@ public sealed class RemoteSyncAccessTokenCache
         // queuing behind a running sign-in.
         return await signInLock.WaitAsync(timeout: TimeSpan.Zero, cancellationToken)
             .ConfigureAwait(false)
-            ? new RefreshLockReleaser(signInLock)
+            ? new SemaphoreReleaser(signInLock)
             : null;
     }
 
@@ -200,17 +200,17 @@ public sealed class RemoteSyncAccessTokenCache
 
     private sealed record CachedToken(string AccessToken, DateTimeOffset? ExpiresAt);
 
-    private sealed class RefreshLockReleaser : IAsyncDisposable
+    private sealed class SemaphoreReleaser : IAsyncDisposable
     {
-        private SemaphoreSlim _refreshLock;
+        private SemaphoreSlim _semaphore;
 
-        public RefreshLockReleaser(SemaphoreSlim refreshLock) => _refreshLock = refreshLock;
+        public SemaphoreReleaser(SemaphoreSlim semaphore) => _semaphore = semaphore;
 
         public ValueTask DisposeAsync()
         {
             // Disposing twice releases twice; on a semaphore with a maximum of one that throws
             // SemaphoreFullException.
-            _refreshLock.Release();
+            _semaphore.Release();
             return ValueTask.CompletedTask;
         }
     }
