@@ -83,19 +83,19 @@ public sealed class RemoteSharedProfileService : ISharedProfileService
         {
             try
             {
-                var avatarUpdates = new Dictionary<string, object?>(updates, StringComparer.OrdinalIgnoreCase);
+                var remoteUpdates = new Dictionary<string, object?>(updates, StringComparer.OrdinalIgnoreCase);
                 string? avatarValue = null;
                 // Data-URL and blank avatars are taken out of the PATCH body and sent through the
                 // avatar endpoints below; a plain URL value stays in the PATCH. avatarValue is set
                 // whenever either key is present, even when the value is a plain URL.
-                if (TryGetAvatarUpdate(avatarUpdates, out avatarValue) && ShouldHandleAvatarOutOfBand(avatarValue))
+                if (TryGetAvatarUpdate(remoteUpdates, out avatarValue) && ShouldHandleAvatarOutOfBand(avatarValue))
                 {
-                    avatarUpdates.Remove("avatarUrl");
-                    avatarUpdates.Remove("avatar");
+                    remoteUpdates.Remove("avatarUrl");
+                    remoteUpdates.Remove("avatar");
                 }
 
                 SharedProfile? remoteProfile = null;
-                var patchUpdates = FilterRemoteUpdates(avatarUpdates);
+                var patchUpdates = FilterRemoteUpdates(remoteUpdates);
                 if (patchUpdates.Count > 0)
                 {
                     remoteProfile = await PatchRemoteProfileAsync(remoteContext, patchUpdates).ConfigureAwait(false);
