@@ -176,8 +176,7 @@ public sealed class BrinoRexRemoteNotificationBridge : IBrinoRexRemoteNotificati
         // Deletion is recorded in the store and the "notifications" set is flagged so the sync
         // engine pushes it.
         var store = db.GetStore<BrinoRexRemoteNotificationEntity>();
-        var entity = (await store.QueryAsync().ConfigureAwait(false))
-            .FirstOrDefault(row => string.Equals(NormalizeRemoteId(row), remoteId, StringComparison.Ordinal));
+        var entity = await FindRowAsync(store, remoteId).ConfigureAwait(false);
         await store.DeleteAsync(entity?.Id ?? remoteId).ConfigureAwait(false);
         _syncEngine.NotifyChanged("notifications");
     }
@@ -200,8 +199,7 @@ public sealed class BrinoRexRemoteNotificationBridge : IBrinoRexRemoteNotificati
         }
 
         var store = db.GetStore<BrinoRexRemoteNotificationEntity>();
-        var entity = (await store.QueryAsync().ConfigureAwait(false))
-            .FirstOrDefault(row => string.Equals(NormalizeRemoteId(row), remoteId, StringComparison.Ordinal));
+        var entity = await FindRowAsync(store, remoteId).ConfigureAwait(false);
         if (entity is null)
         {
             return;
@@ -319,6 +317,16 @@ public sealed class BrinoRexRemoteNotificationBridge : IBrinoRexRemoteNotificati
         var id = notification.DeduplicationKey[RemoteDeduplicationPrefix.Length..].Trim();
         return string.IsNullOrWhiteSpace(id) ? null : id;
     }
+
+    /// <summary>
+    /// Finds the stored row by its remote id, which is the server message id when the row has one,
+    /// so it may differ from the row's own key.
+    /// </summary>
+    private static async Task<BrinoRexRemoteNotificationEntity?> FindRowAsync(
+        ISyncableStore<BrinoRexRemoteNotificationEntity> store,
+        string remoteId)
+        => (await store.QueryAsync().ConfigureAwait(false))
+            .FirstOrDefault(row => string.Equals(NormalizeRemoteId(row), remoteId, StringComparison.Ordinal));
 
     private static string NormalizeRemoteId(BrinoRexRemoteNotificationEntity row)
         => string.IsNullOrWhiteSpace(row.ServerMessageId) ? row.Id : row.ServerMessageId.Trim();
