@@ -69,6 +69,7 @@ internal sealed class GoogleDriveCloudStorageProvider : CloudStorageProviderBase
         string? providerItemId,
         CancellationToken cancellationToken)
     {
+        var cloudPath = NormalizeDrivePath(JoinCloudPath(location.RootRelativePath, relativePath));
         // Ids containing "::" or '#' never go to the by-id lookup; they, and any id the lookup
         // rejects (failed request, missing item, or a folder), fall through to resolving by path.
         if (!string.IsNullOrWhiteSpace(providerItemId) &&
@@ -78,7 +79,7 @@ internal sealed class GoogleDriveCloudStorageProvider : CloudStorageProviderBase
             var byId = await GetFileMetadataAsync(
                 credential,
                 providerItemId.Trim(),
-                NormalizeDrivePath(JoinCloudPath(location.RootRelativePath, relativePath)),
+                cloudPath,
                 cancellationToken).ConfigureAwait(false);
 
             if (byId is not null)
@@ -87,7 +88,6 @@ internal sealed class GoogleDriveCloudStorageProvider : CloudStorageProviderBase
             }
         }
 
-        var cloudPath = NormalizeDrivePath(JoinCloudPath(location.RootRelativePath, relativePath));
         return await ResolveByPathAsync(credential, cloudPath, cancellationToken).ConfigureAwait(false);
     }
 
@@ -198,16 +198,12 @@ internal sealed class GoogleDriveCloudStorageProvider : CloudStorageProviderBase
         using var response = await HttpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
         // A 404 is reported as "not found" so path resolution returns null; any other failed
         // lookup throws.
-        if (!response.IsSuccessStatusCode)
+        if (response.StatusCode == HttpStatusCode.NotFound)
         {
-            if (response.StatusCode == HttpStatusCode.NotFound)
-            {
-                return null;
-            }
-
-            response.EnsureSuccessStatusCode();
+            return null;
         }
 
+        response.EnsureSuccessStatusCode();
         var payload = await response.Content.ReadFromJsonAsync<GoogleDriveFilesResponse>(
             JsonOptions,
             cancellationToken).ConfigureAwait(false);

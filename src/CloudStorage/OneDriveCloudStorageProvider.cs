@@ -52,13 +52,14 @@ internal sealed class OneDriveCloudStorageProvider(
         string? providerItemId,
         CancellationToken cancellationToken)
     {
+        var cloudPath = JoinCloudPath(location.RootRelativePath, relativePath);
         // Identifiers containing "::" or '#' are not treated as Graph item IDs and go straight to
         // path lookup; any ID lookup that fails or returns a folder also falls back to the path.
         if (!string.IsNullOrWhiteSpace(providerItemId)
             && !providerItemId.Contains("::", StringComparison.Ordinal)
             && !providerItemId.Contains('#', StringComparison.Ordinal))
         {
-            var byId = await GetDriveItemByIdAsync(credential, providerItemId.Trim(), JoinCloudPath(location.RootRelativePath, relativePath), cancellationToken)
+            var byId = await GetDriveItemByIdAsync(credential, providerItemId.Trim(), cloudPath, cancellationToken)
                 .ConfigureAwait(false);
             if (byId is not null)
             {
@@ -66,7 +67,6 @@ internal sealed class OneDriveCloudStorageProvider(
             }
         }
 
-        var cloudPath = JoinCloudPath(location.RootRelativePath, relativePath);
         return await GetDriveItemByPathAsync(credential, cloudPath, cancellationToken).ConfigureAwait(false);
     }
 
