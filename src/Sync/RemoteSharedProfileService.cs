@@ -128,10 +128,16 @@ public sealed class RemoteSharedProfileService : ISharedProfileService
             {
                 await HandleAuthorizationFailureAsync(updatedLocalUser, ex.StatusCode).ConfigureAwait(false);
             }
+            catch
+            {
+                // The local edit is kept: listeners see it before the failure reaches the caller.
+                ProfileChanged?.Invoke(_cachedProfile);
+                throw;
+            }
         }
 
         // Raised on every call that resolves a local user, including when no remote context
-        // exists, so listeners see the local edit even offline.
+        // exists or the remote call fails, so listeners see the local edit even offline.
         ProfileChanged?.Invoke(_cachedProfile);
     }
 

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Runtime.CompilerServices;
 using BrinoRex.App.DeviceAuthorization;
 using BrinoRex.App.Notifications;
 using BrinoRex.App.Pages;
@@ -231,6 +233,26 @@ public sealed class RemoteSyncTests : IClassFixture<StubServerFixture>
     }
 
     [Fact]
+    public async Task SharedProfileChange_TheServerRefuses_TheLocalEditIsKeptAndAnnouncedAndTheFailureReported()
+    {
+        var serverFails = new StrongBox<bool>();
+        using var client = await SyncTestClient.CreateAsync(_stub, configure: services =>
+            services.ConfigureHttpClientDefaults(http => http.AddHttpMessageHandler(() => new FailingPatchHandler(serverFails))));
+        client.Start();
+        await client.SignInAsRemoteUserAsync("uma");
+        var profiles = client.Services.GetRequiredService<ISharedProfileService>();
+        await Eventually.HoldsAsync(() => profiles.GetSharedProfileAsync().Result!.Version is not null, "the first bind's push");
+        var announced = new List<SharedProfile>();
+        profiles.ProfileChanged += announced.Add;
+
+        serverFails.Value = true;
+        await Assert.ThrowsAsync<HttpRequestException>(() => profiles.UpdateFieldAsync("bio", "Kept offline"));
+
+        Assert.Equal("Kept offline", Assert.Single(announced).CustomFields["bio"]);
+        Assert.Equal("Kept offline", (await profiles.GetSharedProfileAsync())!.CustomFields["bio"]);
+    }
+
+    [Fact]
     public async Task Devices_AreActivatedOnSignIn_ListedAndDisabled_AndTheLimitBlocksRemoteSync()
     {
         using var first = await SyncTestClient.CreateAsync(_stub);
@@ -271,6 +293,15 @@ public sealed class RemoteSyncTests : IClassFixture<StubServerFixture>
         Assert.False(first.Services.GetRequiredService<IIdentityService>().CurrentUser.IsAuthenticated);
         var after = await third.Services.GetRequiredService<IAppDeviceAuthorizationClient>().GetCurrentSummaryAsync();
         Assert.Equal(1, after.ActiveDeviceCount);
+    }
+
+    /// <summary>Answers every PATCH with a server error while <c>serverFails</c> holds.</summary>
+    private sealed class FailingPatchHandler(StrongBox<bool> serverFails) : DelegatingHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            serverFails.Value && request.Method == HttpMethod.Patch
+                ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.InternalServerError))
+                : base.SendAsync(request, cancellationToken);
     }
 
     private static async Task<ISyncableStore<BrinoRexRemoteNotificationEntity>> StoreOf(SyncTestClient client)

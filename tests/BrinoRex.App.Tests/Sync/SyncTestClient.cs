@@ -18,12 +18,13 @@ namespace BrinoRex.App.Tests.Sync;
 /// </summary>
 internal sealed class SyncTestClient : IDisposable
 {
-    private SyncTestClient(StubServerFixture stub)
+    private SyncTestClient(StubServerFixture stub, Action<IServiceCollection>? configure)
     {
         Stub = stub;
         Context = new AppTestContext();
         // bunit puts a placeholder HttpClient in front of the host's; these clients talk to the stub for real.
         Context.Services.AddTransient(services => services.GetRequiredService<IHttpClientFactory>().CreateClient());
+        configure?.Invoke(Context.Services);
     }
 
     public StubServerFixture Stub { get; }
@@ -36,10 +37,13 @@ internal sealed class SyncTestClient : IDisposable
 
     public RemoteSyncSessionService Session => Services.GetRequiredService<RemoteSyncSessionService>();
 
-    /// <summary>Creates an install pointed at the stub; with <paramref name="localUser"/>, that local user is signed in.</summary>
-    public static async Task<SyncTestClient> CreateAsync(StubServerFixture stub, string? localUser = null)
+    /// <summary>
+    /// Creates an install pointed at the stub; with <paramref name="localUser"/>, that local user is signed in;
+    /// <paramref name="configure"/> adds to the host's registration.
+    /// </summary>
+    public static async Task<SyncTestClient> CreateAsync(StubServerFixture stub, string? localUser = null, Action<IServiceCollection>? configure = null)
     {
-        var client = new SyncTestClient(stub);
+        var client = new SyncTestClient(stub, configure);
         var profiles = client.Services.GetRequiredService<IServerProfileService>();
         var profile = await profiles.AddProfileAsync(new ServerProfile
         {
